@@ -1,0 +1,17 @@
+// Stand-in for Il2CppInterop's base of every wrapped game object: a distinct Pointer and casts.
+using System;
+using System.Threading;
+
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    public class Il2CppObjectBase
+    {
+        private static long _next = 0x10000;
+        public IntPtr Pointer { get; } = new IntPtr(Interlocked.Add(ref _next, 16));
+
+        public T TryCast<T>() where T : Il2CppObjectBase => this as T;
+
+        public T Cast<T>() where T : Il2CppObjectBase =>
+            this as T ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
+    }
+}

@@ -1,0 +1,8 @@
+using BaseBuilder;
+using Xunit;
+
+namespace BaseBuilder.Tests;
+
+public class SupportRulesTests
+{
+}
