@@ -442,8 +442,12 @@ internal sealed partial class BuildRenderer : System.IDisposable
         view.FinishKey = key;
         MarkPatch(view.Root);
         view.Finish = view.Data.Paint; view.FinishColor = view.Data.PaintColor;
+        var scope = new FinishScope { view = view };
         foreach (var renderer in view.Root.GetComponentsInChildren<MeshRenderer>())
         {
+            var part = new PartScope { renderer = renderer };
+            Material SideMaterial(PaintPattern? finish, string colour) => Finish(finish, colour, ref scope, ref part);
+            Material Original(MeshRenderer r) => Unfreshen(r, ref scope);
             // Disabled renderers, protected surfaces, door leaves, delivery spots and light
             // switches keep their own material.
             if (!renderer.enabled || renderer.name == "Protected surface" ||

@@ -231,6 +231,48 @@ namespace BaseBuilder
                     GUIDManager.RegisterObject(view.Grid.Cast<IGUIDRegisterable>(), view.Grid.gameObject);
             }
         }
+        /// <summary>True when every floor of the world has its registered furnishing grid, so
+        /// the furniture standing on it can be saved.</summary>
+        internal bool GridsReady(World world, out string problem)
+        {
+            problem = "";
+            if (!FurnishingEnabled) return true;
+            foreach (Piece piece in world.Pieces.Where(Rules.HasFloorGrid))
+            {
+                if (!Views.TryGetValue(piece.Id, out PieceView view) || view.Grid == null)
+                    problem = NativeGridFailed ? "the game's furnishing grid could not be copied" : $"a {piece.Kind} has no furnishing grid yet";
+                else if (!GUIDManager.IsGUIDAlreadyRegistered(view.Grid.GUID))
+                    problem = $"a {piece.Kind}'s furnishing grid is not registered";
+                if (problem.Length > 0) return false;
+            }
+            return true;
+        }
+
+        /// <summary>A custom floor's tile colliders are on only while the game is placing
+        /// furniture, so the invisible tiles block nothing else.</summary>
+        internal void RefreshFurnishingColliders(Grid grid)
+        {
+            if (grid == null) return;
+            // The lookup from grid to view is checked once a frame and rebuilt when the number of
+            // floors with a grid changed.
+            if (_gridFrame != Time.frameCount)
+            {
+                _gridFrame = Time.frameCount;
+                int count = Views.Values.Count(v => v.Grid != null);
+                if (count != _gridViewCount)
+                {
+                    _gridViewCount = count;
+                    _gridViews.Clear();
+                    foreach (PieceView v in Views.Values) if (v.Grid != null) _gridViews[v.Grid.Pointer] = v;
+                }
+            }
+            if (!_gridViews.TryGetValue(grid.Pointer, out PieceView view)) return;
+            bool on = Il2CppScheduleOne.DevUtilities.NetworkSingleton<BuildManager>.Instance?.isBuilding == true;
+            if (_gridCollidersOn.TryGetValue(grid.Pointer, out bool was) && was == on) return;
+            _gridCollidersOn[grid.Pointer] = on;
+            foreach (Collider c in view.GridColliders) if (c != null) c.enabled = on;
+        }
+
         private static Grid GridDonor()
         {
             foreach (Grid g in Resources.FindObjectsOfTypeAll<Grid>())

@@ -29,6 +29,11 @@ internal sealed partial class BuildRenderer : IDisposable
         // Timber trims with _timberTrim and Metal with _trim. Every other style trims in its own
         // main material.
         Material framing = style == BuildStyle.Timber ? _timberTrim! : style == BuildStyle.Metal ? _trim! : material;
+        var scope = new BuildScope { root = root, kind = kind, material = material, framing = framing, solid = solid, design = design, style = style };
+        void Part(string name, Vector3 position, Vector3 size, Material? m = null, Transform? parent = null)
+            => GlassBox(name, position, size, m, parent, ref scope);
+        // A wall's frame: the posts at both ends, the top beam and the skirting.
+        void Post() => RoadWork(ref scope);
 
         switch (kind)
         {

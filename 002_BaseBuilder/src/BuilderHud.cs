@@ -515,7 +515,7 @@ sealed class BuilderHud : IDisposable
         if (_measureAt > 0 && Time.unscaledTime >= _measureAt)
         {
             _measureAt = 0;
-            UiSpace.Tick(forceOwn: true);
+            UiSpace.Tick(force: true);
         }
         else UiSpace.Tick();
         float w = Ui.ScreenWidth, h = Ui.ScreenHeight;

@@ -541,6 +541,28 @@ public sealed partial class BuilderMod : MelonMod
         return _saveBlockShown;
     }
 
+    internal void QueueSave(SaveManager manager, string folder)
+    {
+        if (manager != _saveManager)
+        {
+            DetachSaveManager();
+            _saveManager = manager;
+            _saveComplete = OnSaveCompleted;
+            _saveStart = OnSaveStarted;
+            manager.onSaveComplete.AddListener(_saveComplete);
+            manager.onSaveStart.AddListener(_saveStart);
+        }
+        // The files as they are before the game writes are kept with the recovery record, so a
+        // failed game save can't leave only its own copy of them behind.
+        string file = Path.Combine(folder, "BaseBuilder.json");
+        string previous = File.Exists(file) ? File.ReadAllText(file) : null;
+        string backup = File.Exists(file + ".bak") ? File.ReadAllText(file + ".bak") : null;
+        SaveSafety.Begin(RecoveryRoot, folder, State, previous, backup);
+        _queuedSave = State; _queuedSavePath = folder; _queuedPrevious = previous; _queuedBackup = backup;
+        _saveStarted = false;
+        _saveStartCheck = Time.realtimeSinceStartup + 5f;
+    }
+
     void CompleteSave()
     {
         var queued = _queuedSave;

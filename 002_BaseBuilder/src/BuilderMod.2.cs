@@ -382,9 +382,9 @@ public sealed partial class BuilderMod : MelonMod
         _weather = null;
         _menu?.Dispose(); _menu = null;
         _painting = false;
-        CancelBlueprint();
-        StopCapture();
-        StopGroundwork();
+        CancelBlueprint(false);
+        StopCapture(false);
+        StopGroundwork(false);
         ShowAllBuildPieces = false;
         FreeBasePosition = false;
         _freeHeightOffset = 0;

@@ -143,6 +143,9 @@ namespace BaseBuilder
                 for (int r = 0; r < 4; r++) { var (a, b) = Rules.Forward(r); if (a == fx && b == fz) return r; }
                 return -1;
             }
+            // A tile counts as built when the base has a ground floor or deck on it.
+            bool Occupied(int cx, int cz) => State.Pieces.Any(p => p.AnchorId == anchor.Id && Rules.IsDeck(p)
+                && p.Level == 0 && !p.FreePlaced && p.X == cx && p.Z == cz);
             if (InStairsDownMode && _hover != null && _hover.Data.Kind == PieceKind.Foundation && _hover.Data.Level == 0
                 && !_hover.Data.FreePlaced && _hover.Data.AnchorId == anchor.Id)
             {

@@ -8,6 +8,9 @@ using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 
+[assembly: MelonInfo(typeof(BaseBuilder.BuilderMod), "Build-A-Base", "0.5.0", null)]
+[assembly: MelonGame(null, null)]
+
 namespace BaseBuilder
 {
     public sealed partial class BuilderMod : MelonMod
@@ -384,6 +387,10 @@ namespace BaseBuilder
                 return;
             }
             AskJoin("");
+
+            string NameBase(string name) => Rules.BaseNameProblem(State, name, request.Anchor.PropertyCode);
+            // An empty name leaves the host to pick a free one.
+            void AskJoin(string name) { request.BaseName = name; _sync?.Submit(request); }
         }
 
         /// <summary>Save what's on screen right now as a new blueprint. Click one corner of

@@ -111,4 +111,6 @@ internal static class YardPreserveHostDeliveryTab
     /// </summary>
     static IEnumerable<MethodBase> TargetMethods() =>
         AccessTools.GetDeclaredMethods(typeof(TabController)).Where(m => m.Name == "SetTab");
+
+    static bool Prefix() => !YardDeliveryOrders.SuppressHostUi;
 }

@@ -242,7 +242,7 @@ namespace BaseBuilder
                 {
                     double age = item.BrowserPositionAt > 0
                         ? (Monotonic - item.BrowserPositionAt) / 1000.0 : double.NaN;
-                    line += FormattableString.Invariant(
+                    line += string.Create(CultureInfo.InvariantCulture,
                         $"; this PC: ready={item.BrowserReady}, local={item.BrowserPosition:F2}s " +
                         $"(report {age:F1}s old), drift={item.LastDrift:F2}s, buffering={item.BrowserBuffering}, " +
                         $"advert={item.BrowserAdvertisement}, correctiveSeeks={item.CorrectiveSeeks}, rebuffers={item.Rebuffers}, " +
