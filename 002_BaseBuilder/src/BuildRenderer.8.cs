@@ -20,9 +20,9 @@ internal sealed partial class BuildRenderer : IDisposable
 
     readonly Dictionary<BuildStyle, Material> _styles = [];
     readonly Dictionary<Vector3, Mesh> _boxMeshes = [];
-    readonly Dictionary<(PieceKind, BuildStyle), List<(Mesh, Material)>> _staticBodies = [];
-    readonly Dictionary<(BuildStyle, float, bool), List<(Mesh, Material, string)>> _foundationBodies = [];
-    readonly Dictionary<int, (GameObject, (BuildStyle, float, bool))> _foundationRoots = [];
+    readonly Dictionary<(PieceKind, BuildStyle), List<(Mesh Mesh, Material Material)>> _staticBodies = [];
+    readonly Dictionary<(BuildStyle Style, float Depth, bool Pier), List<(Mesh Mesh, Material Material, string Name)>> _foundationBodies = [];
+    readonly Dictionary<int, (GameObject Root, (BuildStyle Style, float Depth, bool Pier) Design)> _foundationRoots = [];
 
     readonly Dictionary<(PaintPattern, string), Material> _paintMaterials = [];
     readonly Dictionary<(PaintPattern, string), Texture2D> _paintTextures = [];

@@ -38,7 +38,7 @@ public sealed partial class BuilderMod : MelonMod
     readonly HashSet<string> _navigationDirty = new(StringComparer.Ordinal);
     readonly HashSet<string> _navigationCodes = new(StringComparer.Ordinal);
     readonly List<Vector3> _navigationPoints = new();
-    readonly List<(float X, float Z, float Rotation)> _navigationAreas = new();
+    readonly List<(float x, float z, float radius)> _navigationAreas = new();
     readonly Dictionary<string, float> _subsystemWarnings = new(StringComparer.Ordinal);
     readonly Queue<float> _controlFailures = new();
     readonly Dictionary<string, int> _subsystemFailureCounts = new(StringComparer.Ordinal);
@@ -53,7 +53,7 @@ public sealed partial class BuilderMod : MelonMod
     readonly Dictionary<string, float> _autoDoors = new();
     readonly HashSet<string> _manualDoorHolds = new();
     int _doorRevision = -1;
-    readonly List<(Piece Piece, string Code, Vector3 Hinge)> _doors = new();
+    readonly List<(Piece Door, string AnchorId, Vector3 Centre)> _doors = new();
     float _groundRadius = 2f;
     string _groundArmed = "";
     readonly List<LineRenderer> _patchRings = new();

@@ -365,6 +365,72 @@ internal sealed class CustomProperties : IDisposable
         return cleared;
     }
 
+    /// <summary>Keeps one game property for every custom base of the world. The host creates
+    /// and spawns it; a guest binds the one the host spawned at the base's anchor. Properties of
+    /// bases that are gone are removed.</summary>
+    internal void Apply(World world, bool host = true)
+    {
+        var names = SaveNames(world);
+        var bases = world.Anchors.Where(a => a.PropertyCode == Code(a)).ToList();
+        foreach (var id in Properties.Keys.Where(id => bases.All(a => a.Id != id)).ToArray()) Remove(id, host);
+        foreach (var a in bases)
+        {
+            if (!Properties.TryGetValue(a.Id, out var p) || p == null)
+            {
+                p = host ? Create(a) : Spawned(a);
+                if (p == null) continue;
+                Properties[a.Id] = p;
+            }
+            if (!Initialized(p) && !TryComplete(p)) continue;
+            Bind(p, a, names.TryGetValue(a.Id, out var name) ? name : a.BaseName);
+            // The bounds are fitted again only when the world or the property changed.
+            var key = (world, world.Revision, world.Pieces.Count, p.Pointer);
+            if (!_bounded.TryGetValue(a.Id, out var fitted) || fitted != key)
+            {
+                RefreshBounds(p, world, a);
+                _bounded[a.Id] = key;
+            }
+            var nob = p.NetworkObject;
+            if (host && nob != null && !nob.IsSpawned && InstanceFinder.ServerManager?.Started == true)
+                InstanceFinder.ServerManager.Spawn(nob);
+        }
+    }
+
+    // A new property from the networked template, or a local one when there is no network.
+    private static Property Create(Anchor a)
+    {
+        EnsurePrefab();
+        var go = _prefab != null ? Object.Instantiate(_prefab.gameObject) : new GameObject();
+        go.SetActive(false);
+        go.name = PrefabName + " " + a.PropertyCode;
+        var p = go.GetComponent<Property>() ?? go.AddComponent<Property>();
+        go.SetActive(true);
+        return p;
+    }
+
+    // The property the host spawned for this base: an unbound custom one standing at the anchor.
+    private Property? Spawned(Anchor a)
+    {
+        var at = new Vector3(a.X, a.Y, a.Z);
+        return Object.FindObjectsOfType<Property>().FirstOrDefault(p => p != null && IsCustom(p)
+            && !p.gameObject.name.EndsWith("template") && !Properties.ContainsValue(p)
+            && (p.transform.position - at).sqrMagnitude < 0.01f);
+    }
+
+    // Each worker with a locker waits beside it: the idle point of the worker's place in the
+    // base's list becomes the waiting spot at the locker.
+    internal void WaitAtLockers()
+    {
+        if (!InstanceFinder.IsServer) return;
+        foreach (var property in Properties.Values)
+        {
+            if (property == null || property.Employees == null || property.EmployeeIdlePoints == null) continue;
+            var workers = property.Employees.ToArray();
+            for (int i = 0; i < workers.Length && i < property.EmployeeIdlePoints.Length; i++)
+                if (workers[i] != null && LockerSpot(property, workers[i], i) is { } spot) property.EmployeeIdlePoints[i] = spot;
+        }
+    }
+
     internal int KeptOnWalkMaps { get; private set; }
 
     internal void KeepOnWalkMaps()

@@ -41,6 +41,26 @@ static partial class WinePlatform
     delegate nint VersionCall();
 
     /// <summary>
+    /// Wine's ntdll exports wine_get_version; Windows' does not. Checked once; where there is no
+    /// kernel32 at all, this is not Wine either.
+    /// </summary>
+    internal static bool Detected
+    {
+        get
+        {
+            if (_detected is bool known) return known;
+            try
+            {
+                nint call = GetProcAddress(GetModuleHandleA("ntdll.dll"), "wine_get_version");
+                if (call != 0) _version = Marshal.PtrToStringAnsi(Marshal.GetDelegateForFunctionPointer<VersionCall>(call)()) ?? "";
+                _detected = call != 0;
+            }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { _detected = false; }
+            return _detected.Value;
+        }
+    }
+
+    /// <summary>
     /// Version is always empty while Detected is false.
     /// </summary>
     internal static string Version => Detected ? _version : "";
