@@ -25,7 +25,7 @@ namespace BaseBuilder
 
         // The group code to seat the door/light pair in and whether it comes up interior. The
         // first-surveyed switch wins for a property code; an unknown code comes up interior.
-        internal (string Code, bool InteriorOn) Resolve(string anchorId, string nativePropertyCode)
+        internal (string Code, bool On) Resolve(string anchorId, string nativePropertyCode)
         {
             // An anchor's own property code takes precedence over the game's native code.
             var code = _anchorProperties.TryGetValue(anchorId, out var own)

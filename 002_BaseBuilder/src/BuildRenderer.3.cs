@@ -39,9 +39,9 @@ namespace BaseBuilder
                 Vector3 vertex = vertices[index], normal = normals[index];
                 // Planar projection chosen by the dominant normal axis (threshold 0.7), at half
                 // scale: a vertex at x=2, z=4 on a floor face gets UV (1, 2).
-                uv[index] = Math.Abs(normal.y) > .7f ? new(vertex.x, vertex.z) * .5f
-                    : Math.Abs(normal.x) > .7f ? new(vertex.z, vertex.y) * .5f
-                    : new(vertex.x, vertex.y) * .5f;
+                uv[index] = Math.Abs(normal.y) > .7f ? new Vector2(vertex.x, vertex.z) * .5f
+                    : Math.Abs(normal.x) > .7f ? new Vector2(vertex.z, vertex.y) * .5f
+                    : new Vector2(vertex.x, vertex.y) * .5f;
             }
             mesh.uv = uv;
             mesh.RecalculateTangents();

@@ -169,10 +169,10 @@ internal sealed partial class BuildRenderer : IDisposable
                         // texture per metre: a vertex at x 4, z 6 on a floor gets uv (2, 3).
                         // Protected parts keep their own UVs.
                         uv[i] = Math.Abs(normals[i].y) > .7f
-                            ? new(vertices[i].x, vertices[i].z) * .5f
+                            ? new Vector2(vertices[i].x, vertices[i].z) * .5f
                             : Math.Abs(normals[i].x) > .7f
-                                ? new(vertices[i].z, vertices[i].y) * .5f
-                                : new(vertices[i].x, vertices[i].y) * .5f;
+                                ? new Vector2(vertices[i].z, vertices[i].y) * .5f
+                                : new Vector2(vertices[i].x, vertices[i].y) * .5f;
                     }
                     combined.uv = uv;
                     combined.RecalculateTangents();
@@ -231,7 +231,7 @@ internal sealed partial class BuildRenderer : IDisposable
             vertices.AddRange([a, b, c, d]);
             // UVs mix in z so sloped faces still get texture variation; half a unit per metre as
             // for merged bodies.
-            foreach (var p in new[] { a, b, c, d }) uv.Add(new(p.x + p.z, p.y + p.z) * .5f);
+            foreach (var p in new[] { a, b, c, d }) uv.Add(new Vector2(p.x + p.z, p.y + p.z) * .5f);
             tris.AddRange([start, start + 1, start + 2, start, start + 2, start + 3]);
         }
         Quad(new(-2, -thickness, bottom), new(-2, 0, 2), new(2, 0, 2), new(2, -thickness, bottom));

@@ -810,7 +810,7 @@ internal sealed class BuilderMenu : IDisposable
         surface = Ui.Button(tools, "SURFACE", "", () => {
             // Switches between trim and clicked face. The label is written here because
             // refreshPaint does not touch it.
-            if (mod != null) mod.SelectedFace = mod.SelectedFace == PaintFace.Trim ? PaintFace.Clicked : PaintFace.Trim;
+            if (mod != null) mod.SelectedFace = mod.SelectedFace == PaintFace.Trim ? PaintFace.Whole : PaintFace.Trim;
             Ui.Relabel(surface, mod?.SelectedFace == PaintFace.Trim ? "Surface: trim" : "Surface: clicked face");
         }, UiTone.Secondary, "layers", height: 32, width: -1, size: 13f);
         surface.name = "SURFACE";

@@ -145,6 +145,42 @@ public sealed partial class BuilderMod : MelonMod
         _menu.Management(this);
     }
 
+    const string ClipboardId = "managementclipboard";
+
+    /// <summary>Lends the player the game's management clipboard, with which workers and
+    /// equipment of a base are assigned; it is taken back once the player puts it away.</summary>
+    internal void OpenNativeManagement(Anchor a)
+    {
+        _menu?.Close();
+        var inventory = PlayerSingleton<PlayerInventory>.Instance;
+        var clipboard = Il2CppScheduleOne.Registry.GetItem(ClipboardId);
+        if (inventory == null || clipboard == null) { Notify("The management clipboard isn't available right now.", 4f); return; }
+        if (inventory.GetAmountOfItem(ClipboardId) == 0)
+        {
+            var item = clipboard.GetDefaultInstance(1);
+            if (!inventory.CanItemFitInInventory(item)) { Notify("Make room in your inventory for the management clipboard.", 4f); return; }
+            inventory.AddItemToInventory(item);
+            _clipboardLent = true;
+            _clipboardReturn = null;
+        }
+        Notify($"Hold the management clipboard to manage {a.BaseName}'s workers and equipment.", 6f);
+    }
+
+    // A lent clipboard goes back once the slot that held it in hand is no longer selected.
+    void ReturnLentClipboard()
+    {
+        if (!_clipboardLent) return;
+        var inventory = PlayerSingleton<PlayerInventory>.Instance;
+        if (inventory == null) { _clipboardLent = false; return; }
+        var held = inventory.equippedSlot;
+        if (held != null && held.ItemInstance?.ID == ClipboardId) { _clipboardReturn = held; return; }
+        if (_clipboardReturn == null) return;
+        if (_clipboardReturn.ItemInstance?.ID == ClipboardId) _clipboardReturn.SetStoredItem(null);
+        else inventory.RemoveAmountOfItem(ClipboardId, 1);
+        _clipboardReturn = null;
+        _clipboardLent = false;
+    }
+
     float DoorRise(string id)
     {
         var door = State.Pieces.FirstOrDefault(p => p.Id == id);
@@ -547,8 +583,8 @@ public sealed partial class BuilderMod : MelonMod
         {
             DetachSaveManager();
             _saveManager = manager;
-            _saveComplete = OnSaveCompleted;
-            _saveStart = OnSaveStarted;
+            _saveComplete = (UnityAction)new Action(OnSaveCompleted);
+            _saveStart = (UnityAction)new Action(OnSaveStarted);
             manager.onSaveComplete.AddListener(_saveComplete);
             manager.onSaveStart.AddListener(_saveStart);
         }

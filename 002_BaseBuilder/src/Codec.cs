@@ -133,7 +133,7 @@ public static class Codec {
         // Dirt left by pre-v10 builders: every floor was stored with Rotation=0 even if the ghost
         // preview was turned, so the floor rendered in the still-stored row orientation. The placement
         // code no longer writes that. Normalize here too (snapshots arrive via Validate directly).
-        if (world.Pieces is not null && ((world.Schema == 1 && world.Pieces.All(p => p.Kind <= PieceKind.Stairs)) || (world.Schema == 2 && world.Pieces.All(p => p.Kind <= PieceKind.Hole)))) {
+        if (world.Pieces is not null && ((world.Schema == 1 && world.Pieces.All(p => p.Kind <= PieceKind.Stairs)) || (world.Schema == 2 && world.Pieces.All(p => p.Kind <= PieceKind.Foundation)))) {
             // Only legacy worlds whose every piece kind existed in schema 1 or 2 get this reset;
             // mixed data falls through to validation unchanged.
             foreach (var p in world.Pieces.Where(p => p.Kind == PieceKind.Floor)) p.Rotation = 0;

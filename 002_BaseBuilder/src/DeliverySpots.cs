@@ -2,6 +2,14 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.UI.Phone.Delivery;
+using Il2CppScheduleOne.Vehicles;
+using UnityEngine;
 
 namespace BaseBuilder;
 // Each Base Builder delivery marker is one base van delivery bay on the map.
@@ -356,6 +364,15 @@ internal sealed class DeliverySpots : IDisposable
             if (!global::Il2Cpp.GUIDManager.IsGUIDAlreadyRegistered(b.Dock.Parking.GUID))
                 global::Il2Cpp.GUIDManager.RegisterObject(b.Dock.Parking.Cast<IGUIDRegisterable>(), b.Root);
         }
+    }
+
+    // A bay's picker surface is solid only while the local player picks a route destination, so
+    // the aim can land on the bay; the rest of the time nothing stands or drives on it.
+    internal void SyncRoutePicker()
+    {
+        bool picking = Il2CppScheduleOne.Management.RouteSelection.SelectingDestination;
+        foreach (var bay in Bays.Values)
+            if (bay.Picker != null && bay.Picker.activeSelf != picking) bay.Picker.SetActive(picking);
     }
 
     internal bool IsBusy(string id)

@@ -219,6 +219,30 @@ namespace BaseBuilder
             handler.UpdateMaterials();
         }
 
+        /// <summary>
+        /// The spot this class's preview chose for the handler, when it chose one: true then,
+        /// with the reason empty only while the spot is still valid.
+        /// </summary>
+        internal static bool TryPlacement(BuildUpdate_Grid handler, out Grid? grid, out Vector2 origin, out int rotation,
+            out string message)
+        {
+            grid = null;
+            origin = Vector2.zero;
+            rotation = 0;
+            message = "";
+            var preview = _preview;
+            if (preview == null || preview.Handler.Pointer != handler.Pointer) return false;
+            grid = preview.Grid;
+            origin = preview.Origin;
+            rotation = preview.Rotation;
+            if (!CoordinatesValid(origin, rotation))
+                message = "Aim the furnishing where it fits on the floor.";
+            else if (!NativeFurnishingAuthority.ValidateGrid(handler.ItemInstance, grid, origin, rotation, null, out message, true) &&
+                message.Length == 0)
+                message = "The furniture doesn't fit here.";
+            return true;
+        }
+
         internal static Scope BeginPlace(BuildUpdate_Grid handler)
         {
             // Returns the previous scope so callers can nest and restore it with EndPlace; a

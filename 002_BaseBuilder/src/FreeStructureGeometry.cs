@@ -28,7 +28,7 @@ bool ClimbDeck(Piece climb,Piece deck)=> Rules.IsClimb(climb)&&Rules.IsDeck(deck
 bool ColumnContact(Piece column,Piece surface)=> column.Kind==PieceKind.SupportColumn&&(Rules.IsDeck(surface)||Rules.IsRoof(surface))&&((Rules.IsDeck(surface)&&Near(Height(column),Height(surface)))||(Near(Height(column)+3,Height(surface))))&&Contains(Footprint(surface),Rules.LocalPosition(column).X,Rules.LocalPosition(column).Z);
 // The plate is checked 1.8 units forward, where the wall face should be. The wall's vertical span
 // must cover the plate height.
-bool SwitchContact(Piece plate,Piece wall){if(plate.Kind!=PieceKind.LightSwitch||!Rules.IsFullWall(wall))return false;var c=Rules.LocalPosition(plate);var d=Rules.Rotate(0,1.8f,plate.Rotation);return Height(wall)<=c.Y+1.05f&&Height(wall)+3>=c.Y+1.35f&&PointSegmentDistanceSquared(c.X+d.dx,c.Z+d.dz,Edge(wall))<=.06300099f;}
+bool SwitchContact(Piece plate,Piece wall){if(plate.Kind!=PieceKind.LightSwitch||!Rules.IsFullWall(wall))return false;var c=Rules.LocalPosition(plate);var d=Rules.Rotate(0,1.8f,plate.Rotation);return Height(wall)<=c.Y+1.05f&&Height(wall)+3>=c.Y+1.35f&&PointSegmentDistanceSquared(c.X+d.x,c.Z+d.z,Edge(wall))<=.06300099f;}
 // The squared radius 0.09 means a column end must lie within 0.3 units of one of the edge's
 // endpoints.
 bool ColumnEnd(Piece column,Piece edge){if(column.Kind!=PieceKind.SupportColumn||!Rules.IsEdge(edge))return false;var c=Rules.LocalPosition(column);var e=Edge(edge);const float r=.09f;return Height(edge)<=c.Y+3&&Height(edge)+3>=c.Y&&((c.X-e.X1)*(c.X-e.X1)+(c.Z-e.Z1)*(c.Z-e.Z1)<=r||(c.X-e.X2)*(c.X-e.X2)+(c.Z-e.Z2)*(c.Z-e.Z2)<=r);}
@@ -75,7 +75,7 @@ static bool Supports(Piece p,IReadOnlyList<Piece> established,bool sameAnchor)
 {
     // A basement deck needs a grid-placed, level-0 deck in the same cell. A free-placed deck above
     // it does not count.
-    if(Rules.IsDeck(p)&&Rules.IsBasement(p))return established.Any(s=>s.AnchorId==p.AnchorId&&s.Kind==PieceKind.Deck&&s.Level==0&&!s.FreePlaced&&s.X==p.X&&s.Z==p.Z);
+    if(Rules.IsDeck(p)&&Rules.IsBasement(p))return established.Any(s=>s.AnchorId==p.AnchorId&&s.Kind==PieceKind.Floor&&s.Level==0&&!s.FreePlaced&&s.X==p.X&&s.Z==p.Z);
     if(p.Kind==PieceKind.DeliverySpot)return p.Level==0;
     // These are the roots of the support chain: any free-placed level-0 deck, or the grid deck at
     // cell 0,0.
@@ -99,7 +99,7 @@ static bool Supports(Piece p,IReadOnlyList<Piece> established,bool sameAnchor)
     // 400.01 is just over 20 squared, so some deck on the anchor must lie within about 20 units of
     // the patch.
     if(Rules.IsGardenPatch(p))return candidates.Any(s=>Rules.IsDeck(s)&&(Rules.LocalPosition(s).X-position.X)*(Rules.LocalPosition(s).X-position.X)+(Rules.LocalPosition(s).Z-position.Z)*(Rules.LocalPosition(s).Z-position.Z)<=400.01f);
-    if(p.Kind==PieceKind.LightSwitch){var o=Rules.Rotate(0,1.8f,p.Rotation);float x=position.X+o.dx,z=position.Z+o.dz;return candidates.Any(s=>Rules.IsFullWall(s)&&Height(s)<=position.Y+1.2f&&Height(s)+3>=position.Y+1.2f&&PointSegmentDistanceSquared(x,z,Edge(s))<=.06300099f);}
+    if(p.Kind==PieceKind.LightSwitch){var o=Rules.Rotate(0,1.8f,p.Rotation);float x=position.X+o.x,z=position.Z+o.z;return candidates.Any(s=>Rules.IsFullWall(s)&&Height(s)<=position.Y+1.2f&&Height(s)+3>=position.Y+1.2f&&PointSegmentDistanceSquared(x,z,Edge(s))<=.06300099f);}
     if(Rules.IsRoof(p))return candidates.Any(s=>Rules.IsFullWall(s)&&Near(Height(s)+3,position.Y)&&SegmentTouchesRect(Edge(s),Footprint(p)))||candidates.Any(s=>s.Kind==PieceKind.SupportColumn&&Near(Height(s)+3,position.Y)&&Contains(Footprint(p),Rules.LocalPosition(s).X,Rules.LocalPosition(s).Z))||candidates.Any(s=>Rules.IsRoof(s)&&Near(Height(s),position.Y)&&Adjoins(Footprint(s),Footprint(p)));
     return false;
 }
@@ -109,9 +109,9 @@ static float Height(Piece p)=>Rules.LocalPosition(p).Y;static bool Near(float a,
 /// for columns. A long driveway is moved back 2 units and is 4 wide. Odd rotations swap the two
 /// axes.
 /// </summary>
-static Rect Footprint(Piece p){var position=Rules.LocalPosition(p);float length=p.Kind==PieceKind.NarrowStairs?1:p.Kind==PieceKind.SupportColumn?.25f:2;float width=p.Kind==PieceKind.SupportColumn?.25f:2;if(Rules.IsLongDriveway(p)){var offset=Rules.Rotate(0,-2,p.Rotation);position.X+=offset.dx;position.Z+=offset.dz;width=4;}if((p.Rotation&1)!=0)(length,width)=(width,length);return new(position.X,position.Z,length,width);}
+static Rect Footprint(Piece p){var position=Rules.LocalPosition(p);float length=p.Kind==PieceKind.NarrowStairs?1:p.Kind==PieceKind.SupportColumn?.25f:2;float width=p.Kind==PieceKind.SupportColumn?.25f:2;if(Rules.IsLongDriveway(p)){var offset=Rules.Rotate(0,-2,p.Rotation);position.X+=offset.x;position.Z+=offset.z;width=4;}if((p.Rotation&1)!=0)(length,width)=(width,length);return new(position.X,position.Z,length,width);}
 static Segment Edge(Piece p)=>End(p,2,2);
-static Segment End(Piece p,float forward,float halfWidth){var position=Rules.LocalPosition(p);var left=Rules.Rotate(-halfWidth,forward,p.Rotation);var right=Rules.Rotate(halfWidth,forward,p.Rotation);return new(position.X+left.dx,position.Z+left.dz,position.X+right.dx,position.Z+right.dz,position.Y);}
+static Segment End(Piece p,float forward,float halfWidth){var position=Rules.LocalPosition(p);var left=Rules.Rotate(-halfWidth,forward,p.Rotation);var right=Rules.Rotate(halfWidth,forward,p.Rotation);return new(position.X+left.x,position.Z+left.z,position.X+right.x,position.Z+right.z,position.Y);}
 static bool Contains(Rect r,float x,float z,float tolerance=JoinTolerance)=>Math.Abs(x-r.X)<=r.HalfX+tolerance&&Math.Abs(z-r.Z)<=r.HalfZ+tolerance;
 /// <summary>
 /// Overlap must exceed JoinTolerance on both axes, so pieces that only share an edge are allowed.

@@ -250,6 +250,25 @@ internal static class CeilingPlacement
         handler.UpdateMaterials();
     }
 
+    // Where the view first meets the underside of the hovered surface. The ghost is looked
+    // through; anything else in front, or a face that does not point down, misses.
+    private static bool Aim(Vector3 origin, Vector3 direction, float range, int mask,
+        Il2CppScheduleOne.Building.Surface surface, Transform ghost, out Vector3 point)
+    {
+        point = default;
+        foreach (var hit in Physics.RaycastAll(origin, direction, range, mask, QueryTriggerInteraction.Ignore)
+            .OrderBy(h => h.distance))
+        {
+            if (hit.collider == null || hit.collider.transform.IsChildOf(ghost))
+                continue;
+            if (!hit.collider.transform.IsChildOf(surface.transform) || hit.normal.y > -0.5f)
+                return false;
+            point = hit.point;
+            return true;
+        }
+        return false;
+    }
+
     internal static Quaternion Hanging(Transform surface, float turn) =>
         Quaternion.Euler(0f, surface.eulerAngles.y + turn, 0f);
 

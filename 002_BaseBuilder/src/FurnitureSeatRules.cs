@@ -71,7 +71,7 @@ internal static class FurnitureSeatRules
     /// Gives the eye position relative to the seat for a back tilted 50°. The result is about
     /// (-0.65, 0.65).
     /// </summary>
-    internal static (float X, float Y) ReclinedEye()
+    internal static (float Horizontal, float Vertical) ReclinedEye()
     {
         float radians = ReclineBackDegrees * MathF.PI / 180f;
         return (ReclineHipsForward - MathF.Cos(radians) * ReclineHeadReach +

@@ -422,7 +422,7 @@ namespace BaseBuilder
                 // The seat top is not an eye position: raise the camera above it.
                 float eyeY = chair.Item.transform.TransformPoint(new Vector3(0,
                     chair.Shape.SeatTop, 0)).y;
-                SetEyeHeight(camera, eyeY + (chair.Reclines ? FurnitureSeatRules.ReclinedEye().Vertical : .75f));
+                SetEyeHeight(camera, eyeY + (chair.Reclines ? FurnitureSeatRules.ReclinedEye().Vertical : EyeAboveSeat));
                 actor.SendAnimationBool("IsCasualSitting", true);
                 chair.Interaction.SetMessage(chair.Reclines ? "Get up" : "Stand up");
                 mod.Notify(chair.Reclines ? "Lying down. Space or Esc to get up." : "Seated. Space or Esc to stand up.", 4f);
@@ -676,6 +676,48 @@ namespace BaseBuilder
         }
 
         private static readonly Dictionary<nint, Lift> Lifts = new();
+
+        // After the animation has run, the hips of every player sitting on one of these seats are
+        // set on its cushion, at its centre (a lounger lays the body back as well); the hips of a
+        // player who got up are let go.
+        internal static void LateTick()
+        {
+            if (Chairs.Count == 0 && Lifts.Count == 0) return;
+            var seen = new HashSet<nint>();
+            foreach (Player player in Player.PlayerList)
+            {
+                Animator animator = player != null && player.IsSpawned ? GameApi.AnimatorOf(player._animation) : null;
+                Chair chair = animator != null && animator.GetBool("IsCasualSitting") ? ChairUnder(player) : null;
+                Transform hips = chair != null ? animator.GetBoneTransform(HumanBodyBones.Hips) : null;
+                if (hips == null) continue;
+                if (!Lifts.TryGetValue(player.Pointer, out Lift lift) || lift.Hips != hips)
+                {
+                    Release(player.Pointer);
+                    Lifts[player.Pointer] = lift = new Lift { Hips = hips };
+                }
+                seen.Add(player.Pointer);
+                Vector3 natural = Natural(lift), front = chair.Shape.Front;
+                Transform seat = chair.Item.transform;
+                Vector3 local = seat.InverseTransformPoint(natural);
+                if (chair.Reclines) local = front * FurnitureSeatRules.ReclineHipsForward +
+                    Vector3.up * (chair.Shape.SeatTop + ReclineHeight(animator));
+                else
+                {
+                    // Across the seat the hips stay where the animation put them.
+                    local += front * (chair.Shape.SeatCentre - Vector3.Dot(local, front));
+                    local.y = chair.Shape.SeatTop + HipsAboveSeat;
+                }
+                hips.position = seat.TransformPoint(local);
+                lift.Current = hips.position - natural;
+                lift.Written = hips.position;
+                lift.HasWritten = true;
+                if (!chair.Reclines) continue;
+                Vector3 facing = seat.TransformDirection(front);
+                facing.y = 0;
+                Recline(animator, facing.normalized);
+            }
+            foreach (nint key in Lifts.Keys.Where(k => !seen.Contains(k)).ToArray()) Release(key);
+        }
 
         /// <summary>
         /// If the hips are still at the last written position, the applied lift is subtracted to

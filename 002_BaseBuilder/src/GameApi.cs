@@ -37,7 +37,7 @@ internal static class GameApi
     internal static bool HasRainMask(MaskController? mask) => mask?.MaskTexture != null;
     internal static void LookAt(Il2CppScheduleOne.AvatarFramework.EyeController eyes,
         Vector3 target) => eyes.LookAt(target);
-    internal static List<TrashItem> TrashItemsOf(TrashManager manager) => manager._trashItems;
+    internal static Il2CppSystem.Collections.Generic.List<TrashItem> TrashItemsOf(TrashManager manager) => manager._trashItems;
     /// <summary>
     /// Only the terrain data is assigned; the trees flag is ignored.
     /// </summary>

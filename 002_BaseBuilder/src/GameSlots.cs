@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -47,6 +48,22 @@ sealed class GameSlots
         });
         group.alpha = 0;
         group.blocksRaycasts = false;
+    }
+
+    // Hides the tiles of the game's hotbar. It runs every frame while building, but looks at the
+    // tiles again only when the slot container is another one or its number of tiles changed.
+    internal void Hide()
+    {
+        Transform slots = Singleton<HUD>.Instance?.SlotContainer;
+        if (slots == null || slots == _slots && slots.childCount == _children) return;
+        if (slots != _slots) Restore();
+        _slots = slots;
+        _children = slots.childCount;
+        for (int i = 0; i < _children; i++)
+        {
+            Transform tile = slots.GetChild(i);
+            if (!_hidden.Exists(h => h.Group != null && h.Group.transform == tile)) Add(tile);
+        }
     }
 
     internal void Restore()

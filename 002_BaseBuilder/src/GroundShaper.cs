@@ -610,6 +610,41 @@ internal static partial class GroundShaper
         Physics.SyncTransforms();
     }
 
+    // Writes the pristine source heights back into every window written so far, so the ground is
+    // natural again, and forgets the work.
+    internal static void Reset()
+    {
+        foreach (var tile in Tiles.Where(t => t.Terrain != null && t.Touched.Count > 0))
+        {
+            var data = VegetationClearance.Editable(tile.Terrain);
+            if (data == null)
+            {
+                continue;
+            }
+            foreach (var (x0, z0, w, h) in tile.Touched)
+            {
+                var pixels = new Color[w * h];
+                for (int jz = 0; jz < h; jz++)
+                {
+                    for (int ix = 0; ix < w; ix++)
+                    {
+                        pixels[jz * w + ix] = new Color(Mathf.Clamp01(tile.Source.GetHeight(x0 + ix, z0 + jz) / tile.Size.y) * MaxHeightValue, 0, 0, 0);
+                    }
+                }
+                Upload(data, pixels, w, h, x0, z0);
+            }
+            tile.Touched.Clear();
+            Finish(tile, data);
+        }
+        ClearAprons();
+        _patches = [];
+        _cuts = [];
+        _key = "";
+        _failedKey = "";
+        _road = "";
+        Problem = "";
+    }
+
     // Drops every cached tile, apron and key.
     internal static void Forget()
     {

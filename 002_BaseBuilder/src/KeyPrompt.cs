@@ -34,7 +34,7 @@ internal sealed class KeyPrompt
     private static InputPromptsBindingData Template(InputPromptsManager manager)
     {
         InputPromptsBindingData plain = null;
-        List<string> unused = null;
+        Il2CppSystem.Collections.Generic.List<string> unused = null;
         foreach (var data in manager._inputPromptDataList)
         {
             if (data?.Descriptors == null) continue;
@@ -97,9 +97,9 @@ internal sealed class KeyPrompt
                 _binding.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 _binding.ControlPath = ControlPath(key);
                 _binding.SpriteLabel = KeyLabel(key);
-                var list = new List<InputPromptsBindingData>();
+                var list = new Il2CppSystem.Collections.Generic.List<InputPromptsBindingData>();
                 list.Add(_binding);
-                var names = new List<string>();
+                var names = new Il2CppSystem.Collections.Generic.List<string>();
                 names.Add(KeyLabel(key));
                 _ui = m._inputPromptsUI;
                 _key = key;

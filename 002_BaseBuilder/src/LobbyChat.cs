@@ -2,13 +2,6 @@ using System;
 
 namespace BaseBuilder;
 
-internal enum LobbyChatRoute
-{
-    Unrelated = 0,
-    Rejected = 1,
-    Building = 2,
-}
-
 internal static class SteamMessageSender
 {
     /// <summary>

@@ -14,6 +14,8 @@ internal enum LobbyChatRoute
     Building,
     /// <summary>Looks like ours but failed a check on its size, sender, lobby or bytes.</summary>
     Rejected,
+    /// <summary>The patch's name for Unrelated: the game's own reader runs.</summary>
+    DelegateToOriginal = Unrelated,
 }
 
 /// <summary>

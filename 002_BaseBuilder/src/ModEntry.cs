@@ -3,6 +3,7 @@ using HarmonyLib;
 using Il2CppScheduleOne.Weather;
 using Il2CppScheduleOne.Core.Weather;
 using Il2CppScheduleOne.Effects;
+using Il2CppScheduleOne.DevUtilities;
 using UnityEngine.VFX;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -127,6 +128,82 @@ internal static partial class RainHeightOverlay
     private static void CacheEffect(VisualEffect effect)
     {
         if (effect != null && effect.gameObject.scene.IsValid()) RainEffects[effect.Pointer] = effect;
+    }
+
+    // Finds the game's rain effects (the scene is searched once per environment) and binds every
+    // effect that samples the native height map: the first one found starts the overlay, and the
+    // others join when they sample the same map with the same settings.
+    private static void BindNativeRain()
+    {
+        EnvironmentManager environment = NetworkSingleton<EnvironmentManager>.Instance;
+        nint id = environment == null ? 0 : environment.Pointer;
+        // Another environment (a new scene) has other rain, so everything is found again.
+        if (id != _environment) { Dispose(); _environment = id; }
+        if (environment != null && !_discoveredScene)
+        {
+            _sceneVolumes = _activeVolumes = 0;
+            foreach (WeatherVolume volume in Resources.FindObjectsOfTypeAll<WeatherVolume>())
+            {
+                if (volume == null || !volume.gameObject.scene.IsValid()) continue;
+                _sceneVolumes++;
+                if (volume.gameObject.activeInHierarchy) _activeVolumes++;
+                CacheVolume(volume);
+            }
+            foreach (RainController rain in Resources.FindObjectsOfTypeAll<RainController>()) CacheController(rain);
+            // A scene with no rain yet is searched again on the next attempt.
+            _discoveredScene = _sceneVolumes > 0 || RainControllers.Count > 0;
+        }
+        foreach (nint gone in Bindings.Where(b => b.Value.Effect == null).Select(b => b.Key).ToArray()) Bindings.Remove(gone);
+        // The native map was destroyed: the overlay starts over from whichever map the effects use now.
+        if (_source == null && _heights != null) ClearOverlay();
+        foreach (VisualEffect effect in RainEffects.Values)
+        {
+            if (effect == null || Bindings.ContainsKey(effect.Pointer) || !effect.HasTexture("HeightMap")) continue;
+            Texture map = effect.GetTexture("HeightMap");
+            if (map == null) continue;
+            float size = effect.GetFloat("HeightMapWorldSize");
+            Vector2 range = effect.GetVector2("MinMaxHeight");
+            if (_source == null) Initialize(map, size, range);
+            if (map.Pointer != _source.Pointer || size != _size || range != _range) continue;
+            Bindings[effect.Pointer] = new Binding { Effect = effect, Original = map, Size = size, Range = range };
+            if (_published) effect.SetTexture("HeightMap", _combined);
+        }
+        _discovery = environment == null ? "no weather environment" :
+            $"{_sceneVolumes} weather volumes ({_activeVolumes} active), {RainControllers.Count} rain controllers, " +
+            $"{_listHandlers} effect handlers listing {_listEffects} effects, {RainEffects.Count} effects, {Bindings.Count} bound";
+        // A changed finding is logged at most eight times, ten seconds apart.
+        if (_discovery != _loggedDiscovery && _discoveryLogs < 8 && Time.realtimeSinceStartup >= _nextDiscoveryLog)
+        {
+            _loggedDiscovery = _discovery; _discoveryLogs++; _nextDiscoveryLog = Time.realtimeSinceStartup + 10f;
+            BuilderMod.Instance?.LoggerInstance.Msg("Dynamic rain cover: " + _discovery + ".");
+        }
+    }
+
+    // Gathers the colliders of the cover pieces and of the showroom roof again when the world, its
+    // revision or the views change; the map is rebuilt only when some cover moved, came or went.
+    private static void RefreshGeometry(World world, BuildRenderer renderer)
+    {
+        IReadOnlyList<Collider> merchant = MerchantShowroom.RoofColliders;
+        if (ReferenceEquals(world, _world) && ReferenceEquals(renderer, _renderer) && world.Revision == _revision &&
+            renderer.Views.Count == _views && merchant.SequenceEqual(MerchantColliders)) return;
+        _world = world; _renderer = renderer; _revision = world.Revision; _views = renderer.Views.Count;
+        List<PieceView> cover = renderer.Views.Values.Where(v => v?.Root != null && WeatherCoverRules.IsCover(v.Data)).ToList();
+        List<CoverKey> geometry = cover.Select(v => new CoverKey(v.Data.Id, (int)v.Data.Kind, v.Root.transform.position.x,
+            v.Root.transform.position.y, v.Root.transform.position.z, Mathf.RoundToInt(v.Root.transform.eulerAngles.y),
+            v.Data.FoundationHeight)).ToList();
+        // Changes that leave every cover piece as it was (a door, say) cost nothing more.
+        if (geometry.SequenceEqual(Geometry) && cover.Select(v => v.Root.Pointer).SequenceEqual(CoverViews) &&
+            merchant.SequenceEqual(MerchantColliders)) return;
+        Geometry.Clear(); Geometry.AddRange(geometry);
+        CoverViews.Clear(); CoverViews.AddRange(cover.Select(v => v.Root.Pointer));
+        MerchantColliders.Clear(); MerchantColliders.AddRange(merchant);
+        Colliders.Clear();
+        foreach (PieceView view in cover)
+            Colliders.AddRange(view.Root.GetComponentsInChildren<Collider>(true).Where(c => c != null && !c.isTrigger));
+        Colliders.AddRange(MerchantColliders.Where(c => c != null));
+        // A build under way starts over, so it never rasterizes half of each collider list.
+        _dirty = true;
+        if (_building) StartBuild();
     }
 
     private static void Initialize(Texture source, float size, Vector2 range)

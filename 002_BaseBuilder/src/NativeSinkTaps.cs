@@ -315,6 +315,47 @@ internal static partial class NativeSinkTaps
         return string.Join('/', parts);
     }
 
+    // The path from root down to a transform beneath it, as Transform.Find takes it; empty for root.
+    private static string Relative(Transform root, Transform transform)
+    {
+        var parts = new List<string>();
+        for (; transform != null && transform != root; transform = transform.parent) parts.Add(transform.name);
+        if (transform == null) throw new InvalidOperationException("Native tap geometry lies outside its tap.");
+        parts.Reverse();
+        return string.Join('/', parts);
+    }
+
+    // Takes on the tap that ConfigurePrefab put in this sink; the sink is let go when it is destroyed.
+    internal static Tap Register(BuildableItem item)
+    {
+        var guid = item.GUID.ToString();
+        var tap = item.transform.Find(TapName)?.GetComponent<Tap>() ?? throw new InvalidOperationException("Working sink has no native tap.");
+        Remove(guid);
+        UnityAction destroyed = new Action(() => Remove(guid));
+        item.onDestroyed.AddListener(destroyed);
+        Sinks[guid] = ByTap[tap.Pointer.ToInt64()] = new Sink(item, tap, destroyed);
+        return tap;
+    }
+
+    // Starts the game's own fill at this sink's tap for the container validated for it: the container
+    // is seated in the basin first, then the native interaction runs with this start authorized.
+    internal static bool Begin(string guid, WaterContainerInstance container, out string reason)
+    {
+        reason = "";
+        var tap = Get(guid);
+        if (tap == null || Item(tap) == null || container?.WaterContainerDefinition?.FillablePrefab == null)
+        { reason = "This sink isn't ready yet."; return false; }
+        var (start, held) = (_authorizedStart, _authorizedContainer);
+        try
+        {
+            _authorizedStart = tap.Pointer.ToInt64(); _authorizedContainer = container.Pointer.ToInt64();
+            SeatContainer(tap, container);
+            tap.Interacted();
+        }
+        finally { (_authorizedStart, _authorizedContainer) = (start, held); }
+        return true;
+    }
+
     internal static Tap Get(string guid) => Sinks.TryGetValue(guid, out var sink) && sink.Tap != null ? sink.Tap : null;
     internal static BuildableItem Item(Tap tap) => tap != null && ByTap.TryGetValue(tap.Pointer.ToInt64(), out var sink) ? sink.Item : null;
     internal static bool IsOurs(Tap tap) => tap != null && (ByTap.ContainsKey(tap.Pointer.ToInt64()) ||
@@ -323,10 +364,11 @@ internal static partial class NativeSinkTaps
     internal static bool Interact(Tap tap)
     {
         _ = IsOurs(tap);
-        // A start already authorized for this tap passes through to the game's own handler; any
-        // other press on one of these taps is blocked here and routed through refill validation
-        // and Begin instead.
-        if (!IsOurs(tap) || _authorizedStart == tap.Pointer.ToInt64()) return true;
+        // A start that Begin authorized for this tap and the container in hand passes through to
+        // the game's own handler; any other press on one of these taps is blocked here and routed
+        // through refill validation and Begin instead.
+        if (!IsOurs(tap) || _authorizedStart == tap.Pointer.ToInt64() &&
+            _authorizedContainer == (PlayerSingleton<PlayerInventory>.Instance?.EquippedItem?.Pointer.ToInt64() ?? 0)) return true;
         var item = Item(tap); var facade = BuilderMod.Instance;
         if (item == null || facade == null) return false;
         var container = PlayerSingleton<PlayerInventory>.Instance?.EquippedItem?.TryCast<WaterContainerInstance>();
@@ -391,7 +433,7 @@ internal static partial class NativeSinkTaps
         PlayerSingleton<PlayerCamera>.Instance?.StopFOVOverride(.15f);
         // The base StopTask is looked up by name on the native class and invoked directly,
         // bypassing any override on the fill task.
-        var stop = IL2CPP.il2cpp_class_get_method_from_name(Il2CppClassPointerStore<Task>.NativeClassPtr, "StopTask", 0);
+        var stop = IL2CPP.il2cpp_class_get_method_from_name(Il2CppClassPointerStore<Il2CppScheduleOne.PlayerTasks.Task>.NativeClassPtr, "StopTask", 0);
         if (stop == IntPtr.Zero) throw new InvalidOperationException("Native task base cleanup metadata is unavailable.");
         // A native exception from the invoke is rethrown as a managed one rather than being
         // ignored.

@@ -27,7 +27,7 @@ internal static class PaintResourceKeys
         var keys = new HashSet<(PaintPattern, string)>();
         void Add(PaintPattern pattern, string color)
         {
-            if (pattern != PaintPattern.None)
+            if (pattern != PaintPattern.Natural)
                 keys.Add(Key(pattern, color));
         }
         foreach (Piece piece in world.Pieces)

@@ -8,8 +8,8 @@ internal static class PlacementGeometry
     /// Returns the centre offset from the piece's origin and the half sizes of its collision box,
     /// per axis.
     /// </summary>
-    internal static ((float X, float Y, float Z) Relative,
-        (float X, float Y, float Z) Halfwidths) Box(Piece p)
+    internal static ((float x, float y, float z) center,
+        (float x, float y, float z) size) Box(Piece p)
     {
         // Foundations hang below the origin: the centre sits half the height down, so the top face
         // is at the origin.

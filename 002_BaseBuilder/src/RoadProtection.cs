@@ -1,3 +1,4 @@
+using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace BaseBuilder;

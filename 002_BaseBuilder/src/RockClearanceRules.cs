@@ -83,8 +83,8 @@ internal static class RockClearanceRules
             }
 
             r = new RoadGeometry.Rect(
-                p.X + o.X - along, p.Z + o.Z - across,
-                p.X + o.X + along, p.Z + o.Z + across);
+                p.X + o.x - along, p.Z + o.z - across,
+                p.X + o.x + along, p.Z + o.z + across);
         }
 
         // The box spans 0.6 below the piece position to 3.2 above it, so a rock a little under the

@@ -39,11 +39,11 @@ public static partial class Rules
         !IsRoofInfill(p);
 
     public static bool IsRoofInfill(Piece p) =>
-        p.Kind is PieceKind.RoofGable or PieceKind.DormerWindow;
+        p.Kind is PieceKind.GableWall or PieceKind.SlopeWall;
 
     public static bool SealsRoom(Piece p) => IsFullWall(p) && (!IsDoor(p) || !p.DoorOpen);
     public static bool IsDoor(Piece p) => p.Kind is PieceKind.Doorway or PieceKind.GarageDoor or PieceKind.DoubleDoor;
-    public static bool IsRoof(Piece p) => p.Kind is PieceKind.Roof or PieceKind.RoofCorner or PieceKind.RoofHip or PieceKind.RoofValley or PieceKind.RoofEdge;
+    public static bool IsRoof(Piece p) => p.Kind is PieceKind.Roof or PieceKind.FlatRoof or PieceKind.SlopedRoof or PieceKind.HipRoof or PieceKind.RoofRidge or PieceKind.RoofGable;
     public static bool IsClimb(Piece p) => p.Kind is PieceKind.Ramp or PieceKind.Stairs or PieceKind.NarrowStairs;
     public static bool IsStairs(Piece p) => p.Kind is PieceKind.Stairs or PieceKind.NarrowStairs;
     public static bool IsDeck(Piece p) => p.Kind is PieceKind.Floor or PieceKind.Foundation;
@@ -145,7 +145,7 @@ public static partial class Rules
     }
 
     public static bool IsGroundSupport(Piece p) =>
-        p.Kind is PieceKind.Foundation or PieceKind.Pillar or PieceKind.Driveway;
+        p.Kind is PieceKind.Foundation or PieceKind.EntranceSteps or PieceKind.Driveway;
 
     public static bool IsEntrance(Piece p) => p.Kind is PieceKind.EntranceSteps or PieceKind.Driveway;
 
@@ -265,7 +265,7 @@ public static partial class Rules
     }
 
     public static int Turn(int rotation, int direction) => rotation + direction + 4 & 3;
-    public static (int x, int z) Forward(int rotation) => (rotation & 3) switch
+    public static (int dx, int dz) Forward(int rotation) => (rotation & 3) switch
     {
         0 => (0, 1),
         1 => (1, 0),
@@ -282,14 +282,14 @@ public static partial class Rules
         _ => (-z, x)
     };
 
-    public static (float x, float y, float z) Position(Anchor a, Piece p)
+    public static (float X, float Y, float Z) Position(Anchor a, Piece p)
     {
         var (lx, ly, lz) = LocalPosition(p);
         var (rx, rz) = Rotate(lx, lz, a.Rotation);
         return (a.X + rx, a.Y + ly, a.Z + rz);
     }
 
-    public static (float x, float y, float z) LocalPosition(Piece p) =>
+    public static (float X, float Y, float Z) LocalPosition(Piece p) =>
         (p.X * 4f + p.OffsetX, p.Level * 3f + p.OffsetY, p.Z * 4f + p.OffsetZ);
 
     // Canonical slot: one building occupies one facing at a grid cell and height.
@@ -490,7 +490,7 @@ public static partial class Rules
         if (!free && world.Pieces.Any(d => IsLongDriveway(d) && world.Pieces.Any(p =>
             p.Id != d.Id && p.AnchorId == d.AnchorId && p.Level == 0 &&
             (IsDeck(p) || IsEntrance(p) || IsClimb(p) || IsGardenPatch(p) || p.Kind == PieceKind.SupportColumn) &&
-            p.X == d.X - Forward(d.Rotation).x && p.Z == d.Z - Forward(d.Rotation).z)))
+            p.X == d.X - Forward(d.Rotation).dx && p.Z == d.Z - Forward(d.Rotation).dz)))
         {
             reason = "Keep the lower half of a long driveway clear.";
             return false;
@@ -669,8 +669,8 @@ public static partial class Rules
     static bool CoversOrigin(Piece p) =>
         IsDeck(p) &&
         p.Level == 0 &&
-        Math.Abs(LocalPosition(p).x) <= 2.025f &&
-        Math.Abs(LocalPosition(p).z) <= 2.025f;
+        Math.Abs(LocalPosition(p).X) <= 2.025f &&
+        Math.Abs(LocalPosition(p).Z) <= 2.025f;
 
     // An edit may not take away the last deck over a base's origin square while the
     // base still has other pieces.

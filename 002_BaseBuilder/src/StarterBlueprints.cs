@@ -8,6 +8,8 @@ namespace BaseBuilder;
 public static class StarterBlueprints
 {
     public const string Prefix = "starter:";
+    // No piece: what an edge returns to leave its spot open.
+    private const PieceKind Empty = (PieceKind)(-1);
 
     /// <summary>
     /// Create runs once on first use. A starter that fails to capture throws from here on that
@@ -62,11 +64,11 @@ public static class StarterBlueprints
         Keep("workshop", "Starter brick workshop", grand);
 
         // A yard without a roof: floors inside, fence along every edge except
-        // the middle of the south side, which gets a floor piece as the way in.
+        // the middle of the south side, which is left open as the way in.
         var yard = new Plan();
         yard.Room(3, 2, BuildStyle.Timber,
             (x, z, rotation) =>
-                rotation == 2 && x == 1 ? PieceKind.Floor : PieceKind.Fence,
+                rotation == 2 && x == 1 ? Empty : PieceKind.Fence,
             PieceKind.Floor, 0.5f, roof: false);
         Keep("yard", "Starter fenced yard", yard);
 
@@ -117,7 +119,7 @@ public static class StarterBlueprints
             {
                 var kind = edge(x, z, rotation);
                 // An edge that returns Empty leaves that spot open, and no id is used for it.
-                if (kind != PieceKind.Empty)
+                if (kind != Empty)
                     Add(kind, x, z, rotation, 0, style);
             }
 

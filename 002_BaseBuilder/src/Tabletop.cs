@@ -241,6 +241,63 @@ internal static partial class Tabletop
         }
     }
 
+    /// <summary>
+    /// How far a small item at this spot is raised: to the measured top of the tables under
+    /// its footprint, which then carry it. Off the tables the lift is zero. A footprint
+    /// partly on a table, on a tile its top does not cover, or across tops of different
+    /// heights is refused with a reason. The item being moved is never its own table.
+    /// </summary>
+    internal static bool Lift(Grid grid, Vector2 origin, int rotation, GridItem item, GridItem target,
+        out float lift, out List<GridItem> carried, out string reason)
+    {
+        lift = 0f;
+        carried = new List<GridItem>();
+        reason = "";
+        int tiles = 0, raised = 0;
+        foreach (var pair in Coordinate.BuildCoordinateMatches(new Coordinate((int)origin.x, (int)origin.y),
+                     item.FootprintX, item.FootprintY, ((rotation % 360) + 360) % 360))
+        {
+            tiles++;
+            var tile = grid.GetTile(pair.coord2);
+            if (tile?.OccupantTiles == null) continue;
+            foreach (FootprintTile under in tile.OccupantTiles)
+            {
+                var table = under != null ? under.GetComponentInParent<GridItem>() : null;
+                if (table == null || (target != null && ((Il2CppObjectBase)table).Pointer == ((Il2CppObjectBase)target).Pointer) ||
+                    !IsTable(Id(table))) continue;
+                var top = Top(Id(table));
+                if (top == null || under.X < 0 || under.Y < 0 || under.X >= top.Usable.GetLength(0) ||
+                    under.Y >= top.Usable.GetLength(1) || !top.Usable[under.X, under.Y])
+                { reason = "Place this on a clear, flat part of the table top."; return false; }
+                // The top in the table's own frame, measured from the floor tile the item stands on.
+                float height = ((Component)table).transform.TransformPoint(new Vector3(0f, top.Top, 0f)).y - tile.transform.position.y;
+                if (raised++ > 0 && Math.Abs(height - lift) > 0.02f)
+                { reason = "These table tops are not level with each other."; return false; }
+                lift = raised == 1 ? height : Math.Max(lift, height);
+                if (!carried.Any(c => ((Il2CppObjectBase)c).Pointer == ((Il2CppObjectBase)table).Pointer)) carried.Add(table);
+                break;
+            }
+        }
+        if (raised > 0 && raised < tiles)
+        { reason = "Place this wholly on the table top or wholly on the floor."; lift = 0f; return false; }
+        return true;
+    }
+
+    /// <summary>A table holds items while some live small item is carried by it.</summary>
+    internal static bool HoldsItems(BuildableItem item)
+    {
+        var table = ((Il2CppObjectBase)item)?.TryCast<GridItem>();
+        if (table == null || !IsTable(Id(table))) return false;
+        foreach (var found in LiveFurnishings.Items)
+        {
+            var small = ((Il2CppObjectBase)found)?.TryCast<GridItem>();
+            if (small == null || small.IsDestroyed || small.OwnerGrid == null || !IsTabletop(Id(small))) continue;
+            if (Lift(small.OwnerGrid, small._originCoordinate, small._rotation, small, small, out _, out var carried, out _) &&
+                carried.Any(c => ((Il2CppObjectBase)c).Pointer == ((Il2CppObjectBase)table).Pointer)) return true;
+        }
+        return false;
+    }
+
     internal static void Clear()
     {
         Applied.Clear();

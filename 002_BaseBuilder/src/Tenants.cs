@@ -363,7 +363,7 @@ internal static class ClientSurfaceFurnishingReader
             // Once the read succeeds, an exception thrown later keeps the consumed position
             // instead of rewinding.
             confirmed = __0.Position; shift = false;
-            shift = ClientFurnishingRestore.ReceiveSurface(__instance, null, item, guid, support, relative, rotation);
+            shift = ClientSurfaceFurnishingRestore.Receive(__instance, null, item, guid, support, relative, rotation);
             return shift;
         }
         finally { __0.Position = shift ? position : confirmed; }

@@ -493,6 +493,21 @@ internal static class VegetationClearance {
   internal static TerrainData SourceData(Terrain terrain) =>
     Terrains.FirstOrDefault(t => t.Terrain == terrain)?.Source;
 
+  // The terrain's own copy of its data for ground shaping: made once and put on the terrain, and
+  // from then on kept (with the trees and details it clears) until Dispose. None before discovery.
+  internal static TerrainData Editable(Terrain terrain) {
+    Discover();
+    if (!_ready || terrain == null) return null;
+    var entry = Terrains.FirstOrDefault(t => t.Terrain == terrain);
+    // A terrain without trees or details gets a bare entry, so Dispose gives its data back too.
+    if (entry == null) Terrains.Add(entry = new TerrainTrees { Terrain = terrain, Source = terrain.terrainData });
+    if (entry.Source == null) return null;
+    entry.Copy ??= Object.Instantiate(entry.Source);
+    entry.Shaped = true;
+    terrain.terrainData = entry.Copy;
+    return entry.Copy;
+  }
+
   internal static void Dispose() {
     GroundShaper.Forget();
     // Instances are pointed back at their source before the copy is destroyed, so none of them is

@@ -33,7 +33,7 @@ namespace BaseBuilder
         float[]? Outline,          // (X,Z) ring pairs, for Prism
         char Axis,                 // cylinder long axis: 'y' or 'z'
         int Segments,              // cylinder tessellation
-        float U0, float V0,        // material origin
+        float U0 = 0f, float V0 = 0f, // material origin
         float RY = 0f)             // rotation about Y
     {
         // Half-depth along Z of the part's geometry: half the prism depth, the cylinder's

@@ -26,7 +26,7 @@ namespace BaseBuilder
             {
                 // Corner builds its post from x = 0 outward. Shifting it by 2 puts it at the
                 // wall's right end, x = 2 to 2.21 for brick.
-                if (variant.RightPost) parts.AddRange(Corner(style, variant.Upper).Select(p => { p.X += 2; return p; }));
+                if (variant.RightPost) parts.AddRange(Corner(style, variant.Upper).Select(p => p with { X = p.X + 2 }));
                 if (variant.LeftPost) parts.AddRange(Corner(style, variant.Upper).Select(p => p.MirrorX(-1f)));
             }
 
@@ -1109,7 +1109,7 @@ namespace BaseBuilder
             // The posts run to panelM so they meet the coping. Half walls stop at 1.995, 5 mm
             // short of the wall end.
             foreach (int sg in new[] { -1, 1 })
-                b.Bx(WallMat.Steel, sg * 1.88f, sg * (half ? 1.995f : 2f), 0f, panelM, -0.16f, 0.17f);
+                b.Bx(WallMat.SteelDark, sg * 1.88f, sg * (half ? 1.995f : 2f), 0f, panelM, -0.16f, 0.17f);
 
             // interior liner over a galvanised skirting
             foreach (var s in Cut(0.25f, topM, -1.88f, 1.88f, hole))
@@ -1121,8 +1121,8 @@ namespace BaseBuilder
             float x0 = op.X0, x1 = op.X1, y0 = op.Y0, y1 = op.Y1;
 
             // side trims and a head flashing
-            b.Bx(WallMat.Steel, x0 - 0.045f, x0, win ? y0 : 0f, y1, 0.12f, 0.158f);
-            b.Bx(WallMat.Steel, x1, x1 + 0.045f, win ? y0 : 0f, y1, 0.12f, 0.158f);
+            b.Bx(WallMat.SteelDark, x0 - 0.045f, x0, win ? y0 : 0f, y1, 0.12f, 0.158f);
+            b.Bx(WallMat.SteelDark, x1, x1 + 0.045f, win ? y0 : 0f, y1, 0.12f, 0.158f);
             b.Bx(WallMat.TrimDark, x0 - 0.090f, x1 + 0.090f, y1, y1 + 0.050f, 0.12f, 0.178f); // head flashing
 
             if (win)

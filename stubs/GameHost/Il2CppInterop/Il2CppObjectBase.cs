@@ -9,9 +9,14 @@ namespace Il2CppInterop.Runtime.InteropTypes
         private static long _next = 0x10000;
         public IntPtr Pointer { get; } = new IntPtr(Interlocked.Add(ref _next, 16));
 
+        public Il2CppObjectBase() { }
+        public Il2CppObjectBase(IntPtr pointer) => Pointer = pointer;
+
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
         public T Cast<T>() where T : Il2CppObjectBase =>
             this as T ?? throw new InvalidCastException($"{GetType().Name} is not {typeof(T).Name}");
+
+        public Il2CppSystem.Type GetIl2CppType() => new(GetType());
     }
 }

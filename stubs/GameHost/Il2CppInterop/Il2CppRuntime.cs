@@ -1,0 +1,46 @@
+// Stand-in for Il2CppInterop's runtime helpers: type handles, delegate conversion and the native lookups (no native runtime exists here, so lookups find nothing).
+using System;
+using System.Threading;
+
+namespace Il2CppInterop.Runtime
+{
+    public static class Il2CppType
+    {
+        public static Il2CppSystem.Type Of<T>() => new(typeof(T));
+    }
+
+    public static class DelegateSupport
+    {
+        public static T ConvertDelegate<T>(Delegate method) where T : class =>
+            method == null ? null
+            : typeof(Delegate).IsAssignableFrom(typeof(T)) ? (T)(object)Delegate.CreateDelegate(typeof(T), method.Target, method.Method)
+            : throw new NotSupportedException($"{typeof(T).Name} is not a delegate type");
+    }
+
+    public static class IL2CPP
+    {
+        public static T ResolveICall<T>(string signature) where T : Delegate => null;
+        public static IntPtr il2cpp_class_get_method_from_name(IntPtr klass, string name, int argsCount) => IntPtr.Zero;
+    }
+
+    public static class Il2CppClassPointerStore<T>
+    {
+        public static readonly IntPtr NativeClassPtr = ClassPointers.Next();
+    }
+
+    internal static class ClassPointers
+    {
+        private static long _next = 0x7000_0000;
+        internal static IntPtr Next() => new(Interlocked.Add(ref _next, 16));
+    }
+
+    public class Il2CppException : Exception
+    {
+        public IntPtr NativeException { get; }
+        public Il2CppException(IntPtr exception) : base("Native exception 0x" + exception.ToString("x")) => NativeException = exception;
+        public static void RaiseExceptionIfNecessary(IntPtr exception)
+        {
+            if (exception != IntPtr.Zero) throw new Il2CppException(exception);
+        }
+    }
+}

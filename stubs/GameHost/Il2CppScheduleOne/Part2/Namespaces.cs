@@ -1,0 +1,24 @@
+// Stand-in for game namespaces that the mod imports but takes nothing from.
+namespace Il2CppScheduleOne.DeliveryApp { internal static class Imported { } }
+namespace Il2CppScheduleOne.Product { internal static class Imported { } }
+namespace Il2CppScheduleOne.Product.Packaging { internal static class Imported { } }
+namespace Il2CppScheduleOne.Quests { internal static class Imported { } }
+namespace Il2CppScheduleOne.Police { internal static class Imported { } }
+namespace Il2CppScheduleOne.Messaging { internal static class Imported { } }
+namespace Il2CppScheduleOne.Lighting { internal static class Imported { } }
+namespace Il2CppScheduleOne.FX { internal static class Imported { } }
+namespace Il2CppScheduleOne.Levelling { internal static class Imported { } }
+namespace Il2CppScheduleOne.Level { internal static class Imported { } }
+namespace Il2CppScheduleOne.LevelManagement { internal static class Imported { } }
+namespace Il2CppScheduleOne.Construction { internal static class Imported { } }
+namespace Il2CppScheduleOne.Vision { internal static class Imported { } }
+namespace Il2CppScheduleOne.Cartel { internal static class Imported { } }
+namespace Il2CppScheduleOne.Doors { internal static class Imported { } }
+namespace Il2CppScheduleOne.Economy { internal static class Imported { } }
+namespace Il2CppScheduleOne.Trash.Items { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Store { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Phone { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Phone.Messages { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Phone.ProductManager { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Phone.ProductManagerApp { internal static class Imported { } }
+namespace Il2CppScheduleOne.UI.Phone.ItemFinder { internal static class Imported { } }

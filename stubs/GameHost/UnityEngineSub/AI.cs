@@ -1,0 +1,92 @@
+// Stand-in for UnityEngine.AI: navigation that holds its settings, data and agents but has no walkable surface, so queries find nothing and builds build nothing.
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppList = Il2CppSystem.Collections.Generic.List<UnityEngine.AI.NavMeshBuildSource>;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshObstacleShape { Capsule, Box }
+    public enum NavMeshBuildSourceShape { Mesh, Terrain }
+    public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
+
+    public struct NavMeshHit { public Vector3 position; }
+    public struct NavMeshQueryFilter { public int agentTypeID; public int areaMask; }
+    public struct NavMeshBuildMarkup { public Transform root; public bool ignoreFromBuild; }
+    public struct NavMeshBuildSource { public NavMeshBuildSourceShape shape; public Object sourceObject; public Matrix4x4 transform; public int area; }
+
+    public struct NavMeshBuildSettings
+    {
+        public int agentTypeID, tileSize;
+        public float agentRadius, agentClimb, agentSlope, voxelSize;
+        public bool overrideVoxelSize, overrideTileSize;
+    }
+
+    public sealed class NavMeshPath : Il2CppObjectBase
+    {
+        public Vector3[] corners { get; internal set; } = [];
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+    }
+
+    public sealed class NavMeshData : Object
+    {
+        public NavMeshData(int agentTypeID) { }
+    }
+
+    public struct NavMeshDataInstance
+    {
+        internal NavMeshData Data;
+        public bool valid => Data != null && NavMesh.Added.Contains(Data);
+        public void Remove() => NavMesh.Added.Remove(Data);
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+        // The one agent type every project has; nothing walkable is ever registered.
+        private static readonly List<NavMeshBuildSettings> Settings = new() { new() { agentTypeID = 0, agentRadius = 0.5f } };
+        internal static readonly HashSet<NavMeshData> Added = new();
+
+        public static int GetSettingsCount() => Settings.Count;
+        public static NavMeshBuildSettings GetSettingsByIndex(int index) => Settings[index];
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData data)
+        {
+            if (data == null) return default;
+            Added.Add(data);
+            return new NavMeshDataInstance { Data = data };
+        }
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) { hit = default; return false; }
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) { hit = default; return false; }
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) => NoPath(path);
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => NoPath(path);
+        internal static bool NoPath(NavMeshPath path) { path.corners = []; path.status = NavMeshPathStatus.PathInvalid; return false; }
+    }
+
+    public static class NavMeshBuilder
+    {
+        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea,
+            Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup> markups, Il2CppList results) => results.Clear();
+        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, Il2CppList sources, Bounds localBounds, Vector3 position, Quaternion rotation) =>
+            new(buildSettings.agentTypeID);
+        public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, Il2CppList sources, Bounds localBounds) =>
+            new() { isDone = true };
+        public static void Cancel(NavMeshData data) { }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        public int agentTypeID { get; set; }
+        public int areaMask { get; set; } = NavMesh.AllAreas;
+        public bool isOnNavMesh => false;
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.NoPath(path);
+    }
+
+    public class NavMeshObstacle : Behaviour
+    {
+        public NavMeshObstacleShape shape { get; set; }
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = new(1f, 1f, 1f);
+        public bool carving { get; set; }
+        public bool carveOnlyStationary { get; set; } = true;
+    }
+}
