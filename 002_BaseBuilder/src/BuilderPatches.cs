@@ -28,5 +28,5 @@ internal static class BuilderShopPatch
     /// wakes.
     /// </summary>
     private static void Postfix(Il2CppScheduleOne.UI.Shop.ShopInterface __instance)
-        => CommerceCatalog.AddListings(__instance, runtimeOnly: true);
+        => CommerceCatalog.AddListings(__instance, createUi: false);
 }

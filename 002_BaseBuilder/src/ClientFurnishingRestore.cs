@@ -54,10 +54,10 @@ internal static class ClientFurnishingRestore
     }
 
     /// <summary>Floor furnishing setup; false when it is handled or held here.</summary>
-    internal static bool Receive(GridItem target, NetworkConnection connection, ItemInstance item, string guid,
-        Vector2 origin, int rotation, string grid) =>
+    internal static bool Receive(GridItem target, NetworkConnection connection, ItemInstance item, string grid,
+        Vector2 origin, int rotation, string guid) =>
         Hold(target, item, "A floor furnishing", () => GridMissing(grid),
-            () => target.RpcLogic___InitializeGridItem_Client_1883577149(connection, item, guid, origin, rotation, grid), false);
+            () => target.RpcLogic___InitializeGridItem_Client_1883577149(connection, item, grid, origin, rotation, guid), false);
 
     /// <summary>Rack light setup: nothing tells when its rack is ready, so a setup that fails is tried again.</summary>
     internal static bool ReceiveLight(ProceduralGridItem target, ItemInstance item, int rotation,

@@ -7,6 +7,7 @@ namespace BaseBuilder;
 
 /// <summary>Canonical save encoding, integrity checks, atomic writes, backup rotation.</summary>
 public static class Codec {
+    public const int Protocol = World.Protocol;
     public const int MaxBytes = 1024 * 1024;
     /// <summary>Larger cap for values we produced ourselves (stashed snapshots).</summary>
     public const int MaxRecoveryBytes = 8 * 1024 * 1024;

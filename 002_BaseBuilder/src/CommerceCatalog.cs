@@ -6,6 +6,7 @@ using System.Reflection;
 using Il2CppFishNet.Serializing;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
+using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
@@ -43,6 +44,29 @@ internal static partial class CommerceCatalog
     internal static void Invalidate()
     {
         _registered = false; ListingStates.Clear(); FurnitureCatalog.InvalidateRegistration();
+    }
+
+    /// <summary>
+    /// Builds one kit item per piece and style once (their icons queued), and adds them to the game's
+    /// registry again whenever the registry is a new one or has lost any of them; each such pass moves
+    /// the generation that AddListings follows.
+    /// </summary>
+    internal static void Register()
+    {
+        if (Registry.Instance is not { } registry) return;
+        int present = Definitions.Values.Count(d => Registry.GetItem(d.ID) == d);
+        if (_registered && _registry == registry.Pointer && present == _registryItemCount) return;
+        foreach (var kit in Kits.Where(k => !Definitions.ContainsKey(k.Id)))
+        {
+            var definition = ScriptableObject.CreateInstance<StorableItemDefinition>();
+            definition.name = definition.ID = kit.Id; definition.Name = Label(kit.Kind, kit.Style);
+            definition.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            Definitions[kit.Id] = definition; Assets.Add(definition); IconQueue.Enqueue(kit);
+        }
+        ApplyPrices();
+        foreach (var definition in Definitions.Values) Registry.AddToRegistry(definition);
+        _registry = registry.Pointer; _registryItemCount = Definitions.Count; _registered = true; _generation++; RegisterPasses++;
+        BuilderMod.Instance?.Note($"Building kits registered: {Definitions.Count} items (pass {RegisterPasses}).");
     }
 
     internal static string ItemId(PieceKind kind, BuildStyle style) =>

@@ -288,6 +288,23 @@ internal static class DiagnosticsReport
         return lines;
     }
 
+    /// <summary>One worker: its type, height over its base, home, assignments and walking state.</summary>
+    private static List<string> Worker(Employee e, int index, float baseY, bool hasBase)
+    {
+        Vector3 at = e.transform.position;
+        string Place(BuildableItem item) => item == null ? "none" : string.Create(CultureInfo.InvariantCulture,
+            $"{item.ItemInstance?.ID ?? item.name} {Vector3.Distance(at, item.transform.position):F1} m away");
+        var agent = GameApi.AgentOf(e.Movement);
+        return
+        [
+            string.Create(CultureInfo.InvariantCulture, $"    worker {index}: {e.GetIl2CppType().Name}, fired={e.Fired}, " +
+                $"active={e.gameObject.activeInHierarchy}, {(hasBase ? (at.y - baseY).ToString("F2", CultureInfo.InvariantCulture) + " m above the base" : "no base anchor")}, " +
+                $"walking {(agent == null ? "none" : $"enabled={agent.enabled}, onMesh={agent.isOnNavMesh}, baseAreaOnly={agent.areaMask == 1 << CustomProperties.WalkArea}")}"),
+            "      home: " + Place(e.GetHome()),
+            .. Assigned(e).Select(a => $"      {a.Role}: {Place(a.Value)}"),
+        ];
+    }
+
     /// <summary>The objects a worker is assigned to, each with its role.</summary>
     private static List<(string Role, BuildableItem Value)> Assigned(Employee e)
     {

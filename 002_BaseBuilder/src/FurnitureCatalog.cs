@@ -113,7 +113,7 @@ internal static class FurnitureCatalog
     internal static string Category(BuildableItemDefinition definition) => Of(definition.ID)?.Section ?? "Storage & home";
 
     /// <summary>The native item each kind of furnishing is built on: its placement, storage or light.</summary>
-    private static string Donor(Family f) => f.Mount != PropMount.Floor || f.Key is "mirror" or "towelrack" or "curtains" or "blinds"
+    private static string Donor(Family f) => f.Mount != PropMount.Floor
         ? f.Lamp ? "modernwalllamp" : "artworklines"
         : f.Lamp ? "floorlamp" : f.Storage != null || UsefulHomes.IsCupboard(Id(f, "original")) ? "smallstoragerack" : "coffeetable";
 

@@ -542,18 +542,63 @@ namespace BaseBuilder
 
 
         /// <summary>The yard's own shop-order key: section order, then name.</summary>
-        private static CatalogueKey CatalogueKey(StorableItemDefinition definition)
+        private static CatalogueKey CatalogueKey(StorableItemDefinition definition) =>
+            CatalogueOrder.Key(definition.ID, definition.Name, Section(definition));
+
+        // Any ID with the basebuilder_ prefix counts as a building kit, even if it is also in the
+        // furniture catalogue.
+        private static string Section(StorableItemDefinition definition) =>
+            definition.ID.StartsWith("basebuilder_", System.StringComparison.Ordinal) ? "Building kits"
+            : FurnitureCatalog.Items.TryGetValue(definition.ID, out var furniture) ? FurnitureCatalog.Category(furniture) : "Storage & home";
+
+        /// <summary>
+        /// After the game has chosen the yard's shown rows: put them in catalogue order and hide those
+        /// outside the chosen section. A row the game hid stays hidden.
+        /// </summary>
+        internal static void FilterItems(ShopInterface shop)
         {
-            string section;
-            // Any ID with the basebuilder_ prefix counts as a building kit, even if it is also in
-            // the furniture catalogue.
-            if (definition.ID.StartsWith("basebuilder_", System.StringComparison.Ordinal))
-                section = "Building kits";
-            else if (FurnitureCatalog.Items.TryGetValue(definition.ID, out var furniture))
-                section = FurnitureCatalog.Category(furniture);
-            else
-                section = "Storage & home";
-            return CatalogueOrder.Key(definition.ID, definition.Name, section);
+            if (shop?.ShopCode != Code) return;
+            var rows = shop.listingUI.ToArray().Where(row => row != null && row.Listing?.Item != null)
+                .OrderBy(row => CatalogueKey(row.Listing.Item)).ToArray();
+            for (int i = 0; i < rows.Length; i++)
+            {
+                rows[i].transform.SetSiblingIndex(i);
+                string id = rows[i].Listing.Item.ID;
+                bool shown = _filter switch
+                {
+                    "All" => true,
+                    "Daily offers" => id == YardDailyOffers.BargainId || id == YardDailyOffers.RareId,
+                    _ => Section(rows[i].Listing.Item) == _filter
+                };
+                if (!shown) rows[i].gameObject.SetActive(false);
+            }
+        }
+
+        /// <summary>When the yard's shop opens: every kit row, today's offers, a fresh layout and the chosen section from the top.</summary>
+        internal static void OnNativeShopOpen(ShopInterface shop)
+        {
+            if (shop?.ShopCode != Code) return;
+            try
+            {
+                CommerceCatalog.AddListings(shop, true);
+                YardDailyOffers.Tick();
+                LayoutCatalogue(force: true);
+                SelectSection(_filter);
+            }
+            catch (System.Exception e) { QuietFailure.Once("Opening Big John's shop", e); }
+        }
+
+        /// <summary>After the game rebuilds the yard's phone store: rows in catalogue order, and those not on offer today hidden.</summary>
+        internal static void OrderPhoneCatalogue(DeliveryShop shop)
+        {
+            if (shop?.MatchingShop?.ShopCode != Code) return;
+            var entries = shop.listingEntries.ToArray().Where(e => e != null && e.MatchingListing?.Item != null)
+                .OrderBy(e => CatalogueKey(e.MatchingListing.Item)).ToArray();
+            for (int i = 0; i < entries.Length; i++)
+            {
+                entries[i].transform.SetSiblingIndex(i);
+                if (!YardDailyOffers.Available(entries[i].MatchingListing.Item.ID)) entries[i].gameObject.SetActive(false);
+            }
         }
 
         private static void EnsurePhoneCatalogue()
@@ -1287,6 +1332,31 @@ namespace BaseBuilder
             return true;
         }
 
+        /// <summary>
+        /// The arranged showroom still works as a shop: the pictures hang on real wall, no blocking
+        /// display stands in the aisle before the counter, and from that aisle the merchant is the
+        /// first thing a look at him meets, within his interaction range.
+        /// </summary>
+        internal static bool CheckDisplayAccess(out string reason)
+        {
+            if (!CheckWallDisplaySupport(out reason)) return false;
+            if (_merchantCollider == null || _merchantInteraction == null || _cashRegister == null)
+            { reason = "The merchant's interaction or the counter register is missing."; return false; }
+            Transform yard = Yard.transform;
+            // A standing customer, 0.6 m wide and 1.8 m tall, in yard space at the aisle.
+            var customer = new Bounds(yard.InverseTransformPoint(MerchantApproach) + Vector3.up * 0.95f, new Vector3(0.6f, 1.8f, 0.6f));
+            var inAisle = Displays.FirstOrDefault(d => d.Solid != null && DisplayLocalBounds(d).Intersects(customer));
+            if (inAisle != null) { reason = $"{inAisle.Id} stands in the aisle before the counter."; return false; }
+            Vector3 eye = MerchantApproach + Vector3.up * 1.55f, target = _merchantCollider.bounds.center;
+            var hit = Physics.RaycastAll(eye, target - eye, Vector3.Distance(eye, target) + 0.5f, ~0, QueryTriggerInteraction.Collide)
+                .Where(h => h.collider != null).OrderBy(h => h.distance).FirstOrDefault();
+            if (hit.collider == null || hit.collider.Pointer != _merchantCollider.Pointer)
+            { reason = $"The merchant can't be reached from the aisle: {hit.collider?.name ?? "nothing"} is in the way."; return false; }
+            if (hit.distance > _merchantInteraction.MaxInteractionRange)
+            { reason = $"The merchant is {hit.distance:0.00} m from the aisle, beyond his {_merchantInteraction.MaxInteractionRange} m reach."; return false; }
+            return true;
+        }
+
         private static void LightDisplayLamp(Transform source, GameObject model)
         {
             // A point light is preferred; a spot light is the fallback. A lamp with neither
@@ -1887,6 +1957,45 @@ namespace BaseBuilder
             _avatar.Appearance.ApplyNakedAppearance(naked);
             DressMerchant();
             return character;
+        }
+
+        /// <summary>
+        /// Dress the merchant in copies of what the first townsperson by name (not a trader donor)
+        /// wears, keep only his own renderers in his LODs and show him. Until a townsperson's outfit
+        /// has loaded he waits hidden, and later ticks try again.
+        /// </summary>
+        private static void DressMerchant()
+        {
+            if (_dressed || _avatar == null) return;
+            var source = Resources.FindObjectsOfTypeAll<NPC>()
+                .Where(n => n.gameObject.scene.name == "Main" && n.gameObject.name is not ("Keith" or "Ming") &&
+                            n.Avatar != null && n.Avatar.Appearance._wornObjects.Count > 0)
+                .OrderBy(n => n.gameObject.name, System.StringComparer.Ordinal).FirstOrDefault();
+            if (source == null)
+            {
+                if (!_outfitWaitLogged) BuilderMod.Instance?.Note("Big John is waiting for the townspeople's outfits to load.");
+                _outfitWaitLogged = true;
+                return;
+            }
+            var appearance = _avatar.Appearance;
+            var renderers = new List<Renderer>();
+            foreach (var worn in source.Avatar.Appearance._wornObjects.ToArray().Where(w => w != null))
+            {
+                var copy = UnityEngine.Object.Instantiate(worn.gameObject, appearance._avatarObjectsContainer ?? _avatar.transform);
+                copy.name = worn.name;
+                copy.SetActive(true);
+                var outfit = copy.GetComponent<Il2CppScheduleOne.Core.Avatar.AvatarObject>();
+                appearance._wornObjects.Add(outfit);
+                appearance._appliedObjects.Add(outfit);
+                _outfitIds.Add(worn.name);
+                renderers.AddRange(copy.GetComponentsInChildren<Renderer>(true));
+            }
+            SanitizeMerchantLods(_avatar);
+            // He was hidden when copied, so he is only ever seen dressed.
+            _avatar.SetVisible(true);
+            _dressed = true;
+            BuilderMod.Instance?.Note($"Big John dressed like {source.gameObject.name}: {string.Join(", ", _outfitIds)}; " +
+                string.Join("; ", renderers.Select(DescribeMerchantRenderer)));
         }
 
         /// <summary>Turn off the copied avatar's NPC behaviour and clear its worn objects.</summary>

@@ -416,6 +416,41 @@ internal static partial class YardDeliveryOrders
         string payload=Encode(packet);if(payload.Length>4000)throw new InvalidOperationException("Delivery receipt exceeded the transport limit.");
         _service?.SendMessage(payload);
     }
+    internal static void Tick()
+    {
+        float now=Time.realtimeSinceStartup;if(now<_next)return;_next=now+.5f;
+        var lobby=Singleton<Lobby>.Instance;var service=lobby?.IsInLobby==true?lobby._lobbyService:null;
+        if(service==null)Detach();
+        else if(_service?.Pointer!=service.Pointer)
+        {Detach();_service=service;_callback=(Il2CppSystem.Action<string>)new Action<string>(m=>Receive(m,SteamMessageSender.Sender));_service.OnLobbyMessage+=_callback;}
+        if(Host)
+        {
+            // A newly loaded save first closes the receipts an earlier session left behind.
+            string save=BuilderMod.Instance!.LoadedSavePath??"";
+            if(save.Length>0&&save!=_save){_save=save;ResolveInterruptedCheckouts();}
+            // Guests order under the session the host publishes in the lobby.
+            if(_session.Length==0)_session=Guid.NewGuid().ToString("N");
+            if(_service!=null&&_service.GetLobbyData(SessionKey)!=_session)lobby!.SetLobbyData(SessionKey,_session);
+            foreach(var work in Decisions.Values.Where(w=>w.InFlight&&!w.Done).ToArray())
+            {
+                Observe(work);
+                // Unconfirmed after 30 seconds, or failed, the outcome stays unknown: the work stays in
+                // flight so saving stays blocked, and the player gets a final answer.
+                if(work.Done||!_failure&&now-work.Started<30f)continue;
+                if(!_failure){_failure=true;BuilderMod.Instance.LoggerInstance.Error($"Delivery checkout {work.Request.Id} for player {work.Request.PlayerCode} (sender {work.Sender}) was not confirmed; saving is protected. Receipt: {work.Journal}");}
+                work.Done=true;work.Reply=work.Request.Result(false,"Delivery checkout is unresolved; saving is protected. Retain the reported receipt and restore a matching complete save backup.");
+                if(work.Remote)Send(work.Reply);else BuilderMod.Instance.Notify(work.Reply.Reason,4);
+            }
+            return;
+        }
+        // A new host session means the host restarted its delivery service and can no longer answer
+        // the pending request; without an answer after a minute it is given up too.
+        string session=_service?.GetLobbyData(SessionKey)??"";
+        if(session!=_session){_session=session;if(_pending!=null)_pending.EpochChanged=true;}
+        if(_pending==null||!_pending.EpochChanged&&now-_pending.Sent<60f)return;
+        var pending=_pending;_pending=null;pending.Shop.RefreshOrderButton();
+        BuilderMod.Instance?.Notify((pending.EpochChanged?"The host's delivery service restarted.":"The host did not answer your delivery order.")+" Check your deliveries before ordering again.",4);
+    }
     static void Detach()
     {
         if(_service!=null&&_callback!=null)try{_service.OnLobbyMessage-=_callback;}catch{}

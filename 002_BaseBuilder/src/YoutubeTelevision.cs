@@ -354,6 +354,88 @@ namespace BaseBuilder
             }
         }
 
+        /// <summary>
+        /// Adds the YouTube app to one TV: a button on its home screen, the app panel on its canvas,
+        /// a copy of the picture on the screen for when the interface is closed, and a sound point.
+        /// </summary>
+        private static Binding Create(BuildableItem item, Il2CppScheduleOne.TV.TVInterface tv)
+        {
+            _font ??= UnityEngine.Resources.FindObjectsOfTypeAll<Text>().FirstOrDefault(t => t.font != null)?.font
+                      ?? UnityEngine.Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+            _icon ??= Icon();
+            var binding = new Binding { Item = item, Interface = tv, Home = tv.HomeScreen };
+            try
+            {
+                var home = tv.HomeScreen.transform;
+                binding.Button = UnityEngine.Object.Instantiate(tv.HomeScreen.AppButtonPrefab, home);
+                binding.Button.name = "YouTube"; binding.Button.SetActive(true);
+                // The last image is the prefab's innermost one, its icon.
+                var images = binding.Button.GetComponentsInChildren<Image>(true);
+                if (images.Length > 0) images[^1].sprite = _icon;
+                foreach (var text in binding.Button.GetComponentsInChildren<Text>(true)) text.text = "YouTube";
+                foreach (var text in binding.Button.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true)) text.text = "YouTube";
+                binding.AppAction = (UnityAction)new Action(() => OpenApp(binding));
+                binding.Button.GetComponent<Button>()?.onClick.AddListener(binding.AppAction);
+                // Every part of the home screen, the app button included, hides while the app is open.
+                binding.NativeParts = Enumerable.Range(0, home.childCount).Select(i => home.GetChild(i).gameObject).ToArray();
+                binding.NativeActive = new bool[binding.NativeParts.Length];
+
+                // Frames arrive top-down in BGRA, so the picture is drawn with its rows flipped.
+                binding.Texture = new Texture2D(YoutubeBrowserConnection.FrameWidth, YoutubeBrowserConnection.FrameHeight,
+                    TextureFormat.BGRA32, false) { name = "YouTube TV " + item.GUID, filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
+                var full = new Vector2(685f, 385.3125f);
+                binding.Panel = Element("YouTube", tv.Canvas.transform, Vector2.zero, full);
+                binding.Panel.AddComponent<Image>().color = Color.black;
+                var panel = binding.Panel.transform;
+                binding.Viewport = Element("Picture", panel, Vector2.zero, full).AddComponent<RawImage>();
+                binding.Viewport.texture = binding.Texture; binding.Viewport.uvRect = new Rect(0f, 1f, 1f, -1f);
+                binding.Toolbar = Element("Toolbar", panel, new Vector2(0f, 177f), new Vector2(685f, 30f));
+                var bar = binding.Toolbar.transform; var size = new Vector2(66f, 24f);
+                Button(bar, "Back", new Vector2(-306f, 0f), size, () => BrowserCommand(binding, "back"));
+                Button(bar, "Forward", new Vector2(-236f, 0f), size, () => BrowserCommand(binding, "forward"));
+                Button(bar, "Home", new Vector2(-166f, 0f), size, () => BrowserCommand(binding, "home"));
+                binding.AdBlockLabel = Button(bar, "Ad block: on", new Vector2(-62f, 0f), new Vector2(134f, 24f), () =>
+                {
+                    binding.AdBlock = !binding.AdBlock; binding.AdBlockLabel.text = binding.AdBlock ? "Ad block: on" : "Ad block: off";
+                    if (_selected == binding) _browser?.Send(new { type = "adBlock", value = binding.AdBlock });
+                }).GetComponentInChildren<Text>();
+                Text mute = null;
+                mute = Button(bar, "Mute", new Vector2(42f, 0f), size, () =>
+                { binding.Muted = !binding.Muted; mute.text = binding.Muted ? "Unmute" : "Mute"; }).GetComponentInChildren<Text>();
+                void Step(float by)
+                {
+                    binding.Volume = Mathf.Clamp01(Mathf.Round((binding.Volume + by) * 10f) / 10f);
+                    binding.Status.text = "Volume " + Mathf.RoundToInt(binding.Volume * 100f).ToString(CultureInfo.InvariantCulture) + "%";
+                }
+                Button(bar, "-", new Vector2(100f, 0f), new Vector2(38f, 24f), () => Step(-0.1f));
+                Button(bar, "+", new Vector2(142f, 0f), new Vector2(38f, 24f), () => Step(0.1f));
+                Button(bar, "Full screen", new Vector2(290f, 0f), new Vector2(100f, 24f), () => SetFullscreen(binding, true));
+                binding.Footer = Element("Footer", panel, new Vector2(0f, -182.5f), new Vector2(685f, 20f));
+                binding.Status = Label(binding.Footer.transform, "Loading YouTube…", new Vector2(-55f, 0f), new Vector2(560f, 20f), 13, TextAnchor.MiddleLeft);
+                binding.TimeLabel = Label(binding.Footer.transform, "0:00", new Vector2(285f, 0f), new Vector2(100f, 20f), 13, TextAnchor.MiddleRight);
+                // The exit button is the holder's first child; ForwardInput keeps clicks on it.
+                binding.ExitFull = Element("Exit full screen", panel, Vector2.zero, full);
+                Button(binding.ExitFull.transform, "Exit full screen", new Vector2(270f, 170f), new Vector2(130f, 26f), () => SetFullscreen(binding, false));
+                SetFullscreen(binding, false); binding.Panel.SetActive(false);
+
+                // The world copy sits where the TV's canvas is, one sorting step above it.
+                var screen = tv.Canvas.GetComponent<RectTransform>();
+                binding.WorldRoot = Element("YouTube TV screen", screen.parent, Vector2.zero, screen.rect.size);
+                var root = binding.WorldRoot.transform;
+                root.localPosition = screen.localPosition; root.localRotation = screen.localRotation; root.localScale = screen.localScale;
+                var canvas = binding.WorldRoot.AddComponent<Canvas>();
+                canvas.renderMode = RenderMode.WorldSpace; canvas.sortingOrder = tv.Canvas.sortingOrder + 1;
+                binding.Video = Element("Picture", root, Vector2.zero, screen.rect.size).AddComponent<RawImage>();
+                binding.Video.texture = binding.Texture; binding.Video.uvRect = new Rect(0f, 1f, 1f, -1f); binding.Video.raycastTarget = false;
+                binding.WorldRoot.SetActive(false);
+                binding.AudioRoot = new GameObject("YouTube TV sound");
+                binding.AudioRoot.transform.SetParent(item.transform, false);
+                binding.AudioRoot.transform.position = screen.position;
+                return binding;
+            }
+            catch { binding.Dispose(); throw; }
+        }
+
         private static GameObject Element(string name, Transform parent, Vector2 position, Vector2 size)
         {
             var obj = new GameObject(name) { layer = 5 };

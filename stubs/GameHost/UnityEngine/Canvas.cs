@@ -1,5 +1,4 @@
-// Stand-in for Unity's canvas side of the UI (Canvas, CanvasGroup, CanvasRenderer, Font, RectOffset, text enums,
-// RectTransformUtility): values are held; nothing is laid out or drawn.
+// Stand-in for Unity's canvas side of the UI (Canvas, CanvasGroup, CanvasRenderer, Font, RectOffset, RectTransformUtility): values held, nothing drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine

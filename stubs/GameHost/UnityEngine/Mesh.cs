@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.Mesh, MeshFilter, CombineInstance and GraphicsBuffer: meshes keep their geometry,
-// and their vertex and index buffers hold that geometry in the usual byte layout.
+// Stand-in for UnityEngine.Mesh, MeshFilter, CombineInstance and GraphicsBuffer: meshes keep their geometry, their buffers hold it as bytes.
 using System;
 using System.Collections.Generic;
 using System.Linq;

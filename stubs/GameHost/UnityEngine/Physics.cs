@@ -1,5 +1,4 @@
-// Stand-in for Unity's colliders, rigidbodies, layers and physics queries: shapes keep their state;
-// queries find nothing, as no physics scene runs.
+// Stand-in for Unity's colliders, rigidbodies, layers and physics queries: shapes keep their state; queries find nothing.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's renderers, materials, shaders, textures, sprites, lights, cameras and render settings:
-// they hold what is set on them; nothing is drawn.
+// Stand-in for Unity's renderers, materials, shaders, textures, sprites, lights, cameras and render settings: values held, nothing drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +13,7 @@ namespace UnityEngine
     public enum SpriteMeshType { FullRect, Tight }
     public enum LODFadeMode { None, CrossFade, SpeedTree }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4, RFloat = 18, RGBAFloat = 20 }
+    public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4, RFloat = 18, RGBAFloat = 20, BGRA32 = 14 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum LightType { Spot, Directional, Point }

@@ -1,6 +1,4 @@
-// Stand-in for Unity's engine services: Time, Input, Screen, Cursor, Application, Resources, GUIUtility, quality and
-// system info, image files, scriptable objects, animators and async operations. Time, Input and Screen hold what
-// the host program sets each frame (Time.Advance, Input.SetFrame and the settable properties).
+// Stand-in for Unity's engine services (Time, Input, Screen, Application, Resources, images, ...): Time, Input and Screen hold what the host sets each frame.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's terrains: terrain data keeps its size, heightmap, trees and layers; heights come in by
-// copying from the active render texture.
+// Stand-in for Unity's terrains: terrain data keeps its size, heightmap, trees and layers.
 using System;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -35,7 +35,14 @@ namespace Il2CppScheduleOne.Misc
 
 namespace Il2CppScheduleOne.Trash
 {
-    public class TrashItem : MonoBehaviour { }
+    public class TrashItem : MonoBehaviour
+    {
+        public void DestroyTrash()
+        {
+            NetworkSingleton<TrashManager>.Instance?._trashItems.Remove(this);
+            Destroy(gameObject);
+        }
+    }
     public class TrashBag : TrashItem { }
 
     public class TrashManager : NetworkSingleton<TrashManager>
