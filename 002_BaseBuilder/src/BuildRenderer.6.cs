@@ -27,7 +27,7 @@ internal sealed partial class BuildRenderer : IDisposable
                 // the style's trim, falling back to the style material for styles with no trim of
                 // their own.
                 var material = part.Finish is FoundationStructure.Surface.Footing
-                    or FoundationStructure.Surface.Buried
+                    or FoundationStructure.Surface.ConcreteDeck
                     ? _styles[BuildStyle.Concrete]
                     : part.Finish == FoundationStructure.Surface.Framing
                         ? style == BuildStyle.Metal

@@ -175,7 +175,7 @@ internal sealed partial class BuildRenderer : IDisposable
                 continue;
             GameObject go = new(part.Leaf != 0
                 ? DesignLeafName
-                : (part.Group == WallGroup.Default
+                : (part.Group == WallGroup.Surface
                     ? "Structure surface"
                     : part.Group == WallGroup.Trim ? "Structure trim" : "Protected surface"));
             go.transform.SetParent(parent, false);

@@ -68,7 +68,7 @@ internal sealed partial class BuildRenderer : IDisposable
     }
 
     Material Finish(PaintPattern? finish, string colour, ref FinishScope a, ref PartScope b)
-        => (finish ?? a.view.Data.Paint) != PaintPattern.None
+        => (finish ?? a.view.Data.Paint) != PaintPattern.Natural
             ? PaintMaterial(finish ?? a.view.Data.Paint, finish.HasValue ? colour : a.view.Data.PaintColor)
             : Unfreshen(b.renderer, ref a);
 

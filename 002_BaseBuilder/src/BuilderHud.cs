@@ -673,7 +673,7 @@ sealed class BuilderHud : IDisposable
 
         bool painting = s.Mode == HudMode.Painting;
         if (_paintBar.gameObject.activeSelf != painting) _paintBar.gameObject.SetActive(painting);
-        bool showSelection = !painting && s.Mode is HudMode.Building or HudMode.Locked or HudMode.Blueprint;
+        bool showSelection = !painting && s.Mode is HudMode.Placing or HudMode.Locked or HudMode.Blueprint;
         if (_selection.gameObject.activeSelf != showSelection) _selection.gameObject.SetActive(showSelection);
         // The shortcut bar has nothing to offer while the ground is shaped, a piece
         // is moved or a blueprint is captured.
@@ -754,9 +754,9 @@ sealed class BuilderHud : IDisposable
             // The stored colour has no leading "#", so one is added for parsing.
             ColorUtility.TryParseHtmlString("#" + s.Color, out var swatch);
             // With no finish the swatch shows a neutral grey whatever colour is stored.
-            _paintSwatch.color = s.Paint == PaintPattern.None ? new Color(0.6f, 0.6f, 0.6f) : swatch;
+            _paintSwatch.color = s.Paint == PaintPattern.Natural ? new Color(0.6f, 0.6f, 0.6f) : swatch;
             _paintName.text = VanillaUi.FinishName(s.Paint);
-            _paintColour.text = s.Paint == PaintPattern.None ? "" : VanillaUi.ColourName(s.Color);
+            _paintColour.text = s.Paint == PaintPattern.Natural ? "" : VanillaUi.ColourName(s.Color);
         }
 
         var modeKey = (s.Mode, s.Storey, s.Free, s.Purchased, s.Host, s.Dirty);
@@ -775,10 +775,10 @@ sealed class BuilderHud : IDisposable
                 : s.Mode == HudMode.Capture ? "Saving a blueprint"
                 : s.Mode == HudMode.Moving ? "Moving"
                 : s.Mode == HudMode.Locked ? "Fine adjust" : "Building";
-            bool floorLine = s.Mode is HudMode.Building or HudMode.Locked or HudMode.Blueprint;
+            bool floorLine = s.Mode is HudMode.Placing or HudMode.Locked or HudMode.Blueprint;
             _storey.gameObject.SetActive(floorLine);
             _storey.text = "·  " + StoreyName(s.Storey);
-            bool snap = s.Mode is HudMode.Building or HudMode.Locked;
+            bool snap = s.Mode is HudMode.Placing or HudMode.Locked;
             _placementIcon.gameObject.SetActive(snap);
             _placementText.gameObject.SetActive(snap);
             _placementIcon.sprite = UiIcons.Get(s.Free ? "free" : "snap");

@@ -648,8 +648,8 @@ public sealed partial class BuilderMod : MelonMod
             if (_plan != null) state.Mode = HudMode.Blueprint;
             else if (_groundwork) state.Mode = HudMode.Groundwork;
             else if (_capturing) state.Mode = HudMode.Capture;
-            else if (_painting) state.Mode = HudMode.Paint;
-            else if (_moving != null) state.Mode = HudMode.Move;
+            else if (_painting) state.Mode = HudMode.Painting;
+            else if (_moving != null) state.Mode = HudMode.Moving;
             else if (_lockedPiece != null) state.Mode = HudMode.Locked;
             else state.Mode = HudMode.Placing;
             state.Hovering = _hover != null && !_painting

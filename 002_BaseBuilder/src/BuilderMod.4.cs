@@ -375,10 +375,10 @@ public sealed partial class BuilderMod : MelonMod
     if (near is null) return null;
     var deck = State.Pieces
       .Where(p => p.AnchorId == near.Id && p.Level == 0 && Rules.IsDeck(p))
-      .Select(p => Rules.Position(near, p)).OrderBy(q => (q.x - point.x) * (q.x - point.x) + (q.z - point.z) * (q.z - point.z)).FirstOrDefault();
+      .Select(p => Rules.Position(near, p)).OrderBy(q => (q.X - point.x) * (q.X - point.x) + (q.Z - point.z) * (q.Z - point.z)).FirstOrDefault();
     // A default tuple means no deck was found; otherwise the floor sits 0.24 m below the deck's
     // position.
-    return deck != default ? deck.y - 0.24f : null;
+    return deck != default ? deck.Y - 0.24f : null;
   }
 
   private static bool OwnedAt(Vector3 point)

@@ -70,7 +70,7 @@ public sealed partial class BuilderMod : MelonMod
         {
             var aimed2 = aiming ? _renderer?.Hit(aimed.collider) : null;
             var a = aimed2 == null ? null : State.Anchors.FirstOrDefault(x => x.Id == aimed2.Data.AnchorId);
-            if (aimed2 == null || a == null || aimed2.Data.Kind != PieceKind.Deck || aimed2.Data.Level != 0 ||
+            if (aimed2 == null || a == null || aimed2.Data.Kind != PieceKind.Floor || aimed2.Data.Level != 0 ||
                 aimed2.Data.FreePlaced || !Cellar(a.Id, aimed2.Data.X, aimed2.Data.Z))
             {
                 _hover = aimed2;
@@ -152,12 +152,12 @@ public sealed partial class BuilderMod : MelonMod
         if (joinable == null) joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, 8f, 6f);
         // A chosen base takes a new foundation or floor even from a distance.
         if (joinable == null && _joinBase.Length > 0 &&
-            _kind is PieceKind.Deck or PieceKind.Foundation)
+            _kind is PieceKind.Floor or PieceKind.Foundation)
         {
             joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, 60f, 30f, _joinBase);
         }
         // Alt starts a separate base instead of joining the nearest one.
-        if (_moving == null && _kind is PieceKind.Deck or PieceKind.Foundation &&
+        if (_moving == null && _kind is PieceKind.Floor or PieceKind.Foundation &&
             (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)))
         {
             joinable = null;
@@ -204,7 +204,7 @@ public sealed partial class BuilderMod : MelonMod
                 ShowInvalidGuide(aimPoint);
                 return;
             }
-            if (_kind is not (PieceKind.Foundation or PieceKind.Deck))
+            if (_kind is not (PieceKind.Foundation or PieceKind.Floor))
             {
                 _reason = "Start with a foundation or floor, then attach other pieces.";
                 ShowInvalidGuide(aimPoint);
@@ -217,7 +217,7 @@ public sealed partial class BuilderMod : MelonMod
                 ShowInvalidGuide(aimPoint);
                 return;
             }
-            if (flooded && _kind == PieceKind.Deck)
+            if (flooded && _kind == PieceKind.Floor)
             {
                 _reason = "Over water, start with a foundation: it stands on piers down to the seabed.";
                 ShowInvalidGuide(aimPoint);
@@ -255,11 +255,11 @@ public sealed partial class BuilderMod : MelonMod
             if (Rules.IsEdge(p) || Rules.IsClimb(p) || p.Kind is PieceKind.EntranceSteps or PieceKind.SupportColumn or PieceKind.Driveway)
                 localY = _hover != null ? Rules.LocalPosition(_hover.Data).Item2 : localY;
             if (Rules.IsRoof(p)) localY = _hover != null ? Rules.LocalPosition(_hover.Data).Item2 + (Rules.IsRoof(_hover.Data) ? 0 : 3) : localY;
-            if (p.Kind == PieceKind.Deck && _hover != null && (Rules.IsFullWall(_hover.Data) || Rules.IsClimb(_hover.Data)))
+            if (p.Kind == PieceKind.Floor && _hover != null && (Rules.IsFullWall(_hover.Data) || Rules.IsClimb(_hover.Data)))
                 localY = Rules.LocalPosition(_hover.Data).Item2 + 3;
             if (p.Kind == PieceKind.LightSwitch) localY -= GardenUneven;
             // Aimed at bare ground, lift a foundation or floor by its resting height.
-            if (aiming && _hover == null && (Rules.IsGroundSupport(p) || p.Kind == PieceKind.Deck))
+            if (aiming && _hover == null && (Rules.IsGroundSupport(p) || p.Kind == PieceKind.Floor))
                 localY += p.Kind == PieceKind.Foundation ? _foundationHeight : 0.25f;
             // A free foundation over water is never placed lower than the sea rules' minimum deck
             // height.

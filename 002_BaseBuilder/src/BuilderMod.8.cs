@@ -40,7 +40,7 @@ public sealed partial class BuilderMod : MelonMod
         if (p.Level != 0 || !(Rules.IsGroundSupport(p) ||
             p.Kind is PieceKind.Floor or PieceKind.DeliverySpot or PieceKind.GardenPatch)) return true;
         var pos = Rules.Position(anchor, p);
-        if (!SeaLevel.At(pos.x, pos.z, out float sea, out float waves)) return true;
+        if (!SeaLevel.At(pos.X, pos.Z, out float sea, out float waves)) return true;
         if (Rules.IsEntrance(p))
         {
             // Puts the probe where the steps or driveway meet the ground. A driveway reaches 2.15
@@ -49,7 +49,7 @@ public sealed partial class BuilderMod : MelonMod
             float desired = p.Kind == PieceKind.Driveway
                 ? 2.15f - Rules.DrivewayLength(p.FoundationHeight) : -1.85f;
             var d = Rules.Rotate(0, desired, anchor.Rotation + p.Rotation & 3);
-            var g = GroundUnder(new Vector3(pos.x + d.x, pos.y, pos.z + d.z), actor);
+            var g = GroundUnder(new Vector3(pos.X + d.x, pos.Y, pos.Z + d.z), actor);
             if (g == null || SeaRules.Flooded(g.Value, sea))
             {
                 reason = "Steps and driveways need dry ground at the bottom.";
@@ -57,7 +57,7 @@ public sealed partial class BuilderMod : MelonMod
             }
             return true;
         }
-        var ground = GroundUnder(new Vector3(pos.x, pos.y, pos.z), actor);
+        var ground = GroundUnder(new Vector3(pos.X, pos.Y, pos.Z), actor);
         if (p.Kind is PieceKind.DeliverySpot or PieceKind.GardenPatch)
         {
             if (ground == null || SeaRules.Flooded(ground.Value, sea))
@@ -68,7 +68,7 @@ public sealed partial class BuilderMod : MelonMod
         if (ground == null)
         { reason = "Too deep for supports here: there's no seabed."; return false; }
         // The 0.001 margin lets a deck placed exactly at MinDeck pass despite float rounding.
-        if (SeaRules.Flooded(ground.Value, sea) && pos.y < SeaRules.MinDeck(sea, waves) - 0.001f)
+        if (SeaRules.Flooded(ground.Value, sea) && pos.Y < SeaRules.MinDeck(sea, waves) - 0.001f)
         {
             // The hint depends on whether other pieces already share this anchor. An existing base
             // can't be lifted piece by piece, so it points to starting a separate deck.
@@ -110,7 +110,7 @@ public sealed partial class BuilderMod : MelonMod
     {
         reason = "";
         var pos = Rules.Position(anchor, p);
-        var target = new Vector3(pos.x, pos.y, pos.z);
+        var target = new Vector3(pos.X, pos.Y, pos.Z);
         if (Vector3.Distance(actor.transform.position, target) > reach)
         { reason = "That position is out of building reach."; return false; }
         if (_roads.Blocks(anchor, p))

@@ -196,7 +196,7 @@ public sealed partial class BuilderMod : MelonMod
                 var anchor = State.Anchors.First(a => a.Id == before.AnchorId);
                 var p = Rules.Position(anchor, before);
                 if (!systemEdit && Vector3.Distance(actor.transform.position,
-                        new Vector3(p.x, p.y, p.z)) > reach)
+                        new Vector3(p.X, p.Y, p.Z)) > reach)
                 { reply.Reason = "That piece is out of reach."; return reply; }
                 if (changedInPlace && _renderer?.HasEquipment(id) == true)
                 { reply.Reason = "Move the equipment off this floor before editing it."; NotifyLocal(request, reply.Reason); return reply; }
@@ -220,7 +220,7 @@ public sealed partial class BuilderMod : MelonMod
             var p = State.Pieces.FirstOrDefault(x => x.Id == request.Target);
             if (p == null) { reply.Reason = "Piece not found."; return reply; }
             var pos = Rules.Position(State.Anchors.First(a => a.Id == p.AnchorId), p);
-            if (Vector3.Distance(actor.transform.position, new Vector3(pos.x, pos.y, pos.z)) > 16f)
+            if (Vector3.Distance(actor.transform.position, new Vector3(pos.X, pos.Y, pos.Z)) > 16f)
             { reply.Reason = "Base is out of reach."; return reply; }
         }
         var plan = InventoryPlan.Between(State, next);
@@ -355,7 +355,7 @@ public sealed partial class BuilderMod : MelonMod
         var chosen = new HashSet<string>(ids);
         var positions = State.Pieces.Where(p => chosen.Contains(p.Id) && anchors.ContainsKey(p.AnchorId))
             .Select(p => { var pos = Rules.Position(anchors[p.AnchorId], p);
-                return new Vector3(pos.x, pos.y, pos.z); }).ToList();
+                return new Vector3(pos.X, pos.Y, pos.Z); }).ToList();
         if (positions.Count < 2) return 0f;
         var centre = positions.Aggregate(Vector3.zero, (sum, v) => sum + v) / positions.Count;
         return Math.Min(120f, positions.Max(v => Vector3.Distance(v, centre)));

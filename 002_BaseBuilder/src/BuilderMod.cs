@@ -26,7 +26,7 @@ namespace BaseBuilder
         private LobbySync _sync;
 
         private PieceKind _kind = PieceKind.Floor;
-        private BuildStyle _style = BuildStyle.Modern;
+        private BuildStyle _style = BuildStyle.Concrete;
         private bool _buildStockKnown, _knownShowAll, _knownUnlimited;
         private float _nextBuildStock;
         private int _rotation, _levelOffset;

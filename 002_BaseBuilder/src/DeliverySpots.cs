@@ -382,7 +382,7 @@ internal sealed class DeliverySpots : IDisposable
         if (b.Dock.DynamicOccupant != null || b.Dock.StaticOccupant != null) return true;
         if (NetworkSingleton<DeliveryManager>.Instance == null) return false;
         foreach (var delivery in NetworkSingleton<DeliveryManager>.Instance.Deliveries)
-            if (delivery != null && delivery.Status != EDeliveryStatus.Complete &&
+            if (delivery != null && delivery.Status != EDeliveryStatus.Completed &&
                 delivery.DestinationCode == b.Property.PropertyCode &&
                 delivery.LoadingDock?.Pointer == b.Dock.Pointer) return true;
         return false;

@@ -43,7 +43,7 @@ internal static class FoundationStructure
             Pier(measure.style, measure.depth, slab, rim, deck, frame, feet, concrete);
         else if (SupportRules.Tall(measure.depth))
             Stilts(measure.style, measure.depth, slab, rim, deck, frame, feet, concrete);
-        else if (measure.style == BuildStyle.Wood)
+        else if (measure.style == BuildStyle.Timber)
         {
             // The slab is split into a solid lower layer plus a top layer of boards that is gap
             // thick, so the two together still fill exactly slab. Boards step 4/18 apart but are
@@ -134,7 +134,7 @@ internal static class FoundationStructure
         // Stilt footings take up the bottom 0.4; everything above that is left for posts and
         // bracing.
         float footing = -depth + 0.4f;
-        if (style == BuildStyle.Wood || style == BuildStyle.Metal)
+        if (style == BuildStyle.Timber || style == BuildStyle.Metal)
         {
             bool steel = style == BuildStyle.Metal;
             if (steel)
