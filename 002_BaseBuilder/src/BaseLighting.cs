@@ -987,9 +987,9 @@ internal sealed class BaseLighting : IDisposable
         internal string NativeCode = "";
         internal bool BaseOn = true;
         /// <summary>The prompt shown on the switch while the lamp is on.</summary>
-        internal readonly string OnMessage;
+        internal readonly string OnMessage = "Turn off";
         /// <summary>The prompt shown on the switch while the lamp is off.</summary>
-        internal readonly string OffMessage;
+        internal readonly string OffMessage = "Turn on";
         // The lamp's glowing bulbs, each paired with the darkened materials it goes down to.
         internal (Renderer Renderer, Material[] Lit, Material[] Unlit)[] Bulbs = Array.Empty<(Renderer, Material[], Material[])>();
     }

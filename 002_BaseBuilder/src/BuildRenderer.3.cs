@@ -253,11 +253,12 @@ namespace BaseBuilder
         internal void RefreshFurnishingColliders(Grid grid)
         {
             if (grid == null) return;
-            // The lookup from grid to view is checked once a frame and rebuilt when the number of
-            // floors with a grid changed.
+            // Whether the game is placing furniture, and the lookup from grid to view, are checked
+            // once a frame; the lookup is rebuilt when the number of floors with a grid changed.
             if (_gridFrame != Time.frameCount)
             {
                 _gridFrame = Time.frameCount;
+                _gridBuilding = Il2CppScheduleOne.DevUtilities.NetworkSingleton<BuildManager>.Instance?.isBuilding == true;
                 int count = Views.Values.Count(v => v.Grid != null);
                 if (count != _gridViewCount)
                 {
@@ -267,10 +268,9 @@ namespace BaseBuilder
                 }
             }
             if (!_gridViews.TryGetValue(grid.Pointer, out PieceView view)) return;
-            bool on = Il2CppScheduleOne.DevUtilities.NetworkSingleton<BuildManager>.Instance?.isBuilding == true;
-            if (_gridCollidersOn.TryGetValue(grid.Pointer, out bool was) && was == on) return;
-            _gridCollidersOn[grid.Pointer] = on;
-            foreach (Collider c in view.GridColliders) if (c != null) c.enabled = on;
+            if (_gridCollidersOn.TryGetValue(grid.Pointer, out bool was) && was == _gridBuilding) return;
+            _gridCollidersOn[grid.Pointer] = _gridBuilding;
+            foreach (Collider c in view.GridColliders) if (c != null) c.enabled = _gridBuilding;
         }
 
         private static Grid GridDonor()
