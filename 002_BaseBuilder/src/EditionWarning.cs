@@ -84,7 +84,7 @@ namespace BaseBuilder
                 {
                     scene = current;
                     // Only the main menu gets the 20s auto-hide; other scenes keep the banner shown.
-                    hideAt = current == "Main" ? Time.realtimeSinceStartup + 20f : float.MaxValue;
+                    hideAt = current == "Menu" ? Time.realtimeSinceStartup + 20f : float.MaxValue;
                     // A retained root is reused and shown again in the new scene.
                     if (root != null && !root.activeSelf) root.SetActive(true);
                 }

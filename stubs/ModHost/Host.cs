@@ -20,20 +20,17 @@ public sealed class Host
         Mod.Register(assembly);
         Mod.HarmonyInstance.PatchAll(assembly);
         Mod.OnInitializeMelon();
+        // Like MelonLoader, every scene Unity loads or unloads is reported to the mod.
+        SceneManager.sceneLoaded += Loaded;
+        SceneManager.sceneUnloaded += Unloaded;
     }
 
-    public void LoadScene(string name)
-    {
-        var scene = SceneManager.LoadScene(name);
-        Mod.OnSceneWasLoaded(scene.buildIndex, name);
-    }
+    void Loaded(Scene scene, LoadSceneMode mode) => Mod.OnSceneWasLoaded(scene.buildIndex, scene.name);
+    void Unloaded(Scene scene) => Mod.OnSceneWasUnloaded(scene.buildIndex, scene.name);
 
-    public void UnloadScene(string name)
-    {
-        int index = SceneManager.GetSceneByName(name).buildIndex;
-        SceneManager.UnloadScene(name);
-        Mod.OnSceneWasUnloaded(index, name);
-    }
+    public void LoadScene(string name) => SceneManager.LoadScene(name);
+
+    public void UnloadScene(string name) => SceneManager.UnloadScene(name);
 
     // One frame with these keys held: the clock moves on, then OnUpdate, coroutines and OnLateUpdate run.
     public void Frame(params KeyCode[] held)
@@ -47,6 +44,8 @@ public sealed class Host
 
     public void Stop()
     {
+        SceneManager.sceneLoaded -= Loaded;
+        SceneManager.sceneUnloaded -= Unloaded;
         Mod.OnDeinitializeMelon();
         Mod.HarmonyInstance.UnpatchSelf();
     }

@@ -1,17 +1,182 @@
+using System.Reflection;
+using HarmonyLib;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.Tools;
+using Il2CppScheduleOne.UI.MainMenu;
+using MelonLoader;
+using ModHost;
+using UnityEngine;
 using Xunit;
+using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M1-M3: start-up, scenes and the frame supervisor, through the mod's start.
+// M1-M4: start-up, scenes, the frame supervisor and the title-screen balcony, through the mod's start.
 public class LifecycleTests
 {
+    // The mod's log, caught from the console while a test runs.
+    internal sealed class Log : StringWriter
+    {
+        readonly TextWriter _old = Console.Out;
+        public Log() => Console.SetOut(this);
+        protected override void Dispose(bool disposing) { Console.SetOut(_old); base.Dispose(disposing); }
+    }
+
+    // A test's own Harmony patch on a mod or game method, removed at the end of the test.
+    internal sealed class Break : IDisposable
+    {
+        readonly Harmony _harmony = new("tests." + Guid.NewGuid());
+        public Break(MethodBase method, string prefix) =>
+            _harmony.Patch(method, new HarmonyMethod(typeof(Break).GetMethod(prefix, BindingFlags.NonPublic | BindingFlags.Static)));
+        public void Dispose() => _harmony.UnpatchAll(_harmony.Id);
+        static bool Throw() => throw new InvalidOperationException("broken on purpose");
+        static bool False(ref bool __result) => __result = false;
+        internal static string Warning = "";
+        static bool Warn(string message) { Warning = message; return false; }
+    }
+
     [Fact]
     public void StartsLoadsTheSaveAndEntersBuilding()
     {
         using var game = new Game();
         Assert.Same(game.Mod, BuilderMod.Instance);
         Assert.True(game.Mod.WorldReady);
-        game.Press(UnityEngine.KeyCode.F7);
+        game.Press(KeyCode.F7);
         Assert.True(game.Mod.Active);
+    }
+
+    // M1: the edition check passes, preferences are created and the banner is logged.
+    [Fact]
+    public void StartCreatesPreferencesAndBanner()
+    {
+        using var log = new Log();
+        using var game = new Game();
+        var config = MelonPreferences.CreateCategory("BaseBuilder");
+        Assert.Equal(KeyCode.F7, config.CreateEntry("ToggleKey", KeyCode.None).DefaultValue);
+        Assert.Equal(KeyCode.F11, config.CreateEntry("ScreenshotModeKey", KeyCode.None).DefaultValue);
+        Assert.True(config.CreateEntry("BalconyMainMenu", false).DefaultValue);
+        Assert.Contains("initialized. F7: building", log.ToString());
+        Assert.Contains(game.Mod.HarmonyInstance.GetPatchedMethods(), m => m.Name == nameof(LoadManager.StartGame));
+    }
+
+    // M1: on a game edition that lacks the fields the mod needs, it unpatches, warns and ignores scenes.
+    [Fact]
+    public void WrongEditionSwitchesOff()
+    {
+        using var edition = new Break(AccessTools.Method(typeof(GameApi), nameof(GameApi.EditionMatches)), "False");
+        using var warning = new Break(AccessTools.Method(typeof(EditionWarning), nameof(EditionWarning.Show)), "Warn");
+        var folder = Directory.CreateTempSubdirectory("bab-").FullName;
+        using var log = new Log();
+        var host = new Host(folder);
+        host.LoadScene("Main");
+        host.Frame();
+        Assert.Empty(host.Mod.HarmonyInstance.GetPatchedMethods());
+        Assert.Contains("Switched off", log.ToString());
+        Assert.Contains("switched off", Break.Warning);
+        Assert.Null(host.Mod.Renderer);
+        host.Stop();
+        Directory.Delete(folder, true);
+    }
+
+    // M2: a new save through the game's LoadManager, and the unloaded Main scene, reset the session.
+    [Fact]
+    public void NewSaveAndUnloadResetTheSession()
+    {
+        using var game = new Game();
+        var other = Directory.CreateTempSubdirectory("bab-").FullName;
+        var a = new Anchor { Id = G(), PropertyCode = RulesApplyTests.Code, BaseName = "Home" };
+        Codec.Save(other, new World { Anchors = { a }, Pieces = { P(a, PieceKind.Floor) } });
+        game.Press(KeyCode.F7);
+        Assert.True(game.Mod.Active);
+        LoadManager.Instance.StartGame(new SaveInfo { SavePath = other });
+        Assert.False(game.Mod.Active);
+        Assert.False(game.Mod.WorldReady);
+        game.Frames(3);
+        Assert.True(game.Mod.WorldReady);
+        Assert.Equal(Path.GetFullPath(other), game.Mod.LoadedSavePath);
+        Assert.Single(game.Mod.State.Pieces);
+        game.Host.UnloadScene("Main");
+        Assert.False(game.Mod.WorldReady);
+        Assert.Empty(game.Mod.State.Pieces);
+        Assert.Equal("", game.Mod.LoadedSavePath);
+        Assert.Null(game.Mod.Renderer);
+        Directory.Delete(other, true);
+    }
+
+    // M2: joining as a client through the game's LoadManager starts a session with no save folder.
+    [Fact]
+    public void ClientLoadDropsTheSaveFolder()
+    {
+        using var game = new Game(host: false);
+        Assert.Equal(Path.GetFullPath(game.SaveFolder), Path.GetFullPath(game.Mod.LoadedSavePath!));
+        LoadManager.Instance.LoadAsClient("76561190000000002");
+        Assert.Equal("", game.Mod.LoadedSavePath);
+    }
+
+    // M3: a failing subsystem is counted every frame, logged once, and the rest of the frame runs.
+    [Fact]
+    public void FailingSubsystemIsCountedAndLoggedOnce()
+    {
+        using var game = new Game();
+        using var log = new Log();
+        using (new Break(AccessTools.Method(typeof(YardDeliveryDiagnostics), nameof(YardDeliveryDiagnostics.Tick)), "Throw"))
+        {
+            game.Frames(3);
+            game.Press(KeyCode.F7);
+        }
+        Assert.Equal(5, game.Mod.SubsystemFailureCounts["delivery diagnostics"]);
+        Assert.Single(log.ToString().Split('\n'), l => l.Contains("delivery diagnostics failed"));
+        Assert.True(game.Mod.Active);
+    }
+
+    // M3: the tenth control error within a minute pauses building for the session.
+    [Fact]
+    public void RepeatedControlErrorsPauseBuilding()
+    {
+        using var game = new Game();
+        using (new Break(AccessTools.Method(typeof(BuilderMod), "UpdatePreview"), "Throw"))
+            for (int i = 0; i < 10; i++) game.Press(KeyCode.F7);
+        Assert.Equal(9, game.Mod.SubsystemFailureCounts["building controls"]);
+        game.Press(KeyCode.F7);
+        Assert.False(game.Mod.Active);
+    }
+
+    // M4: the title-screen balcony takes the menu's cash piles, shares out what the game shows
+    // (MenuCashPatch), and puts the scene's lighting back when the menu closes.
+    [Fact]
+    public void BalconySharesTheMenuCashAndEndsWithTheMenu()
+    {
+        var folder = Directory.CreateTempSubdirectory("bab-").FullName;
+        var host = new Host(folder);
+        host.LoadScene("Menu");
+        RenderSettings.fog = true;
+        new GameObject("Menu camera").AddComponent<Camera>();
+        var rig = new GameObject("Rig").AddComponent<MainMenuRig>();
+        rig.Avatar = new GameObject("Avatar").AddComponent<Il2CppScheduleOne.AvatarFramework.Avatar>();
+        CashPile Pile(string name)
+        {
+            var pile = new GameObject(name).AddComponent<CashPile>();
+            pile.CashInstances = Enumerable.Range(0, 10).Select(i => new GameObject("Cash").transform).ToArray();
+            foreach (var cash in pile.CashInstances) cash.SetParent(pile.transform);
+            return pile;
+        }
+        CashPile front = Pile("Front"), back = Pile("Back");
+        front.SetDisplayedAmount(0);
+        back.SetDisplayedAmount(CashPile.MAX_AMOUNT);
+        rig.CashPiles = new[] { front, back };
+        host.Frame();
+        Assert.NotNull(MenuBalcony.Root);
+        Assert.Same(MenuBalcony.Root.transform, front.transform.parent);
+        int Shown(CashPile pile) => pile.CashInstances.Count(c => c.gameObject.activeSelf);
+        Assert.Equal((10, 0), (Shown(front), Shown(back)));
+        Assert.False(RenderSettings.fog);
+        back.SetDisplayedAmount(CashPile.MAX_AMOUNT / 2);
+        host.Frame();
+        Assert.Equal((5, 0), (Shown(front), Shown(back)));
+        host.UnloadScene("Menu");
+        Assert.Null(MenuBalcony.Root);
+        Assert.True(RenderSettings.fog);
+        host.Stop();
+        Directory.Delete(folder, true);
     }
 }

@@ -33,6 +33,7 @@ namespace Il2CppScheduleOne.EntityFramework
         {
             ItemInstance = instance;
             GUID = new Il2CppSystem.Guid(guid);
+            Il2Cpp.GUIDManager.guidToObject[GUID] = this;
             Initialized = true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public virtual bool CanBePickedUp(out string reason) { reason = ""; return true; }

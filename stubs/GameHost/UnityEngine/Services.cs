@@ -158,7 +158,7 @@ namespace UnityEngine
 
     public class Animation : Behaviour { }
 
-    // PNG files: RGBA 8-bit encoding, and decoding of 8-bit greyscale, RGB and RGBA images without interlacing.
+    // PNG files: RGBA 8-bit encoding, and decoding of 8-bit greyscale, RGB and RGBA images without interlacing; JPEG files: size only.
     public static class ImageConversion
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -185,6 +185,7 @@ namespace UnityEngine
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
         {
             var bytes = data?.ToArray();
+            if (bytes != null && bytes.Length > 2 && bytes[0] == 0xFF && bytes[1] == 0xD8) return LoadJpeg(tex, bytes, markNonReadable);
             if (bytes == null || bytes.Length < 8 || !bytes.Take(8).SequenceEqual(Signature)) return false;
             try
             {
@@ -248,6 +249,21 @@ namespace UnityEngine
             return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
         }
         private static void BigEndian(byte[] b, int at, int v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
+        // JPEG files: the size is read from the frame header; the picture itself is not decoded, so its pixels stay blank.
+        private static bool LoadJpeg(Texture2D tex, byte[] b, bool markNonReadable)
+        {
+            for (int pos = 2; pos + 9 < b.Length && b[pos] == 0xFF; pos += 2 + (b[pos + 2] << 8 | b[pos + 3]))
+            {
+                if (b[pos + 1] is < 0xC0 or > 0xC3) continue;
+                int h = b[pos + 5] << 8 | b[pos + 6], w = b[pos + 7] << 8 | b[pos + 8];
+                if (w <= 0 || h <= 0) return false;
+                tex.Load(w, h, new Color[w * h]);
+                if (markNonReadable) tex.Apply(false, true);
+                return true;
+            }
+            return false;
+        }
+
         private static int ReadBigEndian(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
         private static void Chunk(Stream s, string type, byte[] data)
         {

@@ -1,0 +1,144 @@
+using System.IO.Compression;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.TV;
+using Il2CppScheduleOne.Weather;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static BaseBuilder.Tests.RulesApplyTests;
+
+namespace BaseBuilder.Tests;
+
+// M42-M44: rain cover, TVs, screenshot mode and diagnostics.
+public class EnvironmentMediaJobTests
+{
+    [Fact] // M42
+    public void RainStopsUnderAClosedRoofedRoom()
+    {
+        EnvironmentManager env = null!;
+        using var game = new Game(beforeLoad: _ => env = new GameObject("Environment").AddComponent<EnvironmentManager>());
+        var (w, a, _, _) = Base();
+        w.Pieces.AddRange([P(a, PieceKind.Wall, rotation: 1), P(a, PieceKind.Wall, rotation: 2), P(a, PieceKind.Wall, rotation: 3), P(a, PieceKind.FlatRoof, level: 1)]);
+        game.Mod.AcceptSnapshot(w);
+        Assert.True(env.IsPositionUnderCover(new Vector3(0, 1, 0)));
+        Assert.False(env.IsPositionUnderCover(new Vector3(9, 1, 0)));
+        Assert.True(env.GetHeightFromPosition(new Vector3(0, 1, 0)) > 2.5f);
+    }
+
+    [Fact] // M43
+    public void TheTvGetsAYoutubeAppThatReportsTheCompanionRefusesThisOs()
+    {
+        using var game = new Game();
+        var home = new GameObject("Home").AddComponent<Property>();
+        home.IsOwned = true;
+        var set = new GameObject("TV").AddComponent<BuildableItem>();
+        set.InitializeBuildableItem(new ItemInstance { Definition = new() { ID = "TV" } }, Guid.NewGuid().ToString(), "");
+        set.ParentProperty = home;
+        home.BuildableItems.Add(set);
+        var tv = new GameObject("Interface").AddComponent<TVInterface>();
+        tv.transform.SetParent(set.transform);
+        tv.Canvas = new GameObject("Canvas").AddComponent<Canvas>();
+        tv.HomeScreen = new GameObject("Home screen").AddComponent<TVHomeScreen>();
+        tv.HomeScreen.AppButtonPrefab = new GameObject("App").AddComponent<Button>().gameObject;
+        game.Frames(40);
+        var app = tv.HomeScreen.transform.Find("YouTube");
+        tv.Open();
+        app.GetComponent<Button>().onClick.Invoke();
+        var panel = tv.Canvas.transform.Find("YouTube").gameObject;
+        Assert.True(panel.activeSelf);
+        Assert.Contains(panel.GetComponentsInChildren<Text>(true), t => t.text.Contains("Windows only"));
+        tv.Close();
+        Assert.False(panel.activeSelf);
+        Assert.True(app.gameObject.activeSelf);
+    }
+
+    [Fact] // M44
+    public void F11HidesTheUiAndCtrlF7WritesAReport()
+    {
+        using var game = new Game();
+        var canvas = new GameObject("Overlay").AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        game.Press(KeyCode.F11);
+        Assert.True(ScreenshotMode.Active);
+        Assert.NotEqual(0, canvas.targetDisplay);
+        game.Press(KeyCode.F11);
+        Assert.Equal(0, canvas.targetDisplay);
+        game.Press(KeyCode.LeftControl, KeyCode.F7);
+        var zip = Assert.Single(Directory.GetFiles(DiagnosticsReport.Folder, "*.zip"));
+        using var archive = ZipFile.OpenRead(zip);
+        Assert.Contains("manual (Ctrl+F7)", new StreamReader(archive.GetEntry("report.txt")!.Open()).ReadToEnd());
+        Assert.NotNull(archive.GetEntry("world.json"));
+    }
+
+    [Fact] // M43: lip sync corrects drift and pause state, but never during adverts or past the end
+    public void ReconcileSeeksAndTogglesOnlyWhenItShould()
+    {
+        YoutubeDecoderAction R(double local, bool localPaused, bool sharedPaused = false, bool ad = false, bool ended = false) =>
+            YoutubeTvRules.Reconcile(100, sharedPaused, local, localPaused, true, ad, false, ended, 100.1, false);
+        Assert.Equal(YoutubeDecoderAction.None, R(101, false));
+        Assert.Equal(YoutubeDecoderAction.Seek, R(90, false));
+        Assert.Equal(YoutubeDecoderAction.Seek | YoutubeDecoderAction.Pause, R(90, false, sharedPaused: true));
+        Assert.Equal(YoutubeDecoderAction.Play, R(100, true));
+        Assert.Equal(YoutubeDecoderAction.None, R(90, true, ad: true));
+        Assert.Equal(YoutubeDecoderAction.None, R(90, true, ended: true));
+        Assert.Equal(12, YoutubeTvRules.Expected(10, false, 1000, 3000));
+        Assert.Equal(10, YoutubeTvRules.Expected(10, true, 1000, 3000));
+    }
+
+    [Fact] // M43: TV sound falls off with distance, is muffled by walls and silent from 20 m
+    public void LoudnessFallsOffAndMuffles()
+    {
+        Assert.Equal(0.5, YoutubeTvRules.Loudness(1, 1, 4, false), 6);
+        Assert.Equal(0.2, YoutubeTvRules.Loudness(1, 1, 4, true), 6);
+        Assert.Equal(0.0625, YoutubeTvRules.Loudness(1, 1, 16, false), 6);
+        Assert.Equal(0, YoutubeTvRules.Loudness(1, 1, 20, false));
+        Assert.Equal(0, YoutubeTvRules.Loudness(double.NaN, 1, 1, false));
+    }
+
+    [Fact] // M43: a companion in a mod manager's folder is found; otherwise the standard place is used
+    public void LocateFindsTheCompanionBesideAManagedMod()
+    {
+        var root = Directory.CreateTempSubdirectory("bab-tv-").FullName;
+        string managed = Path.Combine(root, "Pack", "UserData", "BaseBuilder", "TvBrowser", YoutubeBrowserConnection.ExecutableName);
+        string mod = Path.Combine(root, "Pack", "BaseBuilder.dll"), standard = YoutubeBrowserConnection.StandardLocation(root);
+        Assert.Equal(standard, YoutubeBrowserConnection.Locate(root, mod));
+        Directory.CreateDirectory(Path.GetDirectoryName(managed)!);
+        File.WriteAllText(managed, "");
+        Assert.Equal(managed, YoutubeBrowserConnection.Locate(root, mod));
+        Assert.Equal(standard, YoutubeBrowserConnection.Locate(root, Path.Combine(root, "Mods", "BaseBuilder.dll")));
+        Directory.Delete(root, true);
+    }
+
+    [Fact] // M44: Escape ends screenshot mode, and Ctrl with the key does not start it
+    public void EscapeEndsScreenshotModeAndCtrlDoesNotStartIt()
+    {
+        using var game = new Game();
+        game.Press(KeyCode.F11);
+        game.Frames(20);
+        game.Press(KeyCode.Escape);
+        Assert.False(ScreenshotMode.Active);
+        game.Press(KeyCode.LeftControl, KeyCode.F11);
+        Assert.False(ScreenshotMode.Active);
+    }
+
+    [Fact] // M44: the Settings page of the F10 window changes the host's rules
+    public void TheSettingsPageSwitchesCreativeMode()
+    {
+        using var game = new Game();
+        void Click(string name)
+        {
+            Resources.FindObjectsOfTypeAll<Button>().Last(b => b.name == name && b.gameObject.activeInHierarchy).onClick.Invoke();
+            game.Frames(2);
+        }
+        bool before = game.Mod.CreativeMode;
+        game.Press(KeyCode.F10);
+        Click("Nav Settings");
+        Click("GAME");
+        Click("Creative mode");
+        Assert.NotEqual(before, game.Mod.CreativeMode);
+        Click("Creative mode");
+        Assert.Equal(before, game.Mod.CreativeMode);
+    }
+}

@@ -1,0 +1,211 @@
+#nullable enable
+using Il2CppScheduleOne.Tiles;
+using Il2CppTMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static BaseBuilder.Tests.RulesApplyTests;
+
+namespace BaseBuilder.Tests;
+
+// M13-M17: painting, undo, naming and the ground, through the mod's start.
+public class SurfaceAndGroundJobTests
+{
+    // One custom base of the local player at the origin: a floor with a door on its north edge.
+    internal static (World W, Anchor A, Piece Floor, Piece Door) Home(string name = "Home")
+    {
+        var (w, a, floor, door) = Base();
+        a.PropertyCode = CustomProperties.Code(a);
+        a.BaseName = name;
+        return (w, a, floor, door);
+    }
+
+    // The game with the world saved, and a game property's furnishing grid the base's floors copy.
+    internal static Game Start(World w, Action<Game>? more = null) => new(beforeLoad: g =>
+    {
+        Codec.Save(g.SaveFolder, w);
+        new GameObject("Grid").AddComponent<Grid>().Tiles.Add(new GameObject("Tile").AddComponent<Tile>());
+        more?.Invoke(g);
+    });
+
+    internal static void Click(string name) => UnityEngine.Object.FindObjectsOfType<Button>().Last(b => b.name == name).onClick.Invoke();
+
+    internal static void Enter(string text) => UnityEngine.Object.FindObjectsOfType<InputField>().Last().text = text;
+
+    internal static bool Shown(string text) => UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().Any(t => t.text.Contains(text));
+
+    const string Me = "76561190000000001";
+
+    static Piece Find(Game g, string id) => g.Mod.State.Pieces.Single(p => p.Id == id);
+
+    // What PaintHovered sends for the inside face of a piece.
+    static BuildRequest Paint(Game g, Piece p, string color) => new()
+    {
+        Id = G(), PlayerCode = g.Player.PlayerCode, Action = "paint", Target = p.Id,
+        Paint = PaintPattern.Stripes, PaintColor = color, Face = PaintFace.Inside
+    };
+
+    [Fact] // M13, M14
+    public void PaintIsUndoneByCtrlZAndByTheMenu()
+    {
+        var (w, _, _, door) = Home();
+        using var game = Start(w);
+        game.Mod.Sync.Submit(Paint(game, door, "abcdef"));
+        Assert.Equal((PaintPattern?)PaintPattern.Stripes, Find(game, door.Id).InsidePaint);
+        game.Mod.Sync.Submit(Paint(game, door, "123456"));
+        Assert.Equal("123456", Find(game, door.Id).InsideColor);
+        game.Press(KeyCode.F7);
+        Click("CANCEL");
+        game.Press(KeyCode.LeftControl, KeyCode.Z);
+        Assert.Equal("ABCDEF", Find(game, door.Id).InsideColor);
+        game.Press(KeyCode.F10);
+        Click("UNDO LAST EDIT");
+        Assert.Null(Find(game, door.Id).InsidePaint);
+        game.Press(KeyCode.F10);
+        Click("UNDO LAST EDIT");
+        game.Frames(1);
+        Assert.True(Shown("Nothing to undo"));
+    }
+
+    [Fact] // M15
+    public void TheBasesPageRenamesTheBase()
+    {
+        var (w, _, _, _) = Home();
+        using var game = Start(w);
+        game.Press(KeyCode.F10);
+        Click("RENAME");
+        Enter(" Shed ");
+        Click("DONE");
+        Assert.Equal("Shed", game.Mod.State.Anchors[0].BaseName);
+    }
+
+    [Fact] // M15
+    public void BasesSharingANameAreRenamedAtLoad()
+    {
+        var (w, _, _, _) = Home();
+        var (other, b, _, _) = Home();
+        b.X = 40;
+        w.Anchors.Add(b);
+        w.Pieces.AddRange(other.Pieces);
+        using var game = Start(w);
+        Assert.Equal(["Home", "Home 2"], game.Mod.State.Anchors.Select(a => a.BaseName).Order());
+        Assert.True(Shown("now called \"Home 2\""));
+    }
+
+    [Fact] // M16
+    public void GroundworkRaisesTheTerrainUntilCtrlZInTheToolRestoresIt()
+    {
+        var (w, a, _, _) = Home();
+        w.Groundwork.Add(new GroundPatch { Id = G(), X = 10, Height = 0.5f, OwnerCode = Me, PropertyCode = a.PropertyCode });
+        Terrain terrain = null!;
+        float At(float x) => terrain.terrainData.GetInterpolatedHeight((x + 32) / 64, 0.5f);
+        try
+        {
+            using var game = Start(w, _ =>
+            {
+                BuilderBalance.SetGroundShaping(true);
+                terrain = new GameObject("Terrain").AddComponent<Terrain>();
+                terrain.transform.position = new Vector3(-32, 0, -32);
+                terrain.terrainData = new TerrainData { heightmapResolution = 129, size = new Vector3(64, 100, 64),
+                    treeInstances = new[] { new TreeInstance { position = new Vector3(0.9f, 0, 0.9f), widthScale = 1, heightScale = 1 } } };
+            });
+            Assert.Equal(0.5f, At(10), 0.02f);
+            game.Press(KeyCode.F9);
+            Click("GROUNDWORK");
+            Assert.True(game.Mod.UsingGroundwork);
+            game.Press(KeyCode.LeftControl, KeyCode.Z);
+            Assert.Empty(game.Mod.State.Groundwork);
+            Assert.Equal(0f, At(10), 0.02f);
+        }
+        finally { BuilderBalance.SetGroundShaping(false); }
+    }
+
+    [Fact] // M17
+    public void TreesUnderAPieceAreClearedAndComeBackWhenItGoes()
+    {
+        var (w, a, _, _) = Home();
+        var shed = P(a, PieceKind.Floor, x: 1);
+        w.Pieces.Add(shed);
+        GameObject under = null!, away = null!;
+        Terrain terrain = null!;
+        TerrainData wild = null!;
+        using var game = Start(w, _ =>
+        {
+            (under, away) = (Tree(new Vector3(4, 0, 0)), Tree(new Vector3(30, 0, 30)));
+            terrain = new GameObject("Terrain").AddComponent<Terrain>();
+            terrain.transform.position = new Vector3(-500, 0, -500);
+            terrain.terrainData = wild = new TerrainData { treeInstances = new[] { new TreeInstance { position = new Vector3(0.504f, 0, 0.5f), widthScale = 1, heightScale = 1 } } };
+        });
+        Assert.Equal((false, true), (under.activeSelf, away.activeSelf));
+        Assert.Equal((0, 1), (terrain.terrainData.treeInstanceCount, wild.treeInstanceCount));
+        // Creative mode, so the removed floor returns no kit.
+        game.Mod.SetCreative(true);
+        try { game.Mod.Sync.Submit(new BuildRequest { Id = G(), PlayerCode = Me, Action = "remove", Target = shed.Id }); }
+        finally { game.Mod.SetCreative(false); }
+        Assert.True(under.activeSelf);
+        Assert.Same(wild, terrain.terrainData);
+
+        static GameObject Tree(Vector3 at)
+        {
+            var tree = new GameObject("PineTree");
+            tree.transform.position = at;
+            tree.AddComponent<BoxCollider>().size = new Vector3(1, 4, 1);
+            return tree;
+        }
+    }
+
+    [Fact] // M16: the host's refusals before any ground is looked at
+    public void GroundworkIsRefusedWhenOffOutOfReachOrOnUnknownGround()
+    {
+        var (w, _, _, _) = Home();
+        using var game = Start(w);
+        string Dig(float x) => game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "groundwork",
+            Patch = new GroundPatch { Id = G(), X = x, Height = 0.5f } }).Reason;
+        Assert.StartsWith("Groundwork is off", Dig(6));
+        BuilderBalance.SetGroundShaping(true);
+        try { Assert.Equal(("That spot is out of reach.", "This ground can't be shaped."), (Dig(40), Dig(6))); }
+        finally { BuilderBalance.SetGroundShaping(false); }
+        Assert.Empty(game.Mod.State.Groundwork);
+    }
+
+    [Fact] // M17
+    public void APieceOverARoadIsRefused()
+    {
+        var (w, a, _, _) = Home();
+        using var game = Start(w, _ =>
+        {
+            // A strip of street 4 m wide east of the base, running north-south.
+            var road = new GameObject("Road");
+            var mesh = new Mesh { vertices = new Vector3[] { new(2, 0, -5), new(6, 0, -5), new(6, 0, 5), new(2, 0, 5) } };
+            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+            road.AddComponent<MeshCollider>().sharedMesh = mesh;
+            road.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Straight road 10m mat" };
+        });
+        var reply = game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "place", Piece = P(a, PieceKind.Floor, x: 1) });
+        Assert.Equal(RoadProtection.Reason, reply.Reason);
+        Assert.Equal(2, game.Mod.State.Pieces.Count);
+    }
+
+    [Theory] // M13: the face a click paints
+    [InlineData(PieceKind.Wall, 0f, 0f, -1f, 0f, PaintFace.Inside)]
+    [InlineData(PieceKind.Wall, 1f, 0f, 0f, 3f, PaintFace.Outside)]
+    [InlineData(PieceKind.Floor, 0f, -1f, 0f, 0f, PaintFace.Outside)]
+    [InlineData(PieceKind.Roof, 0f, 1f, 0f, 0f, PaintFace.Outside)]
+    [InlineData(PieceKind.Stairs, 0f, 1f, 0f, 0f, PaintFace.Whole)]
+    public void ClickedPaintFaceFollowsTheNormalOrTheViewer(PieceKind kind, float nx, float ny, float nz, float viewerZ, PaintFace face) =>
+        Assert.Equal(face, Rules.ClickedPaintFace(new Piece { Kind = kind }, (nx, ny, nz), (0f, 0f, viewerZ)));
+
+    [Fact] // M15: names tidied at load and checked on rename
+    public void TidyRenamesOnlyCustomBasesThatClash()
+    {
+        var (w, _, _, _) = Home("Motel");
+        var (_, b, _, _) = Home("Shed");
+        var game = new Anchor { Id = G(), PropertyCode = "motel", BaseName = "Shed" };
+        w.Anchors.AddRange([b, game]);
+        Assert.Equal([("Motel", "Motel 2")], Rules.TidyBaseNames(w, ["motel"]));
+        Assert.Equal(("Shed", "Shed"), (b.BaseName, game.BaseName));
+        Assert.StartsWith("Use 1-32", Rules.BaseNameProblem(w, " ", b.PropertyCode));
+        Assert.StartsWith("Another base", Rules.BaseNameProblem(w, "motel 2", b.PropertyCode));
+        Assert.Null(Rules.BaseNameProblem(w, "Shed", b.PropertyCode));
+    }
+}
