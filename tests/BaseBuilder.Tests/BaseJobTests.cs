@@ -13,22 +13,14 @@ public class BaseJobTests
 {
     static Anchor A(Game g) => g.Mod.State.Anchors[0];
 
-    // A game whose save holds one custom base, beside a game property whose furnishing grid is copied for its floors.
-    internal static Game WithBase(Action<World> more = null) => new(beforeLoad: g =>
+    // A game whose save holds one custom base.
+    internal static Game WithBase(Action<World> more = null)
     {
         var (w, a, _, _) = Base();
         a.PropertyCode = CustomProperties.Code(a);
         more?.Invoke(w);
-        Codec.Save(g.SaveFolder, w);
-        var barn = new GameObject("Barn").AddComponent<Property>();
-        barn.propertyCode = "barn";
-        var grid = new GameObject("Grid").AddComponent<Grid>();
-        grid.transform.SetParent(barn.transform);
-        var tile = new GameObject("Tile").AddComponent<Tile>();
-        tile.transform.SetParent(grid.transform);
-        grid.Tiles.Add(tile);
-        _ = new Material(Shader.Find("Standard")) { name = "loading bay mat" };
-    });
+        return new(save: w);
+    }
 
     internal static void Click(string name) => GameObject.Find(name).GetComponent<Button>().onClick.Invoke();
 

@@ -11,13 +11,7 @@ namespace BaseBuilder.Tests;
 // M5-M6: entering and leaving building, and choosing the piece and style.
 public class BuildingControlTests
 {
-    // Kits counted (creative mode off; the preference outlives other tests), and the game's item
-    // registry, where the mod registers its kits.
-    static Game Start()
-    {
-        MelonLoader.MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("CreativeMode", false).Value = false;
-        return new(beforeLoad: _ => new GameObject("Registry").AddComponent<Il2CppScheduleOne.Registry>().Awake());
-    }
+    static Game Start() => new();
 
     static void Kits(PieceKind kind, BuildStyle style, int count) =>
         PlayerInventory.Instance.AddItemToInventory(CommerceCatalog.Definitions[CommerceCatalog.ItemId(kind, style)].GetDefaultInstance(count));

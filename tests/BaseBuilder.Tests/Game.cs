@@ -13,8 +13,9 @@ using Xunit;
 namespace BaseBuilder.Tests;
 
 // The mod as its start runs it (ModHost), in a game whose Main scene holds what the game would
-// have there: a hosting lobby and server, a loaded save folder, a text of the game's HUD, and the
-// spawned local player with inventory and camera.
+// have there: a hosting lobby and server, a loaded save folder (holding `save` as its building
+// file), the item registry, a game property's furnishing grid, the loading-bay material, a text of
+// the game's HUD, and the spawned local player with inventory and camera. Creative mode starts off.
 internal sealed class Game : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("bab-").FullName;
@@ -23,9 +24,11 @@ internal sealed class Game : IDisposable
     public BuilderMod Mod => Host.Mod;
     public Player Player = null!;
 
-    public Game(bool host = true, Action<Game>? beforeLoad = null)
+    public Game(bool host = true, Action<Game>? beforeLoad = null, World? save = null)
     {
         Directory.CreateDirectory(SaveFolder);
+        if (save != null) Codec.Save(SaveFolder, save);
+        MelonLoader.MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("CreativeMode", false).Value = false;
         Host = new Host(Path.Combine(Folder, "UserData"));
         Host.LoadScene("Menu");
         Host.LoadScene("Main");
@@ -36,6 +39,10 @@ internal sealed class Game : IDisposable
         world.AddComponent<SaveManager>();
         world.AddComponent<LoadManager>().StartGame(new SaveInfo { SavePath = SaveFolder });
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
+        new GameObject("Registry").AddComponent<Il2CppScheduleOne.Registry>().Awake();
+        new GameObject("Property grid").AddComponent<Il2CppScheduleOne.Tiles.Grid>()
+            .RegisterTile(new GameObject("Tile").AddComponent<Il2CppScheduleOne.Tiles.Tile>());
+        _ = new Material(Shader.Find("Standard")) { name = "loading bay mat" };
         beforeLoad?.Invoke(this);
         var body = new GameObject("Player");
         body.AddComponent<NetworkObject>();

@@ -16,14 +16,7 @@ public class PlacementJobTests
         a.PropertyCode = CustomProperties.Code(a);
         var world = new World { Anchors = { a }, Pieces = { P(a, PieceKind.Floor), P(a, PieceKind.Floor, x: 1) } };
         more?.Invoke(world, a);
-        var game = new Game(beforeLoad: g =>
-        {
-            Codec.Save(g.SaveFolder, world);
-            new GameObject("Registry").AddComponent<Il2CppScheduleOne.Registry>().Awake();
-            var grid = new GameObject("Motel grid").AddComponent<Il2CppScheduleOne.Tiles.Grid>();
-            grid.RegisterTile(new GameObject("Tile").AddComponent<Il2CppScheduleOne.Tiles.Tile>());
-            _ = new Material(Shader.Find("Standard")) { name = "loading bay mat" };
-        });
+        var game = new Game(save: world);
         game.Player.transform.position = new Vector3(0, 1.7f, 0);
         game.Player.transform.rotation = Quaternion.Euler(50, 0, 0);
         return (game, a);

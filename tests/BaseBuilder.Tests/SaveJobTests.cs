@@ -24,15 +24,8 @@ public class SaveJobTests
         return (new World { Anchors = { a }, Pieces = { floor, door } }, a, floor, door);
     }
 
-    // The game with this building file in its save, a furnishing grid to copy and the item registry.
-    internal static Game Start(World w, bool host = true, Action<Game>? more = null) => new(host, g =>
-    {
-        Codec.Save(g.SaveFolder, w);
-        new UnityEngine.GameObject("Registry").AddComponent<Il2CppScheduleOne.Registry>().Awake();
-        new UnityEngine.GameObject("Motel grid").AddComponent<Il2CppScheduleOne.Tiles.Grid>()
-            .RegisterTile(new UnityEngine.GameObject("Tile").AddComponent<Il2CppScheduleOne.Tiles.Tile>());
-        more?.Invoke(g);
-    });
+    // The game with this building file in its save.
+    internal static Game Start(World w, bool host = true, Action<Game>? more = null) => new(host, more, w);
 
     // Saves through the game's own Save(folder), counting whether the game's save ran.
     static int Save(Game g)

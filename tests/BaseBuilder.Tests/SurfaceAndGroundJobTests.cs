@@ -20,13 +20,8 @@ public class SurfaceAndGroundJobTests
         return (w, a, floor, door);
     }
 
-    // The game with the world saved, and a game property's furnishing grid the base's floors copy.
-    internal static Game Start(World w, Action<Game>? more = null) => new(beforeLoad: g =>
-    {
-        Codec.Save(g.SaveFolder, w);
-        new GameObject("Grid").AddComponent<Grid>().Tiles.Add(new GameObject("Tile").AddComponent<Tile>());
-        more?.Invoke(g);
-    });
+    // The game with the world saved.
+    internal static Game Start(World w, Action<Game>? more = null) => new(beforeLoad: more, save: w);
 
     internal static void Click(string name) => UnityEngine.Object.FindObjectsOfType<Button>().Last(b => b.name == name).onClick.Invoke();
 
