@@ -1,4 +1,5 @@
-// Stand-in for Unity's colliders, rigidbodies, layers and physics queries: shapes keep their state; queries find nothing.
+// Stand-in for Unity's colliders, rigidbodies, layers and physics queries: queries answer from the live colliders, each taken as its world box
+// (a terrain collider as its terrain's heights); nothing simulates.
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -49,8 +50,7 @@ namespace UnityEngine
         }
         internal virtual (Vector3 center, Vector3 extents) LocalBox() => (Vector3.zero, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        // No physics scene runs, so a ray finds no shape.
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Hit(this, ray, maxDistance, out hitInfo);
     }
 
     public class BoxCollider : Collider
@@ -117,26 +117,190 @@ namespace UnityEngine
         public static void SyncTransforms() { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+        {
+            var hits = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.Length > 0 ? hits[0] : default;
+            return hits.Length > 0;
+        }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
+        // Every shape the ray enters within maxDistance, nearest first; a shape the ray starts inside is not hit.
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Live(layerMask, queryTriggerInteraction))
+                if (Hit(c, ray, maxDistance, out var hit)) hits.Add(hit);
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity,
-            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default,
-            int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = new List<Collider>();
+            foreach (var c in Live(layerMask, queryTriggerInteraction))
+                if (Penetration(center, Axes(orientation), halfExtents, c.bounds, out _, out _) >= 0) found.Add(c);
+            return found.ToArray();
+        }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Il2CppReferenceArray<Collider> results, Quaternion orientation = default,
-            int mask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int mask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
+        // The capsule is the segment point0-point1 widened by radius; a box is touched where the segment comes within radius of it.
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Il2CppReferenceArray<Collider> results,
-            int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = new List<Collider>();
+            int steps = Math.Max(1, Mathf.CeilToInt(Vector3.Distance(point0, point1) / Math.Max(radius * 0.25f, 0.01f)));
+            foreach (var c in Live(layerMask, queryTriggerInteraction))
+            {
+                var box = c.bounds;
+                for (int i = 0; i <= steps; i++)
+                    if (box.SqrDistance(Vector3.Lerp(point0, point1, i / (float)steps)) <= radius * radius) { found.Add(c); break; }
+            }
+            return Fill(found.ToArray(), results);
+        }
+        // Each collider's box posed at the given position and rotation (with its transform's scale); true where they overlap,
+        // with the direction and distance that move A out of B.
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB,
             Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        { direction = Vector3.zero; distance = 0; return false; }
+        {
+            var (ca, ea) = colliderA.LocalBox();
+            var (cb, eb) = colliderB.LocalBox();
+            var b = WorldBox(Matrix4x4.TRS(positionB, rotationB, colliderB.transform.lossyScale), cb, eb);
+            var sa = colliderA.transform.lossyScale;
+            var centerA = positionA + rotationA * Vector3.Scale(ca, sa);
+            var extentsA = new Vector3(Mathf.Abs(ea.x * sa.x), Mathf.Abs(ea.y * sa.y), Mathf.Abs(ea.z * sa.z));
+            distance = Penetration(centerA, Axes(rotationA), extentsA, b, out var axis, out float side);
+            if (distance <= 0) { direction = Vector3.zero; distance = 0; return false; }
+            direction = axis * side;
+            return true;
+        }
+
+        // The enabled colliders on active objects whose layer is in the mask; triggers unless the query ignores them.
+        private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction triggers)
+        {
+            foreach (var c in Object.FindObjectsOfType<Collider>())
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore))
+                    yield return c;
+        }
+
+        private static int Fill<T>(T[] found, Il2CppArrayBase<T> results)
+        {
+            int n = Math.Min(found.Length, results.Length);
+            for (int i = 0; i < n; i++) results[i] = found[i];
+            return n;
+        }
+
+        private static Vector3[] Axes(Quaternion q)
+        {
+            if (q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0) q = Quaternion.identity;
+            return new[] { q * Vector3.right, q * Vector3.up, q * Vector3.forward };
+        }
+
+        // Separating-axis test of an oriented box against an axis-aligned one: the least overlap over all axes
+        // (negative where they stand apart), with that axis and the side of the box it pushes toward.
+        private static float Penetration(Vector3 center, Vector3[] axes, Vector3 extents, Bounds box, out Vector3 best, out float side)
+        {
+            Vector3[] world = { Vector3.right, Vector3.up, Vector3.forward };
+            var tests = new List<Vector3>(world);
+            tests.AddRange(axes);
+            foreach (var a in axes)
+                foreach (var w in world)
+                {
+                    var cross = Vector3.Cross(a, w);
+                    if (cross.sqrMagnitude > 1e-6f) tests.Add(cross.normalized);
+                }
+            float least = float.PositiveInfinity;
+            best = Vector3.up; side = 1;
+            var offset = center - box.center;
+            foreach (var axis in tests)
+            {
+                float ra = Mathf.Abs(Vector3.Dot(axes[0], axis)) * extents.x + Mathf.Abs(Vector3.Dot(axes[1], axis)) * extents.y + Mathf.Abs(Vector3.Dot(axes[2], axis)) * extents.z;
+                float rb = Mathf.Abs(axis.x) * box.extents.x + Mathf.Abs(axis.y) * box.extents.y + Mathf.Abs(axis.z) * box.extents.z;
+                float d = Vector3.Dot(offset, axis), overlap = ra + rb - Mathf.Abs(d);
+                if (overlap < least) { least = overlap; best = axis; side = d < 0 ? -1 : 1; }
+            }
+            return least;
+        }
+
+        // The ray against one collider's box, or its terrain's heights.
+        internal static bool Hit(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (c is TerrainCollider tc && tc.terrainData != null) return HitTerrain(tc, ray, maxDistance, out hit);
+            var box = c.bounds;
+            Vector3 o = ray.origin, d = ray.direction, min = box.min, max = box.max;
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            int face = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-8f)
+                {
+                    if (o[i] < min[i] || o[i] > max[i]) return false;
+                    continue;
+                }
+                float t0 = (min[i] - o[i]) / d[i], t1 = (max[i] - o[i]) / d[i];
+                if (t0 > t1) (t0, t1) = (t1, t0);
+                if (t0 > enter) { enter = t0; face = i; }
+                exit = Math.Min(exit, t1);
+            }
+            if (enter > exit || enter < 0 || enter > maxDistance) return false;
+            var normal = Vector3.zero;
+            normal[face] = d[face] > 0 ? -1 : 1;
+            hit = new RaycastHit { point = ray.GetPoint(enter), normal = normal, distance = enter, collider = c };
+            return true;
+        }
+
+        // Marches the ray through the terrain's box until it crosses the height field, then narrows the crossing down.
+        private static bool HitTerrain(TerrainCollider c, Ray ray, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            var data = c.terrainData;
+            var corner = c.transform.position;
+            float Above(float t)
+            {
+                var p = ray.GetPoint(t) - corner;
+                return p.y - data.GetInterpolatedHeight(p.x / data.size.x, p.z / data.size.z);
+            }
+            float cell = Math.Min(data.size.x, data.size.z) / Math.Max(1, data.heightmapResolution - 1);
+            float start = 0, end = maxDistance;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i] - corner[i], d = ray.direction[i], size = data.size[i];
+                if (Mathf.Abs(d) < 1e-8f) { if (o < 0 || o > size) return false; continue; }
+                float t0 = -o / d, t1 = (size - o) / d;
+                start = Math.Max(start, Math.Min(t0, t1));
+                end = Math.Min(end, Math.Max(t0, t1));
+            }
+            if (start > end || float.IsInfinity(end)) return false;
+            float step = Math.Max(cell * 0.5f, 0.05f), lastT = start;
+            if (!(Above(start) > 0)) return false;
+            for (float t = Math.Min(start + step, end); ; t = Math.Min(t + step, end))
+            {
+                float now = Above(t);
+                if (now <= 0)
+                {
+                    float lo = lastT, hi = t;
+                    for (int i = 0; i < 24; i++) { float mid = (lo + hi) * 0.5f; if (Above(mid) > 0) lo = mid; else hi = mid; }
+                    var p = ray.GetPoint(hi) - corner;
+                    float u = p.x / data.size.x, v = p.z / data.size.z, du = cell / data.size.x, dv = cell / data.size.z;
+                    var normal = new Vector3(data.GetInterpolatedHeight(u - du, v) - data.GetInterpolatedHeight(u + du, v), 2 * cell,
+                        data.GetInterpolatedHeight(u, v - dv) - data.GetInterpolatedHeight(u, v + dv)).normalized;
+                    hit = new RaycastHit { point = ray.GetPoint(hi), normal = normal, distance = hi, collider = c };
+                    return true;
+                }
+                if (t >= end) return false;
+                lastT = t;
+            }
+        }
 
         // The axis-aligned world box around a local box (center, extents) placed by matrix m.
         internal static Bounds WorldBox(Matrix4x4 m, Vector3 center, Vector3 extents)
