@@ -91,16 +91,30 @@ public class BrowserTests
     public async Task CommandsAreCheckedAndDriveThePage()
     {
         var site = await Start();
+        // A line as the mod writes it; Program hands its "type" on as the command name.
+        Task<bool> Line(object command, long revision) { var c = Json(JsonSerializer.Serialize(command)); return site.Command(c.GetProperty("type").GetString()!, c, revision); }
         Assert.False(await site.Command("play", Json("{}"), 1));
         await Assert.ThrowsAsync<InvalidDataException>(() => site.Command("navigate", Json("{\"url\":\"https://example.com/\"}"), 1));
         Assert.Equal("about:blank", web.Source);
         Assert.True(await site.Command("load", Json("{\"videoId\":\"abcdefghijk\"}"), 2));
         Assert.Equal("https://www.youtube.com/watch?v=abcdefghijk", web.Source);
         await Assert.ThrowsAsync<InvalidDataException>(() => site.Command("mouseMove", Json("{\"x\":1280,\"y\":0}"), 3));
-        Assert.True(await site.Command("mouseButton", Json("{\"x\":1279,\"y\":719,\"button\":\"left\",\"down\":true,\"modifiers\":6}"), 3));
+        Assert.True(await Line(new { type = "mouseButton", x = 1279, y = 719, button = "left", down = true, mods = 6 }, 3));
         Assert.Contains("\"type\":\"mousePressed\",\"x\":1279,\"y\":719,\"modifiers\":10,\"button\":\"left\",\"buttons\":1", devTools.Last().Json);
-        Assert.True(await site.Command("adBlock", Json("{\"enabled\":false}"), 4));
-        Assert.False(ads.Enabled);
+        int sent = devTools.Count;
+        Assert.True(await Line(new { type = "focus", value = false }, 3));
+        Assert.True(await Line(new { type = "key", phase = "down", key = 65, mods = 2 }, 3));
+        Assert.True(await Line(new { type = "key", phase = "up", key = 65, mods = 0 }, 3));
+        Assert.True(await Line(new { type = "text", value = "hi" }, 3));
+        Assert.Equal(new[] { "{\"enabled\":false}", "{\"enabled\":true}",
+            "{\"type\":\"rawKeyDown\",\"windowsVirtualKeyCode\":65,\"nativeVirtualKeyCode\":65,\"key\":\"A\",\"code\":\"KeyA\",\"modifiers\":8}",
+            "{\"type\":\"keyUp\",\"windowsVirtualKeyCode\":65,\"nativeVirtualKeyCode\":65,\"key\":\"a\",\"code\":\"KeyA\",\"modifiers\":0}",
+            "{\"type\":\"char\",\"text\":\"h\",\"unmodifiedText\":\"h\",\"modifiers\":0}", "{\"type\":\"char\",\"text\":\"i\",\"unmodifiedText\":\"i\",\"modifiers\":0}" },
+            devTools.Skip(sent).Select(c => c.Json));
+        var scripts = new List<string>();
+        web.Page = script => { scripts.Add(script); return "null"; };
+        Assert.True(await Line(new { type = "adBlock", value = false }, 4));
+        Assert.Equal((false, "window.__babConfigEnabled=false;"), (ads.Enabled, scripts.Single()));
         Assert.Equal("{\"type\":\"adBlock\",\"enabled\":false,\"blocked\":0}", events.Last());
         site.BrowserControl(Json("{\"action\":\"pause\",\"videoId\":\"abcdefghijk\",\"position\":5,\"userAction\":false}"));
         site.BrowserControl(Json("{\"action\":\"pause\",\"videoId\":\"abcdefghijk\",\"position\":5,\"userAction\":true}"));

@@ -35,7 +35,7 @@ namespace DorraVik.TvBrowser
         public BrowserAdBlock(CoreWebView2Environment environment,CoreWebView2 web)
         {this.environment=environment;this.web=web;Enabled=true;configurationReason="not_seen";}
         internal long ConfigurationSeen=>Interlocked.Read(ref configurationSeen);
-        internal object Diagnostics=>new{category="adFilter",enabled=Enabled,
+        internal object Diagnostics=>new{type="adFilter",enabled=Enabled,
             blocked=Blocked,
             configurationSeen=ConfigurationSeen,
             configurationModified=Interlocked.Read(ref configurationModified),

@@ -40,7 +40,7 @@ static class Program {
     [DllImport("user32.dll")]static extern bool SetProcessDpiAwarenessContext(IntPtr value);
     static void Emit(object data)=>events.Writer.TryWrite(JsonSerializer.Serialize(data));
     static bool RuntimeInstalled() { try { return !string.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString()); } catch(WebView2RuntimeNotFoundException) {return false;} catch(DllNotFoundException) {return false;} }
-    static void Ready() => Emit(new{type="ready",protocol=1,width=1280,height=720,captureFps=30,audio="speakers",available=true});
+    static void Ready() => Emit(new{type="ready",protocol=1,width=1280,height=720,captureFps=30,audio="speakers",lipSync=true,available=true});
     [STAThread] static int Main(string[] args) {
         string? session=null;int parent=0;
         for(int i=0;i<args.Length;i++) switch(args[i]){case "--session" when i+1<args.Length:session=args[++i];break;case "--parent-pid" when i+1<args.Length:int.TryParse(args[++i],out parent);break;default:Console.Error.WriteLine("Unknown or incomplete helper argument.");return 2;}
@@ -149,13 +149,13 @@ static class Program {
     }
     static string? Script(string raw){try{return JsonSerializer.Deserialize<string>(raw);}catch(JsonException){return null;}}
     static async Task Command(string line){
-        try{using var document=JsonDocument.Parse(line);var root=document.RootElement;var op=root.GetProperty("op").GetString();
+        try{using var document=JsonDocument.Parse(line);var root=document.RootElement;var op=root.GetProperty("type").GetString();
             if(op=="shutdown"){stop.Cancel();return;}
             // Every command except shutdown waits here until the page has finished setting up; if
             // setup failed, started never completes and only cancellation ends the wait.
             await started.Task;if(browser is null){Emit(new{type="error",code="not_ready",message="TV browser is not ready.",fatal=false});return;}
             if(op=="audioDelay"){if(!root.TryGetProperty("value",out var parsedDelay)||!parsedDelay.TryGetInt32(out var delayMilliseconds)||delayMilliseconds<0||delayMilliseconds>400)throw new InvalidDataException("Sound delay must be 0 to 400 ms.");
-                string result=website is null?"no page":await website.SetAudioDelay(delayMilliseconds);Emit(new{type="lipSync",milliseconds=delayMilliseconds,result});return;}
+                string result=website is null?"no page":await website.SetAudioDelay(delayMilliseconds);Emit(new{type="lipSync",milliseconds=delayMilliseconds,message=result});return;}
             // Gain arrives as a whole number from 0 to 1000 and is scaled down, so 250 becomes
             // 0.25.
             if(op=="gain"){if(!root.TryGetProperty("value",out var parsedGain)||!parsedGain.TryGetInt32(out var gainPercent)||gainPercent<0||gainPercent>1000)throw new InvalidDataException("Gain must be 0 to 1000.");website?.SetGain(gainPercent/1000.0);return;}

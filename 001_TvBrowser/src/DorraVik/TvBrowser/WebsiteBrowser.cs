@@ -119,9 +119,9 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
     {
         if (op == "adBlock")
         {
-            if (!c.TryGetProperty("enabled", out JsonElement enabled) ||
+            if (!c.TryGetProperty("value", out JsonElement enabled) ||
                 enabled.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
-                throw new InvalidDataException("Ad blocking expects an enabled boolean.");
+                throw new InvalidDataException("Ad blocking expects a boolean value.");
             Ads.Enabled = enabled.GetBoolean();
             View.ExecuteScriptAsync("window.__babConfigEnabled=" + (Ads.Enabled ? "true" : "false") + ";");
             Emit(new { type = "adBlock", enabled = Ads.Enabled, blocked = Ads.Blocked });
@@ -148,9 +148,9 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
             // No state frame is guaranteed if the user interacts before or as the browser stops.
             if (!active) return true;
             // Modifiers are optional, but if present they must lie in 0..16383.
-            int modifiers = c.TryGetProperty("modifiers", out _) ? Number(c, "modifiers", 0, 16383) : 0;
+            int modifiers = c.TryGetProperty("mods", out _) ? Number(c, "mods", 0, 16383) : 0;
             int keys = Modifiers(modifiers);
-            if (op == "focus") { await Focus(Bool(c, "focused")); return true; }
+            if (op == "focus") { await Focus(Bool(c, "value")); return true; }
             await Focus(true);
             if (op is "mouseMove" or "mouseButton" or "wheel")
             {
@@ -172,7 +172,7 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
             }
             else if (op == "text")
             {
-                string text = Text(c, "text");
+                string text = Text(c, "value");
                 if (text.Length > 256) throw new InvalidDataException("Browser text is too long.");
                 UserInput();
                 // One char event per text element. Do not bypass the browser's keyboard
@@ -185,9 +185,9 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
                 }
             }
             else if (op == "key") { UserInput();
-                string wire = Text(c, "type");
-                string type = wire == "down" ? "rawKeyDown" : wire == "up" ? "keyUp" : wire == "char" ? "char" : throw new InvalidDataException("Invalid key type.");
-                int code = Number(c, "code", 0, 65535);
+                string wire = Text(c, "phase");
+                string type = wire == "down" ? "rawKeyDown" : wire == "up" ? "keyUp" : wire == "char" ? "char" : throw new InvalidDataException("Invalid key phase.");
+                int code = Number(c, "key", 0, 65535);
                 // A char event sends the code as a single UTF-16 unit, so values above the BMP
                 // cannot be sent this way.
                 if (type == "char") await Send("Input.dispatchKeyEvent", new { type, text = ((char)code).ToString(), modifiers = keys });
@@ -337,7 +337,7 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
                             if (advertisement) queuedIntent = null;
                             else if (queuedIntent is { } queued && Compat.Ticks - lastControl >= 250) { queuedIntent = null; lastControl = Compat.Ticks; Emit(new { type = "control", action = queued.Action, videoId = queued.VideoId, position = queued.Position, revision }); }
                         }
-                        Emit(new { type = "state", ready, videoId = id, position, duration, paused, buffering, title, revision, browserControlled = true, sourceUrl = url, ended = Bool(state, "ended"), advertisement, message = (string?)null });
+                        Emit(new { type = "state", ready, videoId = id, position, duration, paused, buffering, title, revision, browserControlled = true, url, ended = Bool(state, "ended"), advertisement, message = (string?)null });
                     }
                 }
             }
