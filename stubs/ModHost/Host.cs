@@ -1,5 +1,7 @@
 // Stand-in for MelonLoader's part in running the mod: create it, patch it, initialise it, load scenes and step frames.
 using BaseBuilder;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -30,6 +32,26 @@ public sealed class Host
 
     public void LoadScene(string name) => SceneManager.LoadScene(name);
 
+    // As the game starts a save: the title screen and its managers, the save loaded (or, for a guest, the host's
+    // lobby joined), Main loaded and filled, then the local player spawned.
+    public Player StartGame(string saveFolder, bool host = true, Action? beforePlayer = null, params (string Id, int Count)[] inventory)
+    {
+        LoadScene("Menu");
+        var managers = MainScene.Managers(host);
+        if (host) managers.GetComponent<LoadManager>().StartGame(new SaveInfo { SavePath = saveFolder });
+        else managers.GetComponent<LoadManager>().LoadAsClient("76561190000000000");
+        LoadScene("Main");
+        MainScene.Fill();
+        beforePlayer?.Invoke();
+        return MainScene.SpawnPlayer(inventory);
+    }
+
+    // A click on the shown UI button of that name, as Unity's event system delivers it.
+    public void Click(string button) => GameObject.Find(button)?.GetComponent<UnityEngine.UI.Button>()?.onClick.Invoke();
+
+    // The game's save, as its save point or autosave would run it.
+    public void Save() => Il2CppScheduleOne.DevUtilities.Singleton<SaveManager>.Instance.Save();
+
     public void UnloadScene(string name) => SceneManager.UnloadScene(name);
 
     // One frame with these keys held: the clock moves on, then OnUpdate, coroutines and OnLateUpdate run.
@@ -44,6 +66,9 @@ public sealed class Host
 
     public void Stop()
     {
+        // The managers kept across scenes end with the game.
+        foreach (var kept in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null && g.scene.name == "DontDestroyOnLoad"))
+            UnityEngine.Object.Destroy(kept);
         SceneManager.sceneLoaded -= Loaded;
         SceneManager.sceneUnloaded -= Unloaded;
         Mod.OnDeinitializeMelon();

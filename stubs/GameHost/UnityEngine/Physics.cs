@@ -147,7 +147,9 @@ namespace UnityEngine
         {
             var found = new List<Collider>();
             foreach (var c in Live(layerMask, queryTriggerInteraction))
-                if (Penetration(center, Axes(orientation), halfExtents, c.bounds, out _, out _) >= 0) found.Add(c);
+                if (c is TerrainCollider { terrainData: not null } tc
+                    ? UnderGround(tc, WorldBox(Matrix4x4.TRS(center, Turn(orientation), Vector3.one), Vector3.zero, halfExtents))
+                    : Penetration(center, Axes(orientation), halfExtents, c.bounds, out _, out _) >= 0) found.Add(c);
             return found.ToArray();
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Il2CppReferenceArray<Collider> results, Quaternion orientation = default,
@@ -163,7 +165,11 @@ namespace UnityEngine
             {
                 var box = c.bounds;
                 for (int i = 0; i <= steps; i++)
-                    if (box.SqrDistance(Vector3.Lerp(point0, point1, i / (float)steps)) <= radius * radius) { found.Add(c); break; }
+                {
+                    var p = Vector3.Lerp(point0, point1, i / (float)steps);
+                    if (c is TerrainCollider { terrainData: not null } tc ? UnderGround(tc, new Bounds(p, Vector3.one * radius * 2))
+                        : box.SqrDistance(p) <= radius * radius) { found.Add(c); break; }
+                }
             }
             return Fill(found.ToArray(), results);
         }
@@ -199,9 +205,11 @@ namespace UnityEngine
             return n;
         }
 
+        // A query's orientation; the zero quaternion of an omitted argument is no turn.
+        private static Quaternion Turn(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
         private static Vector3[] Axes(Quaternion q)
         {
-            if (q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0) q = Quaternion.identity;
+            q = Turn(q);
             return new[] { q * Vector3.right, q * Vector3.up, q * Vector3.forward };
         }
 
@@ -229,6 +237,22 @@ namespace UnityEngine
                 if (overlap < least) { least = overlap; best = axis; side = d < 0 ? -1 : 1; }
             }
             return least;
+        }
+
+        // Whether a box reaches below a terrain's ground: its heights sampled across the box's footprint.
+        private static bool UnderGround(TerrainCollider c, Bounds box)
+        {
+            var data = c.terrainData;
+            var corner = c.transform.position;
+            if (box.max.y < corner.y) return false;
+            for (int i = 0; i <= 4; i++)
+                for (int j = 0; j <= 4; j++)
+                {
+                    float x = Mathf.Lerp(box.min.x, box.max.x, i / 4f) - corner.x, z = Mathf.Lerp(box.min.z, box.max.z, j / 4f) - corner.z;
+                    if (x < 0 || z < 0 || x > data.size.x || z > data.size.z) continue;
+                    if (box.min.y < corner.y + data.GetInterpolatedHeight(x / data.size.x, z / data.size.z)) return true;
+                }
+            return false;
         }
 
         // The ray against one collider's box, or its terrain's heights.
@@ -274,7 +298,8 @@ namespace UnityEngine
             float start = 0, end = maxDistance;
             for (int i = 0; i < 3; i++)
             {
-                float o = ray.origin[i] - corner[i], d = ray.direction[i], size = data.size[i];
+                // Below the terrain's base by a margin, so a ray down onto its lowest ground still crosses it.
+                float o = ray.origin[i] - corner[i] + (i == 1 ? 1 : 0), d = ray.direction[i], size = data.size[i] + (i == 1 ? 1 : 0);
                 if (Mathf.Abs(d) < 1e-8f) { if (o < 0 || o > size) return false; continue; }
                 float t0 = -o / d, t1 = (size - o) / d;
                 start = Math.Max(start, Math.Min(t0, t1));

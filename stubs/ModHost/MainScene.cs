@@ -1,0 +1,128 @@
+// Stand-in for the game's own scenes: the managers kept from the title screen, and what the game's Main scene gives the mod.
+using Il2CppFishNet.Managing;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Networking;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Grid = Il2CppScheduleOne.Tiles.Grid;
+using Tile = Il2CppScheduleOne.Tiles.Tile;
+
+namespace ModHost;
+
+public static class MainScene
+{
+    public const string PropertyCode = "starter";
+
+    // The game's managers, made on the title screen and kept across scenes.
+    public static GameObject Managers(bool host)
+    {
+        var managers = new GameObject("Managers");
+        Object.DontDestroyOnLoad(managers);
+        managers.AddComponent<NetworkManager>().ServerManager.StartConnection();
+        managers.AddComponent<Lobby>().IsHost = host;
+        managers.AddComponent<SaveManager>();
+        managers.AddComponent<LoadManager>();
+        return managers;
+    }
+
+    // What Main holds once loaded: the game's item registry, money, clock, HUD text and bay material,
+    // the player's property with its furnishing grid, and flat ground with a few trees and a rock.
+    public static void Fill()
+    {
+        new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
+        var registry = new GameObject("Registry").AddComponent<Registry>();
+        var prefabs = new GameObject("Item prefabs");
+        prefabs.SetActive(false);
+        Object.DontDestroyOnLoad(prefabs);
+        foreach (var (id, name, wall) in new[] { ("coffeetable", "Coffee Table", false), ("floorlamp", "Floor Lamp", false),
+            ("smallstoragerack", "Small Storage Rack", false), ("modernwalllamp", "Modern Wall Lamp", true), ("artworklines", "Artwork (Lines)", true) })
+        {
+            var built = new GameObject(name);
+            built.transform.SetParent(prefabs.transform, false);
+            built.AddComponent<NetworkObject>();
+            BuildableItem item = wall ? built.AddComponent<SurfaceItem>() : built.AddComponent<GridItem>();
+            item.BoundingCollider = built.AddComponent<BoxCollider>();
+            Registry.AddToRegistry(new BuildableItemDefinition { ID = id, Name = name, BasePurchasePrice = 100, BuiltItem = item });
+        }
+        Registry.AddToRegistry(new ItemDefinition { ID = "managementclipboard", Name = "Management Clipboard", StackLimit = 1 });
+        registry.Awake();
+        var economy = new GameObject("Economy");
+        economy.AddComponent<MoneyManager>().onlineBalance = 5000;
+        economy.GetComponent<MoneyManager>().cashBalance = 500;
+        economy.AddComponent<TimeManager>().ElapsedDays = 3;
+        _ = new Material(Shader.Find("Standard")) { name = "loading bay mat" };
+
+        var home = new GameObject("Starter Property").AddComponent<Il2CppScheduleOne.Property.Property>();
+        (home.propertyCode, home.propertyName, home.IsOwned) = (PropertyCode, "Starter Property", true);
+        var bounds = new GameObject("Bounds").AddComponent<BoxCollider>();
+        bounds.transform.SetParent(home.transform, false);
+        (bounds.transform.position, bounds.size, bounds.isTrigger) = (new Vector3(60, 5, 0), new Vector3(20, 10, 20), true);
+        home.propertyBoundsColliders = new[] { bounds };
+        var grid = new GameObject("Property grid").AddComponent<Grid>();
+        grid.transform.SetParent(home.transform, false);
+        grid._parentProperty = home;
+        var tile = new GameObject("Tile").AddComponent<Tile>();
+        tile.InitializePropertyTile(0, 0, 0, grid);
+        grid.RegisterTile(tile);
+        home.Grids.Add(grid);
+
+        var data = new TerrainData { heightmapResolution = 33, size = new Vector3(200, 50, 200) };
+        var ground = new GameObject("Terrain");
+        ground.transform.position = new Vector3(-100, 0, -100);
+        ground.AddComponent<Terrain>().terrainData = data;
+        ground.AddComponent<TerrainCollider>().terrainData = data;
+        foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-9, 0, 18) })
+        {
+            var tree = new GameObject("PineTree");
+            tree.transform.position = at;
+            var trunk = tree.AddComponent<CapsuleCollider>();
+            (trunk.center, trunk.radius, trunk.height) = (new Vector3(0, 3, 0), 0.4f, 6);
+        }
+        var map = new GameObject("Map").transform;
+        var area = new GameObject("Hyland Point").transform;
+        area.SetParent(map, false);
+        var rocks = new GameObject("Rocks").transform;
+        rocks.SetParent(area, false);
+        var rock = new GameObject("Rock1");
+        rock.transform.SetParent(rocks, false);
+        rock.transform.position = new Vector3(-6, 0, 22);
+        rock.AddComponent<LODGroup>();
+        rock.AddComponent<BoxCollider>().size = new Vector3(2, 1.5f, 2);
+        var stone = new Material(Shader.Find("Standard")) { name = "rock mat" };
+        for (int lod = 0; lod < 3; lod++)
+        {
+            var part = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Object.DestroyImmediate(part.GetComponent<Collider>());
+            part.name = "Rock1_LOD" + lod;
+            part.transform.SetParent(rock.transform, false);
+            part.GetComponent<MeshRenderer>().sharedMaterials = new[] { stone };
+        }
+    }
+
+    // The local player as the network spawns it, looking at the ground ahead, holding the items of its loaded save.
+    public static Player SpawnPlayer(params (string Id, int Count)[] items)
+    {
+        var body = new GameObject("Player");
+        body.transform.position = new Vector3(0, 1.7f, 0);
+        body.transform.rotation = Quaternion.Euler(50, 0, 0);
+        body.AddComponent<NetworkObject>();
+        var player = body.AddComponent<Player>();
+        player.PlayerCode = "76561190000000001";
+        Player.Local = player;
+        var inventory = body.AddComponent<PlayerInventory>();
+        body.AddComponent<PlayerCamera>().Camera = body.AddComponent<Camera>();
+        body.AddComponent<PlayerMovement>();
+        Object.FindObjectOfType<NetworkManager>().ServerManager.Spawn(body.GetComponent<NetworkObject>());
+        foreach (var (id, count) in items)
+            if (Registry.GetItem(id) is { } definition) inventory.AddItemToInventory(definition.GetDefaultInstance(count));
+        return player;
+    }
+}
