@@ -1,5 +1,10 @@
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.UI;
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.Management;
+using Il2CppScheduleOne.NPCs;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Tiles;
 using Xunit;
@@ -85,7 +90,7 @@ public class BaseJobTests
     }
 
     [Fact] // M33
-    public void ABaseBecomesAnOwnedGamePropertyAroundItsPieces()
+    public void ABaseBecomesAnOwnedGamePropertyWhoseWorkersWaitAndWalkOnIt()
     {
         using var game = WithBase();
         var a = A(game);
@@ -93,5 +98,24 @@ public class BaseJobTests
         var (x, y, z) = Rules.Position(a, game.Mod.State.Pieces.Single(Rules.IsDoor));
         Assert.Equal(("Home", BuilderBalance.EmployeeCapacity), (p.PropertyName, p.EmployeeCapacity));
         Assert.True(p.DoBoundsContainPoint(new Vector3(x, y + 1, z)));
+        // A botanist whose locker stands on the floor, and who is lifted 2 m off it.
+        var locker = new GameObject("Locker").AddComponent<PlaceableStorageEntity>();
+        locker.transform.position = new Vector3(1, 0, 1);
+        var access = new GameObject("Access point").transform;
+        access.position = new Vector3(1, 0.5f, 0.3f);
+        locker.AccessPoints = new[] { access };
+        var worker = new GameObject("Worker").AddComponent<Botanist>();
+        worker.configuration = new BotanistConfiguration();
+        worker.configuration.Home.SelectedObject = locker;
+        worker.Movement = worker.gameObject.AddComponent<NPCMovement>();
+        var agent = worker.Movement._agent = worker.gameObject.AddComponent<NavMeshAgent>();
+        worker.transform.position = new Vector3(-1, 2, -1);
+        p.Employees.Add(worker);
+        game.Frames(70);
+        // It waits on the floor beside its locker, facing away from it, and is set back onto the base's walking area.
+        var spot = p.EmployeeIdlePoints[0];
+        Assert.Equal(("Worker locker wait 0", new Vector3(1, 0, 0.3f)), (spot.name, spot.position));
+        Assert.Equal(180f, spot.eulerAngles.y, 1f);
+        Assert.Equal((new Vector3(-1, 0, -1), 1 << CustomProperties.WalkArea), (worker.transform.position, agent.areaMask));
     }
 }

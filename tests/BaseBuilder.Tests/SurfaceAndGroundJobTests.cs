@@ -130,9 +130,14 @@ public class SurfaceAndGroundJobTests
             terrain = new GameObject("Terrain").AddComponent<Terrain>();
             terrain.transform.position = new Vector3(-500, 0, -500);
             terrain.terrainData = wild = new TerrainData { treeInstances = new[] { new TreeInstance { position = new Vector3(0.504f, 0, 0.5f), widthScale = 1, heightScale = 1 } } };
+            // Grass in 1 m cells on a strip from x 3 to 9 m: under the shed, then past it.
+            wild.SetDetailResolution(1000, 8);
+            wild.SetDetailLayer(503, 499, 0, new int[2, 6] { { 2, 2, 2, 2, 2, 2 }, { 2, 2, 2, 2, 2, 2 } });
         });
         Assert.Equal((false, true), (under.activeSelf, away.activeSelf));
         Assert.Equal((0, 1), (terrain.terrainData.treeInstanceCount, wild.treeInstanceCount));
+        Assert.Equal((0, 2, 2), (terrain.terrainData.GetDetailLayer(503, 499, 1, 1, 0)[0, 0], terrain.terrainData.GetDetailLayer(508, 499, 1, 1, 0)[0, 0],
+            wild.GetDetailLayer(503, 499, 1, 1, 0)[0, 0]));
         // Creative mode, so the removed floor returns no kit.
         game.Mod.SetCreative(true);
         try { game.Mod.Sync.Submit(new BuildRequest { Id = G(), PlayerCode = Me, Action = "remove", Target = shed.Id }); }

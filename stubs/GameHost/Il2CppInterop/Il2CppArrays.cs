@@ -28,6 +28,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         {
             lock (Live) return Live.TryGetValue(pointer, out var found) && found.TryGetTarget(out var items) ? items : null;
         }
+
+        // A pointer to an array of any rank, as the runtime hands one back from an internal call.
+        internal static IntPtr PointerTo(Array items) => new Handed(items).Pointer;
+        private sealed class Handed : Il2CppArrayBase { internal Handed(Array items) => Register(items); }
     }
 
     public class Il2CppArrayBase<T> : Il2CppArrayBase, IEnumerable<T>

@@ -1,6 +1,9 @@
-// Stand-in for Il2CppInterop's runtime helpers: type handles, delegate conversion and the native lookups (no native runtime exists here, so lookups find nothing).
+// Stand-in for Il2CppInterop's runtime helpers: type handles, delegate conversion and the native lookups (no native runtime exists here: the terrain detail layer internal calls answer from the terrain data, other lookups find nothing).
 using System;
+using System.Linq;
 using System.Threading;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using TerrainData = UnityEngine.TerrainData;
 
 namespace Il2CppInterop.Runtime
 {
@@ -19,7 +22,20 @@ namespace Il2CppInterop.Runtime
 
     public static class IL2CPP
     {
-        public static T ResolveICall<T>(string signature) where T : Delegate => null;
+        public static T ResolveICall<T>(string signature) where T : Delegate => signature switch
+        {
+            "UnityEngine.TerrainData::GetDetailLayer" => As<T>((Func<IntPtr, int, int, int, int, int, IntPtr>)GetDetailLayer),
+            "UnityEngine.TerrainData::Internal_SetDetailLayer" => As<T>((Action<IntPtr, int, int, int, int, int, IntPtr>)SetDetailLayer),
+            _ => null,
+        };
+        private static T As<T>(Delegate call) where T : Delegate => (T)Delegate.CreateDelegate(typeof(T), call.Method);
+
+        // The internal calls take the terrain data by its pointer and hand the [z, x] density array over by pointer.
+        private static IntPtr GetDetailLayer(IntPtr terrain, int x, int z, int width, int height, int layer) =>
+            Il2CppArrayBase.PointerTo(Data(terrain).GetDetailLayer(x, z, width, height, layer));
+        private static void SetDetailLayer(IntPtr terrain, int x, int z, int width, int height, int layer, IntPtr array) =>
+            Data(terrain).SetDetailLayer(x, z, width, height, layer, (int[,])Il2CppArrayBase.Find(array));
+        private static TerrainData Data(IntPtr terrain) => UnityEngine.Object.LiveOf<TerrainData>().First(d => d.Pointer == terrain);
         public static IntPtr il2cpp_class_get_method_from_name(IntPtr klass, string name, int argsCount) => IntPtr.Zero;
     }
 

@@ -1,5 +1,6 @@
-// Stand-in for Unity's terrains: terrain data keeps its size, heightmap, trees and layers.
+// Stand-in for Unity's terrains: terrain data keeps its size, heightmap, trees, layers and detail density layers.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -45,18 +46,64 @@ namespace UnityEngine
         private const float TexelFullHeight = 32766f / 65535f;
         private float[,] _heights = new float[33, 33];
         private TreeInstance[] _trees = Array.Empty<TreeInstance>();
+        // Detail densities as [layer, z, x]; one array, so a copy of the data copies them too.
+        private int[,,] _details = new int[0, 0, 0];
 
         public Vector3 size { get; set; } = new(1000, 600, 1000);
         public int heightmapResolution { get => _heights.GetLength(0); set => _heights = new float[Math.Max(value, 1), Math.Max(value, 1)]; }
-        public int detailWidth => 0;
-        public int detailHeight => 0;
+        public int detailWidth => _details.GetLength(2);
+        public int detailHeight => _details.GetLength(1);
         public Il2CppReferenceArray<TerrainLayer> terrainLayers { get; set; } = Array.Empty<TerrainLayer>();
         public Il2CppReferenceArray<TreePrototype> treePrototypes { get; set; } = Array.Empty<TreePrototype>();
         public Il2CppStructArray<TreeInstance> treeInstances { get => _trees; set => _trees = value?.ToArray() ?? Array.Empty<TreeInstance>(); }
         public int treeInstanceCount => _trees.Length;
         public void SetTreeInstances(TreeInstance[] instances, bool snapToHeightmap) => _trees = (TreeInstance[])instances.Clone();
-        // No detail resolution is set, so no detail layer has cells anywhere.
-        public Il2CppStructArray<int> GetSupportedLayers(int xBase, int yBase, int totalWidth, int totalHeight) => Array.Empty<int>();
+        // Every detail layer becomes an empty grid detailResolution cells a side.
+        public void SetDetailResolution(int detailResolution, int resolutionPerPatch) =>
+            _details = new int[_details.GetLength(0), Math.Max(detailResolution, 0), Math.Max(detailResolution, 0)];
+
+        // The layers with a non-zero density somewhere in the rectangle.
+        public Il2CppStructArray<int> GetSupportedLayers(int xBase, int yBase, int totalWidth, int totalHeight)
+        {
+            int x0 = Math.Max(xBase, 0), z0 = Math.Max(yBase, 0);
+            int x1 = Math.Min(xBase + totalWidth, detailWidth), z1 = Math.Min(yBase + totalHeight, detailHeight);
+            var found = new List<int>();
+            for (int layer = 0; layer < _details.GetLength(0); layer++)
+            {
+                bool any = false;
+                for (int z = z0; z < z1 && !any; z++)
+                    for (int x = x0; x < x1 && !any; x++) any = _details[layer, z, x] != 0;
+                if (any) found.Add(layer);
+            }
+            return found.ToArray();
+        }
+
+        // The densities of one layer's rectangle, indexed [z, x].
+        public int[,] GetDetailLayer(int xBase, int yBase, int width, int height, int layer)
+        {
+            var cells = new int[height, width];
+            for (int z = 0; z < height; z++)
+                for (int x = 0; x < width; x++) cells[z, x] = _details[layer, yBase + z, xBase + x];
+            return cells;
+        }
+
+        public void SetDetailLayer(int xBase, int yBase, int layer, int[,] details) =>
+            SetDetailLayer(xBase, yBase, details.GetLength(1), details.GetLength(0), layer, details);
+
+        // Writes a [z, x] block of densities into a layer, adding layers up to it; cells off the grid are left out.
+        internal void SetDetailLayer(int xBase, int yBase, int width, int height, int layer, int[,] details)
+        {
+            if (layer >= _details.GetLength(0))
+            {
+                var grown = new int[layer + 1, detailHeight, detailWidth];
+                Array.Copy(_details, grown, _details.Length);
+                _details = grown;
+            }
+            for (int z = 0; z < height; z++)
+                for (int x = 0; x < width; x++)
+                    if (xBase + x >= 0 && yBase + z >= 0 && xBase + x < detailWidth && yBase + z < detailHeight)
+                        _details[layer, yBase + z, xBase + x] = details[z, x];
+        }
 
         // Height in world units above the terrain's base at a heightmap sample.
         public float GetHeight(int x, int y)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI: navigation that holds its settings, data and agents but has no walkable surface, so queries find nothing and builds build nothing.
+// Stand-in for UnityEngine.AI: navigation that holds its settings, data and agents; queries walk the colliders' walkable tops (every area alike, paths straight), builds build nothing.
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppList = Il2CppSystem.Collections.Generic.List<UnityEngine.AI.NavMeshBuildSource>;
@@ -43,7 +43,7 @@ namespace UnityEngine.AI
     public static class NavMesh
     {
         public const int AllAreas = -1;
-        // The one agent type every project has; nothing walkable is ever registered.
+        // The one agent type every project has.
         private static readonly List<NavMeshBuildSettings> Settings = new() { new() { agentTypeID = 0, agentRadius = 0.5f } };
         internal static readonly HashSet<NavMeshData> Added = new();
 
@@ -55,10 +55,48 @@ namespace UnityEngine.AI
             Added.Add(data);
             return new NavMeshDataInstance { Data = data };
         }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) { hit = default; return false; }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) { hit = default; return false; }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) => NoPath(path);
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => NoPath(path);
+        // A point this close to a walkable top stands on the navigation.
+        internal const float OnMesh = 0.5f;
+        private const float Step = 0.25f;
+        // Tops facing up within 45 degrees are walkable.
+        private const float Walkable = 0.7071f;
+
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) => Sample(sourcePosition, maxDistance, out hit);
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) => Sample(sourcePosition, maxDistance, out hit);
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) => Straight(sourcePosition, targetPosition, path);
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) => Straight(sourcePosition, targetPosition, path);
+
+        // The nearest walkable top within maxDistance, found by rays straight down through the point and through
+        // rings around it, each ring a step further out, until a ring lies beyond the best found.
+        private static bool Sample(Vector3 at, float maxDistance, out NavMeshHit hit)
+        {
+            hit = default;
+            float best = float.PositiveInfinity;
+            for (float r = 0; r <= maxDistance && r < best; r += Step)
+            {
+                int n = r == 0 ? 1 : Mathf.CeilToInt(2 * Mathf.PI * r / Step);
+                for (int i = 0; i < n; i++)
+                {
+                    float turn = 2 * Mathf.PI * i / n;
+                    var from = at + new Vector3(r * Mathf.Cos(turn), maxDistance, r * Mathf.Sin(turn));
+                    foreach (var h in Physics.RaycastAll(from, Vector3.down, maxDistance * 2, -5, QueryTriggerInteraction.Ignore))
+                    {
+                        float d = Vector3.Distance(h.point, at);
+                        if (h.normal.y >= Walkable && d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = h.point }; }
+                    }
+                }
+            }
+            return best <= maxDistance;
+        }
+
+        // The straight line between both ends, each taken onto the walkable top it stands on; no path when either stands on none.
+        private static bool Straight(Vector3 source, Vector3 target, NavMeshPath path)
+        {
+            if (!Sample(source, OnMesh, out var start) || !Sample(target, OnMesh, out var end)) return NoPath(path);
+            path.corners = [start.position, end.position];
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
         internal static bool NoPath(NavMeshPath path) { path.corners = []; path.status = NavMeshPathStatus.PathInvalid; return false; }
     }
 
@@ -77,8 +115,8 @@ namespace UnityEngine.AI
     {
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public bool isOnNavMesh => false;
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.NoPath(path);
+        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, NavMesh.OnMesh, areaMask);
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
     }
 
     public class NavMeshObstacle : Behaviour
