@@ -107,7 +107,7 @@ public class LifecycleTests
     [Fact]
     public void ClientLoadDropsTheSaveFolder()
     {
-        using var game = new Game(host: false);
+        using var game = new Game();
         Assert.Equal(Path.GetFullPath(game.SaveFolder), Path.GetFullPath(game.Mod.LoadedSavePath!));
         LoadManager.Instance.LoadAsClient("76561190000000002");
         Assert.Equal("", game.Mod.LoadedSavePath);

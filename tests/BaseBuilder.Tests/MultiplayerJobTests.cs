@@ -247,13 +247,9 @@ public class MultiplayerJobTests
     [Fact] // M28: a joining guest holds host settings for furniture not set up yet, replays them once it is, and copies the game's errors
     public void AJoiningGuestHoldsEarlySettingsAndCopiesTheGamesErrors()
     {
-        var (_, _, lobby) = Published();
-        // As a join goes: the game loads as a client, then its Main scene.
-        using var guest = Run(new World(), lobby, false, g =>
-        {
-            Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance.LoadAsClient(HostId.ToString());
-            g.Host.LoadScene("Main");
-        });
+        var (w, _, lobby) = Published();
+        using var guest = Run(new World(), lobby, false);
+        Assert.Equal((true, w.Pieces.Count), (guest.Mod.WorldReady, guest.Mod.State.Pieces.Count));
         var replicator = new GameObject("Shelf").AddComponent<ConfigurationReplicator>();
         replicator.RpcLogic___ReceiveNumberField_1293284095(0, 2f);
         guest.Frames(1);
