@@ -104,11 +104,14 @@ public class CommerceJobTests
         phone.listingEntries.Add(entry);
         (phone.destinationProperty, phone.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p.PropertyCode == code), 1);
         var deliveries = new GameObject("Deliveries").AddComponent<DeliveryManager>();
-        new GameObject("Money").AddComponent<MoneyManager>().onlineBalance = 1000;
+        var money = new GameObject("Money").AddComponent<MoneyManager>();
+        money.onlineBalance = 1000;
         game.Player.gameObject.AddComponent<DeliveryApp>().deliveryShops.Add(phone);
         phone.SubmitOrder("");
         var sent = Assert.Single(deliveries.Deliveries.ToArray());
         Assert.Equal((code, 0, 2), (sent.DestinationCode, sent.LoadingDockIndex, sent.Items[0].Int));
-        Assert.Single(Directory.GetFiles(Path.Combine(game.Folder, "UserData", "BaseBuilder", "DeliveryOrderReceipts"), "*", SearchOption.AllDirectories));
+        Assert.Equal(1000 - 2 * yard.Listings[0].Price, money.onlineBalance, 2);
+        Assert.Empty(Directory.GetFiles(Path.Combine(game.Folder, "UserData", "BaseBuilder", "DeliveryOrderReceipts"), "*", SearchOption.AllDirectories));
+        Assert.Null(game.Mod.SaveBlockReason());
     }
 }

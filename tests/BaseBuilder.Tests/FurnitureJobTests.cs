@@ -1,10 +1,14 @@
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne;
 using Il2CppScheduleOne.AvatarFramework.Animation;
+using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.Tiles;
 using UnityEngine;
 using Xunit;
 using Grid = Il2CppScheduleOne.Tiles.Grid;
@@ -55,14 +59,38 @@ public class FurnitureJobTests
         Assert.True(table.IsDestroyed);
     }
 
+    // The map's sink tap, which working sinks copy.
+    static void SceneTap()
+    {
+        var tap = new GameObject("Kitchen tap").AddComponent<Tap>();
+        T On<T>(string name) where T : Component => Part(tap, name).gameObject.AddComponent<T>();
+        (tap._interactable, tap._handleClickable, tap._waterParticles) = (On<InteractableObject>("Tap"), On<Clickable>("Handle"), On<ParticleSystem>("Water"));
+        (tap._waterRunningSound, tap._squeakSound) = (On<AudioSourceController>("Running"), On<AudioSourceController>("Squeak"));
+        (tap._handleTransform, tap.CameraPos, tap.FillableModelContainer, tap._handlePromptAnchor) =
+            (tap._handleClickable.transform, Part(tap, "Camera"), Part(tap, "Fillable"), Part(tap, "Prompt"));
+        tap.CameraPos.localPosition = new Vector3(0, .5f, -.6f);
+        tap._handlePromptData = new Il2CppSystem.Object();
+    }
+
     [Fact] // M41
-    public void CurtainsOpenThroughTheHostAndShrinkAside()
+    public void CurtainsOpenThroughTheHostAndASinkFillsTheCanInHand()
     {
         using var game = new Game();
-        var curtains = Item<BuildableItem>("bb_decor_curtains_grey", Home());
+        var home = Home();
+        var curtains = Item<BuildableItem>("bb_decor_curtains_grey", home);
         var left = Part(curtains, "CurtainLeft");
         Part(curtains, "CurtainRight");
         Part(curtains, "Curtain pole").gameObject.AddComponent<BoxCollider>();
+        SceneTap();
+        var sink = Item<BuildableItem>("bb_decor_kitchensink_original", home);
+        sink.gameObject.AddComponent<NetworkObject>();
+        HomeFurnitureModels.Create("kitchensink").transform.SetParent(sink.transform, false);
+        sink.transform.GetChild(0).name = "Furniture model";
+        UsefulHomes.ConfigurePrefab(sink, sink.ItemInstance.ID);
+        var can = new WaterContainerInstance { Definition = new WaterContainerDefinition { Capacity = 2, FillablePrefab = new GameObject("Can").transform } };
+        var hand = (HotbarSlot)PlayerInventory.Instance.IndexAllSlots(0);
+        hand.IsSelected = true;
+        hand.SetStoredItem(can);
         game.Frames(40);
         var prompt = curtains.GetComponentInChildren<InteractableObject>();
         Assert.Equal("Open", prompt.message);
@@ -71,10 +99,12 @@ public class FurnitureJobTests
         Assert.True(game.Mod.State.HomeOpen[curtains.GUID.ToString()]);
         Assert.Equal("Close", prompt.message);
         Assert.Equal(0.17f, left.localScale.x, 3);
+        sink.GetComponentInChildren<Tap>().Interacted();
+        Assert.Equal(2f, can.CurrentFillAmount);
     }
 
     [Fact] // M40
-    public void SitPromptSeatsThePlayerAndBlocksCrouchAndPickUp()
+    public void SitPromptSeatsThePlayerAndBlocksCrouchAndPickUpUntilSpace()
     {
         using var game = new Game();
         var movement = game.Player.GetComponent<PlayerMovement>();
@@ -91,6 +121,9 @@ public class FurnitureJobTests
         Assert.False(movement.IsCrouched);
         Assert.False(chair.CanBePickedUp(out var why));
         Assert.Equal("Stand up before picking up an occupied chair.", why);
+        game.Frames(30);
+        game.Press(KeyCode.Space);
+        Assert.Equal("Clear some space beside the chair before standing up.", SaveJobTests.Notice(game.Mod));
     }
 
     [Fact] // M40/M41: a guest uses another owner's furnishings only once the owner grants building
@@ -113,22 +146,48 @@ public class FurnitureJobTests
         Assert.True(FurnitureSeating.IsSeated);
     }
 
-    [Fact] // M39: the host refuses off-grid or footless furniture before any native placement
-    public void GridPlacementRefusesBadCoordinatesAndMissingFootprints()
+    // A desk whose built object stands on one footprint tile.
+    static ItemInstance Desk()
     {
-        using var game = new Game();
-        var item = new ItemInstance { Definition = new ItemDefinition { ID = "bb_decor_table_oak" } };
-        var grid = new GameObject("Grid").AddComponent<Grid>();
-        string Why(Grid g, float x, int rotation)
+        var built = new GameObject("Desk").AddComponent<GridItem>();
+        built.gameObject.AddComponent<NetworkObject>();
+        var foot = Part(built, "Footprint").gameObject.AddComponent<FootprintTile>();
+        (built.OriginFootprint, built.BuildPoint) = (foot, built.transform);
+        built.CoordinateFootprintTilePairs.Add(new CoordinateFootprintTilePair { coord = new(0, 0), footprintTile = foot });
+        return new ItemInstance { Definition = new BuildableItemDefinition { ID = "bb_decor_desk_original", BuiltItem = built } };
+    }
+
+    [Fact] // M39: a click builds the aimed furnishing on the base floor; a taken tile or a bad request is refused first
+    public void FurnitureIsBuiltOnABaseFloorAndRefusedOnATakenTile()
+    {
+        var (w, a, floor, _) = SaveJobTests.Base();
+        using var game = new Game(save: w);
+        game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.7f, 0), Quaternion.Euler(50, 0, 0));
+        var home = Property.Properties.ToArray().Single(p => p.PropertyCode == a.PropertyCode);
+        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        try
         {
-            Assert.False(NativeFurnishingAuthority.ValidateGrid(item, g, new Vector2(x, 0), rotation, null, out var why, true));
-            return why;
+            builder.StartBuilding(Desk());
+            game.Press(KeyCode.Mouse0);
+            var desk = Assert.IsAssignableFrom<GridItem>(Assert.Single(home.BuildableItems.ToArray()));
+            var tile = desk.OwnerGrid.GetTile(new Coordinate((int)desk._originCoordinate.x, (int)desk._originCoordinate.y));
+            Assert.Equal((floor.Id, tile.transform.position), (desk.OwnerGrid.GUID.ToString(), desk.transform.position));
+            Assert.True(tile.OccupantTiles.ToArray().Single().transform.IsChildOf(desk.transform));
+            game.Press(KeyCode.Mouse0);
+            Assert.Equal("The whole item needs clear floor underneath it.", SaveJobTests.Notice(game.Mod));
+            Assert.Single(home.BuildableItems.ToArray());
+            string Why(Grid grid, float x, int rotation)
+            {
+                var item = new ItemInstance { Definition = new ItemDefinition { ID = "bb_decor_desk_original" } };
+                Assert.False(NativeFurnishingAuthority.ValidateGrid(item, grid, new Vector2(x, 0), rotation, null, out var why, true));
+                return why;
+            }
+            Assert.Equal("The supporting floor is unavailable.", Why(null, 1.5f, 0));
+            Assert.Equal("Invalid furniture placement coordinates.", Why(desk.OwnerGrid, 1, 45));
+            Assert.Equal("Invalid furniture placement coordinates.", Why(desk.OwnerGrid, 4096, 0));
+            Assert.Equal("The furniture has no compatible native footprint.", Why(desk.OwnerGrid, 1.5f, 90));
         }
-        Assert.Equal("The supporting floor is unavailable.", Why(null, 1.5f, 0));
-        Assert.Equal("Invalid furniture placement coordinates.", Why(grid, 1, 45));
-        Assert.Equal("Invalid furniture placement coordinates.", Why(grid, 4096, 0));
-        Assert.Equal("The furniture has no compatible native footprint.", Why(grid, 1.5f, 90));
-        Assert.True(NativeFurnishingAuthority.ValidateGrid(item, grid, new Vector2(1, 0), 0, null, out _));
+        finally { builder.StopBuilding(); }
     }
 
     [Fact] // M40: which seats exist, how many people fit, and who yields a shared seat

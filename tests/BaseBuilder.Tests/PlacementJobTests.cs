@@ -112,6 +112,19 @@ public class PlacementJobTests
         Assert.Equal(1u, Kits(PieceKind.Wall));
     }
 
+    [Fact] // M11: the returned kit needs a free hotbar slot; the cash slot takes cash only
+    public void ARemovalWhoseKitHasNoRoomIsRefused()
+    {
+        var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
+        using var _ = game;
+        var floor = CommerceCatalog.Definitions[CommerceCatalog.ItemId(PieceKind.Floor, BuildStyle.Timber)];
+        Kits(PieceKind.Floor, add: floor.StackLimit * (PlayerInventory.InventorySlotCount - 1));
+        var wall = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall);
+        var reply = game.Mod.ProcessRequest(Request(game, "remove", wall.Id));
+        Assert.Equal((false, "Your inventory is full. Make room for the returned kit."), (reply.Accepted, reply.Reason));
+        Assert.Contains(wall, game.Mod.State.Pieces);
+    }
+
     [Fact] // M12
     public void MoveAndMaterialChangeEditThePieceAndTradeKits()
     {

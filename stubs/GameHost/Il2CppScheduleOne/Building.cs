@@ -1,4 +1,4 @@
-// Stand-in for the game's buildable items, their grids, tiles and surfaces, and the build handlers.
+// Stand-in for the game's buildable items, their grids, tiles and surfaces, and the build handlers (grid items are built on the aimed tile).
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
@@ -46,6 +46,7 @@ namespace Il2CppScheduleOne.EntityFramework
         {
             IsDestroyed = true;
             ParentProperty?.BuildableItems.Remove(this);
+            (this as GridItem)?.LeaveTiles();
             onDestroyed?.Invoke();
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Server_Destroy_Server_2166136261(PooledReader reader, Channel channel, NetworkConnection conn) { }
@@ -69,7 +70,17 @@ namespace Il2CppScheduleOne.EntityFramework
             foreach (var pair in CoordinateFootprintTilePairs) if (pair.coord == coord) return pair.footprintTile;
             return null;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SendInitializationToServer() { }
+        // A new item's set-up on the grid: the server is asked to set it up there.
+        public void InitializeGridItem(ItemInstance instance, Grid grid, Vector2 originCoordinate, int rotation, string GUID)
+        {
+            ItemInstance = instance;
+            SetGUID(new Il2CppSystem.Guid(GUID));
+            (_ownerGridGUID, _originCoordinate, _rotation, _locallyBuilt) = (grid.GUID, originCoordinate, rotation, true);
+            SendInitializationToServer();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendInitializationToServer() =>
+            RpcLogic___InitializeGridItem_Server_2821640832(ItemInstance, _ownerGridGUID.ToString(), _originCoordinate, _rotation, GUID.ToString());
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Server_InitializeGridItem_Server_2821640832(PooledReader reader, Channel channel, NetworkConnection conn) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RpcLogic___InitializeGridItem_Server_2821640832(ItemInstance instance, string gridGUID, Vector2 originCoordinate, int rotation, string GUID) =>
@@ -82,9 +93,39 @@ namespace Il2CppScheduleOne.EntityFramework
         {
             _originCoordinate = originCoordinate;
             _rotation = rotation;
-            InitializeBuildableItem(instance, GUID, null);
+            var grid = System.Guid.TryParse(gridGUID, out _) ? Il2Cpp.GUIDManager.GetObject<Grid>(new Il2CppSystem.Guid(gridGUID)) : null;
+            InitializeBuildableItem(instance, GUID, grid?.ParentProperty?.PropertyCode);
+            if (grid == null) return;
+            // The item stands on its grid's tiles (each holding it and its footprint tile) and belongs to the grid's property.
+            (OwnerGrid, _ownerGridGUID, ParentProperty) = (grid, grid.GUID, grid.ParentProperty);
+            if (ParentProperty != null && !ParentProperty.BuildableItems.Contains(this)) ParentProperty.BuildableItems.Add(this);
+            CoordinatePairs = Coordinate.BuildCoordinateMatches(new Coordinate((int)originCoordinate.x, (int)originCoordinate.y), FootprintX, FootprintY, rotation);
+            foreach (var pair in CoordinatePairs)
+                if (grid.GetTile(pair.coord2) is { } tile)
+                {
+                    tile.BuildableOccupants.Add(this);
+                    if (GetFootprintTile(pair.coord1) is { } footprint) tile.OccupantTiles.Add(footprint);
+                }
+            RefreshTransform();
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void RefreshTransform() { }
+        internal void LeaveTiles()
+        {
+            if (OwnerGrid == null) return;
+            foreach (var pair in CoordinatePairs)
+                if (OwnerGrid.GetTile(pair.coord2) is { } tile)
+                {
+                    tile.BuildableOccupants.Remove(this);
+                    if (GetFootprintTile(pair.coord1) is { } footprint) tile.OccupantTiles.Remove(footprint);
+                }
+        }
+        // Turned by the rotation in the origin tile's frame, with the origin footprint on that tile.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RefreshTransform()
+        {
+            if (OwnerGrid?.GetTile(new Coordinate((int)_originCoordinate.x, (int)_originCoordinate.y)) is not { } tile) return;
+            transform.rotation = tile.transform.rotation * Quaternion.Euler(0, _rotation, 0);
+            transform.position += tile.transform.position - (OriginFootprint != null ? OriginFootprint.transform.position : transform.position);
+        }
     }
 
     public class SurfaceItem : BuildableItem
@@ -280,9 +321,12 @@ namespace Il2CppScheduleOne.Building
         public Property.Property ParentProperty => _ParentProperty_k__BackingField;
     }
 
-    // The handler that follows the aim while an item is being placed.
+    // The handler that follows the aim while a grid item is being placed: each frame the ghost's origin footprint
+    // goes to the tile under the crosshair (within detection range), turned in that tile's frame; a click places it there.
     public class BuildUpdate_Grid : MonoBehaviour
     {
+        // Run once a frame, as the engine runs LateUpdate, while this handler is the current one.
+        internal void Frame() { if (this != null && NetworkSingleton<BuildManager>.Instance?.currentBuildHandler == gameObject) LateUpdate(); }
         public GameObject GhostModel { get; set; }
         public GridItem BuildableItemClass { get; set; }
         public ItemInstance ItemInstance { get; set; }
@@ -292,12 +336,83 @@ namespace Il2CppScheduleOne.Building
         public float _rotation { get; set; }
         public bool AllowRotation { get; set; } = true;
         public Vector2 GetOriginCoordinate() => closestIntersection?.tile is { } t ? new Vector2(t.x, t.y) : Vector2.zero;
-        [MethodImpl(MethodImplOptions.NoInlining)] public void ApplyRotation() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyRotation()
+        {
+            if (GhostModel != null)
+                GhostModel.transform.rotation = (closestIntersection?.tile?.transform.rotation ?? Quaternion.identity) * Quaternion.Euler(0, _rotation, 0);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void CheckRotation() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void CheckIntersections() { }
+        // The tile whose square holds the ghost's origin footprint (the nearest, if several do).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CheckIntersections()
+        {
+            closestIntersection = null;
+            if (BuildableItemClass?.OriginFootprint is not { } footprint) return;
+            var at = footprint.transform.position;
+            Tile best = null;
+            foreach (var tile in Object.FindObjectsOfType<Tile>())
+                if (tile.OwnerGrid != null && Holds(tile, at, Grid.TileSize) &&
+                    (best == null || (at - tile.transform.position).sqrMagnitude < (at - best.transform.position).sqrMagnitude)) best = tile;
+            if (best != null) closestIntersection = new TileIntersection { tile = best };
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateMaterials() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void LateUpdate() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Place() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LateUpdate()
+        {
+            CheckRotation();
+            var footprint = BuildableItemClass?.OriginFootprint;
+            var camera = PlayerSingleton<PlayerScripts.PlayerCamera>.Instance?.Camera;
+            if (GhostModel == null || footprint == null) return;
+            if (camera != null && Aim(new Ray(camera.transform.position, camera.transform.forward), out var point))
+                GhostModel.transform.position += point - footprint.transform.position;
+            CheckIntersections();
+            var tile = closestIntersection?.tile;
+            if (tile != null)
+            {
+                ApplyRotation();
+                GhostModel.transform.position += tile.transform.position - footprint.transform.position;
+            }
+            _validPosition = tile != null && Fits(tile);
+            UpdateMaterials();
+            if (Input.GetMouseButtonDown(0)) Place();
+        }
+        // Builds the item at the origin tile, turned by the rotation, and takes one from the inventory.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Place()
+        {
+            var tile = closestIntersection?.tile;
+            if (!_validPosition || tile == null || ItemInstance == null) return;
+            int rotation = ((Mathf.RoundToInt(_rotation) % 360) + 360) % 360;
+            NetworkSingleton<BuildManager>.Instance?.CreateGridItem(ItemInstance.GetCopy(1), tile.OwnerGrid, GetOriginCoordinate(), rotation, System.Guid.NewGuid().ToString());
+            PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.RemoveAmountOfItem(ItemInstance.ID, 1);
+        }
+
+        // The nearest point within detection range where the ray meets a grid's tile inside its square.
+        private bool Aim(Ray ray, out Vector3 point)
+        {
+            (point, float best) = (default, detectionRange);
+            bool found = false;
+            foreach (var tile in Object.FindObjectsOfType<Tile>())
+                if (tile.OwnerGrid != null && new Plane(tile.transform.up, tile.transform.position).Raycast(ray, out var distance) &&
+                    distance <= best && Holds(tile, ray.GetPoint(distance), 0.01f))
+                    (point, best, found) = (ray.GetPoint(distance), distance, true);
+            return found;
+        }
+        private static bool Holds(Tile tile, Vector3 at, float height)
+        {
+            var d = at - tile.transform.position;
+            return Mathf.Abs(Vector3.Dot(d, tile.transform.right)) <= Grid.TileSize / 2 && Mathf.Abs(Vector3.Dot(d, tile.transform.forward)) <= Grid.TileSize / 2 &&
+                Mathf.Abs(Vector3.Dot(d, tile.transform.up)) <= height;
+        }
+        // Every footprint tile lands on a tile of the grid that takes it.
+        private bool Fits(Tile origin)
+        {
+            var item = BuildableItemClass;
+            foreach (var pair in Coordinate.BuildCoordinateMatches(new Coordinate(origin.x, origin.y), item.FootprintX, item.FootprintY, _rotation))
+                if (!origin.OwnerGrid.IsTileValidAtCoordinate(pair.coord2, item.GetFootprintTile(pair.coord1), item)) return false;
+            return true;
+        }
     }
 
     public class BuildUpdate_Surface : MonoBehaviour
@@ -319,7 +434,39 @@ namespace Il2CppScheduleOne.Building
     {
         public bool isBuilding { get; set; }
         public GameObject currentBuildHandler { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void CreateGridItem(ItemInstance item, Grid grid, Vector2 originCoordinate, int rotation, string guid = "") { }
+
+        // Building a grid item gives its grid build handler, with a ghost copy of the built item.
+        public void StartBuilding(ItemInstance item)
+        {
+            StopBuilding();
+            if ((item?.Definition as BuildableItemDefinition)?.BuiltItem is not GridItem built) return;
+            var handler = new GameObject("BuildUpdate_Grid");
+            var ghost = Object.Instantiate(built.gameObject, handler.transform);
+            ghost.SetActive(true);
+            var update = handler.AddComponent<BuildUpdate_Grid>();
+            (update.GhostModel, update.BuildableItemClass, update.ItemInstance) = (ghost, ghost.GetComponent<GridItem>(), item);
+            (currentBuildHandler, isBuilding) = (handler, true);
+            Input.FrameStarted += update.Frame;
+        }
+        public void StopBuilding()
+        {
+            if (currentBuildHandler != null)
+            {
+                Input.FrameStarted -= currentBuildHandler.GetComponent<BuildUpdate_Grid>().Frame;
+                Object.Destroy(currentBuildHandler);
+            }
+            (currentBuildHandler, isBuilding) = (null, false);
+        }
+
+        // A copy of the item's built object, spawned and set up on the grid at the origin with the rotation.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CreateGridItem(ItemInstance item, Grid grid, Vector2 originCoordinate, int rotation, string guid = "")
+        {
+            if ((item?.Definition as BuildableItemDefinition)?.BuiltItem is not GridItem built || grid == null) return;
+            var copy = Object.Instantiate(built.gameObject).GetComponent<GridItem>();
+            if (copy.GetComponent<NetworkObject>() is { } network) Il2CppFishNet.InstanceFinder.ServerManager?.Spawn(network);
+            copy.InitializeGridItem(item, grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? System.Guid.NewGuid().ToString() : guid);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void CreateSurfaceItem(ItemInstance item, Surface parentSurface, Vector3 relativePosition, Quaternion relativeRotation, string guid = "") { }
     }
 }

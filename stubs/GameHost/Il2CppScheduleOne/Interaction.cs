@@ -79,9 +79,10 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void Use() => Used = true;
     }
 
-    // Buttons pressed this frame are set by the start program; exit listeners are kept by priority.
+    // Buttons answer from the keys of this frame (Jump is Space); on Escape the exit listeners get one exit action, highest priority first.
     public static class GameInput
     {
+        static GameInput() => Input.FrameStarted += () => { if (Input.GetKeyDown(KeyCode.Escape)) Exit(); };
         public enum ButtonCode { Jump }
         public sealed class ExitDelegate
         {
@@ -89,9 +90,13 @@ namespace Il2CppScheduleOne.PlayerScripts
             private ExitDelegate(System.Action<ExitAction> method) => Method = method;
             public static implicit operator ExitDelegate(System.Action<ExitAction> method) => method == null ? null : new(method);
         }
-        public static HashSet<ButtonCode> ButtonsDown { get; } = new();
         public static List<(ExitDelegate Listener, int Priority)> ExitListeners { get; } = new();
-        public static bool GetButtonDown(ButtonCode button) => ButtonsDown.Contains(button);
+        public static bool GetButtonDown(ButtonCode button) => button == ButtonCode.Jump && Input.GetKeyDown(KeyCode.Space);
+        private static void Exit()
+        {
+            var action = new ExitAction();
+            foreach (var (listener, _) in ExitListeners.ToArray()) listener.Method(action);
+        }
         public static void RegisterExitListener(ExitDelegate listener, int priority = 0)
         {
             ExitListeners.Add((listener, priority));

@@ -84,7 +84,7 @@ namespace Il2CppScheduleOne.ItemFramework
         public bool IsRemovalLocked { get; set; }
         public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
         // A plain slot holds no filters, so every item passes them.
-        public bool DoesItemMatchHardFilters(ItemInstance item) => true;
+        public virtual bool DoesItemMatchHardFilters(ItemInstance item) => true;
         public bool DoesItemMatchPlayerFilters(ItemInstance item) => true;
         [MethodImpl(MethodImplOptions.NoInlining)] public void ReplicateStoredInstance() { }
     }

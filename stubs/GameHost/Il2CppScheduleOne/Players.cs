@@ -1,4 +1,4 @@
-// Stand-in for the game's players: the player list, camera, inventory, movement and health.
+// Stand-in for the game's players: the player list, camera, inventory (its last slot takes cash only), movement and health.
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.AvatarFramework.Animation;
@@ -59,7 +59,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         {
             _slots = new ItemSlot[InventorySlotCount];
             for (int i = 0; i < InventorySlotCount - 1; i++) _slots[i] = new HotbarSlot();
-            _slots[InventorySlotCount - 1] = cashSlot = new HotbarSlot();
+            _slots[InventorySlotCount - 1] = cashSlot = new CashSlot();
         }
         public HotbarSlot cashSlot { get; }
         public HotbarSlot equippedSlot => _slots.OfType<HotbarSlot>().FirstOrDefault(s => s.IsSelected);
@@ -84,7 +84,7 @@ namespace Il2CppScheduleOne.PlayerScripts
             }
         }
         private int Room(ItemSlot slot, ItemInstance item) =>
-            slot == cashSlot || slot.IsAddLocked ? 0 : slot.ItemInstance == null ? item.Definition?.StackLimit ?? 1
+            !slot.DoesItemMatchHardFilters(item) || slot.IsAddLocked ? 0 : slot.ItemInstance == null ? item.Definition?.StackLimit ?? 1
             : slot.ItemInstance.ID == item.ID ? (item.Definition?.StackLimit ?? 1) - slot.Quantity : 0;
         public bool CanItemFitInInventory(ItemInstance item, int quantity = 1) => _slots.Sum(s => Room(s, item)) >= quantity;
         public void AddItemToInventory(ItemInstance item)
@@ -105,6 +105,12 @@ namespace Il2CppScheduleOne.PlayerScripts
     public class HotbarSlot : ItemSlot
     {
         public bool IsSelected { get; set; }
+    }
+
+    // The inventory's last slot holds cash only.
+    public class CashSlot : HotbarSlot
+    {
+        public override bool DoesItemMatchHardFilters(ItemInstance item) => item is CashInstance;
     }
 
     public class PlayerMovement : PlayerSingleton<PlayerMovement>

@@ -1,4 +1,4 @@
-// Stand-in for the game's properties (bases the player can own), their contents and sink taps.
+// Stand-in for the game's properties (bases the player can own), their contents and sink taps (a tap fills the water container in hand).
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
@@ -102,7 +102,7 @@ namespace Il2CppScheduleOne.Property
         public Transform TrashDropPoint { get; set; }
     }
 
-    // A sink tap: held open by a player or worker filling a water container.
+    // A sink tap: held open by a player or worker filling a water container; interacting fills the one in hand.
     public class Tap : Il2CppFishNet.Object.NetworkBehaviour
     {
         public Transform CameraPos { get; set; }
@@ -124,7 +124,18 @@ namespace Il2CppScheduleOne.Property
         public bool IsHeldOpen => _IsHeldOpen_k__BackingField;
         public void SetHandleEnabled(bool enabled) { if (_handleClickable != null) _handleClickable.ClickableEnabled = enabled; }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool CanInteract(out string reason) { reason = ""; return !IsHeldOpen; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Interacted() { }
+        // The player takes the tap and holds it open until the water container in hand (seated under it) is full, then lets go.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Interacted()
+        {
+            if (DevUtilities.PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.EquippedItem is not ItemFramework.WaterContainerInstance
+                { WaterContainerDefinition: { } container } water) return;
+            RpcLogic___SetPlayerUser_3323014238(PlayerScripts.Player.Local?.GetComponent<Il2CppFishNet.Object.NetworkObject>());
+            SetHeldOpen(true);
+            if (IsHeldOpen) water.CurrentFillAmount = container.Capacity;
+            SetHeldOpen(false);
+            RpcLogic___SetPlayerUser_3323014238(null);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void SetHeldOpen(bool open) => RpcLogic___SetHeldOpen_1140765316(open);
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcLogic___SetHeldOpen_1140765316(bool open) => _IsHeldOpen_k__BackingField = open;
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcLogic___SetPlayerUser_3323014238(Il2CppFishNet.Object.NetworkObject playerObject) => _PlayerUserObject_k__BackingField = playerObject;

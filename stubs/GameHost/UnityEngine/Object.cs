@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Object and the scene object bases (Component, Behaviour, MonoBehaviour, GameObject).
+// Stand-in for UnityEngine.Object and the scene object bases (Component, Behaviour, MonoBehaviour, GameObject); Instantiate copies as Unity does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,18 +94,18 @@ namespace UnityEngine
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var sourceGo = original as GameObject ?? (original as Component)?.gameObject;
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             if (sourceGo == null)
             {
                 var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, typeof(Object), null);
+                CopyFields(original, copy, typeof(Object), map);
                 copy.name = original.name + "(Clone)";
                 copy.hideFlags = original.hideFlags;
                 return (T)copy;
             }
-            var map = new Dictionary<Object, Object>();
             var go = GameObject.CloneTree(sourceGo, map);
             go.name = sourceGo.name + "(Clone)";
-            foreach (var pair in map)
+            foreach (var pair in map.ToArray())
                 if (pair.Value is Component c && c is not Transform) CopyFields(pair.Key, c, typeof(Component), map);
             if (parent != null)
             {
@@ -121,9 +121,8 @@ namespace UnityEngine
 
         private static readonly Dictionary<(Type, Type), FieldInfo[]> FieldCache = new();
 
-        // Member-wise copy of the fields declared below `stop`; collections and events are copied, references
-        // into the copied hierarchy point at their copies.
-        private static void CopyFields(Object from, Object to, Type stop, Dictionary<Object, Object> map)
+        // Member-wise copy of the fields declared below `stop`, as Unity copies serialized data.
+        private static void CopyFields(object from, object to, Type stop, Dictionary<object, object> map)
         {
             var type = from.GetType();
             FieldInfo[] fields;
@@ -135,24 +134,46 @@ namespace UnityEngine
                         list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
                     FieldCache[(type, stop)] = fields = list.ToArray();
                 }
-            foreach (var f in fields)
+            foreach (var f in fields) f.SetValue(to, Copied(f.GetValue(from), map));
+        }
+
+        // A field's value in the copy: references into the copied hierarchy point at their copies, also inside
+        // lists and arrays, which are copied; so are the game's plain data objects (one copy each, so shared ones
+        // stay shared). As in Unity, listeners added at run time are not copied with an event.
+        private static object Copied(object v, Dictionary<object, object> map)
+        {
+            switch (v)
             {
-                object v = f.GetValue(from);
-                if (v is Object o && map != null && map.TryGetValue(o, out var mapped)) v = mapped;
-                else if (v is Array a)
-                {
+                case null: return null;
+                case Object o: return map.TryGetValue(o, out var mapped) ? mapped : o;
+                case UnityEngine.Events.UnityEventBase: return Activator.CreateInstance(v.GetType(), true);
+                case Array a:
                     var arr = (Array)a.Clone();
-                    if (map != null)
-                        for (int i = 0; i < arr.Length; i++)
-                            if (arr.GetValue(i) is Object e && map.TryGetValue(e, out var m)) arr.SetValue(m, i);
-                    v = arr;
-                }
-                // As in Unity, listeners added at run time are not copied with an event.
-                else if (v is UnityEngine.Events.UnityEventBase) v = Activator.CreateInstance(v.GetType(), true);
-                else if (v != null && v.GetType().IsGenericType && v.GetType().Namespace == "System.Collections.Generic")
-                    v = Activator.CreateInstance(v.GetType(), v);
-                f.SetValue(to, v);
+                    if (arr.Rank == 1 && !arr.GetType().GetElementType().IsValueType)
+                        for (int i = 0; i < arr.Length; i++) arr.SetValue(Copied(arr.GetValue(i), map), i);
+                    return arr;
             }
+            if (map.TryGetValue(v, out var done)) return done;
+            var type = v.GetType();
+            object copy;
+            if (v is Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase)
+                copy = Activator.CreateInstance(type, Copied(type.GetMethod("ToArray").Invoke(v, null), map));
+            else if (type.IsGenericType && (type.GetGenericTypeDefinition() == typeof(List<>)
+                || type.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>)))
+            {
+                copy = Activator.CreateInstance(type);
+                var add = type.GetMethod("Add");
+                foreach (var e in (System.Collections.IEnumerable)v) add.Invoke(copy, new[] { Copied(e, map) });
+            }
+            else if (type.IsGenericType && type.Namespace == "System.Collections.Generic") copy = Activator.CreateInstance(type, v);
+            else if (v is Il2CppSystem.Object data && type.Namespace?.StartsWith("Il2CppScheduleOne", StringComparison.Ordinal) == true)
+            {
+                copy = data.MemberwiseCopy();
+                map[v] = copy;
+                CopyFields(v, copy, typeof(Il2CppObjectBase), map);
+            }
+            else return v;
+            return map[v] = copy;
         }
     }
 
@@ -318,7 +339,7 @@ namespace UnityEngine
         }
 
         // A copy of this object and its children with a new instance of each component; map links originals to copies.
-        internal static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
+        internal static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
         {
             var go = new GameObject(src.name) { layer = src.layer, _activeSelf = src._activeSelf, hideFlags = src.hideFlags };
             if (src.transform is RectTransform) go.AddComponent<RectTransform>();

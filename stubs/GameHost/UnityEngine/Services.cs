@@ -47,7 +47,9 @@ namespace UnityEngine
 
         // Starts a frame with these keys and mouse buttons (Mouse0..Mouse2) held: those not held last frame
         // count as pressed this frame, those no longer held as released.
-        public static void SetFrame(params KeyCode[] held) { _last = _held; _held = new HashSet<KeyCode>(held); }
+        // Then what the game does each frame with these keys runs (FrameStarted): exit listeners, the current build handler.
+        public static void SetFrame(params KeyCode[] held) { _last = _held; _held = new HashSet<KeyCode>(held); FrameStarted?.Invoke(); }
+        internal static event System.Action FrameStarted;
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";

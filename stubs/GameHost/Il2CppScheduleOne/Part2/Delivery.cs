@@ -1,4 +1,4 @@
-// Stand-in for the game's deliveries: the delivery manager with its orders, loading docks and vans, and the phone's delivery app and shops.
+// Stand-in for the game's deliveries: the delivery manager with its orders, loading docks and vans, and the phone's delivery app and shops (an order is paid from the online balance).
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -123,7 +123,7 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
         public DeliveryInstance DeliveryInstance { get; set; }
     }
 
-    // A phone shop: its rows and chosen quantities, destination and dock. Submitting sends the order to the delivery manager.
+    // A phone shop: its rows and chosen quantities, destination and dock. Submitting pays the order online and sends it to the delivery manager.
     public class DeliveryShop : MonoBehaviour
     {
         public string MatchingShopInterfaceName { get; set; } = "";
@@ -177,6 +177,8 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
         public void SubmitOrder(string originalDeliveryID)
         {
             if (!Orderable()) return;
+            NetworkSingleton<Money.MoneyManager>.Instance?.CreateOnlineTransaction("Delivery from " + (MatchingShop?.ShopName ?? MatchingShopInterfaceName),
+                -(GetCartCost() + GetDeliveryFee()), 1f, "");
             var items = listingEntries.ToArray().Where(e => e.SelectedQuantity > 0)
                 .Select(e => new StringIntPair { String = e.MatchingListing.Item.ID, Int = e.SelectedQuantity }).ToArray();
             NetworkSingleton<DeliveryManager>.Instance?.SendDelivery(new DeliveryInstance
