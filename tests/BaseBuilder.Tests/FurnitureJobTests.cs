@@ -123,7 +123,8 @@ public class FurnitureJobTests
         Assert.Equal("Stand up before picking up an occupied chair.", why);
         game.Frames(30);
         game.Press(KeyCode.Space);
-        Assert.Equal("Clear some space beside the chair before standing up.", SaveJobTests.Notice(game.Mod));
+        Assert.False(FurnitureSeating.IsSeated);
+        Assert.InRange(game.Player.transform.position.y, 0f, 0.1f);
     }
 
     [Fact] // M40/M41: a guest uses another owner's furnishings only once the owner grants building
