@@ -13,7 +13,7 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M29-M33: the management window and what a base offers, through the mod's start.
+// M15 and M29-M33: renaming a base at a piece, the management window and what a base offers, through the mod's start.
 public class BaseJobTests
 {
     static Anchor A(Game g) => g.Mod.State.Anchors[0];
@@ -38,6 +38,16 @@ public class BaseJobTests
         Click("Nav Settings");
         Assert.Null(GameObject.Find("Base 0"));
         Assert.NotNull(GameObject.Find("Settings tabs/PRICES"));
+    }
+
+    [Fact] // M15
+    public void F2AtAPieceRenamesItsBase()
+    {
+        using var game = WithBase();
+        game.Press(KeyCode.F2);
+        Object.FindObjectsOfType<InputField>().Last().text = "Shed";
+        Click("DONE");
+        Assert.Equal("Shed", A(game).BaseName);
     }
 
     [Fact] // M30

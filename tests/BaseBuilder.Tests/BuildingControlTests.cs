@@ -66,11 +66,12 @@ public class BuildingControlTests
         Assert.False(game.Mod.Active);
     }
 
-    // M6: digit keys pick a pinned slot, ] [ and the wheel step over owned pieces, F8 cycles owned styles.
+    // M6: digit keys pick a pinned slot, ] [ and the wheel step over owned pieces, F8 cycles owned styles,
+    // a middle-click copies the aimed piece's kind and style.
     [Fact]
-    public void KeysChoosePieceAndStyle()
+    public void KeysAndMiddleClickChoosePieceAndStyle()
     {
-        using var game = Start();
+        using var game = BaseJobTests.WithBase(w => w.Pieces.Single(p => p.Kind == PieceKind.Floor).Style = BuildStyle.Concrete);
         Kits(PieceKind.Wall, BuildStyle.Timber, 2);
         Kits(PieceKind.Floor, BuildStyle.Timber, 2);
         Kits(PieceKind.Floor, BuildStyle.Concrete, 2);
@@ -93,6 +94,9 @@ public class BuildingControlTests
         Assert.Equal(first, Style(mod));
         game.Press(KeyCode.Alpha1 + Array.IndexOf(BuildHotbar.Pins, PieceKind.Stairs));
         Assert.Equal(PieceKind.Floor, mod.SelectedKind);
+        game.Press(KeyCode.Alpha1 + Array.IndexOf(BuildHotbar.Pins, PieceKind.Wall));
+        game.Press(KeyCode.Mouse2);
+        Assert.Equal((PieceKind.Floor, BuildStyle.Concrete), (mod.SelectedKind, Style(mod)));
     }
 
     // M6: Tab opens the palette only while building, F9 at any time; a piece and material chosen there

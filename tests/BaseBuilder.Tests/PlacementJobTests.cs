@@ -39,18 +39,18 @@ public class PlacementJobTests
         new() { Id = G(), Action = action, Target = target, Piece = piece, Anchor = anchor, PlayerCode = game.Player.PlayerCode };
 
     [Fact] // M7
-    public void ClickPlacesTheAimedWallWithAKitFromTheInventoryWhileKitsLast()
+    public void AFoundationOnFreshGroundStartsANamedBaseWithAKitFromTheInventory()
     {
-        var (game, a) = Start();
-        using var _ = game;
-        Kits(PieceKind.Wall, add: 1);
-        Build(game, PieceKind.Wall);
+        using var game = new Game();
+        Kits(PieceKind.Foundation, add: 1);
+        game.Press(KeyCode.F7);
         game.Press(KeyCode.Mouse0);
-        game.Press(KeyCode.E);
-        game.Press(KeyCode.Mouse0);
-        var wall = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall);
-        Assert.Equal((a.Id, 0, 0, 0, 0), (wall.AnchorId, wall.X, wall.Z, wall.Rotation, wall.Level));
-        Assert.Equal(0u, Kits(PieceKind.Wall));
+        UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.InputField>().Last().text = "Shed";
+        game.Host.Click("DONE");
+        var a = Assert.Single(game.Mod.State.Anchors);
+        var foundation = Assert.Single(game.Mod.State.Pieces);
+        Assert.Equal(("Shed", PieceKind.Foundation, a.Id), (a.BaseName, foundation.Kind, foundation.AnchorId));
+        Assert.Equal(0u, Kits(PieceKind.Foundation));
     }
 
     [Fact] // M8
@@ -71,65 +71,97 @@ public class PlacementJobTests
         game.Press(KeyCode.G);
         game.Press(KeyCode.Mouse0);
         Assert.Contains(game.Mod.State.Pieces, p => p.Kind == PieceKind.Wall && p.FreePlaced);
+        // Back on the grid, PgDn with a floor digs a basement room under the aimed ground floor.
+        Kits(PieceKind.Floor, add: 1);
+        game.Player.transform.rotation = Quaternion.Euler(50, 0, 0);
+        game.Press(KeyCode.G);
+        game.Press(KeyCode.Alpha1 + Array.IndexOf(BuildHotbar.Pins, PieceKind.Floor));
+        game.Press(KeyCode.PageDown);
+        game.Press(KeyCode.Mouse0);
+        var room = game.Mod.State.Pieces.Single(p => p.Level == -1);
+        Assert.Equal((PieceKind.Floor, 0, 0), (room.Kind, room.X, room.Z));
+        Assert.Equal(0u, Kits(PieceKind.Floor));
     }
 
     [Fact] // M9
-    public void ADeliveryBayBecomesALoadingDockOfItsBase()
+    public void ABayPlacedOnGroundNearTheBaseBecomesALoadingDockOfItsBase()
     {
-        var bay = new Piece { Id = G(), Kind = PieceKind.DeliverySpot, DockSlot = 0 };
-        var (game, a) = Start((w, a) =>
-        {
-            var at = new Anchor { Id = bay.AnchorId = G(), PropertyCode = a.PropertyCode, X = 12 };
-            w.Anchors.Add(at);
-            w.Pieces.Add(bay);
-        });
+        var (game, a) = Start();
         using var _ = game;
+        Kits(PieceKind.DeliverySpot, add: 1);
+        game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 8f) * Mathf.Rad2Deg, 0, 0);
+        game.Press(KeyCode.F9);
+        game.Host.Click("Piece " + PieceKind.DeliverySpot);
+        game.Host.Click("PLACE PIECE");
+        game.Press(KeyCode.Mouse0);
+        game.Host.Click("DONE");
+        var bay = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.DeliverySpot);
+        Assert.Equal(a.PropertyCode, game.Mod.State.Anchors.Single(x => x.Id == bay.AnchorId).PropertyCode);
         var property = Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.Property.Property>().Single(p => p.PropertyCode == a.PropertyCode);
         Assert.Same(game.Mod.Deliveries!.Bays[bay.Id].Dock, Assert.Single(property.LoadingDocks));
+        Assert.Equal(0u, Kits(PieceKind.DeliverySpot));
     }
 
     [Fact] // M10
-    public void TheHostSweepsAnUnusedGardenPatchNobodyStandsBy()
+    public void OutdoorFurnitureInHandLaysAGardenPatchOnTheAimedGrassThatIsSweptOnceNobodyIsBy()
     {
-        Piece Patch(Anchor a, int x, int z) { var p = P(a, PieceKind.GardenPatch, x: x, z: z); p.FoundationHeight = 0.25f; return p; }
-        var (game, _) = Start((w, a) => w.Pieces.AddRange([Patch(a, 4, 0), Patch(a, 0, -1)]));
+        var (game, a) = Start();
         using var _ = game;
+        // The game's own build mode with a patio table in hand, as equipping it starts.
+        var build = new GameObject("Build manager").AddComponent<Il2CppScheduleOne.Building.BuildManager>();
+        var handler = new GameObject("Build handler").AddComponent<Il2CppScheduleOne.Building.BuildUpdate_Grid>();
+        handler.ItemInstance = Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance();
+        (build.isBuilding, build.currentBuildHandler) = (true, handler.gameObject);
+        // Aimed at the grass 6 m ahead for a moment: the mod looks a few times a second.
+        game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 6f) * Mathf.Rad2Deg, 0, 0);
+        Time.Advance(1);
+        game.Frames(1);
+        var patch = game.Mod.State.Pieces.Single(Rules.IsGardenPatch);
+        Assert.Equal((a.Id, 0, 2), (patch.AnchorId, patch.X, patch.Z));
+        build.isBuilding = false;
         Time.Advance(50);
         game.Frames(1);
-        Assert.Equal([(0, -1)], game.Mod.State.Pieces.Where(Rules.IsGardenPatch).Select(p => (p.X, p.Z)));
+        Assert.Contains(game.Mod.State.Pieces, Rules.IsGardenPatch);
+        game.Player.transform.position = new Vector3(0, 1.7f, 40);
+        Time.Advance(50);
+        game.Frames(1);
+        Assert.DoesNotContain(game.Mod.State.Pieces, Rules.IsGardenPatch);
     }
 
     [Fact] // M11
-    public void RemovingAPieceRefundsItsKit()
+    public void RightClickingAPieceTwiceRemovesItAndRefundsItsKit()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
         using var _ = game;
-        var wall = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall);
-        var request = Request(game, "remove", wall.Id);
-        request.Expected = Codec.Hash(Codec.Encode(wall));
-        Assert.True(game.Mod.ProcessRequest(request).Accepted);
+        Kits(PieceKind.Wall, add: 1);
+        game.Player.transform.rotation = Quaternion.Euler(20, 0, 0);
+        game.Press(KeyCode.F7);
+        game.Press(KeyCode.Mouse1);
+        Assert.Contains(game.Mod.State.Pieces, p => p.Kind == PieceKind.Wall);
+        game.Press(KeyCode.Mouse1);
         Assert.DoesNotContain(game.Mod.State.Pieces, p => p.Kind == PieceKind.Wall);
-        Assert.Equal(1u, Kits(PieceKind.Wall));
+        Assert.Equal(2u, Kits(PieceKind.Wall));
     }
 
     [Fact] // M12
-    public void MoveAndMaterialChangeEditThePieceAndTradeKits()
+    public void MMovesTheAimedPieceAndUChangesItsMaterialForAKit()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
         using var _ = game;
         Kits(PieceKind.Wall, BuildStyle.Brick, add: 1);
-        Piece Edit(Action<Piece> change)
-        {
-            var wall = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall);
-            var edited = wall.Copy();
-            change(edited);
-            var request = Request(game, "edit", wall.Id, edited);
-            request.Expected = Codec.Hash(Codec.Encode(wall));
-            Assert.True(game.Mod.ProcessRequest(request).Accepted);
-            return game.Mod.State.Pieces.Single(p => p.Id == wall.Id);
-        }
-        Assert.Equal((1, 1u), (Edit(p => { p.X = 1; p.Rotation = 1; }).X, Kits(PieceKind.Wall, BuildStyle.Brick)));
-        Assert.Equal(BuildStyle.Brick, Edit(p => p.Style = BuildStyle.Brick).Style);
+        var id = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall).Id;
+        game.Player.transform.rotation = Quaternion.Euler(20, 0, 0);
+        game.Press(KeyCode.F7);
+        game.Press(KeyCode.M);
+        // Picked up, it goes where the player aims next: the north edge of the second floor.
+        game.Player.transform.SetPositionAndRotation(new Vector3(4, 1.7f, 0), Quaternion.Euler(50, 0, 0));
+        game.Press(KeyCode.Mouse0);
+        var wall = game.Mod.State.Pieces.Single(p => p.Kind == PieceKind.Wall);
+        Assert.Equal((id, 1, 0, 0), (wall.Id, wall.X, wall.Z, wall.Rotation));
+        game.Player.transform.rotation = Quaternion.Euler(20, 0, 0);
+        game.Press(KeyCode.F8);
+        game.Press(KeyCode.U);
+        Assert.Equal(BuildStyle.Brick, game.Mod.State.Pieces.Single(p => p.Id == id).Style);
         Assert.Equal((0u, 1u), (Kits(PieceKind.Wall, BuildStyle.Brick), Kits(PieceKind.Wall)));
     }
 
