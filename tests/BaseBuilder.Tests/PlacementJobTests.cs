@@ -109,16 +109,14 @@ public class PlacementJobTests
         using var _ = game;
         // The game's own build mode with a patio table in hand, as equipping it starts.
         var build = new GameObject("Build manager").AddComponent<Il2CppScheduleOne.Building.BuildManager>();
-        var handler = new GameObject("Build handler").AddComponent<Il2CppScheduleOne.Building.BuildUpdate_Grid>();
-        handler.ItemInstance = Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance();
-        (build.isBuilding, build.currentBuildHandler) = (true, handler.gameObject);
+        build.StartBuilding(Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
         // Aimed at the grass 6 m ahead for a moment: the mod looks a few times a second.
         game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 6f) * Mathf.Rad2Deg, 0, 0);
         Time.Advance(1);
         game.Frames(1);
         var patch = game.Mod.State.Pieces.Single(Rules.IsGardenPatch);
         Assert.Equal((a.Id, 0, 2), (patch.AnchorId, patch.X, patch.Z));
-        build.isBuilding = false;
+        build.StopBuilding();
         Time.Advance(50);
         game.Frames(1);
         Assert.Contains(game.Mod.State.Pieces, Rules.IsGardenPatch);
