@@ -390,7 +390,7 @@ namespace BaseBuilder
 
             string NameBase(string name) => Rules.BaseNameProblem(State, name, request.Anchor.PropertyCode);
             // An empty name leaves the host to pick a free one.
-            void AskJoin(string name) { request.BaseName = name; _sync?.Submit(request); }
+            void AskJoin(string name) { request.BaseName = name; Send(request); }
         }
 
         /// <summary>Save what's on screen right now as a new blueprint. Click one corner of

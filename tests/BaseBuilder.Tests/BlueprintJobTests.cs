@@ -1,4 +1,5 @@
 #nullable enable
+using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -11,37 +12,53 @@ namespace BaseBuilder.Tests;
 public class BlueprintJobTests
 {
     [Fact] // M18
-    public void TheBasesPageSavesTheWholeBaseAsABlueprintFile()
+    public void TwoCornersClickedOnABaseAreSavedAsABlueprintFile()
     {
-        var (w, _, _, _) = Home();
+        // A base standing on the ground (its floors 0.24 m up), floors in a row east of the player's own:
+        // the corners take the first two.
+        var (w, a, _, _) = Home();
+        a.Y = 0.24f;
+        w.Pieces.AddRange([P(a, PieceKind.Floor, x: 1), P(a, PieceKind.Floor, x: 2)]);
         using var game = Start(w);
         game.Press(KeyCode.F10);
-        Click("SAVE AS BLUEPRINT");
+        Click("Nav Blueprints");
+        Click("NEW BLUEPRINT");
+        // The floor underfoot, then a turn to the east to the next floor.
+        game.Press(KeyCode.Mouse0);
+        game.Player.transform.rotation = Quaternion.Euler(20, 90, 0);
+        game.Press(KeyCode.Mouse0);
         Enter("Shed");
         Click("SAVE");
         var file = Path.Combine(BlueprintStore.Folder, "Shed.json");
         Assert.True(Blueprints.Read(File.ReadAllText(file), out var saved, out var why), why);
-        Assert.Equal(("Shed", 2), (saved!.Name, saved.Pieces.Count));
+        Assert.Equal(("Shed", 3), (saved!.Name, saved.Pieces.Count));
     }
 
     [Fact] // M19
-    public void PlaceCarriesAStarterThatNeedsGroundAndTheHostKeepsItInReach()
+    public void PlaceBuildsAStarterFromTheKitsAndTheHostKeepsItInReach()
     {
-        var (w, _, _, _) = Home();
-        using var game = Start(w);
+        using var game = new Game();
+        var cabin = StarterBlueprints.All[0].Blueprint;
+        var inventory = game.Player.GetComponent<PlayerInventory>();
+        foreach (var (kind, style, count) in Blueprints.Kits(cabin))
+            inventory.AddItemToInventory(CommerceCatalog.Definitions[CommerceCatalog.ItemId(kind, style)].GetDefaultInstance(count));
         game.Press(KeyCode.F10);
         Click("Nav Blueprints");
         Click("PLACE");
         Assert.True(game.Mod.PlacingBlueprint);
+        // A click on the ground ahead, then the new base's suggested name is taken.
         game.Press(KeyCode.Mouse0);
-        Assert.True(Shown("Aim at the ground where the blueprint should go."));
+        Click("DONE");
+        Assert.Equal(cabin.Pieces.Count, game.Mod.State.Pieces.Count);
+        Assert.Equal("Starter cabin", Assert.Single(game.Mod.State.Anchors).BaseName);
+        Assert.All(Blueprints.Kits(cabin), k => Assert.Equal(0u, inventory.GetAmountOfItem(CommerceCatalog.ItemId(k.Kind, k.Style))));
         game.Press(KeyCode.Escape);
         Assert.False(game.Mod.PlacingBlueprint);
         var far = new Anchor { Id = G(), X = 40 };
         var reply = game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = game.Player.PlayerCode, Action = "blueprint",
-            Blueprint = StarterBlueprints.All[0].Blueprint.Copy(), Anchor = far });
+            Blueprint = cabin.Copy(), Anchor = far });
         Assert.Equal("That position is out of building reach.", reply.Reason);
-        Assert.Equal(w.Pieces.Count, game.Mod.State.Pieces.Count);
+        Assert.Equal(cabin.Pieces.Count, game.Mod.State.Pieces.Count);
     }
 
     [Fact] // M20

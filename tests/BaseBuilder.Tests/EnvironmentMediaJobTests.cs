@@ -15,16 +15,19 @@ namespace BaseBuilder.Tests;
 public class EnvironmentMediaJobTests
 {
     [Fact] // M42
-    public void RainStopsUnderAClosedRoofedRoom()
+    public void RainStopsUnderAClosedRoomAndAnOpenRoof()
     {
-        EnvironmentManager env = null!;
-        using var game = new Game(beforeLoad: _ => env = new GameObject("Environment").AddComponent<EnvironmentManager>());
+        // A closed roofed room, and east of it a roofed floor open on three sides: only the room
+        // is a weather enclosure; the mod's own rays find the open roof.
         var (w, a, _, _) = Base();
-        w.Pieces.AddRange([P(a, PieceKind.Wall, rotation: 1), P(a, PieceKind.Wall, rotation: 2), P(a, PieceKind.Wall, rotation: 3), P(a, PieceKind.FlatRoof, level: 1)]);
-        game.Mod.AcceptSnapshot(w);
-        Assert.True(env.IsPositionUnderCover(new Vector3(0, 1, 0)));
-        Assert.False(env.IsPositionUnderCover(new Vector3(9, 1, 0)));
-        Assert.True(env.GetHeightFromPosition(new Vector3(0, 1, 0)) > 2.5f);
+        w.Pieces.AddRange([P(a, PieceKind.Wall, rotation: 1), P(a, PieceKind.Wall, rotation: 2), P(a, PieceKind.Wall, rotation: 3), P(a, PieceKind.FlatRoof, level: 1),
+            P(a, PieceKind.Floor, x: 1), P(a, PieceKind.FlatRoof, x: 1, level: 1)]);
+        EnvironmentManager env = null!;
+        using var game = new Game(beforeLoad: _ => env = new GameObject("Environment").AddComponent<EnvironmentManager>(), save: w);
+        Assert.Single(env._weatherEnclosures);
+        Assert.Equal((true, true, false), (env.IsPositionUnderCover(new Vector3(0, 1, 0)), env.IsPositionUnderCover(new Vector3(4, 1, 0)),
+            env.IsPositionUnderCover(new Vector3(9, 1, 0))));
+        Assert.Equal(2.93f, env.GetHeightFromPosition(new Vector3(4, 1, 0)), 0.05f);
     }
 
     [Fact] // M43

@@ -1,4 +1,5 @@
 #nullable enable
+using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Tiles;
 using Il2CppTMPro;
 using UnityEngine;
@@ -33,29 +34,34 @@ public class SurfaceAndGroundJobTests
 
     static Piece Find(Game g, string id) => g.Mod.State.Pieces.Single(p => p.Id == id);
 
-    // What PaintHovered sends for the inside face of a piece.
-    static BuildRequest Paint(Game g, Piece p, string color) => new()
+    // The paint tab of the palette: a finish and a colour, then a click on the floor under the crosshair.
+    static void PaintAimed(Game g, string finish, string color)
     {
-        Id = G(), PlayerCode = g.Player.PlayerCode, Action = "paint", Target = p.Id,
-        Paint = PaintPattern.Stripes, PaintColor = color, Face = PaintFace.Inside
-    };
+        g.Press(KeyCode.F9);
+        Click("Paint tab");
+        Click(finish);
+        Click("Colour " + color);
+        Click("PAINT PIECES");
+        g.Press(KeyCode.Mouse0);
+    }
 
     [Fact] // M13, M14
     public void PaintIsUndoneByCtrlZAndByTheMenu()
     {
-        var (w, _, _, door) = Home();
+        // The base stands on the ground, its floor 0.24 m up.
+        var (w, a, floor, _) = Home();
+        a.Y = 0.24f;
         using var game = Start(w);
-        game.Mod.Sync.Submit(Paint(game, door, "abcdef"));
-        Assert.Equal((PaintPattern?)PaintPattern.Stripes, Find(game, door.Id).InsidePaint);
-        game.Mod.Sync.Submit(Paint(game, door, "123456"));
-        Assert.Equal("123456", Find(game, door.Id).InsideColor);
-        game.Press(KeyCode.F7);
-        Click("CANCEL");
+        PaintAimed(game, "Stripes", "73827B");
+        Assert.Equal(((PaintPattern?)PaintPattern.Stripes, "73827B"), (Find(game, floor.Id).InsidePaint, Find(game, floor.Id).InsideColor));
+        Assert.Null(Find(game, floor.Id).OutsidePaint);
+        PaintAimed(game, "Stripes", "416C73");
+        Assert.Equal("416C73", Find(game, floor.Id).InsideColor);
         game.Press(KeyCode.LeftControl, KeyCode.Z);
-        Assert.Equal("ABCDEF", Find(game, door.Id).InsideColor);
+        Assert.Equal("73827B", Find(game, floor.Id).InsideColor);
         game.Press(KeyCode.F10);
         Click("UNDO LAST EDIT");
-        Assert.Null(Find(game, door.Id).InsidePaint);
+        Assert.Null(Find(game, floor.Id).InsidePaint);
         game.Press(KeyCode.F10);
         Click("UNDO LAST EDIT");
         game.Frames(1);
@@ -88,29 +94,31 @@ public class SurfaceAndGroundJobTests
     }
 
     [Fact] // M16
-    public void GroundworkRaisesTheTerrainUntilCtrlZInTheToolRestoresIt()
+    public void GroundworkLaysAPaidPatchUntilCtrlZInTheToolRestoresIt()
     {
+        // The base just ahead of where the player aims has its floor level 0.5 m above the flat ground.
         var (w, a, _, _) = Home();
-        w.Groundwork.Add(new GroundPatch { Id = G(), X = 10, Height = 0.5f, OwnerCode = Me, PropertyCode = a.PropertyCode });
-        Terrain terrain = null!;
-        float At(float x) => terrain.terrainData.GetInterpolatedHeight((x + 32) / 64, 0.5f);
+        (a.Y, a.Z) = (0.74f, 4);
         try
         {
-            using var game = Start(w, _ =>
-            {
-                BuilderBalance.SetGroundShaping(true);
-                terrain = new GameObject("Terrain").AddComponent<Terrain>();
-                terrain.transform.position = new Vector3(-32, 0, -32);
-                terrain.terrainData = new TerrainData { heightmapResolution = 129, size = new Vector3(64, 100, 64),
-                    treeInstances = new[] { new TreeInstance { position = new Vector3(0.9f, 0, 0.9f), widthScale = 1, heightScale = 1 } } };
-            });
-            Assert.Equal(0.5f, At(10), 0.02f);
+            using var game = Start(w, _ => BuilderBalance.SetGroundShaping(true));
+            var bank = UnityEngine.Object.FindObjectOfType<MoneyManager>();
+            var terrain = UnityEngine.Object.FindObjectOfType<Terrain>();
             game.Press(KeyCode.F9);
             Click("GROUNDWORK");
-            Assert.True(game.Mod.UsingGroundwork);
+            // Shift levels the aimed ground with the floor nearby.
+            game.Press(KeyCode.LeftShift, KeyCode.Mouse0);
+            var patch = Assert.Single(game.Mod.State.Groundwork);
+            Assert.Equal((0.5f, Me), (patch.Height, patch.OwnerCode));
+            // The heightmap sample at the player's feet lies inside the patch.
+            Assert.Equal(0.5f, terrain.terrainData.GetHeight(16, 16), 0.02f);
+            // At least the 2 m circle is raised, at £1 a square metre.
+            float paid = 5000 - bank.onlineBalance;
+            Assert.InRange(paid, 4 * MathF.PI, 100);
+            Assert.True(Shown($"Ground levelled: {SettingRules.Money(paid)} from the bank."));
             game.Press(KeyCode.LeftControl, KeyCode.Z);
             Assert.Empty(game.Mod.State.Groundwork);
-            Assert.Equal(0f, At(10), 0.02f);
+            Assert.Equal(0f, terrain.terrainData.GetHeight(16, 16), 0.02f);
         }
         finally { BuilderBalance.SetGroundShaping(false); }
     }
@@ -155,7 +163,7 @@ public class SurfaceAndGroundJobTests
     }
 
     [Fact] // M16: the host's refusals before any ground is looked at
-    public void GroundworkIsRefusedWhenOffOutOfReachOrOnUnknownGround()
+    public void GroundworkIsRefusedWhenOffOrOutOfReach()
     {
         var (w, _, _, _) = Home();
         using var game = Start(w);
@@ -163,7 +171,7 @@ public class SurfaceAndGroundJobTests
             Patch = new GroundPatch { Id = G(), X = x, Height = 0.5f } }).Reason;
         Assert.StartsWith("Groundwork is off", Dig(6));
         BuilderBalance.SetGroundShaping(true);
-        try { Assert.Equal(("That spot is out of reach.", "This ground can't be shaped."), (Dig(40), Dig(6))); }
+        try { Assert.Equal("That spot is out of reach.", Dig(40)); }
         finally { BuilderBalance.SetGroundShaping(false); }
         Assert.Empty(game.Mod.State.Groundwork);
     }
