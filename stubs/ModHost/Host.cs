@@ -66,9 +66,9 @@ public sealed class Host
 
     public void Stop()
     {
-        // The managers kept across scenes end with the game.
-        foreach (var kept in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.transform.parent == null && g.scene.name == "DontDestroyOnLoad"))
-            UnityEngine.Object.Destroy(kept);
+        // The game's own objects kept across scenes end with the game.
+        foreach (var kept in MainScene.Kept) UnityEngine.Object.Destroy(kept);
+        MainScene.Kept.Clear();
         SceneManager.sceneLoaded -= Loaded;
         SceneManager.sceneUnloaded -= Unloaded;
         Mod.OnDeinitializeMelon();

@@ -20,12 +20,15 @@ namespace ModHost;
 public static class MainScene
 {
     public const string PropertyCode = "starter";
+    // The game's objects kept across scenes (its managers and item prefabs).
+    public static readonly List<GameObject> Kept = new();
 
     // The game's managers, made on the title screen and kept across scenes.
     public static GameObject Managers(bool host)
     {
         var managers = new GameObject("Managers");
         Object.DontDestroyOnLoad(managers);
+        Kept.Add(managers);
         managers.AddComponent<NetworkManager>().ServerManager.StartConnection();
         managers.AddComponent<Lobby>().IsHost = host;
         managers.AddComponent<SaveManager>();
@@ -42,6 +45,7 @@ public static class MainScene
         var prefabs = new GameObject("Item prefabs");
         prefabs.SetActive(false);
         Object.DontDestroyOnLoad(prefabs);
+        Kept.Add(prefabs);
         foreach (var (id, name, wall) in new[] { ("coffeetable", "Coffee Table", false), ("floorlamp", "Floor Lamp", false),
             ("smallstoragerack", "Small Storage Rack", false), ("modernwalllamp", "Modern Wall Lamp", true), ("artworklines", "Artwork (Lines)", true) })
         {

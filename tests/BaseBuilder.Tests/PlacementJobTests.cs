@@ -107,7 +107,9 @@ public class PlacementJobTests
     {
         var (game, a) = Start();
         using var _ = game;
-        // The game's own build mode with a patio table in hand, as equipping it starts.
+        // The game's own build mode with a patio table in hand (once the mod has registered it), as equipping it starts.
+        Time.Advance(1);
+        game.Frames(1);
         var build = new GameObject("Build manager").AddComponent<Il2CppScheduleOne.Building.BuildManager>();
         build.StartBuilding(Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
         // Aimed at the grass 6 m ahead for a moment: the mod looks a few times a second.

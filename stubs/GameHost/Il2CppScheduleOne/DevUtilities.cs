@@ -45,9 +45,10 @@ namespace Il2CppScheduleOne
 
     public class Registry : DevUtilities.Singleton<Registry>
     {
-        private static readonly Dictionary<string, ItemDefinition> Items = new(StringComparer.OrdinalIgnoreCase);
-        public static ItemDefinition GetItem(string id) => id != null && Items.TryGetValue(id, out var item) ? item : null;
-        public static void AddToRegistry(ItemDefinition item) => Items[item.ID] = item;
+        // Each game's registry holds its own items: the game's, and what is added to it while it lives.
+        private readonly Dictionary<string, ItemDefinition> _items = new(StringComparer.OrdinalIgnoreCase);
+        public static ItemDefinition GetItem(string id) => id != null && Instance != null && Instance._items.TryGetValue(id, out var item) ? item : null;
+        public static void AddToRegistry(ItemDefinition item) { if (Instance != null) Instance._items[item.ID] = item; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveRuntimeItems() { }
     }
