@@ -11,7 +11,7 @@ namespace ModHost;
 
 public sealed class Host
 {
-    public const float FrameSeconds = 1f / 60f;
+    public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f;
     public BuilderMod Mod { get; } = new();
 
     public Host(string userData)
@@ -36,6 +36,8 @@ public sealed class Host
     // lobby joined), Main loaded and filled, then the local player spawned.
     public Player StartGame(string saveFolder, bool host = true, Action? beforePlayer = null, params (string Id, int Count)[] inventory)
     {
+        // The title screen and the loading screen take some seconds of real time.
+        Time.Advance(LoadSeconds);
         LoadScene("Menu");
         var managers = MainScene.Managers(host);
         if (host) managers.GetComponent<LoadManager>().StartGame(new SaveInfo { SavePath = saveFolder });

@@ -5,12 +5,21 @@ using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.AvatarFramework;
+using Il2CppScheduleOne.AvatarFramework.Animation;
+using Il2CppScheduleOne.Core.Avatar;
+using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.Phone.Delivery;
+using Il2CppScheduleOne.UI.Shop;
+using Il2CppTMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Grid = Il2CppScheduleOne.Tiles.Grid;
 using Tile = Il2CppScheduleOne.Tiles.Tile;
@@ -34,7 +43,8 @@ public static class MainScene
     }
 
     // What Main holds once loaded: the game's item registry, money, clock, HUD text and bay material,
-    // the player's property with its furnishing grid, and flat ground with a few trees and a rock.
+    // the player's property with its furnishing grid, flat ground with a few trees, a rock and a garden gnome,
+    // Keith and a dressed townsperson, and Handy Hank's shop with its van and its shop in the phone's delivery app.
     public static void Fill()
     {
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
@@ -105,6 +115,111 @@ public static class MainScene
             part.transform.SetParent(rock.transform, false);
             part.GetComponent<MeshRenderer>().sharedMaterials = new[] { stone };
         }
+        var gnome = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        (gnome.name, gnome.transform.position, gnome.transform.localScale) = ("Gnome", new Vector3(-80, 0.25f, 80), new Vector3(0.3f, 0.5f, 0.3f));
+        gnome.transform.SetParent(area, true);
+        gnome.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "gnome mat" } };
+        Townsfolk();
+        HandyHanks();
+    }
+
+    // Keith, a townsperson in everyday clothes, each an NPC with an avatar.
+    static void Townsfolk()
+    {
+        foreach (var (name, at) in new[] { ("Keith", new Vector3(-40, 0, 60)), ("Townsperson", new Vector3(-44, 0, 60)) })
+        {
+            var npc = new GameObject(name).AddComponent<NPC>();
+            npc.transform.position = at;
+            var body = new GameObject("Avatar");
+            body.transform.SetParent(npc.transform, false);
+            npc.Avatar = body.AddComponent<Avatar>();
+            npc.Avatar.Animation = body.AddComponent<AvatarAnimation>();
+            npc.Avatar.Eyes = body.AddComponent<EyeController>();
+            npc.Avatar.Appearance.ApplyNakedAppearance(new NakedAppearance());
+            if (name == "Keith") continue;
+            var shirt = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Object.DestroyImmediate(shirt.GetComponent<Collider>());
+            shirt.name = "Shirt";
+            shirt.transform.SetParent(body.transform, false);
+            npc.Avatar.Appearance._wornObjects.Add(shirt.AddComponent<AvatarObject>());
+        }
+    }
+
+    // Handy Hank's: the hardware shop's screen (header tabs, listings, cart and buy button) with its delivery van,
+    // and its shop in the phone's delivery app.
+    static void HandyHanks()
+    {
+        var shop = Ui("Handy Hank's", null).AddComponent<ShopInterface>();
+        (shop.ShopName, shop.ShopCode) = ("Handy Hank's", "handy_hanks");
+        shop.Canvas = shop.gameObject.AddComponent<Canvas>();
+        shop.gameObject.AddComponent<CanvasScaler>();
+        shop.Container = Ui("Container", shop.transform, 900, 540).GetComponent<RectTransform>();
+        shop.StoreNameLabel = Ui("Store name", shop.Container).AddComponent<TextMeshProUGUI>();
+        shop.StoreNameLabel.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        (shop.StoreNameLabel.font.material, shop.StoreNameLabel.text) = (new Material(Shader.Find("TextMeshPro/Distance Field")), shop.ShopName);
+        var topbar = Ui("Topbar", shop.Container);
+        Ui("Category Background", topbar.transform);
+        var tabs = Ui("Categories", topbar.transform);
+        tabs.AddComponent<HorizontalLayoutGroup>();
+        var tab = Ui("Tools", tabs.transform).AddComponent<CategoryButton>();
+        (tab.shop, tab.button) = (shop, tab.gameObject.AddComponent<Button>());
+        Ui("Label", tab.transform).AddComponent<Text>().text = "Tools";
+        shop.ListingScrollRect = Ui("Scroll", shop.Container).AddComponent<ScrollRect>();
+        shop.ListingContainer = shop.ListingScrollRect.content = Ui("Listings", shop.ListingScrollRect.transform).GetComponent<RectTransform>();
+        shop.Cart = Ui("Cart", shop.Container).AddComponent<Cart>();
+        shop.Cart.Shop = shop;
+        shop.Cart.buyButton = Ui("Buy", shop.Cart.transform).AddComponent<Button>();
+        shop.Cart.buyTrigger = shop.Cart.buyButton.gameObject.AddComponent<UITrigger>();
+        Ui("Label", shop.Cart.buyButton.transform).AddComponent<Text>().text = "Buy";
+        foreach (var id in new[] { "coffeetable", "floorlamp", "smallstoragerack" })
+        {
+            var item = (StorableItemDefinition)Registry.GetItem(id);
+            shop.Listings.Add(new ShopListing { name = item.Name, Item = item, CanBeDelivered = true });
+        }
+        shop.Start();
+        foreach (var listing in shop.Listings) shop.CreateListingUI(listing);
+        var van = new GameObject("Handy Hank's van");
+        van.transform.position = new Vector3(-60, 0, -60);
+        shop.DeliveryVehicle = van.AddComponent<DeliveryVehicle>();
+
+        var prefabs = new GameObject("Phone prefabs");
+        prefabs.SetActive(false);
+        var row = Ui("Listing entry", prefabs.transform).AddComponent<ListingEntry>();
+        row.Icon = Ui("Icon", row.transform).AddComponent<Image>();
+        row.ItemPriceLabel = Ui("Price", row.transform).AddComponent<Text>();
+        row.QuantityInput = Ui("Quantity", row.transform).AddComponent<InputField>();
+        row.IncrementButton = Ui("Increment", row.transform).AddComponent<Button>();
+        row.DecrementButton = Ui("Decrement", row.transform).AddComponent<Button>();
+
+        var app = Ui("Deliveries app", null).AddComponent<DeliveryApp>();
+        var phone = Ui("Handy Hank's", app.transform).AddComponent<DeliveryShop>();
+        (phone._MatchingShop_k__BackingField, phone.MatchingShopInterfaceName, phone.AvailableByDefault) = (shop, shop.ShopName, true);
+        phone.ListingEntryPrefab = row;
+        phone.ListingContainer = Ui("Entries", phone.transform).GetComponent<RectTransform>();
+        phone.BackButton = Ui("Back", phone.transform).AddComponent<Button>();
+        phone.OrderButton = Ui("Order", phone.transform).AddComponent<Button>();
+        phone.DestinationDropdown = Ui("Destination", phone.transform).AddComponent<Dropdown>();
+        phone.LoadingDockDropdown = Ui("Loading dock", phone.transform).AddComponent<Dropdown>();
+        foreach (var listing in shop.Listings)
+        {
+            var entry = Object.Instantiate(row, phone.ListingContainer);
+            entry.Initialize(listing);
+            phone.listingEntries.Add(entry);
+        }
+        phone.Initialize();
+        app.deliveryShops.Add(phone);
+        var button = Ui("Handy Hank's button", app.transform).AddComponent<Button>();
+        Ui("Label", button.transform).AddComponent<Text>().text = shop.ShopName;
+        app._shopElements.Add(new DeliveryApp.DeliveryShopElement { Shop = phone, Button = button });
+    }
+
+    static GameObject Ui(string name, Transform parent, float width = 100, float height = 30)
+    {
+        var ui = new GameObject(name);
+        var rect = ui.AddComponent<RectTransform>();
+        rect.SetParent(parent, false);
+        rect.sizeDelta = new Vector2(width, height);
+        return ui;
     }
 
     // The local player as the network spawns it, looking at the ground ahead, holding the items of its loaded save.

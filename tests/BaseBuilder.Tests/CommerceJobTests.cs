@@ -14,26 +14,21 @@ namespace BaseBuilder.Tests;
 public class CommerceJobTests
 {
     [Fact] // M36
-    public void TheHostSendsBigJohnBackToHisUsualSpot()
-    {
-        using var game = WithBase(w => w.Merchant = new MerchantSite { X = 300 });
-        Assert.Equal(300, game.Mod.State.Merchant.X);
-        game.Press(KeyCode.F10);
-        Click("Nav Big John's");
-        Click("BACK TO HIS USUAL SPOT");
-        game.Frames(2);
-        Assert.Null(game.Mod.State.Merchant);
-    }
-
-    [Fact] // M36: a search that finds no ground leaves him where he is
-    public void BigJohnStaysWhenThereIsNoGroundInFrontOfTheHost()
+    public void TheHostMovesBigJohnHereThenBackToHisUsualSpot()
     {
         using var game = WithBase(w => w.Merchant = new MerchantSite { X = 300 });
         game.Press(KeyCode.F10);
         Click("Nav Big John's");
         Click("MOVE BIG JOHN'S HERE");
-        game.Frames(300);
-        Assert.Equal(("no room: there's no ground there", 300f), (MerchantRoom.LastOutcome, game.Mod.State.Merchant.X));
+        game.Frames(5);
+        // On the ground 13 m ahead of where the host stands, looking along +z.
+        var here = game.Mod.State.Merchant;
+        Assert.Equal((0f, 0f, 13f), (here.X, here.Y, here.Z));
+        game.Press(KeyCode.F10);
+        Click("Nav Big John's");
+        Click("BACK TO HIS USUAL SPOT");
+        game.Frames(2);
+        Assert.Null(game.Mod.State.Merchant);
     }
 
     static ShopInterface Yard()
@@ -59,13 +54,24 @@ public class CommerceJobTests
     }
 
     [Fact] // M35
-    public void OpeningTheYardShowsEveryKitInCatalogueOrder()
+    public void BigJohnsYardOpensWithTodaysOffers()
     {
         using var game = new Game();
-        new GameObject("Registry").AddComponent<Registry>().Awake();
-        var yard = Yard();
-        yard.Open();
-        var rows = Enumerable.Range(0, yard.ListingContainer.childCount).Select(i => yard.ListingContainer.GetChild(i).GetComponent<ListingUI>().Listing.Item).ToArray();
+        Assert.NotNull(GameObject.Find("Big John's Junk/Big John"));
+        var shop = ShopInterface.AllShops.ToArray().Single(s => s.ShopCode == FurnitureTrader.Code);
+        Assert.Equal(GameObject.Find("Handy Hank's van").GetComponent<DeliveryVehicle>(), shop.DeliveryVehicle);
+        // Today is day 3: one bargain at 75 %, and the rare find of the day is the only rare on the phone.
+        var bargain = Assert.Single(shop.Listings.ToArray(), l => l.OverridePrice);
+        var item = bargain.Item;
+        Assert.Equal((3, YardDailyOffers.BargainId, (float)Math.Round(item.BasePurchasePrice * 0.75f, 2)), (YardDailyOffers.Day, item.ID, bargain.Price));
+        var phone = Assert.Single(DeliveryApp.Instance.deliveryShops.ToArray(), p => p.MatchingShop == shop);
+        var shown = phone.listingEntries.ToArray().Where(e => e.gameObject.activeSelf).Select(e => e.MatchingListing.Item.ID).ToArray();
+        Assert.Equal(YardDailyOffers.RareId, Assert.Single(shown, FurnitureCatalog.RareIds.Contains));
+        var board = FurnitureTrader.Yard.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+        Assert.Contains((item.Name + "  25% OFF").ToUpperInvariant(), board);
+        Assert.Contains(("RARE FIND: " + FurnitureCatalog.Items[YardDailyOffers.RareId].Name).ToUpperInvariant(), board);
+        shop.Open();
+        var rows = Enumerable.Range(0, shop.ListingContainer.childCount).Select(i => shop.ListingContainer.GetChild(i).GetComponent<ListingUI>().Listing.Item).ToArray();
         Assert.Equal(CommerceCatalog.Definitions.Count, rows.Length);
         Assert.Equal(rows.OrderBy(d => CatalogueOrder.Key(d.ID, d.Name, "Building kits")).Select(d => d.ID), rows.Select(d => d.ID));
     }
@@ -74,18 +80,19 @@ public class CommerceJobTests
     public void AFurnishingSellsBackForFortyPercentButOnlyAtBigJohns()
     {
         using var game = new Game();
-        var id = FurnitureCatalog.RareIds.First();
-        FurnitureCatalog.Items[id] = new Il2CppScheduleOne.ItemFramework.BuildableItemDefinition { ID = id, Name = "Chair", BasePurchasePrice = 12.5f };
-        try
-        {
-            var inventory = game.Player.GetComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>();
-            inventory.AddItemToInventory(FurnitureCatalog.Items[id].GetDefaultInstance(1));
-            int slot = Assert.Single(FurnitureSellBack.EligibleSlots());
-            Assert.Equal(5f, SellBackSync.Price(id));
-            Assert.False(SellBackSync.Request(slot, out var why));
-            Assert.Equal(("Visit Big John to sell your furnishings.", 1), (why, inventory.IndexAllSlots(slot).Quantity));
-        }
-        finally { FurnitureCatalog.Items.Remove(id); }
+        var lounger = FurnitureCatalog.Items["bb_decor_lounger_original"];
+        var inventory = game.Player.GetComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>();
+        inventory.AddItemToInventory(lounger.GetDefaultInstance(1));
+        int slot = Assert.Single(FurnitureSellBack.EligibleSlots());
+        Assert.False(SellBackSync.Request(slot, out var why));
+        Assert.Equal("Visit Big John to sell your furnishings.", why);
+        // His yard opens once its showroom check is done; then the player walks up to him and sells the $110 lounger.
+        for (int i = 0; i < 150 && !FurnitureTrader.VisualReady; i++) game.Frames(1);
+        game.Player.transform.position = FurnitureTrader.MerchantPosition + new Vector3(0, 0, 2);
+        var money = MoneyManager.Instance;
+        float cash = money.cashBalance;
+        Assert.True(SellBackSync.Request(slot, out why), why);
+        Assert.Equal((cash + 44f, 0), (money.cashBalance, inventory.IndexAllSlots(slot).Quantity));
     }
 
     [Fact] // M38

@@ -46,7 +46,8 @@ namespace Il2CppScheduleOne
     public class Registry : DevUtilities.Singleton<Registry>
     {
         private static readonly Dictionary<string, ItemDefinition> Items = new(StringComparer.OrdinalIgnoreCase);
-        public static ItemDefinition GetItem(string id) => id != null && Items.TryGetValue(id, out var item) ? item : null;
+        // Items are found only while the registry itself is there (not after its scene is gone).
+        public static ItemDefinition GetItem(string id) => Instance != null && id != null && Items.TryGetValue(id, out var item) ? item : null;
         public static void AddToRegistry(ItemDefinition item) => Items[item.ID] = item;
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveRuntimeItems() { }

@@ -33,7 +33,13 @@ namespace Il2CppScheduleOne.UI.Shop
     public class ShopInterface : MonoBehaviour
     {
         public const int MAX_ITEM_QUANTITY = 999;
-        public static List<ShopInterface> AllShops { get; set; } = new();
+        private static List<ShopInterface> _allShops = new();
+        // Every started shop; as in the game, a destroyed shop is no longer listed.
+        public static List<ShopInterface> AllShops
+        {
+            get { foreach (var gone in _allShops.ToArray().Where(s => s == null)) _allShops.Remove(gone); return _allShops; }
+            set => _allShops = value;
+        }
         public string ShopName { get; set; } = "";
         public string ShopCode { get; set; } = "";
         public string ShopDescription { get; set; } = "";
