@@ -69,8 +69,8 @@ public static class MainScene
         Registry.AddToRegistry(new ItemDefinition { ID = "managementclipboard", Name = "Management Clipboard", StackLimit = 1 });
         registry.Awake();
         var economy = new GameObject("Economy");
-        economy.AddComponent<MoneyManager>().onlineBalance = 5000;
-        economy.GetComponent<MoneyManager>().cashBalance = 500;
+        var money = economy.AddComponent<MoneyManager>();
+        (money.onlineBalance, money.cashBalance) = (5000, 500);
         economy.AddComponent<TimeManager>().ElapsedDays = 3;
         _ = new Material(Shader.Find("Standard")) { name = "loading bay mat" };
 

@@ -2,14 +2,12 @@
 using ModHost;
 using UnityEngine;
 
-var presses = new List<KeyCode[]>();
-foreach (var arg in args)
-{
-    if (!arg.Contains('+') && !Enum.TryParse<KeyCode>(arg, true, out _) && !arg.Equals("Ctrl", StringComparison.OrdinalIgnoreCase)) { presses.Add([]); continue; }
-    var keys = arg.Split('+').Select(k => k.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? KeyCode.LeftControl
-        : Enum.TryParse<KeyCode>(k, true, out var key) ? key : throw new ArgumentException("Unknown key: " + k)).ToArray();
-    presses.Add(keys);
-}
+KeyCode? Key(string k) => k.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ? KeyCode.LeftControl
+    : Enum.TryParse<KeyCode>(k, true, out var key) ? key : null;
+// Each argument is keys held together (joined by '+'), or else the name of a shown button to click (null here).
+var presses = args.Select(arg => arg.Split('+').Select(Key).ToArray()).Select((keys, i) =>
+    keys.All(k => k.HasValue) ? keys.Select(k => k!.Value).ToArray()
+    : args[i].Contains('+') ? throw new ArgumentException("Unknown key in " + args[i]) : null).ToList();
 var host = new Host(Path.Combine(Environment.CurrentDirectory, "UserData"));
 Console.WriteLine($"ModHost: {host.Mod.Info.Name} {host.Mod.Info.Version} initialised; {host.Mod.HarmonyInstance.GetPatchedMethods().Count()} methods patched");
 var save = Path.Combine(Environment.CurrentDirectory, "Save");
@@ -23,9 +21,10 @@ for (int frame = 0; frame < frames; frame++)
 {
     int press = frame - 120;
     bool pressing = press >= 0 && press % 30 == 0 && press / 30 < presses.Count;
-    if (pressing && presses[press / 30].Length == 0) { Console.WriteLine("ModHost: clicking " + args[press / 30]); host.Click(args[press / 30]); }
-    else if (pressing) Console.WriteLine("ModHost: pressing " + args[press / 30]);
-    host.Frame(pressing ? presses[press / 30] : []);
+    var keys = pressing ? presses[press / 30] : [];
+    if (pressing) Console.WriteLine((keys == null ? "ModHost: clicking " : "ModHost: pressing ") + args[press / 30]);
+    if (keys == null) host.Click(args[press / 30]);
+    host.Frame(keys ?? []);
 }
 host.Save();
 Console.WriteLine("ModHost: game saved");

@@ -100,23 +100,27 @@ namespace Il2CppScheduleOne.EntityFramework
             (OwnerGrid, _ownerGridGUID, ParentProperty) = (grid, grid.GUID, grid.ParentProperty);
             if (ParentProperty != null && !ParentProperty.BuildableItems.Contains(this)) ParentProperty.BuildableItems.Add(this);
             CoordinatePairs = Coordinate.BuildCoordinateMatches(new Coordinate((int)originCoordinate.x, (int)originCoordinate.y), FootprintX, FootprintY, rotation);
-            foreach (var pair in CoordinatePairs)
-                if (grid.GetTile(pair.coord2) is { } tile)
-                {
-                    tile.BuildableOccupants.Add(this);
-                    if (GetFootprintTile(pair.coord1) is { } footprint) tile.OccupantTiles.Add(footprint);
-                }
+            foreach (var (tile, footprint) in Standing())
+            {
+                tile.BuildableOccupants.Add(this);
+                if (footprint != null) tile.OccupantTiles.Add(footprint);
+            }
             RefreshTransform();
         }
         internal void LeaveTiles()
         {
-            if (OwnerGrid == null) return;
+            foreach (var (tile, footprint) in Standing())
+            {
+                tile.BuildableOccupants.Remove(this);
+                if (footprint != null) tile.OccupantTiles.Remove(footprint);
+            }
+        }
+        // The owner grid's tiles under the item, each with the item's footprint tile on it (null where it has none).
+        private System.Collections.Generic.IEnumerable<(Tile Tile, FootprintTile Footprint)> Standing()
+        {
+            if (OwnerGrid == null) yield break;
             foreach (var pair in CoordinatePairs)
-                if (OwnerGrid.GetTile(pair.coord2) is { } tile)
-                {
-                    tile.BuildableOccupants.Remove(this);
-                    if (GetFootprintTile(pair.coord1) is { } footprint) tile.OccupantTiles.Remove(footprint);
-                }
+                if (OwnerGrid.GetTile(pair.coord2) is { } tile) yield return (tile, GetFootprintTile(pair.coord1));
         }
         // Turned by the rotation in the origin tile's frame, with the origin footprint on that tile.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -133,8 +133,13 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
             int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
+            return Cast(ray, maxDistance, Live(layerMask, queryTriggerInteraction));
+        }
+        // The ray against these colliders, nearest hit first.
+        internal static RaycastHit[] Cast(Ray ray, float maxDistance, IEnumerable<Collider> colliders)
+        {
             var hits = new List<RaycastHit>();
-            foreach (var c in Live(layerMask, queryTriggerInteraction))
+            foreach (var c in colliders)
                 if (Hit(c, ray, maxDistance, out var hit)) hits.Add(hit);
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
@@ -146,10 +151,12 @@ namespace UnityEngine
             int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var found = new List<Collider>();
+            var axes = Axes(orientation);
+            var around = WorldBox(Matrix4x4.TRS(center, Turn(orientation), Vector3.one), Vector3.zero, halfExtents);
             foreach (var c in Live(layerMask, queryTriggerInteraction))
                 if (c is TerrainCollider { terrainData: not null } tc
-                    ? UnderGround(tc, WorldBox(Matrix4x4.TRS(center, Turn(orientation), Vector3.one), Vector3.zero, halfExtents))
-                    : Penetration(center, Axes(orientation), halfExtents, c.bounds, out _, out _) >= 0) found.Add(c);
+                    ? UnderGround(tc, around)
+                    : Penetration(center, axes, halfExtents, c.bounds, out _, out _) >= 0) found.Add(c);
             return found.ToArray();
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Il2CppReferenceArray<Collider> results, Quaternion orientation = default,
@@ -191,7 +198,7 @@ namespace UnityEngine
         }
 
         // The enabled colliders on active objects whose layer is in the mask; triggers unless the query ignores them.
-        private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction triggers)
+        internal static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction triggers)
         {
             foreach (var c in Object.FindObjectsOfType<Collider>())
                 if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore))
@@ -261,9 +268,18 @@ namespace UnityEngine
             hit = default;
             if (c is TerrainCollider tc && tc.terrainData != null) return HitTerrain(tc, ray, maxDistance, out hit);
             var box = c.bounds;
-            Vector3 o = ray.origin, d = ray.direction, min = box.min, max = box.max;
-            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-            int face = 0;
+            if (!Clip(ray, box.min, box.max, out float enter, out _, out int face) || enter < 0 || enter > maxDistance) return false;
+            var normal = Vector3.zero;
+            normal[face] = ray.direction[face] > 0 ? -1 : 1;
+            hit = new RaycastHit { point = ray.GetPoint(enter), normal = normal, distance = enter, collider = c };
+            return true;
+        }
+
+        // Where along the ray it is inside the box (from enter to exit), and the axis it enters across; false where it misses.
+        private static bool Clip(Ray ray, Vector3 min, Vector3 max, out float enter, out float exit, out int face)
+        {
+            Vector3 o = ray.origin, d = ray.direction;
+            (enter, exit, face) = (float.NegativeInfinity, float.PositiveInfinity, 0);
             for (int i = 0; i < 3; i++)
             {
                 if (Mathf.Abs(d[i]) < 1e-8f)
@@ -276,11 +292,7 @@ namespace UnityEngine
                 if (t0 > enter) { enter = t0; face = i; }
                 exit = Math.Min(exit, t1);
             }
-            if (enter > exit || enter < 0 || enter > maxDistance) return false;
-            var normal = Vector3.zero;
-            normal[face] = d[face] > 0 ? -1 : 1;
-            hit = new RaycastHit { point = ray.GetPoint(enter), normal = normal, distance = enter, collider = c };
-            return true;
+            return enter <= exit;
         }
 
         // Marches the ray through the terrain's box until it crosses the height field, then narrows the crossing down.
@@ -295,16 +307,9 @@ namespace UnityEngine
                 return p.y - data.GetInterpolatedHeight(p.x / data.size.x, p.z / data.size.z);
             }
             float cell = Math.Min(data.size.x, data.size.z) / Math.Max(1, data.heightmapResolution - 1);
-            float start = 0, end = maxDistance;
-            for (int i = 0; i < 3; i++)
-            {
-                // Below the terrain's base by a margin, so a ray down onto its lowest ground still crosses it.
-                float o = ray.origin[i] - corner[i] + (i == 1 ? 1 : 0), d = ray.direction[i], size = data.size[i] + (i == 1 ? 1 : 0);
-                if (Mathf.Abs(d) < 1e-8f) { if (o < 0 || o > size) return false; continue; }
-                float t0 = -o / d, t1 = (size - o) / d;
-                start = Math.Max(start, Math.Min(t0, t1));
-                end = Math.Min(end, Math.Max(t0, t1));
-            }
+            // The box reaches below the terrain's base by a margin, so a ray down onto its lowest ground still crosses it.
+            if (!Clip(ray, corner - Vector3.up, corner + data.size, out float enter, out float exit, out _)) return false;
+            float start = Math.Max(0, enter), end = Math.Min(maxDistance, exit);
             if (start > end || float.IsInfinity(end)) return false;
             float step = Math.Max(cell * 0.5f, 0.05f), lastT = start;
             if (!(Above(start) > 0)) return false;

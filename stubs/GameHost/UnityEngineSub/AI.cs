@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AI: navigation that holds its settings, data and agents; queries walk the colliders' walkable tops (every area alike, paths straight), builds build nothing.
 using System.Collections.Generic;
+using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppList = Il2CppSystem.Collections.Generic.List<UnityEngine.AI.NavMeshBuildSource>;
 
@@ -72,6 +73,7 @@ namespace UnityEngine.AI
         {
             hit = default;
             float best = float.PositiveInfinity;
+            var ground = Physics.Live(-5, QueryTriggerInteraction.Ignore).ToArray();
             for (float r = 0; r <= maxDistance && r < best; r += Step)
             {
                 int n = r == 0 ? 1 : Mathf.CeilToInt(2 * Mathf.PI * r / Step);
@@ -79,7 +81,7 @@ namespace UnityEngine.AI
                 {
                     float turn = 2 * Mathf.PI * i / n;
                     var from = at + new Vector3(r * Mathf.Cos(turn), maxDistance, r * Mathf.Sin(turn));
-                    foreach (var h in Physics.RaycastAll(from, Vector3.down, maxDistance * 2, -5, QueryTriggerInteraction.Ignore))
+                    foreach (var h in Physics.Cast(new Ray(from, Vector3.down), maxDistance * 2, ground))
                     {
                         float d = Vector3.Distance(h.point, at);
                         if (h.normal.y >= Walkable && d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = h.point }; }
