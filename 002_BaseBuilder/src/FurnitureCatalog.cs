@@ -18,6 +18,7 @@ namespace BaseBuilder;
 /// object of the same name (cached by ModelCache), or the intercom for the save button; a map object
 /// this game version lacks gets a stand-in box and its items are kept off sale. Each item's built
 /// prefab is a hidden network template registered with FishNet in id order, so every PC agrees.
+/// The game's own furniture of NativeListing is listed too, as the registry's own definitions.
 /// </summary>
 internal static class FurnitureCatalog
 {
@@ -51,6 +52,20 @@ internal static class FurnitureCatalog
             "Punching Bag~, Chopper$, White Wall Chopper$, Ladder, Tall Ladder"),
         ("Window dressings", "Curtains+|, Blinds+|"),
     ];
+    /// <summary>The game's own furniture, by the section of its family's group in CatalogueOrder.</summary>
+    private static readonly (string Section, string Ids)[] NativeListing =
+    [
+        ("Seating", "garbagethrone"),
+        ("Tables", "coffeetable, conferencetable, metalsquaretable, woodsquaretable, plastictable"),
+        ("Lighting & living", "floorlamp, antiquewalllamp, modernwalllamp, wallclock, grandfatherclock, TV, jukebox"),
+        ("Decor", "artworkbeachday, artworklines, artworkmenace, artworkmillie, artworkoffer, artworkrapscallion, persianrug, " +
+            "blackrubbermat_1x1, blackrubbermat_2x2, blackrubbermat_4x4"),
+        ("Storage & home", "bed, displaycabinet, filingcabinet, smallstoragecloset, mediumstoragecloset, largestoragecloset, " +
+            "hugestoragecloset, smallstoragerack, mediumstoragerack, largestoragerack, wallmountedshelf, locker, safe, smalltrashcan, trashcan"),
+        ("Bathroom", "toilet, goldentoilet"),
+    ];
+    private static readonly Dictionary<string, string> NativeSections = NativeListing
+        .SelectMany(s => s.Ids.Split(", ").Select(id => (Id: id, s.Section))).ToDictionary(n => n.Id, n => n.Section, StringComparer.Ordinal);
     private static readonly Dictionary<string, float> Prices = new()
     {
         ["Seating"] = 160, ["Tables"] = 140, ["Lighting & living"] = 90, ["Decor"] = 45, ["Storage & home"] = 120,
@@ -110,7 +125,8 @@ internal static class FurnitureCatalog
     /// <summary>How a map prop is mounted; null for drawn designs and anything not in the catalogue.</summary>
     internal static PropMount? PropMountOf(string id) => Of(id) is { Design: false } f ? f.Mount : null;
     internal static PropStore? PropStorage(string id) => Of(id)?.Storage;
-    internal static string Category(BuildableItemDefinition definition) => Of(definition.ID)?.Section ?? "Storage & home";
+    internal static string Category(BuildableItemDefinition definition) =>
+        Of(definition.ID)?.Section ?? NativeSections.GetValueOrDefault(definition.ID, "Storage & home");
 
     /// <summary>The native item each kind of furnishing is built on: its placement, storage or light.</summary>
     private static string Donor(Family f) => f.Mount != PropMount.Floor
@@ -119,7 +135,8 @@ internal static class FurnitureCatalog
 
     /// <summary>
     /// Builds every item once the map and the game's items are there, and adds them to the game's
-    /// registry (again after the registry drops its runtime items).
+    /// registry (again after the registry drops its runtime items); the game's own furniture is
+    /// taken from the registry as it is.
     /// </summary>
     internal static void Register()
     {
@@ -134,8 +151,10 @@ internal static class FurnitureCatalog
                     foreach (var variant in f.Variants) Build(f, variant, sources);
             }
             finally { ModelCache.End(); }
+            foreach (var id in NativeSections.Keys)
+                if (Registry.GetItem(id)?.TryCast<BuildableItemDefinition>() is { } native) Items[id] = native;
         }
-        foreach (var definition in Items.Values) Registry.AddToRegistry(definition);
+        foreach (var id in Templates.Keys) Registry.AddToRegistry(Items[id]);
         _registered = Ready = true;
         AddTemplates();
         BuilderMod.Instance?.Note($"Furniture catalogue registered: {Items.Count} items, {MissingIds.Count} without their map object.");
@@ -370,7 +389,8 @@ internal static class FurnitureCatalog
             var icon = ThumbnailCache.Read(id, definition.Name);
             if (icon == null)
             {
-                var copy = SceneModels.Copy(Templates[id].transform.Find("Furniture model"), null);
+                var model = Templates.TryGetValue(id, out var template) ? template.transform.Find("Furniture model") : definition.BuiltItem.transform;
+                var copy = SceneModels.Copy(model, null);
                 if (copy == null) return;
                 _thumbnails ??= new ModelThumbnails();
                 icon = _thumbnails.RenderModel(copy, definition.Name, false, id);

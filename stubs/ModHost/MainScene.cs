@@ -26,7 +26,7 @@ using Tile = Il2CppScheduleOne.Tiles.Tile;
 
 namespace ModHost;
 
-public static class MainScene
+public static partial class MainScene
 {
     public const string PropertyCode = "starter";
     // The game's objects kept across scenes (its managers and item prefabs).
@@ -56,16 +56,7 @@ public static class MainScene
         prefabs.SetActive(false);
         Object.DontDestroyOnLoad(prefabs);
         Kept.Add(prefabs);
-        foreach (var (id, name, wall) in new[] { ("coffeetable", "Coffee Table", false), ("floorlamp", "Floor Lamp", false),
-            ("smallstoragerack", "Small Storage Rack", false), ("modernwalllamp", "Modern Wall Lamp", true), ("artworklines", "Artwork (Lines)", true) })
-        {
-            var built = new GameObject(name);
-            built.transform.SetParent(prefabs.transform, false);
-            built.AddComponent<NetworkObject>();
-            BuildableItem item = wall ? built.AddComponent<SurfaceItem>() : built.AddComponent<GridItem>();
-            item.BoundingCollider = built.AddComponent<BoxCollider>();
-            Registry.AddToRegistry(new BuildableItemDefinition { ID = id, Name = name, BasePurchasePrice = 100, BuiltItem = item });
-        }
+        FurnitureItems(prefabs.transform);
         Registry.AddToRegistry(new ItemDefinition { ID = "managementclipboard", Name = "Management Clipboard", StackLimit = 1 });
         registry.Awake();
         var economy = new GameObject("Economy");
@@ -125,6 +116,9 @@ public static class MainScene
         gnome.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "gnome mat" } };
         Townsfolk();
         HandyHanks();
+        MapProps(area);
+        TacoTicklers();
+        BigJohnsGround();
     }
 
     // Keith, a townsperson in everyday clothes, each an NPC with an avatar.

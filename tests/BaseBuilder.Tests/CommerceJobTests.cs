@@ -1,5 +1,6 @@
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI.Phone.Delivery;
@@ -29,6 +30,26 @@ public class CommerceJobTests
         Click("BACK TO HIS USUAL SPOT");
         game.Frames(2);
         Assert.Null(game.Mod.State.Merchant);
+        // Back at his usual yard, his showroom is set out again with its counter.
+        ShowroomUp(game);
+        Assert.Equal(new Vector3(122, 2.09f, -6), MerchantShowroom.SitePosition);
+        Assert.NotNull(FurnitureTrader.Yard.transform.Find("Display native cash register"));
+    }
+
+    // Frames until Big John's showroom is built and furnished.
+    static void ShowroomUp(Game game)
+    {
+        for (int i = 0; i < 900 && !(MerchantShowroom.Ready && FurnitureTrader.VisualReady); i++) game.Frames(1);
+        Assert.True(MerchantShowroom.Ready && FurnitureTrader.VisualReady, MerchantShowroom.Status);
+    }
+
+    // The drawn box of a yard display.
+    static Bounds Drawn(Transform display)
+    {
+        var renderers = display.GetComponentsInChildren<Renderer>();
+        var bounds = renderers[0].bounds;
+        foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
+        return bounds;
     }
 
     static ShopInterface Yard()
@@ -54,8 +75,9 @@ public class CommerceJobTests
     }
 
     [Fact] // M35
-    public void BigJohnsYardOpensWithTodaysOffers()
+    public void BigJohnsShowroomOpensAtHisYardWithTodaysOffers()
     {
+        using var log = new LifecycleTests.Log();
         using var game = new Game();
         Assert.NotNull(GameObject.Find("Big John's Junk/Big John"));
         var shop = ShopInterface.AllShops.ToArray().Single(s => s.ShopCode == FurnitureTrader.Code);
@@ -70,10 +92,30 @@ public class CommerceJobTests
         var board = FurnitureTrader.Yard.GetComponentsInChildren<Il2CppTMPro.TextMeshProUGUI>(true).Select(t => t.text).ToArray();
         Assert.Contains((item.Name + "  25% OFF").ToUpperInvariant(), board);
         Assert.Contains(("RARE FIND: " + FurnitureCatalog.Items[YardDailyOffers.RareId].Name).ToUpperInvariant(), board);
-        shop.Open();
+        // The yard lists the game's own furniture in catalogue order: the throne ends the seating, the game's tables
+        // open the tables before the catalogue's desk, the toilets end the bathroom.
+        var listed = shop.Listings.ToArray().Select(l => l.Item.ID).ToList();
+        int tables = listed.IndexOf("coffeetable");
+        Assert.Equal(["garbagethrone", "coffeetable", "conferencetable", "metalsquaretable", "woodsquaretable", "plastictable", "bb_decor_desk_original"],
+            listed.Skip(tables - 1).Take(7));
+        Assert.Equal(["bb_decor_shower_original", "toilet", "goldentoilet"], listed.Skip(listed.IndexOf("toilet") - 1).Take(3));
+        // His showroom at his usual yard: the game's table as the counter, the native register standing on it.
+        ShowroomUp(game);
+        Assert.Equal(new Vector3(122, 2.09f, -6), MerchantShowroom.SitePosition);
+        var yard = FurnitureTrader.Yard.transform;
+        var register = Drawn(yard.Find("Display native cash register"));
+        Assert.Contains(Enumerable.Range(0, yard.childCount).Select(yard.GetChild).Where(d => d.name == "Display woodsquaretable").Select(Drawn),
+            counter => Math.Abs(counter.max.y + 0.003f - register.min.y) < 0.001f && counter.Contains(new Vector3(register.center.x, counter.center.y, register.center.z)));
+        // Once the catalogue's pictures are drawn, the player walks up to the counter and asks him: his shop opens
+        // with every kit in catalogue order.
+        for (int i = 0; i < 3000 && !FurnitureCatalog.IconsReady; i++) game.Frames(1);
+        game.Player.transform.position = FurnitureTrader.MerchantApproach;
+        GameObject.Find("Big John's Junk/Big John").GetComponent<InteractableObject>().onInteractStart.Invoke();
+        Assert.True(shop.IsOpen);
         var rows = Enumerable.Range(0, shop.ListingContainer.childCount).Select(i => shop.ListingContainer.GetChild(i).GetComponent<ListingUI>().Listing.Item).ToArray();
         Assert.Equal(CommerceCatalog.Definitions.Count, rows.Length);
         Assert.Equal(rows.OrderBy(d => CatalogueOrder.Key(d.ID, d.Name, "Building kits")).Select(d => d.ID), rows.Select(d => d.ID));
+        Assert.DoesNotContain("[ERROR]", log.ToString());
     }
 
     [Fact] // M37
@@ -86,9 +128,9 @@ public class CommerceJobTests
         int slot = Assert.Single(FurnitureSellBack.EligibleSlots());
         Assert.False(SellBackSync.Request(slot, out var why));
         Assert.Equal("Visit Big John to sell your furnishings.", why);
-        // His yard opens once its showroom check is done; then the player walks up to him and sells the $110 lounger.
-        for (int i = 0; i < 150 && !FurnitureTrader.VisualReady; i++) game.Frames(1);
-        game.Player.transform.position = FurnitureTrader.MerchantPosition + new Vector3(0, 0, 2);
+        // Once his showroom is up, the player walks up to his counter and sells the $110 lounger.
+        ShowroomUp(game);
+        game.Player.transform.position = FurnitureTrader.MerchantApproach;
         var money = MoneyManager.Instance;
         float cash = money.cashBalance;
         Assert.True(SellBackSync.Request(slot, out why), why);
