@@ -36,22 +36,6 @@ public class CommerceJobTests
         Assert.NotNull(FurnitureTrader.Yard.transform.Find("Display native cash register"));
     }
 
-    // Frames until Big John's showroom is built and furnished.
-    static void ShowroomUp(Game game)
-    {
-        for (int i = 0; i < 900 && !(MerchantShowroom.Ready && FurnitureTrader.VisualReady); i++) game.Frames(1);
-        Assert.True(MerchantShowroom.Ready && FurnitureTrader.VisualReady, MerchantShowroom.Status);
-    }
-
-    // The drawn box of a yard display.
-    static Bounds Drawn(Transform display)
-    {
-        var renderers = display.GetComponentsInChildren<Renderer>();
-        var bounds = renderers[0].bounds;
-        foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
-        return bounds;
-    }
-
     static ShopInterface Yard()
     {
         var shop = new GameObject("Yard").AddComponent<ShopInterface>();
@@ -116,6 +100,22 @@ public class CommerceJobTests
         Assert.Equal(CommerceCatalog.Definitions.Count, rows.Length);
         Assert.Equal(rows.OrderBy(d => CatalogueOrder.Key(d.ID, d.Name, "Building kits")).Select(d => d.ID), rows.Select(d => d.ID));
         Assert.DoesNotContain("[ERROR]", log.ToString());
+    }
+
+    // Frames until Big John's showroom is built and furnished.
+    static void ShowroomUp(Game game)
+    {
+        for (int i = 0; i < 900 && !(MerchantShowroom.Ready && FurnitureTrader.VisualReady); i++) game.Frames(1);
+        Assert.True(MerchantShowroom.Ready && FurnitureTrader.VisualReady, MerchantShowroom.Status);
+    }
+
+    // The drawn box of a yard display.
+    static Bounds Drawn(Transform display)
+    {
+        var renderers = display.GetComponentsInChildren<Renderer>();
+        var bounds = renderers[0].bounds;
+        foreach (var renderer in renderers) bounds.Encapsulate(renderer.bounds);
+        return bounds;
     }
 
     [Fact] // M37
