@@ -1,5 +1,4 @@
-// Stand-in for the game's own scenes, continued: the game's furniture items in its registry, the map's furniture objects,
-// Taco Ticklers' cash register and the ground at Big John's usual yard.
+// Stand-in for the game's Main scene, continued: its furniture items in the registry, the map's furniture, Taco Ticklers' cash register, Big John's ground.
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.EntityFramework;
@@ -145,7 +144,8 @@ public static partial class MainScene
         return box;
     }
 
-    // The map's furniture that Big John's catalogue copies, each a blank box named as the game names it, set out in rows.
+    // The map's furniture that Big John's catalogue copies (its objects are looked up by the catalogue's family names;
+    // the gnome stands elsewhere), each a blank box, set out in rows.
     static readonly string[] MapFurniture =
     [
         "Sofa", "Armchair", "Office Chair", "Outdoor Chair", "Bench", "Metal Bench", "Patio Chairs", "Barber Chair",
