@@ -51,7 +51,10 @@ public static class MainScene
     public static void Fill()
     {
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
-        var registry = new GameObject("Registry").AddComponent<Registry>();
+        // The registry's items are part of its scene object, so they are there when it wakes.
+        var registry = new GameObject("Registry");
+        registry.SetActive(false);
+        registry.AddComponent<Registry>();
         var prefabs = new GameObject("Item prefabs");
         prefabs.SetActive(false);
         Object.DontDestroyOnLoad(prefabs);
@@ -67,7 +70,7 @@ public static class MainScene
             Registry.AddToRegistry(new BuildableItemDefinition { ID = id, Name = name, BasePurchasePrice = 100, BuiltItem = item });
         }
         Registry.AddToRegistry(new ItemDefinition { ID = "managementclipboard", Name = "Management Clipboard", StackLimit = 1 });
-        registry.Awake();
+        registry.SetActive(true);
         var economy = new GameObject("Economy");
         var money = economy.AddComponent<MoneyManager>();
         (money.onlineBalance, money.cashBalance) = (5000, 500);

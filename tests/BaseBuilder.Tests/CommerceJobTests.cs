@@ -99,7 +99,6 @@ public class CommerceJobTests
     public void AYardOrderGoesToTheBaseBayWithAReceiptFirst()
     {
         using var game = WithBase(w => w.Pieces.Add(new Piece { Id = Guid.NewGuid().ToString(), AnchorId = w.Anchors[0].Id, Kind = PieceKind.DeliverySpot, Z = -1, DockSlot = 0 }));
-        new GameObject("Registry").AddComponent<Registry>().Awake();
         var code = game.Mod.State.Anchors[0].PropertyCode;
         var yard = Yard();
         yard.Start();

@@ -41,16 +41,21 @@ public class PlacementJobTests
     [Fact] // M7
     public void AFoundationOnFreshGroundStartsANamedBaseWithAKitFromTheInventory()
     {
+        using var log = new LifecycleTests.Log();
         using var game = new Game();
         Kits(PieceKind.Foundation, add: 1);
         game.Press(KeyCode.F7);
         game.Press(KeyCode.Mouse0);
         UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.InputField>().Last().text = "Shed";
         game.Host.Click("DONE");
+        game.Frames(2);
         var a = Assert.Single(game.Mod.State.Anchors);
         var foundation = Assert.Single(game.Mod.State.Pieces);
         Assert.Equal(("Shed", PieceKind.Foundation, a.Id), (a.BaseName, foundation.Kind, foundation.AnchorId));
         Assert.Equal(0u, Kits(PieceKind.Foundation));
+        // Its game property was set up as it woke, not completed afterwards.
+        Assert.Contains(Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray(), p => p.PropertyCode == a.PropertyCode && p.Container != null);
+        Assert.DoesNotContain("spawn-time initialization", log.ToString());
     }
 
     [Fact] // M8

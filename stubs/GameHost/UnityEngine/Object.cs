@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Object and the scene object bases (Component, Behaviour, MonoBehaviour, GameObject); Instantiate copies as Unity does.
+// Stand-in for UnityEngine.Object and the scene object bases (Component, Behaviour, MonoBehaviour, GameObject); Instantiate copies and Awake is called as Unity does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,14 +83,10 @@ namespace UnityEngine
             Clone(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Instantiate(original, position, rotation, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T copy = Clone(original, parent, false);
-            (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
+            Clone(original, parent, false, (position, rotation));
 
-        private static T Clone<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        private static T Clone<T>(T original, Transform parent, bool worldPositionStays, (Vector3 Position, Quaternion Rotation)? pose = null) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var sourceGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -116,6 +112,9 @@ namespace UnityEngine
                     go.transform.localScale = Transform.Divide(sourceGo.transform.lossyScale, parent.lossyScale);
                 }
             }
+            if (pose is { } at) go.transform.SetPositionAndRotation(at.Position, at.Rotation);
+            // The copy's active components wake before Instantiate returns.
+            go.Wake();
             return (T)(original is GameObject ? go : map[original]);
         }
 
@@ -185,6 +184,20 @@ namespace UnityEngine
         public override string name { get => owner?.name ?? base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
         // Called once the component is on its GameObject.
         internal virtual void Added() { }
+
+        // Unity's Awake: called once per component, the first time its object is active in the hierarchy.
+        private bool _awake;
+        private static readonly Dictionary<Type, MethodInfo> AwakeMethods = new();
+        internal void Wake()
+        {
+            if (_awake || destroyed) return;
+            _awake = true;
+            MethodInfo awake;
+            lock (AwakeMethods)
+                if (!AwakeMethods.TryGetValue(GetType(), out awake))
+                    AwakeMethods[GetType()] = awake = GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            awake?.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
+        }
         public T GetComponent<T>() => owner == null ? default : owner.GetComponent<T>();
         public Component GetComponent(Il2CppSystem.Type type) => owner?.GetComponent(type);
         public T[] GetComponents<T>() => owner?.GetComponents<T>() ?? Array.Empty<T>();
@@ -242,7 +255,24 @@ namespace UnityEngine
         }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _activeSelf = value;
+        public void SetActive(bool value)
+        {
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            if (!was) Wake();
+        }
+
+        // Wakes the components of this object and its children once they are active in the hierarchy.
+        internal void Wake()
+        {
+            if (activeInHierarchy) WakeTree(this);
+        }
+        private static void WakeTree(GameObject go)
+        {
+            if (!go._activeSelf) return;
+            foreach (var c in go._components.ToArray()) c.Wake();
+            for (int i = 0; i < go.transform.childCount; i++) WakeTree(go.transform.GetChild(i).gameObject);
+        }
 
         private void Attach(Component c) { c.owner = this; _components.Add(c); }
         internal void Detach(Component c) => _components.Remove(c);
@@ -267,6 +297,7 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             Attach(component);
             component.Added();
+            if (activeInHierarchy) component.Wake();
             return component;
         }
 
