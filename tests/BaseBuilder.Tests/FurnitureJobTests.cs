@@ -72,15 +72,29 @@ public class FurnitureJobTests
         tap._handlePromptData = new Il2CppSystem.Object();
     }
 
-    [Fact] // M41
-    public void CurtainsOpenThroughTheHostAndASinkFillsTheCanInHand()
+    // A catalogue wall furnishing hung from build mode (started as equipping it starts it), aimed at the base wall
+    // ahead of the player standing on the floor looking that way.
+    static BuildableItem Hang(Game game, string id, float yaw)
     {
-        using var game = new Game();
+        PlayerInventory.Instance.AddItemToInventory(FurnitureCatalog.Items[id].GetDefaultInstance(1));
+        game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.5f, 0), Quaternion.Euler(0, yaw, 0));
+        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        builder.StartBuilding(PlayerInventory.Instance.GetAllInventorySlots().ToArray().First(s => s.ItemInstance?.ID == id).ItemInstance);
+        game.Press(KeyCode.Mouse0);
+        builder.StopBuilding();
+        return UnityEngine.Object.FindObjectsOfType<SurfaceItem>().Single(i => i.Initialized && i.ItemInstance.ID == id);
+    }
+
+    [Fact] // M41
+    public void CurtainsHungOnABaseWallOpenThroughTheHostAndASinkFillsTheCanInHand()
+    {
+        var (w, a, _, _) = SaveJobTests.Base();
+        w.Pieces.Add(RulesApplyTests.P(a, PieceKind.Wall, rotation: 2));
+        using var game = new Game(save: w);
+        var curtains = Hang(game, "bb_decor_curtains_original", 180);
+        var left = curtains.GetComponentsInChildren<Transform>(true).Single(t => t.name == "CurtainLeft");
+        float closed = left.localScale.x;
         var home = Home();
-        var curtains = Item<BuildableItem>("bb_decor_curtains_grey", home);
-        var left = Part(curtains, "CurtainLeft");
-        Part(curtains, "CurtainRight");
-        Part(curtains, "Curtain pole").gameObject.AddComponent<BoxCollider>();
         SceneTap();
         var sink = Item<BuildableItem>("bb_decor_kitchensink_original", home);
         sink.gameObject.AddComponent<NetworkObject>();
@@ -98,7 +112,7 @@ public class FurnitureJobTests
         game.Frames(40);
         Assert.True(game.Mod.State.HomeOpen[curtains.GUID.ToString()]);
         Assert.Equal("Close", prompt.message);
-        Assert.Equal(0.17f, left.localScale.x, 3);
+        Assert.Equal(0.17f, left.localScale.x / closed, 3);
         sink.GetComponentInChildren<Tap>().Interacted();
         Assert.Equal(2f, can.CurrentFillAmount);
     }
@@ -191,6 +205,41 @@ public class FurnitureJobTests
         finally { builder.StopBuilding(); }
     }
 
+    [Fact] // M39: a click hangs the aimed wall furnishing on the base wall, against its face; a second one there is refused
+    public void AWallFurnishingHangsOnABaseWallAndASecondOneThereIsRefused()
+    {
+        var (w, a, _, _) = SaveJobTests.Base();
+        var wall = RulesApplyTests.P(a, PieceKind.Wall, rotation: 2);
+        w.Pieces.Add(wall);
+        using var game = new Game(save: w);
+        var home = Property.Properties.ToArray().Single(p => p.PropertyCode == a.PropertyCode);
+        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        var mirror = FurnitureCatalog.Items["bb_decor_mirror_original"];
+        PlayerInventory.Instance.AddItemToInventory(mirror.GetDefaultInstance(2));
+        // Standing on the floor, looking straight at the wall on its south edge.
+        game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.5f, 0), Quaternion.Euler(0, 180, 0));
+        try
+        {
+            builder.StartBuilding(PlayerInventory.Instance.IndexAllSlots(0).ItemInstance);
+            game.Press(KeyCode.Mouse0);
+            var hung = Assert.IsAssignableFrom<SurfaceItem>(Assert.Single(home.BuildableItems.ToArray()));
+            Assert.Equal(wall.Id, hung.ParentSurface.GUID.ToString());
+            // Where the crosshair meets the wall's inner face (0.12 m off its middle), facing into the room, and stood
+            // off past the timber that stands proud of that face.
+            var local = hung.ParentSurface.transform.InverseTransformPoint(hung.transform.position);
+            Assert.Equal((0f, 1.5f), (MathF.Round(local.x, 3), MathF.Round(local.y, 3)));
+            Assert.InRange(2 - local.z, 0.125f, 0.17f);
+            Assert.Equal(1f, Vector3.Dot(hung.transform.forward, Vector3.forward), 3);
+            Assert.Equal(1u, PlayerInventory.Instance.GetAmountOfItem(mirror.ID));
+            // Aiming at the wall just past its side, the next one would overlap it.
+            game.Player.transform.position += Vector3.right * (mirror.BuiltItem.BoundingCollider.size.x / 2 + 0.05f);
+            game.Press(KeyCode.Mouse0);
+            Assert.Equal("The wall furnishing would overlap another object.", SaveJobTests.Notice(game.Mod));
+            Assert.Single(home.BuildableItems.ToArray());
+        }
+        finally { builder.StopBuilding(); }
+    }
+
     [Fact] // M40: which seats exist, how many people fit, and who yields a shared seat
     public void SeatRulesNameFamiliesCountSeatsAndPickOneLoser()
     {
@@ -204,15 +253,13 @@ public class FurnitureJobTests
         Assert.False(FurnitureSeatRules.Occupied(0, 0, 0, 0, .8f, 0));
     }
 
-    [Theory] // M41: the wall intercom is a save point for the host only
-    [InlineData(true, "")]
-    [InlineData(false, "Only the host can save the game")]
-    public void TheIntercomSavesForTheHostOnly(bool host, string refusal)
+    [Fact] // M41: the save button hung on a base wall is a save point for the host
+    public void TheSaveButtonHungOnABaseWallSavesTheGame()
     {
-        using var game = new Game(host);
-        game.Mod.AcceptSnapshot(new World());
-        var button = Item<BuildableItem>(NativeSaveStations.ItemId, Home());
-        Part(button, "Button").gameObject.AddComponent<BoxCollider>();
+        var (w, a, _, _) = SaveJobTests.Base();
+        w.Pieces.Add(RulesApplyTests.P(a, PieceKind.Wall, rotation: 2));
+        using var game = new Game(save: w);
+        var button = Hang(game, NativeSaveStations.ItemId, 180);
         int saves = 0;
         SaveManager.Instance.onSaveComplete.AddListener((UnityEngine.Events.UnityAction)(() => saves++));
         game.Frames(40);
@@ -220,7 +267,22 @@ public class FurnitureJobTests
         point.IntObj.SetMessage("");
         point.Hovered();
         point.Interacted();
-        Assert.Equal(refusal, point.IntObj.message);
-        Assert.Equal(host ? 1 : 0, saves);
+        Assert.Equal(("", 1), (point.IntObj.message, saves));
+    }
+
+    [Fact] // M41: a guest's press on the wall save button is refused
+    public void TheSaveButtonRefusesAGuest()
+    {
+        using var game = new Game(host: false);
+        game.Mod.AcceptSnapshot(new World());
+        var button = Item<BuildableItem>(NativeSaveStations.ItemId, Home());
+        Part(button, "Button").gameObject.AddComponent<BoxCollider>();
+        int saves = 0;
+        SaveManager.Instance.onSaveComplete.AddListener((UnityEngine.Events.UnityAction)(() => saves++));
+        game.Frames(40);
+        var point = button.GetComponentInChildren<SavePoint>();
+        point.Hovered();
+        point.Interacted();
+        Assert.Equal(("Only the host can save the game", 0), (point.IntObj.message, saves));
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the game's buildable items, their grids, tiles and surfaces, and the build handlers (grid items are built on the aimed tile).
+// Stand-in for the game's buildable items, their grids, tiles and surfaces, and the build handlers (grid items are built on the aimed tile, wall items on the aimed surface).
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
@@ -137,7 +138,18 @@ namespace Il2CppScheduleOne.EntityFramework
         public Surface ParentSurface { get; set; }
         public Vector3 RelativePosition { get; set; }
         public Quaternion RelativeRotation { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void SendInitializationToServer() { }
+        private (string Surface, Vector3 Position, Quaternion Rotation) _placement;
+        // A new item's set-up on its surface: the server is asked to set it up there.
+        internal void InitializeSurfaceItem(ItemInstance instance, string GUID, string parentSurfaceGUID, Vector3 relativePosition, Quaternion relativeRotation)
+        {
+            ItemInstance = instance;
+            SetGUID(new Il2CppSystem.Guid(GUID));
+            (_placement, _locallyBuilt) = ((parentSurfaceGUID, relativePosition, relativeRotation), true);
+            SendInitializationToServer();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendInitializationToServer() =>
+            RpcLogic___InitializeSurfaceItem_Server_2652836379(ItemInstance, GUID.ToString(), _placement.Surface, _placement.Position, _placement.Rotation);
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Server_InitializeSurfaceItem_Server_2652836379(PooledReader reader, Channel channel, NetworkConnection conn) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Target_InitializeSurfaceItem_Client_2932264618(PooledReader reader, Channel channel) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Observers_InitializeSurfaceItem_Client_2932264618(PooledReader reader, Channel channel) { }
@@ -151,13 +163,20 @@ namespace Il2CppScheduleOne.EntityFramework
         public void RpcLogic___InitializeSurfaceItem_Client_2932264618(NetworkConnection conn, ItemInstance instance, string GUID, string parentSurfaceGUID, Vector3 relativePosition, Quaternion relativeRotation)
         {
             SetTransformData(parentSurfaceGUID, relativePosition, relativeRotation);
-            InitializeBuildableItem(instance, GUID, null);
+            InitializeBuildableItem(instance, GUID, ParentSurface?.ParentProperty?.PropertyCode);
+            // The item belongs to its surface's property.
+            ParentProperty = ParentSurface?.ParentProperty;
+            if (ParentProperty != null && !ParentProperty.BuildableItems.Contains(this)) ParentProperty.BuildableItems.Add(this);
         }
+        // The item hangs on its surface, posed in the surface's frame.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTransformData(string parentSurfaceGUID, Vector3 relativePosition, Quaternion relativeRotation)
         {
+            ParentSurface = System.Guid.TryParse(parentSurfaceGUID, out _) ? Il2Cpp.GUIDManager.GetObject<Surface>(new Il2CppSystem.Guid(parentSurfaceGUID)) : null;
             RelativePosition = relativePosition;
             RelativeRotation = relativeRotation;
+            if (ParentSurface != null)
+                transform.SetPositionAndRotation(ParentSurface.transform.TransformPoint(relativePosition), ParentSurface.transform.rotation * relativeRotation);
         }
     }
 
@@ -419,8 +438,14 @@ namespace Il2CppScheduleOne.Building
         }
     }
 
+    // The handler that follows the aim while a wall item is being placed: each frame the ghost goes to where the
+    // crosshair first meets a surface (within detection range), its back to it and upright; a click places it there.
     public class BuildUpdate_Surface : MonoBehaviour
     {
+        // Unity's default raycast layers: all but Ignore Raycast.
+        internal const int DefaultLayers = ~(1 << 2);
+        // Run once a frame, as the engine runs LateUpdate, while this handler is the current one.
+        internal void Frame() { if (this != null && NetworkSingleton<BuildManager>.Instance?.currentBuildHandler == gameObject) LateUpdate(); }
         public GameObject GhostModel { get; set; }
         public ItemInstance ItemInstance { get; set; }
         public Surface hoveredValidSurface { get; set; }
@@ -430,8 +455,43 @@ namespace Il2CppScheduleOne.Building
         public float CurrentRotation { get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void CheckRotation() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateMaterials() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void LateUpdate() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Place() { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LateUpdate()
+        {
+            CheckRotation();
+            hoveredValidSurface = null;
+            var camera = PlayerSingleton<PlayerScripts.PlayerCamera>.Instance?.Camera;
+            if (GhostModel == null) return;
+            if (camera != null && Aim(new Ray(camera.transform.position, camera.transform.forward), out var hit))
+            {
+                hoveredValidSurface = hit.collider.GetComponentInParent<Surface>();
+                var up = Mathf.Abs(hit.normal.y) > 0.99f ? Vector3.forward : Vector3.up;
+                GhostModel.transform.SetPositionAndRotation(hit.point, Quaternion.LookRotation(hit.normal, up));
+            }
+            validPosition = hoveredValidSurface != null;
+            UpdateMaterials();
+            if (Input.GetMouseButtonDown(0)) Place();
+        }
+        // Builds the item on the surface where the ghost is, and takes one from the inventory.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Place()
+        {
+            var surface = hoveredValidSurface;
+            if (!validPosition || surface == null || ItemInstance == null || GhostModel == null) return;
+            var pose = GhostModel.transform;
+            NetworkSingleton<BuildManager>.Instance?.CreateSurfaceItem(ItemInstance.GetCopy(1), surface, surface.transform.InverseTransformPoint(pose.position),
+                Quaternion.Inverse(surface.transform.rotation) * pose.rotation, System.Guid.NewGuid().ToString());
+            PlayerSingleton<PlayerScripts.PlayerInventory>.Instance?.RemoveAmountOfItem(ItemInstance.ID, 1);
+        }
+
+        // The first thing the ray meets within detection range, looking through the ghost.
+        private bool Aim(Ray ray, out RaycastHit hit)
+        {
+            foreach (var h in Physics.RaycastAll(ray, detectionRange, DetectionMask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+                if (!h.collider.transform.IsChildOf(GhostModel.transform)) { hit = h; return true; }
+            hit = default;
+            return false;
+        }
     }
 
     public class BuildManager : NetworkSingleton<BuildManager>
@@ -439,24 +499,36 @@ namespace Il2CppScheduleOne.Building
         public bool isBuilding { get; set; }
         public GameObject currentBuildHandler { get; set; }
 
-        // Building a grid item gives its grid build handler, with a ghost copy of the built item.
+        // Building a grid or wall item gives its grid or surface build handler, with a ghost copy of the built item
+        // that is only looked at (its colliders are off).
         public void StartBuilding(ItemInstance item)
         {
             StopBuilding();
-            if ((item?.Definition as BuildableItemDefinition)?.BuiltItem is not GridItem built) return;
-            var handler = new GameObject("BuildUpdate_Grid");
+            if ((item?.Definition as BuildableItemDefinition)?.BuiltItem is not ({ } built and (GridItem or SurfaceItem))) return;
+            var handler = new GameObject(built is GridItem ? "BuildUpdate_Grid" : "BuildUpdate_Surface");
             var ghost = Object.Instantiate(built.gameObject, handler.transform);
+            foreach (var collider in ghost.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
             ghost.SetActive(true);
-            var update = handler.AddComponent<BuildUpdate_Grid>();
-            (update.GhostModel, update.BuildableItemClass, update.ItemInstance) = (ghost, ghost.GetComponent<GridItem>(), item);
+            if (built is GridItem)
+            {
+                var update = handler.AddComponent<BuildUpdate_Grid>();
+                (update.GhostModel, update.BuildableItemClass, update.ItemInstance) = (ghost, ghost.GetComponent<GridItem>(), item);
+                Input.FrameStarted += update.Frame;
+            }
+            else
+            {
+                var update = handler.AddComponent<BuildUpdate_Surface>();
+                (update.GhostModel, update.ItemInstance, update.DetectionMask) = (ghost, item, BuildUpdate_Surface.DefaultLayers);
+                Input.FrameStarted += update.Frame;
+            }
             (currentBuildHandler, isBuilding) = (handler, true);
-            Input.FrameStarted += update.Frame;
         }
         public void StopBuilding()
         {
             if (currentBuildHandler != null)
             {
-                Input.FrameStarted -= currentBuildHandler.GetComponent<BuildUpdate_Grid>().Frame;
+                if (currentBuildHandler.GetComponent<BuildUpdate_Grid>() is { } grid) Input.FrameStarted -= grid.Frame;
+                if (currentBuildHandler.GetComponent<BuildUpdate_Surface>() is { } surface) Input.FrameStarted -= surface.Frame;
                 Object.Destroy(currentBuildHandler);
             }
             (currentBuildHandler, isBuilding) = (null, false);
@@ -471,6 +543,14 @@ namespace Il2CppScheduleOne.Building
             if (copy.GetComponent<NetworkObject>() is { } network) Il2CppFishNet.InstanceFinder.ServerManager?.Spawn(network);
             copy.InitializeGridItem(item, grid, originCoordinate, rotation, string.IsNullOrEmpty(guid) ? System.Guid.NewGuid().ToString() : guid);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void CreateSurfaceItem(ItemInstance item, Surface parentSurface, Vector3 relativePosition, Quaternion relativeRotation, string guid = "") { }
+        // A copy of the item's built object, spawned and set up on the surface at the relative position and rotation.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CreateSurfaceItem(ItemInstance item, Surface parentSurface, Vector3 relativePosition, Quaternion relativeRotation, string guid = "")
+        {
+            if ((item?.Definition as BuildableItemDefinition)?.BuiltItem is not SurfaceItem built || parentSurface == null) return;
+            var copy = Object.Instantiate(built.gameObject).GetComponent<SurfaceItem>();
+            if (copy.GetComponent<NetworkObject>() is { } network) Il2CppFishNet.InstanceFinder.ServerManager?.Spawn(network);
+            copy.InitializeSurfaceItem(item, string.IsNullOrEmpty(guid) ? System.Guid.NewGuid().ToString() : guid, parentSurface.GUID.ToString(), relativePosition, relativeRotation);
+        }
     }
 }
