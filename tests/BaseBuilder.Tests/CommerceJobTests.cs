@@ -40,17 +40,24 @@ public class CommerceJobTests
     }
 
     [Fact] // M34
-    public void KitsArePricedInTheRegistryAndListedOnlyInTheYard()
+    public void KitsBoughtThroughBigJohnsCartArePaidAndReachTheInventory()
     {
         using var game = new Game();
-        new GameObject("Registry").AddComponent<Registry>().Awake();
         var id = CommerceCatalog.ItemId(PieceKind.Wall, BuildStyle.Brick);
-        Assert.Equal(BuilderBalance.Price(PieceKind.Wall, BuildStyle.Brick), ((Il2CppScheduleOne.ItemFramework.StorableItemDefinition)Registry.GetItem(id)).BasePurchasePrice);
-        var (yard, other) = (Yard(), new GameObject("Hank").AddComponent<ShopInterface>());
-        yard.Start(); other.Start();
-        Assert.Equal(CommerceCatalog.Definitions.Count, yard.Listings.Count);
-        Assert.NotNull(yard.GetListing(id));
-        Assert.Empty(other.Listings);
+        var shops = ShopInterface.AllShops.ToArray();
+        Assert.Null(shops.Single(s => s.ShopCode == "handy_hanks").GetListing(id));
+        var yard = shops.Single(s => s.ShopCode == FurnitureTrader.Code);
+        var kit = yard.GetListing(id);
+        Assert.Equal(BuilderBalance.Price(PieceKind.Wall, BuildStyle.Brick), kit.Price);
+        var money = MoneyManager.Instance;
+        float funds = money.cashBalance + money.onlineBalance;
+        // Three brick wall kits picked into the cart, as the game does on the player's clicks on the listing; then Buy.
+        yard.Open();
+        yard.Cart.cartDictionary[kit] = 3;
+        game.Host.Click(FurnitureTrader.Name + "/Container/Cart/Buy");
+        Assert.Equal(3u, game.Player.GetComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>().GetAmountOfItem(id));
+        Assert.Equal(funds - 3 * kit.Price, money.cashBalance + money.onlineBalance, 2);
+        Assert.Equal(0, yard.Cart.GetCartCount(kit));
     }
 
     [Fact] // M35

@@ -3,6 +3,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.Delivery;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.Vehicles;
@@ -106,7 +109,9 @@ namespace Il2CppScheduleOne.UI.Shop
         public UnityEvent OnRelease { get; set; } = new();
     }
 
-    // Holds the chosen quantity per listing; checkout is allowed when something is chosen.
+    // Holds the chosen quantity per listing; checkout is allowed when something is chosen, the player's cash or bank
+    // balance covers the total and the items fit into the inventory. Buying pays with cash when it covers the total,
+    // else from the bank as the phone's orders are paid, and puts the items into the inventory.
     public class Cart : MonoBehaviour
     {
         public ShopInterface Shop { get; set; }
@@ -128,13 +133,25 @@ namespace Il2CppScheduleOne.UI.Shop
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanCheckout(out string reason)
         {
-            reason = cartDictionary.Any(pair => pair.Value > 0) ? "" : "The cart is empty.";
+            var money = NetworkSingleton<MoneyManager>.Instance;
+            var inventory = PlayerSingleton<PlayerInventory>.Instance;
+            if (!cartDictionary.Any(pair => pair.Value > 0)) reason = "The cart is empty.";
+            else if (money == null || Total > money.cashBalance && Total > money.onlineBalance) reason = "Insufficient funds.";
+            else if (inventory == null || cartDictionary.Any(pair => pair.Value > 0 && !inventory.CanItemFitInInventory(pair.Key.Item.GetDefaultInstance(1), pair.Value)))
+                reason = "Not enough inventory space.";
+            else reason = "";
             return reason.Length == 0;
         }
 
         public void Buy()
         {
+            UpdateTotal();
             if (!CanCheckout(out _)) return;
+            var money = NetworkSingleton<MoneyManager>.Instance;
+            if (Total <= money.cashBalance) money.ChangeCashBalance(-Total);
+            else money.CreateOnlineTransaction("Purchase from " + Shop?.ShopName, -Total, 1f, "");
+            foreach (var pair in cartDictionary)
+                if (pair.Value > 0) PlayerSingleton<PlayerInventory>.Instance.AddItemToInventory(pair.Key.Item.GetDefaultInstance(pair.Value));
             cartDictionary.Clear();
             UpdateTotal();
             Shop?.onOrderCompleted?.Invoke();
