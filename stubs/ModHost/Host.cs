@@ -48,8 +48,11 @@ public sealed class Host
         return MainScene.SpawnPlayer(inventory);
     }
 
-    // A click on the shown UI button of that name, as Unity's event system delivers it.
-    public void Click(string button) => GameObject.Find(button)?.GetComponent<UnityEngine.UI.Button>()?.onClick.Invoke();
+    // A click on the shown UI button of that name, as Unity's event system delivers it: a greyed-out one does nothing.
+    public void Click(string button)
+    {
+        if (GameObject.Find(button)?.GetComponent<UnityEngine.UI.Button>() is { interactable: true } shown) shown.onClick.Invoke();
+    }
 
     // The game's save, as its save point or autosave would run it.
     public void Save() => Il2CppScheduleOne.DevUtilities.Singleton<SaveManager>.Instance.Save();

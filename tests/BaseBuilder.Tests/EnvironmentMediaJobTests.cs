@@ -126,8 +126,8 @@ public class EnvironmentMediaJobTests
         Assert.False(ScreenshotMode.Active);
     }
 
-    [Fact] // M44: the Settings page of the F10 window changes the host's rules
-    public void TheSettingsPageSwitchesCreativeMode()
+    [Fact] // M44: the Settings page of the F10 window changes the host's rules and the building key, which holds after a restart
+    public void TheSettingsPageSwitchesCreativeModeAndRebindsTheBuildingKeyForGood()
     {
         using var game = new Game();
         void Click(string name)
@@ -143,5 +143,13 @@ public class EnvironmentMediaJobTests
         Assert.NotEqual(before, game.Mod.CreativeMode);
         Click("Creative mode");
         Assert.Equal(before, game.Mod.CreativeMode);
+        Click("DISPLAY");
+        Click("BUILDING KEY: F7");
+        game.Press(KeyCode.F6);
+        game.Restart();
+        game.Press(KeyCode.F7);
+        Assert.False(game.Mod.Active);
+        game.Press(KeyCode.F6);
+        Assert.True(game.Mod.Active);
     }
 }

@@ -13,7 +13,7 @@ internal sealed class Game : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("bab-").FullName;
     public string SaveFolder => Path.Combine(Folder, "Save");
-    public readonly Host Host;
+    public Host Host { get; private set; }
     public BuilderMod Mod => Host.Mod;
     public Player Player = null!;
 
@@ -21,9 +21,18 @@ internal sealed class Game : IDisposable
     {
         Directory.CreateDirectory(SaveFolder);
         if (save != null) Codec.Save(SaveFolder, save);
-        MelonLoader.MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("CreativeMode", false).Value = false;
         Host = new Host(Path.Combine(Folder, "UserData"));
         Player = Host.StartGame(SaveFolder, host, () => beforeLoad?.Invoke(this));
+        Frames(5);
+    }
+
+    // The game quit and started again on the same folders.
+    public void Restart()
+    {
+        Host.UnloadScene("Main");
+        Host.Stop();
+        Host = new Host(Path.Combine(Folder, "UserData"));
+        Player = Host.StartGame(SaveFolder);
         Frames(5);
     }
 

@@ -12,9 +12,11 @@ namespace MelonLoader
         public HarmonyLib.Harmony HarmonyInstance { get; private set; }
         public MelonAssembly MelonAssembly { get; private set; }
 
-        // What the loader does before OnInitializeMelon: identity from the assembly's MelonInfo, a log and a Harmony instance.
+        // What the loader does before OnInitializeMelon: the preferences file read (as at its start), identity from the
+        // assembly's MelonInfo, a log and a Harmony instance.
         protected void Load(Assembly assembly)
         {
+            MelonPreferences.Load();
             Info = assembly.GetCustomAttribute<MelonInfoAttribute>() ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo");
             LoggerInstance = new MelonLogger.Instance(Info.Name);
             HarmonyInstance = new HarmonyLib.Harmony(assembly.FullName);

@@ -1,4 +1,5 @@
-// Stand-in for MelonLoader's preferences: categories and entries kept in memory; SaveToFile writes them as text into the UserData folder.
+// Stand-in for MelonLoader's preferences: categories and entries kept in memory; SaveToFile writes them as text into the UserData folder,
+// read back when MelonLoader starts, and a created entry takes its saved value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +12,29 @@ namespace MelonLoader
     public static class MelonPreferences
     {
         internal static readonly List<MelonPreferences_Category> Categories = new();
+        // The values the file held when MelonLoader started, by category and entry.
+        private static readonly Dictionary<(string Category, string Entry), string> Saved = new();
+
+        // As MelonLoader starts: no category made yet, and the file's values read.
+        internal static void Load()
+        {
+            Categories.Clear();
+            Saved.Clear();
+            if (!File.Exists(FilePath)) return;
+            string category = null;
+            foreach (var line in File.ReadAllLines(FilePath))
+            {
+                int at = line.IndexOf(" = ", StringComparison.Ordinal);
+                if (line.StartsWith('[') && line.EndsWith(']')) category = line[1..^1];
+                else if (category != null && at > 0) Saved[(category, line[..at])] = line[(at + 3)..];
+            }
+        }
+
+        internal static T SavedOr<T>(string category, string entry, T fallback)
+        {
+            if (!Saved.TryGetValue((category, entry), out var text)) return fallback;
+            return typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), text) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        }
 
         public static MelonPreferences_Category CreateCategory(string identifier, string displayName = null)
         {
@@ -48,6 +72,7 @@ namespace MelonLoader
             if (Entries.FirstOrDefault(e => e.Identifier == identifier) is { } found)
                 return found as MelonPreferences_Entry<T> ?? throw new InvalidOperationException($"{identifier} holds another type");
             var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name ?? identifier, description, is_hidden);
+            entry.Value = MelonPreferences.SavedOr(Identifier, identifier, default_value);
             Entries.Add(entry);
             return entry;
         }
