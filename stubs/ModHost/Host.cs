@@ -1,7 +1,12 @@
 // Stand-in for MelonLoader's part in running the mod: create it, patch it, initialise it, load scenes and step frames.
 using BaseBuilder;
+using Il2CppFishNet.Managing;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppSteamworks;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -11,8 +16,11 @@ namespace ModHost;
 
 public sealed class Host
 {
-    public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f;
+    public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f, LoadingFrameSeconds = 4f;
+    public const ulong HostUser = 76561190000000001, GuestUser = 76561190000000002, NewLobby = ulong.MaxValue;
     public BuilderMod Mod { get; } = new();
+    // The Steam lobby the game is in (0 for none).
+    public ulong Lobby { get; private set; }
 
     public Host(string userData)
     {
@@ -33,19 +41,30 @@ public sealed class Host
     public void LoadScene(string name) => SceneManager.LoadScene(name);
 
     // As the game starts a save: the title screen and its managers, the save loaded (or, for a guest, the host's
-    // lobby joined), Main loaded and filled, then the local player spawned.
-    public Player StartGame(string saveFolder, bool host = true, Action? beforePlayer = null, params (string Id, int Count)[] inventory)
+    // lobby joined), Main loaded and filled, the loading screen's frames, then the local player spawned.
+    // This PC's Steam user is the host's or a guest's; its player code is its Steam id. The game is in the Steam lobby
+    // `lobby` (0 for none): NewLobby is one a host opens for its friends, another the host's lobby a guest joins.
+    public Player StartGame(string saveFolder, bool host = true, Action? beforePlayer = null, ulong lobby = 0, params (string Id, int Count)[] inventory)
     {
-        // The title screen and the loading screen take some seconds of real time.
+        // The title screen takes some seconds of real time.
         Time.Advance(LoadSeconds);
+        SteamUser.Local = new CSteamID(host ? HostUser : GuestUser);
         LoadScene("Menu");
-        var managers = MainScene.Managers(host);
-        if (host) managers.GetComponent<LoadManager>().StartGame(new SaveInfo { SavePath = saveFolder });
-        else managers.GetComponent<LoadManager>().LoadAsClient("76561190000000000");
+        var managers = MainScene.Managers(host, lobby);
+        var loader = managers.GetComponent<LoadManager>();
+        if (host) loader.StartGame(new SaveInfo { SavePath = saveFolder });
+        else loader.LoadAsClient(SteamMatchmaking.GetLobbyOwner(new CSteamID(lobby)).ToString());
+        Lobby = (Singleton<Lobby>.Instance._lobbyService as SteamLobbyService)?._lobbyID ?? 0;
         LoadScene("Main");
         MainScene.Fill();
         beforePlayer?.Invoke();
-        return MainScene.SpawnPlayer(inventory);
+        // The loading screen's slow frames, while the save loads or the join replicates: the mod runs and registers its items.
+        for (int frame = 0; frame < LoadManager.LoadFrames; frame++) Step(LoadingFrameSeconds);
+        var player = MainScene.SpawnPlayer(inventory);
+        player.PlayerCode = SteamUser.GetSteamID().ToString();
+        // A guest's player comes from the host's server.
+        if (!host) managers.GetComponent<NetworkManager>().ClientManager.Spawned(player.GetComponent<NetworkObject>());
+        return player;
     }
 
     // A click on the shown UI button of that name, as Unity's event system delivers it.
@@ -56,11 +75,14 @@ public sealed class Host
 
     public void UnloadScene(string name) => SceneManager.UnloadScene(name);
 
-    // One frame with these keys held: the clock moves on, then OnUpdate, coroutines and OnLateUpdate run.
-    public void Frame(params KeyCode[] held)
+    // One frame with these keys held: the clock moves on, Steam's callbacks run, then OnUpdate, coroutines and OnLateUpdate.
+    public void Frame(params KeyCode[] held) => Step(FrameSeconds, held);
+
+    void Step(float seconds, params KeyCode[] held)
     {
-        Time.Advance(FrameSeconds);
+        Time.Advance(seconds);
         Input.SetFrame(held);
+        SteamAPI.RunCallbacks();
         Mod.OnUpdate();
         MelonCoroutines.Step();
         Mod.OnLateUpdate();
@@ -71,6 +93,7 @@ public sealed class Host
         // The game's own objects kept across scenes end with the game.
         foreach (var kept in MainScene.Kept) UnityEngine.Object.Destroy(kept);
         MainScene.Kept.Clear();
+        SteamAPI.Shutdown();
         SceneManager.sceneLoaded -= Loaded;
         SceneManager.sceneUnloaded -= Unloaded;
         Mod.OnDeinitializeMelon();

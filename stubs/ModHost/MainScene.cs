@@ -32,14 +32,20 @@ public static class MainScene
     // The game's objects kept across scenes (its managers and item prefabs).
     public static readonly List<GameObject> Kept = new();
 
-    // The game's managers, made on the title screen and kept across scenes.
-    public static GameObject Managers(bool host)
+    // The game's managers, made on the title screen and kept across scenes: a host's network is a server, a guest's is
+    // a client of the host's. The game is in the Steam lobby `lobby` (0 for none): one a host opens, or the host's a guest joins.
+    public static GameObject Managers(bool host, ulong lobby = 0)
     {
         var managers = new GameObject("Managers");
         Object.DontDestroyOnLoad(managers);
         Kept.Add(managers);
-        managers.AddComponent<NetworkManager>().ServerManager.StartConnection();
-        managers.AddComponent<Lobby>().IsHost = host;
+        var network = managers.AddComponent<NetworkManager>();
+        if (host) network.ServerManager.StartConnection(); else network.ClientManager.StartConnection();
+        var game = managers.AddComponent<Lobby>();
+        game.IsHost = host;
+        if (host && lobby != 0) lobby = Il2CppSteamworks.SteamMatchmaking.CreateLobby().m_SteamID;
+        else if (lobby != 0) Il2CppSteamworks.SteamMatchmaking.JoinLobby(new Il2CppSteamworks.CSteamID(lobby));
+        if (lobby != 0) (game._lobbyService, game.IsInLobby) = (new SteamLobbyService { _lobbyID = lobby }, true);
         managers.AddComponent<SaveManager>();
         managers.AddComponent<LoadManager>();
         return managers;

@@ -87,7 +87,7 @@ public class CommerceJobTests
         Assert.False(SellBackSync.Request(slot, out var why));
         Assert.Equal("Visit Big John to sell your furnishings.", why);
         // His yard opens once its showroom check is done; then the player walks up to him and sells the $110 lounger.
-        for (int i = 0; i < 150 && !FurnitureTrader.VisualReady; i++) game.Frames(1);
+        for (int i = 0; i < 300 && !FurnitureTrader.VisualReady; i++) game.Frames(1);
         game.Player.transform.position = FurnitureTrader.MerchantPosition + new Vector3(0, 0, 2);
         var money = MoneyManager.Instance;
         float cash = money.cashBalance;

@@ -8,7 +8,8 @@ using Xunit;
 namespace BaseBuilder.Tests;
 
 // The mod as its start runs it (ModHost), in the game ModHost's Main scene gives it, with the save
-// folder holding `save` as its building file. Creative mode starts off.
+// folder holding `save` as its building file and the player holding `inventory`, in the Steam lobby `lobby`
+// (Host.NewLobby: one a host opens; a guest joins the host's). Creative mode starts off.
 internal sealed class Game : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("bab-").FullName;
@@ -17,14 +18,15 @@ internal sealed class Game : IDisposable
     public BuilderMod Mod => Host.Mod;
     public Player Player = null!;
 
-    public Game(bool host = true, Action<Game>? beforeLoad = null, World? save = null)
+    public Game(bool host = true, Action<Game>? beforeLoad = null, World? save = null, ulong lobby = 0, params (string Id, int Count)[] inventory)
     {
         Directory.CreateDirectory(SaveFolder);
         if (save != null) Codec.Save(SaveFolder, save);
         MelonLoader.MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("CreativeMode", false).Value = false;
         Host = new Host(Path.Combine(Folder, "UserData"));
-        Player = Host.StartGame(SaveFolder, host, () => beforeLoad?.Invoke(this));
-        Frames(5);
+        Player = Host.StartGame(SaveFolder, host, () => beforeLoad?.Invoke(this), lobby, inventory);
+        // The first second of play: the mod's once-a-second upkeep has run since the load.
+        Frames(60);
     }
 
     public void Frames(int count, params KeyCode[] held) { for (int i = 0; i < count; i++) Host.Frame(held); }

@@ -1,9 +1,11 @@
 using System.Text;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Management;
 using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppSteamworks;
+using ModHost;
 using UnityEngine;
 using Xunit;
 using static BaseBuilder.Tests.SaveJobTests;
@@ -11,31 +13,17 @@ using static BaseBuilder.Tests.SaveJobTests;
 namespace BaseBuilder.Tests;
 
 // M24-M28: one mod runs at a time (BuilderMod.Instance and the game's singletons are static), so a
-// host game publishes into the stand-in Steam lobby, is stopped, and a guest game then reads that
-// lobby; what the other side would send is written as it would send it.
+// host game opens its Steam lobby and publishes into it, is stopped, and a guest game then joins that
+// lobby; what a PC not run here would send is sent to the lobby as that PC's user.
 public class MultiplayerJobTests
 {
     // The guest is the fixture's local player; Remote is a guest in the host's game.
-    const ulong HostId = 76561190000000009, GuestId = 76561190000000001, Remote = 76561190000000002;
-    static ulong _lobbies = 1000;
+    const ulong HostId = Host.HostUser, GuestId = Host.GuestUser, Remote = 76561190000000003;
 
-    static void InLobby(Game g, ulong lobby, ulong self)
+    // A game with this building file, run until its lobby sync has polled: a host opens a lobby, a guest joins `lobby`.
+    static Game Run(World w, bool host, ulong lobby = Host.NewLobby, Action<Game>? more = null)
     {
-        SteamMatchmaking.SetLobbyOwner(new CSteamID(lobby), new CSteamID(HostId));
-        SteamUser.Local = new CSteamID(self);
-        var service = new SteamLobbyService { _lobbyID = lobby };
-        service.PlayerIds.Add(HostId.ToString());
-        service.PlayerIds.Add(GuestId.ToString());
-        service.PlayerIds.Add(Remote.ToString());
-        var l = Singleton<Lobby>.Instance;
-        l._lobbyService = service;
-        l.IsInLobby = true;
-    }
-
-    // A game in the lobby with this building file, run until its lobby sync has polled.
-    static Game Run(World w, ulong lobby, bool host, Action<Game>? more = null)
-    {
-        var game = Start(w, host, g => { InLobby(g, lobby, host ? HostId : GuestId); more?.Invoke(g); });
+        var game = new Game(host, more, w, lobby);
         game.Frames(40);
         return game;
     }
@@ -52,22 +40,22 @@ public class MultiplayerJobTests
         return all;
     }
 
-    // Puts a message in the lobby chat as `from` sent it; returns its entry id.
+    // What `user`, a PC not run here, does in Steam.
+    static void As(ulong user, Action act)
+    {
+        var self = SteamUser.Local;
+        SteamUser.Local = new CSteamID(user);
+        try { act(); } finally { SteamUser.Local = self; }
+    }
+
+    // `from` sends this text to the lobby chat; the game hears it on its next frame. Returns the entry's id.
     static int Say(ulong lobby, ulong from, string text)
     {
         int id = Chat(lobby).Count;
-        var self = SteamUser.Local;
-        SteamUser.Local = new CSteamID(from);
         var body = Encoding.UTF8.GetBytes(text + "\0");
-        SteamMatchmaking.SendLobbyChatMsg(new CSteamID(lobby), body, body.Length);
-        SteamUser.Local = self;
+        As(from, () => SteamMatchmaking.SendLobbyChatMsg(new CSteamID(lobby), body, body.Length));
         return id;
     }
-
-    // Steam's chat callback for entry `id` on this PC's lobby service, claiming `user` sent it.
-    static void Deliver(ulong lobby, int id, ulong user) =>
-        ((SteamLobbyService)Singleton<Lobby>.Instance._lobbyService).OnLobbyChatMessage(
-            new LobbyChatMsg_t { m_ulSteamIDLobby = lobby, m_ulSteamIDUser = user, m_eChatEntryType = 1, m_iChatID = (uint)id });
 
     static string Encoded(string prefix, object value) => prefix + Convert.ToBase64String(Encoding.UTF8.GetBytes(Codec.Encode(value)));
     static T Decoded<T>(string text) => Codec.Decode<T>(Encoding.UTF8.GetString(Convert.FromBase64String(text[6..])));
@@ -77,9 +65,9 @@ public class MultiplayerJobTests
     {
         var (w, a, _, _) = Base();
         w.Revision = 4;
-        var lobby = ++_lobbies;
-        using (var host = Run(w, lobby, true)) during?.Invoke(host, lobby);
-        return (w, a, lobby);
+        using var host = Run(w, true);
+        during?.Invoke(host, host.Host.Lobby);
+        return (w, a, host.Host.Lobby);
     }
 
     [Fact] // M24: the host's lobby data becomes the guest's world
@@ -88,7 +76,7 @@ public class MultiplayerJobTests
         var (w, _, lobby) = Published();
         var header = Data(lobby, "S1BB_Header").Split('|');
         Assert.Equal(new[] { "14", "4" }, new[] { header[0], header[2] });
-        using var guest = Run(new World(), lobby, false);
+        using var guest = Run(new World(), false, lobby);
         Assert.True(guest.Mod.WorldReady);
         Assert.Equal(4, guest.Mod.State.Revision);
         Assert.Equal(w.Pieces.Select(p => p.Id), guest.Mod.State.Pieces.Select(p => p.Id));
@@ -99,26 +87,35 @@ public class MultiplayerJobTests
     public void AGuestWithoutALobbyCopyGetsTheHostsCopyThroughChat()
     {
         int asked = 0;
-        var (w, _, lobby) = Published((host, lobby) => Deliver(lobby, asked = Say(lobby, GuestId, "S1BB9J14"), GuestId));
-        int answered = Chat(lobby).Count;
-        Assert.True(answered > asked + 1);
+        var (w, _, lobby) = Published((host, lobby) =>
+        {
+            As(GuestId, () => SteamMatchmaking.JoinLobby(new CSteamID(lobby)));
+            asked = Say(lobby, GuestId, "S1BB9J14");
+            host.Frames(1);
+        });
+        var answer = Chat(lobby).Skip(asked + 1).Where(m => m.Sender == HostId).Select(m => m.Text).ToList();
+        Assert.NotEmpty(answer);
         SetData(lobby, "S1BB_Header", "loading");
-        using var guest = Run(new World(), lobby, false);
+        int answered = Chat(lobby).Count;
+        using var guest = Run(new World(), false, lobby);
         Assert.False(guest.Mod.WorldReady);
-        guest.Frames(200);
         Assert.Contains((GuestId, "S1BB9J14"), Chat(lobby).Skip(answered));
-        for (int i = asked + 1; i < answered; i++) Deliver(lobby, i, HostId);
+        foreach (var text in answer) Say(lobby, HostId, text);
+        guest.Frames(1);
         Assert.True(guest.Mod.WorldReady);
         Assert.Equal(w.Pieces.Select(p => p.Id), guest.Mod.State.Pieces.Select(p => p.Id));
     }
 
-    // A host game with the base, a remote guest's player in it, and a rename that guest sends.
+    // A host game with the base and a remote guest in its lobby and game, and a rename that guest sends.
     static (Game Host, ulong Lobby, BuildRequest Rename) Hosting()
     {
         var (w, _, floor, _) = Base();
-        var lobby = ++_lobbies;
-        var host = Run(w, lobby, true, g => new GameObject("Guest").AddComponent<Player>().PlayerCode = Remote.ToString());
-        return (host, lobby, new BuildRequest { Id = RulesApplyTests.G(), Session = host.Mod.SessionId, PlayerCode = Remote.ToString(),
+        var host = Run(w, true, more: g =>
+        {
+            As(Remote, () => SteamMatchmaking.JoinLobby(new CSteamID(g.Host.Lobby)));
+            new GameObject("Guest").AddComponent<Player>().PlayerCode = Remote.ToString();
+        });
+        return (host, host.Host.Lobby, new BuildRequest { Id = RulesApplyTests.G(), Session = host.Mod.SessionId, PlayerCode = Remote.ToString(),
             Action = "rename", Target = floor.Id, BaseName = "Cabin", OwnerKitsApplied = true });
     }
 
@@ -129,7 +126,7 @@ public class MultiplayerJobTests
     public void AGuestEditPaysItsKitsAndARefusalReturnsThem()
     {
         var (_, a, lobby) = Published();
-        using var guest = Run(new World(), lobby, false);
+        using var guest = Run(new World(), false, lobby);
         var piece = RulesApplyTests.P(a, PieceKind.Floor, x: 1);
         var id = CommerceCatalog.ItemId(piece.Kind, piece.Style);
         PlayerInventory.Instance.AddItemToInventory(CommerceCatalog.Definitions[id].GetDefaultInstance(2));
@@ -139,9 +136,10 @@ public class MultiplayerJobTests
         Assert.Equal(1u, PlayerInventory.Instance.GetAmountOfItem(id));
         Assert.Equal(3, guest.Mod.State.Pieces.Count);
         var sent = Decoded<BuildRequest>(Chat(lobby).Skip(from).Single(m => m.Sender == GuestId && m.Text.StartsWith("S1BB9?")).Text);
-        Assert.Equal((true, -1), (sent.OwnerKitsApplied, sent.OwnerKits.Single().Delta));
+        Assert.Equal((true, -1, GuestId.ToString()), (sent.OwnerKitsApplied, sent.OwnerKits.Single().Delta, sent.PlayerCode));
         var refusal = new BuildReply { Id = request.Id, PlayerCode = request.PlayerCode, Session = request.Session, Reason = "Someone built there first." };
-        Deliver(lobby, Say(lobby, HostId, Encoded("S1BB9!", refusal)), HostId);
+        Say(lobby, HostId, Encoded("S1BB9!", refusal));
+        guest.Frames(1);
         Assert.Equal(2u, PlayerInventory.Instance.GetAmountOfItem(id));
         Assert.Equal(2, guest.Mod.State.Pieces.Count);
         Assert.Equal("Someone built there first. Your kits were returned.", Notice(guest.Mod));
@@ -151,7 +149,7 @@ public class MultiplayerJobTests
     public void KitsThatDontFitStayOwedUntilThereIsRoom()
     {
         var (_, a, lobby) = Published();
-        using var guest = Run(new World(), lobby, false);
+        using var guest = Run(new World(), false, lobby);
         var piece = RulesApplyTests.P(a, PieceKind.Floor, x: 1);
         var floor = CommerceCatalog.Definitions[CommerceCatalog.ItemId(piece.Kind, piece.Style)];
         var wall = CommerceCatalog.Definitions[CommerceCatalog.ItemId(PieceKind.Wall, piece.Style)];
@@ -161,7 +159,8 @@ public class MultiplayerJobTests
         guest.Mod.Send(request);
         foreach (var slot in inventory.GetAllInventorySlots()) if (slot.ItemInstance == null) slot.SetStoredItem(wall.GetDefaultInstance(wall.StackLimit));
         var refusal = new BuildReply { Id = request.Id, PlayerCode = request.PlayerCode, Session = request.Session, Reason = "No." };
-        Deliver(lobby, Say(lobby, HostId, Encoded("S1BB9!", refusal)), HostId);
+        Say(lobby, HostId, Encoded("S1BB9!", refusal));
+        guest.Frames(1);
         Assert.Equal(0u, inventory.GetAmountOfItem(floor.ID));
         var owed = Codec.Decode<List<OwedKit>>(File.ReadAllText(Path.Combine(guest.Folder, "UserData", "BaseBuilder", "owed-kits.json"))).Single();
         Assert.Equal((HostId.ToString(), 1), (owed.Host, owed.Change.Lines.Single().Delta));
@@ -176,8 +175,8 @@ public class MultiplayerJobTests
         var (host, lobby, rename) = Hosting();
         using var _ = host;
         int revision = host.Mod.State.Revision, said = Say(lobby, Remote, Encoded("S1BB9?", rename));
-        Deliver(lobby, said, Remote);
-        Deliver(lobby, said, Remote);
+        Say(lobby, Remote, Encoded("S1BB9?", rename));
+        host.Frames(1);
         Assert.Equal(("Cabin", revision + 1), (host.Mod.State.Anchors[0].BaseName, host.Mod.State.Revision));
         var replies = Replies(lobby, said);
         Assert.Equal(2, replies.Count);
@@ -185,26 +184,30 @@ public class MultiplayerJobTests
         rename.Id = RulesApplyTests.G();
         rename.OwnerKitsApplied = false;
         rename.BaseName = "Barn";
-        Deliver(lobby, said = Say(lobby, Remote, Encoded("S1BB9?", rename)), Remote);
+        said = Say(lobby, Remote, Encoded("S1BB9?", rename));
+        host.Frames(1);
         Assert.Equal("Both players need the same Build-A-Base version to build together.", Replies(lobby, said).Single().Reason);
         Assert.Equal("Cabin", host.Mod.State.Anchors[0].BaseName);
     }
 
-    [Fact] // M26: a building packet whose claimed sender isn't the chat entry's is dropped; other chat reaches the game
-    public void AForgedBuildingPacketIsDroppedAndOtherChatReachesTheGame()
+    [Fact] // M26: a building packet with bytes no building message has is dropped before the game's handler; other chat reaches it
+    public void AMalformedBuildingPacketIsDroppedAndOtherChatReachesTheGame()
     {
         var (host, lobby, rename) = Hosting();
         using var _ = host;
         var heard = new List<string>();
         var service = (SteamLobbyService)Singleton<Lobby>.Instance._lobbyService;
         service.OnLobbyMessage += (Il2CppSystem.Action<string>)new Action<string>(heard.Add);
-        int said = Say(lobby, Remote, Encoded("S1BB9?", rename));
-        Deliver(lobby, said, GuestId);
+        var packet = Encoded("S1BB9?", rename);
+        Say(lobby, Remote, packet + "\u00e9");
+        host.Frames(1);
         Assert.Equal("Home", host.Mod.State.Anchors[0].BaseName);
         Assert.Empty(heard);
-        Deliver(lobby, Say(lobby, Remote, "gg"), Remote);
+        Say(lobby, Remote, "gg");
+        host.Frames(1);
         Assert.Equal(new[] { "gg" }, heard);
-        Deliver(lobby, said, Remote);
+        Say(lobby, Remote, packet);
+        host.Frames(1);
         Assert.Equal("Cabin", host.Mod.State.Anchors[0].BaseName);
     }
 
@@ -219,7 +222,7 @@ public class MultiplayerJobTests
             BuilderBalance.SetCapacity(10);
             host.Mod.SetCreative(false);
         });
-        using var guest = Run(new World(), lobby, false);
+        using var guest = Run(new World(), false, lobby);
         Assert.Equal(3, BuilderBalance.EmployeeCapacity);
         Assert.True(guest.Mod.CreativeMode);
         int said = Chat(lobby).Count;
@@ -234,7 +237,7 @@ public class MultiplayerJobTests
     {
         var (_, _, lobby) = Published();
         SetData(lobby, "S1BB_Header", "13" + Data(lobby, "S1BB_Header")[2..]);
-        using var guest = Run(new World(), lobby, false);
+        using var guest = Run(new World(), false, lobby);
         Assert.False(guest.Mod.WorldReady);
         Assert.Equal("Everyone needs the same Build-A-Base version.", Notice(guest.Mod));
         var reports = Path.Combine(guest.Folder, "UserData", "BaseBuilder", "Diagnostics");
@@ -244,11 +247,22 @@ public class MultiplayerJobTests
         Assert.Single(Directory.GetFiles(reports));
     }
 
-    [Fact] // M28: a joining guest holds host settings for furniture not set up yet, replays them once it is, and copies the game's errors
+    [Fact] // M28: a joining guest holds the host's furnishing whose grid hasn't come and reports it in its slow join, holds host
+    // settings for furniture not set up yet and replays them once it is, and copies the game's errors into its log, each once
     public void AJoiningGuestHoldsEarlySettingsAndCopiesTheGamesErrors()
     {
         var (w, _, lobby) = Published();
-        using var guest = Run(new World(), lobby, false);
+        using var log = new LifecycleTests.Log();
+        GridItem table = null!;
+        using var guest = Run(new World(), false, lobby, more: _ =>
+        {
+            // The host's table and its setup arrive before the grid it stands on.
+            table = new GameObject("Table").AddComponent<GridItem>();
+            table.RpcLogic___InitializeGridItem_Client_1883577149(null!, Il2CppScheduleOne.Registry.GetItem("coffeetable").GetDefaultInstance(1),
+                Guid.NewGuid().ToString(), Vector2.zero, 0, Guid.NewGuid().ToString());
+        });
+        Assert.False(table.Initialized);
+        Assert.Contains(log.ToString().Split('\n'), l => l.Contains("Join still loading after") && l.Contains("furnishingsWaiting=1"));
         Assert.Equal((true, w.Pieces.Count), (guest.Mod.WorldReady, guest.Mod.State.Pieces.Count));
         var replicator = new GameObject("Shelf").AddComponent<ConfigurationReplicator>();
         replicator.RpcLogic___ReceiveNumberField_1293284095(0, 2f);
@@ -257,10 +271,8 @@ public class MultiplayerJobTests
         replicator.Configuration = new EntityConfiguration();
         guest.Frames(1);
         Assert.Equal((0, 0), (ConfigurationFieldDeferral.PendingCount, ConfigurationFieldDeferral.FailedCount));
-        Assert.True(JoinErrors.Watching);
-        var log = (Application.LogCallback)typeof(Application).GetField("logMessageReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-        log("Replication failed", "", LogType.Error);
-        log("Replication failed", "", LogType.Error);
-        Assert.Equal(1, JoinErrors.Copied);
+        Debug.LogError("Replication failed");
+        Debug.LogError("Replication failed");
+        Assert.Single(log.ToString().Split('\n'), l => l.Contains("Game error while joining: Replication failed"));
     }
 }

@@ -37,15 +37,16 @@ public class SaveJobTests
         return started;
     }
 
-    [Fact] // M21
+    [Fact] // M21: the building file loads with the save, and the save's player keeps the catalogue furniture it held
     public void TheBuildingFileLoadsWithTheSave()
     {
         var w = Base().World;
         w.Revision = 7;
-        using var game = Start(w);
+        using var game = new Game(save: w, inventory: [("bb_decor_lounger_original", 2)]);
         Assert.True(game.Mod.WorldReady);
         Assert.Equal(7, game.Mod.State.Revision);
         Assert.Equal(w.Pieces.Select(p => p.Id), game.Mod.State.Pieces.Select(p => p.Id));
+        Assert.Equal(2u, game.Player.GetComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>().GetAmountOfItem("bb_decor_lounger_original"));
     }
 
     [Fact] // M21: a save the game finished but the building file missed is completed from its record

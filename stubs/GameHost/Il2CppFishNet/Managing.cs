@@ -1,8 +1,9 @@
-// Stand-in for FishNet's managers: the network manager, its server side (spawn state kept per object) and its prefab list.
+// Stand-in for FishNet's managers: the network manager, its server and client sides (spawn state kept per object) and its prefab list.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
+using Il2CppFishNet.Managing.Client;
 using Il2CppFishNet.Managing.Object;
 using Il2CppFishNet.Managing.Server;
 using Il2CppFishNet.Object;
@@ -28,8 +29,9 @@ namespace Il2CppFishNet.Managing
         internal static readonly List<NetworkManager> Instances = new();
         private readonly List<NetworkObject> _pooled = new();
 
-        public NetworkManager() { ServerManager = new ServerManager(this); Instances.Add(this); }
+        public NetworkManager() { ServerManager = new ServerManager(this); ClientManager = new ClientManager(this); Instances.Add(this); }
         public ServerManager ServerManager { get; }
+        public ClientManager ClientManager { get; }
         public PrefabObjects SpawnablePrefabs { get; set; }
         public bool IsServer => ServerManager.Started;
 
@@ -114,6 +116,29 @@ namespace Il2CppFishNet.Managing.Server
                 _manager.StorePooledInstantiated(nob, true);
             }
             else UnityEngine.Object.Destroy(nob.gameObject);
+        }
+    }
+}
+
+namespace Il2CppFishNet.Managing.Client
+{
+    // A guest's side: connected to another PC's server, it sets up the objects that server spawns as a client's.
+    public class ClientManager : Il2CppSystem.Object
+    {
+        private readonly NetworkManager _manager;
+        private int _nextObjectId;
+        internal ClientManager(NetworkManager manager) => _manager = manager;
+        public bool Started { get; private set; }
+
+        public bool StartConnection() => Started = true;
+
+        // An object the server spawned, as it arrives here.
+        public void Spawned(NetworkObject nob, NetworkConnection ownerConnection = null)
+        {
+            if (!Started || nob == null || nob.IsSpawned) return;
+            nob.Preinitialize_Internal(_manager, _nextObjectId++, ownerConnection, false);
+            nob.IsSpawned = true;
+            nob.Initialize(false);
         }
     }
 }

@@ -32,10 +32,13 @@ namespace Il2CppScheduleOne.Persistence
         [MethodImpl(MethodImplOptions.NoInlining)] public void ClearBaseLevelOutdatedSaves(string saveFolderPath) { }
     }
 
+    // Loading a save or joining a host takes the next LoadFrames frames (the loading screen's): IsLoading through them, then IsGameLoaded.
     public class LoadManager : Singleton<LoadManager>
     {
-        public bool IsLoading { get; set; }
-        public bool IsGameLoaded { get; set; }
+        public const int LoadFrames = 6;
+        private int _lastLoadingFrame = int.MinValue;
+        public bool IsLoading => UnityEngine.Time.frameCount <= _lastLoadingFrame;
+        public bool IsGameLoaded => _lastLoadingFrame != int.MinValue && !IsLoading;
         public SaveInfo ActiveSaveInfo { get; set; }
         public string LoadedGameFolderPath { get; set; } = "";
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -43,9 +46,9 @@ namespace Il2CppScheduleOne.Persistence
         {
             ActiveSaveInfo = info;
             LoadedGameFolderPath = info?.SavePath ?? "";
-            IsGameLoaded = true;
+            _lastLoadingFrame = UnityEngine.Time.frameCount + LoadFrames;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void LoadAsClient(string steamId64) => IsGameLoaded = true;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void LoadAsClient(string steamId64) => _lastLoadingFrame = UnityEngine.Time.frameCount + LoadFrames;
     }
 
     public class SavePoint : UnityEngine.MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine services (Time, Input, Screen, Application, Resources, images, ...): Time, Input and Screen hold what the host sets each frame.
+// Stand-in for Unity's engine services (Time, Input, Screen, Debug, Application, Resources, images, ...): Time, Input and Screen hold what the host sets each frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,10 +74,18 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
+    // The game's log: a logged line raises Application.logMessageReceived with its text, the caller's stack and its type.
+    public static class Debug
+    {
+        public static void LogError(object message) =>
+            Application.Logged(message?.ToString() ?? "Null", new System.Diagnostics.StackTrace(1, true).ToString(), LogType.Error);
+    }
+
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
+        internal static void Logged(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
         public static string version { get; set; } = "";
         public static string unityVersion { get; set; } = "";
         public static bool isFocused { get; set; } = true;

@@ -8,23 +8,29 @@ using Il2CppSystem.Collections.Generic;
 
 namespace Il2CppScheduleOne.Networking
 {
-    // A service without a transport keeps no data and sends nothing; its members are listed in PlayerIds.
+    // A service without a transport keeps no data, has no members and sends nothing.
     public class ILobbyService : Il2CppSystem.Object
     {
         public Il2CppSystem.Action<string> OnLobbyMessage { get; set; }
-        public List<string> PlayerIds { get; } = new();
-        public List<string> GetPlayerIds() => PlayerIds;
+        public virtual List<string> GetPlayerIds() => new();
         public virtual string GetLobbyData(string key) => "";
         public virtual void SetLobbyData(string key, string value) { }
         public virtual void SendMessage(string message) { }
     }
 
-    // Lobby data and chat go through the Steam lobby _lobbyID; a chat callback raises OnLobbyMessage with the entry's text.
+    // Lobby data, members and chat go through the Steam lobby _lobbyID; Steam's chat callback raises OnLobbyMessage with the entry's text.
     public class SteamLobbyService : ILobbyService
     {
         private const int MaxMessage = 4096;
+        public SteamLobbyService() => SteamAPI.LobbyChatMsg += OnLobbyChatMessage;
         public ulong _lobbyID { get; set; }
         private CSteamID Lobby => new(_lobbyID);
+        public override List<string> GetPlayerIds()
+        {
+            var ids = new List<string>();
+            for (int i = 0; i < SteamMatchmaking.GetNumLobbyMembers(Lobby); i++) ids.Add(SteamMatchmaking.GetLobbyMemberByIndex(Lobby, i).ToString());
+            return ids;
+        }
         public override string GetLobbyData(string key) => SteamMatchmaking.GetLobbyData(Lobby, key);
         public override void SetLobbyData(string key, string value) => SteamMatchmaking.SetLobbyData(Lobby, key, value);
         public override void SendMessage(string message)
