@@ -12,6 +12,7 @@ namespace ModHost;
 public sealed class Host
 {
     public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f;
+    public const int MenuFrames = 60;
     public BuilderMod Mod { get; } = new();
 
     public Host(string userData)
@@ -40,12 +41,20 @@ public sealed class Host
         Time.Advance(LoadSeconds);
         LoadScene("Menu");
         var managers = MainScene.Managers(host);
+        TitleScreen();
         if (host) managers.GetComponent<LoadManager>().StartGame(new SaveInfo { SavePath = saveFolder });
         else managers.GetComponent<LoadManager>().LoadAsClient("76561190000000000");
         LoadScene("Main");
         MainScene.Fill();
         beforePlayer?.Invoke();
         return MainScene.SpawnPlayer(inventory);
+    }
+
+    // The title screen's own content, and some seconds of its frames before a game starts.
+    public void TitleScreen()
+    {
+        MainScene.TitleScreen();
+        for (int i = 0; i < MenuFrames; i++) Frame();
     }
 
     // A click on the shown UI button of that name, as Unity's event system delivers it.

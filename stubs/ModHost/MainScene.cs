@@ -18,6 +18,7 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 using Il2CppScheduleOne.UI.Shop;
 using Il2CppTMPro;
+using BuildGridSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -26,7 +27,7 @@ using Tile = Il2CppScheduleOne.Tiles.Tile;
 
 namespace ModHost;
 
-public static class MainScene
+public static partial class MainScene
 {
     public const string PropertyCode = "starter";
     // The game's objects kept across scenes (its managers and item prefabs).
@@ -38,7 +39,9 @@ public static class MainScene
         var managers = new GameObject("Managers");
         Object.DontDestroyOnLoad(managers);
         Kept.Add(managers);
-        managers.AddComponent<NetworkManager>().ServerManager.StartConnection();
+        var network = managers.AddComponent<NetworkManager>();
+        network.SpawnablePrefabs = new Il2CppFishNet.Managing.Object.PrefabObjects();
+        network.ServerManager.StartConnection();
         managers.AddComponent<Lobby>().IsHost = host;
         managers.AddComponent<SaveManager>();
         managers.AddComponent<LoadManager>();
@@ -109,7 +112,6 @@ public static class MainScene
         rock.transform.SetParent(rocks, false);
         rock.transform.position = new Vector3(-6, 0, 22);
         rock.AddComponent<LODGroup>();
-        rock.AddComponent<BoxCollider>().size = new Vector3(2, 1.5f, 2);
         var stone = new Material(Shader.Find("Standard")) { name = "rock mat" };
         for (int lod = 0; lod < 3; lod++)
         {
@@ -117,14 +119,22 @@ public static class MainScene
             Object.DestroyImmediate(part.GetComponent<Collider>());
             part.name = "Rock1_LOD" + lod;
             part.transform.SetParent(rock.transform, false);
+            (part.transform.localPosition, part.transform.localScale) = (new Vector3(0, 0.75f, 0), new Vector3(2, 1.5f, 2));
             part.GetComponent<MeshRenderer>().sharedMaterials = new[] { stone };
+            // The rock's one collider: a convex mesh on its finest level.
+            if (lod > 0) continue;
+            var hull = part.AddComponent<MeshCollider>();
+            (hull.sharedMesh, hull.convex) = (part.GetComponent<MeshFilter>().sharedMesh, true);
         }
+        Wilds(ground.GetComponent<Terrain>(), area);
+        Town(map);
         var gnome = GameObject.CreatePrimitive(PrimitiveType.Cube);
         (gnome.name, gnome.transform.position, gnome.transform.localScale) = ("Gnome", new Vector3(-80, 0.25f, 80), new Vector3(0.3f, 0.5f, 0.3f));
         gnome.transform.SetParent(area, true);
         gnome.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "gnome mat" } };
         Townsfolk();
         HandyHanks();
+        Services();
     }
 
     // Keith, a townsperson in everyday clothes, each an NPC with an avatar.
@@ -175,6 +185,8 @@ public static class MainScene
         shop.Cart.buyButton = Ui("Buy", shop.Cart.transform).AddComponent<Button>();
         shop.Cart.buyTrigger = shop.Cart.buyButton.gameObject.AddComponent<UITrigger>();
         Ui("Label", shop.Cart.buyButton.transform).AddComponent<Text>().text = "Buy";
+        Ui("Search", shop.Container).AddComponent<InputField>();
+        Ui("Details Mask", shop.Container);
         foreach (var id in new[] { "coffeetable", "floorlamp", "smallstoragerack" })
         {
             var item = (StorableItemDefinition)Registry.GetItem(id);
@@ -204,6 +216,7 @@ public static class MainScene
         phone.OrderButton = Ui("Order", phone.transform).AddComponent<Button>();
         phone.DestinationDropdown = Ui("Destination", phone.transform).AddComponent<Dropdown>();
         phone.LoadingDockDropdown = Ui("Loading dock", phone.transform).AddComponent<Dropdown>();
+        phone.Panels.Add(Ui("Listings panel", phone.transform).AddComponent<UIPanel>());
         foreach (var listing in shop.Listings)
         {
             var entry = Object.Instantiate(row, phone.ListingContainer);
@@ -215,6 +228,14 @@ public static class MainScene
         var button = Ui("Handy Hank's button", app.transform).AddComponent<Button>();
         Ui("Label", button.transform).AddComponent<Text>().text = shop.ShopName;
         app._shopElements.Add(new DeliveryApp.DeliveryShopElement { Shop = phone, Button = button });
+        // The delivery screen with its panels: the shops list, whose rows are selectable, and each shop's listings.
+        app._deliveryScreen = app.gameObject.AddComponent<UIScreen>();
+        var shops = Ui("Shops panel", app.transform).AddComponent<UIPanel>();
+        var choice = button.gameObject.AddComponent<UISelectable>();
+        choice.SetParentPanel(shops);
+        shops.AddSelectable(choice);
+        app._deliveryScreen.AddPanel(shops);
+        app._deliveryScreen.AddPanel(phone.Panels[0]);
     }
 
     static GameObject Ui(string name, Transform parent, float width = 100, float height = 30)
@@ -239,6 +260,7 @@ public static class MainScene
         var inventory = body.AddComponent<PlayerInventory>();
         body.AddComponent<PlayerCamera>().Camera = body.AddComponent<Camera>();
         body.AddComponent<PlayerMovement>();
+        Body(player);
         Object.FindObjectOfType<NetworkManager>().ServerManager.Spawn(body.GetComponent<NetworkObject>());
         foreach (var (id, count) in items)
             if (Registry.GetItem(id) is { } definition) inventory.AddItemToInventory(definition.GetDefaultInstance(count));

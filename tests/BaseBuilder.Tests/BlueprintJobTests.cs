@@ -46,7 +46,8 @@ public class BlueprintJobTests
         Click("Nav Blueprints");
         Click("PLACE");
         Assert.True(game.Mod.PlacingBlueprint);
-        // A click on the ground ahead, then the new base's suggested name is taken.
+        // A click on the ground 8 m ahead, clear of the player, then the new base's suggested name is taken.
+        game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 8f) * Mathf.Rad2Deg, 0, 0);
         game.Press(KeyCode.Mouse0);
         Click("DONE");
         Assert.Equal(cabin.Pieces.Count, game.Mod.State.Pieces.Count);

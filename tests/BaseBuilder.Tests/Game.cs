@@ -8,7 +8,7 @@ using Xunit;
 namespace BaseBuilder.Tests;
 
 // The mod as its start runs it (ModHost), in the game ModHost's Main scene gives it, with the save
-// folder holding `save` as its building file. Creative mode starts off.
+// folder holding `save` as its building file. Creative mode and the title screen's balcony start off.
 internal sealed class Game : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("bab-").FullName;
@@ -21,7 +21,10 @@ internal sealed class Game : IDisposable
     {
         Directory.CreateDirectory(SaveFolder);
         if (save != null) Codec.Save(SaveFolder, save);
-        MelonLoader.MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("CreativeMode", false).Value = false;
+        var preferences = MelonLoader.MelonPreferences.CreateCategory("BaseBuilder");
+        preferences.CreateEntry("CreativeMode", false).Value = false;
+        // The title screen's balcony takes a second to set up; it has its own test, and the player may switch it off.
+        preferences.CreateEntry("BalconyMainMenu", true).Value = false;
         Host = new Host(Path.Combine(Folder, "UserData"));
         Player = Host.StartGame(SaveFolder, host, () => beforeLoad?.Invoke(this));
         Frames(5);

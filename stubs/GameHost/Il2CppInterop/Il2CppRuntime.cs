@@ -17,6 +17,8 @@ namespace Il2CppInterop.Runtime
         public static T ConvertDelegate<T>(Delegate method) where T : class =>
             method == null ? null
             : typeof(Delegate).IsAssignableFrom(typeof(T)) ? (T)(object)Delegate.CreateDelegate(typeof(T), method.Target, method.Method)
+            // A delegate class shown as a type made from the managed delegate (UnityAction from an Action).
+            : typeof(T).GetConstructor(new[] { method.GetType() }) is { } make ? (T)make.Invoke(new object[] { method })
             : throw new NotSupportedException($"{typeof(T).Name} is not a delegate type");
     }
 

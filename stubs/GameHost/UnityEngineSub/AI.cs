@@ -73,7 +73,8 @@ namespace UnityEngine.AI
         {
             hit = default;
             float best = float.PositiveInfinity;
-            var ground = Physics.Live(-5, QueryTriggerInteraction.Ignore).ToArray();
+            // A character's controller moves with it and is never walked on.
+            var ground = Physics.Live(-5, QueryTriggerInteraction.Ignore).Where(c => c is not CharacterController).ToArray();
             for (float r = 0; r <= maxDistance && r < best; r += Step)
             {
                 int n = r == 0 ? 1 : Mathf.CeilToInt(2 * Mathf.PI * r / Step);
