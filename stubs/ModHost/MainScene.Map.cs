@@ -30,17 +30,18 @@ public static partial class MainScene
         pine.transform.SetParent(prefabs.transform, false);
         data.treePrototypes = new[] { new TreePrototype { prefab = pine } };
         TreeInstance Tree(float x, float z) => new() { position = new Vector3((x - terrain.transform.position.x) / data.size.x, 0, (z - terrain.transform.position.z) / data.size.z), widthScale = 1, heightScale = 1 };
-        data.treeInstances = new[] { Tree(-5, 21), Tree(-30, 50) };
+        data.treeInstances = new[] { Tree(-4.5f, 23), Tree(-30, 50) };
         var positions = new Texture2D(2, 1, TextureFormat.RGBAFloat, false, true) { name = "TreeInstanceData_Pos" };
         // Each texel: where the tree stands (its middle, 3 m up), and its scale.
-        positions.SetPixels(new[] { new Color(-7, 3, 23, 3), new Color(-34, 3, 54, 3) });
+        positions.SetPixels(new[] { new Color(-5, 3, 20.5f, 3), new Color(-34, 3, 54, 3) });
         var trees = new GameObject("Tree instancing").AddComponent<InstancingManager>();
         trees.transform.SetParent(area, false);
         trees.BackedInstanceObjects.Add(new InstanceObjectData { Mesh = pine.GetComponent<MeshFilter>().sharedMesh, PositionData = positions });
     }
 
-    // The town road's dead end behind the chapel, where the hill road starts at (139, 11.67) heading 60°, and the hill's
-    // ground east of it; the sea south of the map; and the game's materials, sprite and fonts.
+    // The town road's dead end behind the chapel, coming up from the south (clear of Big John's usual yard) to where the
+    // hill road starts at (139, 11.67), and the hill's ground east of it; the sea south of the map; and the game's
+    // materials, sprite and fonts.
     static void Town(Transform map)
     {
         var data = new TerrainData { heightmapResolution = 33, size = new Vector3(160, 50, 220) };
@@ -54,14 +55,13 @@ public static partial class MainScene
         Lit("straight road 10m mat nolines");
         var roads = new GameObject("Roads").transform;
         roads.SetParent(map, false);
-        var ahead = Quaternion.Euler(0, 60, 0);
         // Each piece up to the dead end, its far end that many metres short of it: a carriageway 6 m wide between two 2 m sidewalks.
         foreach (var (name, end, length) in new[] { ("Road straight 10m (34)", 23f, 10f), ("Road straight 10m (35)", 13f, 10f),
             ("Road straight 10m (36)", 3f, 10f), ("Road Cap (4)", 0f, 3f) })
         {
             var piece = new GameObject(name);
             piece.transform.SetParent(roads, false);
-            piece.transform.SetPositionAndRotation(new Vector3(139, 0, 11.67f) - ahead * new Vector3(0, 0, end + length / 2), ahead);
+            piece.transform.position = new Vector3(139, 0, 11.67f - end - length / 2);
             var mesh = new Mesh { vertices = new Vector3[] { new(-3, 0.05f, -length / 2), new(3, 0.05f, -length / 2), new(3, 0.05f, length / 2), new(-3, 0.05f, length / 2),
                 new(-5, 0.05f, -length / 2), new(5, 0.05f, -length / 2), new(5, 0.05f, length / 2), new(-5, 0.05f, length / 2) } };
             mesh.SetTriangles(new[] { 0, 2, 1, 0, 3, 2 }, 0);

@@ -31,7 +31,7 @@ public static partial class MainScene
 {
     static T Manager<T>() where T : Component => new GameObject(typeof(T).Name).AddComponent<T>();
 
-    static void Services()
+    static void Services(Transform home)
     {
         // The weather: the environment, and a weather volume whose rain effect samples the map's cover height map.
         Manager<EnvironmentManager>();
@@ -77,7 +77,6 @@ public static partial class MainScene
         (label.text, label.font, label.fontSize) = ("Hyland Point", new Font(), 22);
 
         // The starter home's kitchen tap, its bed and the intercom at its door, both save points; the street's waste volume.
-        var home = Property.Properties.ToArray().First(p => p.PropertyCode == PropertyCode).transform;
         var tap = new GameObject("Kitchen tap").AddComponent<Tap>();
         tap.transform.SetParent(home, false);
         tap.transform.position = new Vector3(62, 1, 4);
@@ -122,7 +121,9 @@ public static partial class MainScene
     // The player's body: its character controller, its avatar's animation and animator, and its marker for the phone's map.
     static void Body(Player player)
     {
-        player.GetComponent<PlayerMovement>().Controller = player.CharacterController = player.gameObject.AddComponent<CharacterController>();
+        var capsule = player.GetComponent<PlayerMovement>().Controller = player.CharacterController = player.gameObject.AddComponent<CharacterController>();
+        // The capsule stands on the player's feet.
+        capsule.center = Vector3.up * capsule.height / 2;
         var avatar = Part(player, "Avatar");
         player._animation = avatar.gameObject.AddComponent<AvatarAnimation>();
         player._animation._animator = avatar.gameObject.AddComponent<Animator>();

@@ -134,7 +134,7 @@ public static partial class MainScene
         gnome.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = "gnome mat" } };
         Townsfolk();
         HandyHanks();
-        Services();
+        Services(home.transform);
     }
 
     // Keith, a townsperson in everyday clothes, each an NPC with an avatar.

@@ -33,7 +33,7 @@ public class BuildingControlTests
         Kits(PieceKind.Wall, BuildStyle.Timber, 2);
         var held = new GameObject("Held").AddComponent<Equippable>();
         PlayerInventory.Instance.Equippable = held;
-        var interaction = new GameObject("Interaction").AddComponent<InteractionManager>();
+        var interaction = InteractionManager.Instance;
         var hotbar = AccessTools.Method(typeof(PlayerInventory), nameof(PlayerInventory.UpdateHotbarSelection));
         var inventory = AccessTools.Method(typeof(PlayerInventory), nameof(PlayerInventory.Update));
         game.Press(KeyCode.LeftControl, KeyCode.F7);

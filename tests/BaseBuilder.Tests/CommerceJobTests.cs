@@ -99,25 +99,18 @@ public class CommerceJobTests
     public void AYardOrderGoesToTheBaseBayWithAReceiptFirst()
     {
         using var game = WithBase(w => w.Pieces.Add(new Piece { Id = Guid.NewGuid().ToString(), AnchorId = w.Anchors[0].Id, Kind = PieceKind.DeliverySpot, Z = -1, DockSlot = 0 }));
-        new GameObject("Registry").AddComponent<Registry>().Awake();
         var code = game.Mod.State.Anchors[0].PropertyCode;
-        var yard = Yard();
-        yard.Start();
-        var phone = new GameObject("Phone").AddComponent<DeliveryShop>();
-        phone._MatchingShop_k__BackingField = yard;
-        var entry = new GameObject("Line").AddComponent<ListingEntry>();
-        entry.Initialize(yard.Listings[0]);
+        // Big John's shop in the phone's delivery app: two of a building kit to the base's bay, paid from the bank.
+        var phone = FurnitureTrader.PhoneShop;
+        var entry = phone.listingEntries.ToArray().First(e => CommerceCatalog.Definitions.ContainsKey(e.MatchingListing.Item.ID));
         entry.SetQuantity(2, false);
-        phone.listingEntries.Add(entry);
-        (phone.destinationProperty, phone.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p.PropertyCode == code), 1);
-        var deliveries = new GameObject("Deliveries").AddComponent<DeliveryManager>();
-        var money = new GameObject("Money").AddComponent<MoneyManager>();
-        money.onlineBalance = 1000;
-        game.Player.gameObject.AddComponent<DeliveryApp>().deliveryShops.Add(phone);
+        (phone.destinationProperty, phone.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p != null && p.PropertyCode == code), 1);
+        var (deliveries, money) = (DeliveryManager.Instance, MoneyManager.Instance);
+        float bank = money.onlineBalance;
         phone.SubmitOrder("");
         var sent = Assert.Single(deliveries.Deliveries.ToArray());
         Assert.Equal((code, 0, 2), (sent.DestinationCode, sent.LoadingDockIndex, sent.Items[0].Int));
-        Assert.Equal(1000 - 2 * yard.Listings[0].Price, money.onlineBalance, 2);
+        Assert.Equal(bank - 2 * entry.MatchingListing.Price, money.onlineBalance, 2);
         Assert.Empty(Directory.GetFiles(Path.Combine(game.Folder, "UserData", "BaseBuilder", "DeliveryOrderReceipts"), "*", SearchOption.AllDirectories));
         Assert.Null(game.Mod.SaveBlockReason());
     }

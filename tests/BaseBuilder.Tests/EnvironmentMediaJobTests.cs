@@ -22,8 +22,8 @@ public class EnvironmentMediaJobTests
         var (w, a, _, _) = Base();
         w.Pieces.AddRange([P(a, PieceKind.Wall, rotation: 1), P(a, PieceKind.Wall, rotation: 2), P(a, PieceKind.Wall, rotation: 3), P(a, PieceKind.FlatRoof, level: 1),
             P(a, PieceKind.Floor, x: 1), P(a, PieceKind.FlatRoof, x: 1, level: 1)]);
-        EnvironmentManager env = null!;
-        using var game = new Game(beforeLoad: _ => env = new GameObject("Environment").AddComponent<EnvironmentManager>(), save: w);
+        using var game = new Game(save: w);
+        var env = EnvironmentManager.Instance;
         Assert.Single(env._weatherEnclosures);
         Assert.Equal((true, true, false), (env.IsPositionUnderCover(new Vector3(0, 1, 0)), env.IsPositionUnderCover(new Vector3(4, 1, 0)),
             env.IsPositionUnderCover(new Vector3(9, 1, 0))));
@@ -61,8 +61,7 @@ public class EnvironmentMediaJobTests
     public void F11HidesTheUiAndCtrlF7WritesAReport()
     {
         using var game = new Game();
-        var canvas = new GameObject("Overlay").AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        var canvas = Il2CppScheduleOne.UI.HUD.Instance.GetComponent<Canvas>();
         game.Press(KeyCode.F11);
         Assert.True(ScreenshotMode.Active);
         Assert.NotEqual(0, canvas.targetDisplay);

@@ -27,12 +27,8 @@ public class FurnitureJobTests
         return item;
     }
 
-    static Property Home()
-    {
-        var home = new GameObject("Home").AddComponent<Property>();
-        home.IsOwned = true;
-        return home;
-    }
+    // The player's own home in the game's map.
+    static Property Home() => Property.Properties.ToArray().Single(p => p != null && p.PropertyCode == ModHost.MainScene.PropertyCode);
 
     static Transform Part(Component item, string name)
     {
@@ -59,19 +55,6 @@ public class FurnitureJobTests
         Assert.True(table.IsDestroyed);
     }
 
-    // The map's sink tap, which working sinks copy.
-    static void SceneTap()
-    {
-        var tap = new GameObject("Kitchen tap").AddComponent<Tap>();
-        T On<T>(string name) where T : Component => Part(tap, name).gameObject.AddComponent<T>();
-        (tap._interactable, tap._handleClickable, tap._waterParticles) = (On<InteractableObject>("Tap"), On<Clickable>("Handle"), On<ParticleSystem>("Water"));
-        (tap._waterRunningSound, tap._squeakSound) = (On<AudioSourceController>("Running"), On<AudioSourceController>("Squeak"));
-        (tap._handleTransform, tap.CameraPos, tap.FillableModelContainer, tap._handlePromptAnchor) =
-            (tap._handleClickable.transform, Part(tap, "Camera"), Part(tap, "Fillable"), Part(tap, "Prompt"));
-        tap.CameraPos.localPosition = new Vector3(0, .5f, -.6f);
-        tap._handlePromptData = new Il2CppSystem.Object();
-    }
-
     [Fact] // M41
     public void CurtainsOpenThroughTheHostAndASinkFillsTheCanInHand()
     {
@@ -81,7 +64,6 @@ public class FurnitureJobTests
         var left = Part(curtains, "CurtainLeft");
         Part(curtains, "CurtainRight");
         Part(curtains, "Curtain pole").gameObject.AddComponent<BoxCollider>();
-        SceneTap();
         var sink = Item<BuildableItem>("bb_decor_kitchensink_original", home);
         sink.gameObject.AddComponent<NetworkObject>();
         HomeFurnitureModels.Create("kitchensink").transform.SetParent(sink.transform, false);
@@ -108,9 +90,6 @@ public class FurnitureJobTests
     {
         using var game = new Game();
         var movement = game.Player.GetComponent<PlayerMovement>();
-        movement.Controller = game.Player.gameObject.AddComponent<CharacterController>();
-        game.Player._animation = game.Player.gameObject.AddComponent<AvatarAnimation>();
-        game.Player._animation._animator = game.Player.gameObject.AddComponent<Animator>();
         var chair = Item<BuildableItem>("bb_decor_armchair_grey", Home());
         game.Frames(40);
         var prompt = chair.GetComponent<InteractableObject>();
@@ -131,7 +110,6 @@ public class FurnitureJobTests
     public void AGuestMaySitOnABaseChairOnlyWithTheOwnersGrant()
     {
         using var game = new Game(host: false);
-        game.Player.GetComponent<PlayerMovement>().Controller = game.Player.gameObject.AddComponent<CharacterController>();
         var (w, a, floor, _) = RulesApplyTests.Base();
         (a.OwnerCode, a.BuildAccess) = ("76561190000000009", BaseAccess.Owner);
         game.Mod.AcceptSnapshot(w);
@@ -165,7 +143,7 @@ public class FurnitureJobTests
         using var game = new Game(save: w);
         game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.7f, 0), Quaternion.Euler(50, 0, 0));
         var home = Property.Properties.ToArray().Single(p => p.PropertyCode == a.PropertyCode);
-        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        var builder = BuildManager.Instance;
         try
         {
             builder.StartBuilding(Desk());

@@ -1,7 +1,6 @@
 using System.Reflection;
 using HarmonyLib;
 using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.Tools;
 using Il2CppScheduleOne.UI.MainMenu;
 using MelonLoader;
 using ModHost;
@@ -141,38 +140,22 @@ public class LifecycleTests
         Assert.False(game.Mod.Active);
     }
 
-    // M4: the title-screen balcony takes the menu's cash piles, shares out what the game shows
-    // (MenuCashPatch), and puts the scene's lighting back when the menu closes.
+    // M4: on the start's title screen the balcony takes the menu's cash piles and shows their cash front first,
+    // and puts the scene's lighting back when the menu closes.
     [Fact]
     public void BalconySharesTheMenuCashAndEndsWithTheMenu()
     {
         var folder = Directory.CreateTempSubdirectory("bab-").FullName;
         var host = new Host(folder);
+        MelonPreferences.CreateCategory("BaseBuilder").CreateEntry("BalconyMainMenu", true).Value = true;
         host.LoadScene("Menu");
-        RenderSettings.fog = true;
-        new GameObject("Menu camera").AddComponent<Camera>();
-        var rig = new GameObject("Rig").AddComponent<MainMenuRig>();
-        rig.Avatar = new GameObject("Avatar").AddComponent<Il2CppScheduleOne.AvatarFramework.Avatar>();
-        CashPile Pile(string name)
-        {
-            var pile = new GameObject(name).AddComponent<CashPile>();
-            pile.CashInstances = Enumerable.Range(0, 10).Select(i => new GameObject("Cash").transform).ToArray();
-            foreach (var cash in pile.CashInstances) cash.SetParent(pile.transform);
-            return pile;
-        }
-        CashPile front = Pile("Front"), back = Pile("Back");
-        front.SetDisplayedAmount(0);
-        back.SetDisplayedAmount(CashPile.MAX_AMOUNT);
-        rig.CashPiles = new[] { front, back };
-        host.Frame();
+        host.TitleScreen();
         Assert.NotNull(MenuBalcony.Root);
-        Assert.Same(MenuBalcony.Root.transform, front.transform.parent);
-        int Shown(CashPile pile) => pile.CashInstances.Count(c => c.gameObject.activeSelf);
-        Assert.Equal((10, 0), (Shown(front), Shown(back)));
+        var piles = UnityEngine.Object.FindObjectOfType<MainMenuRig>().CashPiles.ToArray();
+        Assert.All(piles, pile => Assert.Same(MenuBalcony.Root.transform, pile.transform.parent));
+        // The menu shows none, half and a whole pile: on the balcony the front piles fill first.
+        Assert.Equal([10, 5, 0], piles.Select(pile => pile.CashInstances.Count(c => c.gameObject.activeSelf)));
         Assert.False(RenderSettings.fog);
-        back.SetDisplayedAmount(CashPile.MAX_AMOUNT / 2);
-        host.Frame();
-        Assert.Equal((5, 0), (Shown(front), Shown(back)));
         host.UnloadScene("Menu");
         Assert.Null(MenuBalcony.Root);
         Assert.True(RenderSettings.fog);

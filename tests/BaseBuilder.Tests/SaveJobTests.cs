@@ -133,8 +133,8 @@ public class SaveJobTests
         using var game = new Game(beforeLoad: g => File.WriteAllText(Json(g), "{"));
         Assert.False(game.Mod.WorldReady);
         Assert.Equal(0, Save(game));
-        var bed = new UnityEngine.GameObject("Bed").AddComponent<SavePoint>();
-        bed.IntObj = bed.gameObject.AddComponent<Il2CppScheduleOne.Interaction.InteractableObject>();
+        // The bed in the player's home, one of the game's save points.
+        var bed = UnityEngine.Object.FindObjectsOfType<SavePoint>().Single(p => p.name == "Bed");
         bed.Hovered();
         Assert.StartsWith("Saving paused: the building file", bed.IntObj.message);
         Assert.Equal(Il2CppScheduleOne.Interaction.InteractableObject.EInteractableState.Disabled, bed.IntObj.interactionState);

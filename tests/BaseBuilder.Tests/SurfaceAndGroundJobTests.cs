@@ -124,42 +124,29 @@ public class SurfaceAndGroundJobTests
     }
 
     [Fact] // M17
-    public void TreesUnderAPieceAreClearedAndComeBackWhenItGoes()
+    public void TheRockTreesAndGrassUnderAPieceAreClearedAndComeBackWhenItGoes()
     {
+        // The home beside the map's rock, and east of it a shed over the rock, a pine of the terrain's, a pine of the
+        // tree instancing's and the grass.
         var (w, a, _, _) = Home();
+        (a.X, a.Z) = (-10, 22);
         var shed = P(a, PieceKind.Floor, x: 1);
         w.Pieces.Add(shed);
-        GameObject under = null!, away = null!;
-        Terrain terrain = null!;
-        TerrainData wild = null!;
-        using var game = Start(w, _ =>
-        {
-            (under, away) = (Tree(new Vector3(4, 0, 0)), Tree(new Vector3(30, 0, 30)));
-            terrain = new GameObject("Terrain").AddComponent<Terrain>();
-            terrain.transform.position = new Vector3(-500, 0, -500);
-            terrain.terrainData = wild = new TerrainData { treeInstances = new[] { new TreeInstance { position = new Vector3(0.504f, 0, 0.5f), widthScale = 1, heightScale = 1 } } };
-            // Grass in 1 m cells on a strip from x 3 to 9 m: under the shed, then past it.
-            wild.SetDetailResolution(1000, 8);
-            wild.SetDetailLayer(503, 499, 0, new int[2, 6] { { 2, 2, 2, 2, 2, 2 }, { 2, 2, 2, 2, 2, 2 } });
-        });
-        Assert.Equal((false, true), (under.activeSelf, away.activeSelf));
-        Assert.Equal((0, 1), (terrain.terrainData.treeInstanceCount, wild.treeInstanceCount));
-        Assert.Equal((0, 2, 2), (terrain.terrainData.GetDetailLayer(503, 499, 1, 1, 0)[0, 0], terrain.terrainData.GetDetailLayer(508, 499, 1, 1, 0)[0, 0],
-            wild.GetDetailLayer(503, 499, 1, 1, 0)[0, 0]));
-        // Creative mode, so the removed floor returns no kit.
+        using var game = Start(w);
+        var rock = Resources.FindObjectsOfTypeAll<LODGroup>().Single(g => g.name == "Rock1").gameObject;
+        var terrain = Terrain.activeTerrains.Single(t => t.name == "Terrain");
+        var wild = VegetationClearance.SourceData(terrain);
+        var pines = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Instancing.InstancingManager>().BackedInstanceObjects[0];
+        int Grass(TerrainData data, int x, int z) => data.GetDetailLayer(x + 100, z + 100, 1, 1, 0)[0, 0];
+        bool Drawn(int pine) => pines.PositionData.GetPixel(pine, 0).a > 0;
+        Assert.Equal((false, 1, 2, false, true), (rock.activeSelf, terrain.terrainData.treeInstanceCount, wild.treeInstanceCount, Drawn(0), Drawn(1)));
+        Assert.Equal((0, 2, 2), (Grass(terrain.terrainData, -6, 22), Grass(terrain.terrainData, -6, 30), Grass(wild, -6, 22)));
+        // The player walks over and removes the shed, in creative mode so it returns no kit.
+        game.Player.transform.position = new Vector3(-6, 1.7f, 14);
         game.Mod.SetCreative(true);
         try { game.Mod.Sync.Submit(new BuildRequest { Id = G(), PlayerCode = Me, Action = "remove", Target = shed.Id }); }
         finally { game.Mod.SetCreative(false); }
-        Assert.True(under.activeSelf);
-        Assert.Same(wild, terrain.terrainData);
-
-        static GameObject Tree(Vector3 at)
-        {
-            var tree = new GameObject("PineTree");
-            tree.transform.position = at;
-            tree.AddComponent<BoxCollider>().size = new Vector3(1, 4, 1);
-            return tree;
-        }
+        Assert.Equal((true, 2, true, 2), (rock.activeSelf, terrain.terrainData.treeInstanceCount, Drawn(0), Grass(terrain.terrainData, -6, 22)));
     }
 
     [Fact] // M16: the host's refusals before any ground is looked at
@@ -177,19 +164,16 @@ public class SurfaceAndGroundJobTests
     }
 
     [Fact] // M17
-    public void APieceOverARoadIsRefused()
+    public void TheHillRoadIsBuiltAndAPieceOverTheTownRoadIsRefused()
     {
+        // A base east of the town road that comes up to the dead end behind the chapel, and the player beside it.
         var (w, a, _, _) = Home();
-        using var game = Start(w, _ =>
-        {
-            // A strip of street 4 m wide east of the base, running north-south.
-            var road = new GameObject("Road");
-            var mesh = new Mesh { vertices = new Vector3[] { new(2, 0, -5), new(6, 0, -5), new(6, 0, 5), new(2, 0, 5) } };
-            mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
-            road.AddComponent<MeshCollider>().sharedMesh = mesh;
-            road.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Straight road 10m mat" };
-        });
-        var reply = game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "place", Piece = P(a, PieceKind.Floor, x: 1) });
+        (a.X, a.Z) = (146, -16);
+        using var game = Start(w);
+        Assert.True(HillRoad.Active);
+        Assert.Contains(HillRoad.HiddenObjects, end => end.name == "Road Cap (4)");
+        game.Player.transform.position = new Vector3(146, 1.7f, -10);
+        var reply = game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "place", Piece = P(a, PieceKind.Floor, x: -1) });
         Assert.Equal(RoadProtection.Reason, reply.Reason);
         Assert.Equal(2, game.Mod.State.Pieces.Count);
     }
