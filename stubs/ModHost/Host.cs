@@ -12,7 +12,7 @@ namespace ModHost;
 public sealed class Host
 {
     public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f;
-    public const int MenuFrames = 60;
+    public const int MenuFrames = 120;
     public BuilderMod Mod { get; } = new();
 
     public Host(string userData)

@@ -30,7 +30,7 @@ namespace ModHost;
 public static partial class MainScene
 {
     public const string PropertyCode = "starter";
-    // The game's objects kept across scenes (its managers and item prefabs).
+    // The game's objects kept across scenes (its managers and prefabs).
     public static readonly List<GameObject> Kept = new();
 
     // The game's managers, made on the title screen and kept across scenes.
@@ -49,8 +49,9 @@ public static partial class MainScene
     }
 
     // What Main holds once loaded: the game's item registry, money, clock, HUD text and bay material,
-    // the player's property with its furnishing grid, flat ground with a few trees, a rock and a garden gnome,
-    // Keith and a dressed townsperson, and Handy Hank's shop with its van and its shop in the phone's delivery app.
+    // the player's property with its furnishing grid, flat grassy ground with a few trees, a rock and a garden gnome,
+    // the town road's dead end and the hill behind it, the sea, Keith and a dressed townsperson, Handy Hank's shop
+    // with its van and its shop in the phone's delivery app, and the game's managers, screens, weather and home fixtures.
     public static void Fill()
     {
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
@@ -96,7 +97,7 @@ public static partial class MainScene
         ground.transform.position = new Vector3(-100, 0, -100);
         ground.AddComponent<Terrain>().terrainData = data;
         ground.AddComponent<TerrainCollider>().terrainData = data;
-        foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-9, 0, 18) })
+        foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-7.5f, 0, 20.5f) })
         {
             var tree = new GameObject("PineTree");
             tree.transform.position = at;
@@ -238,7 +239,7 @@ public static partial class MainScene
         app._deliveryScreen.AddPanel(phone.Panels[0]);
     }
 
-    static GameObject Ui(string name, Transform parent, float width = 100, float height = 30)
+    static GameObject Ui(string name, Transform? parent, float width = 100, float height = 30)
     {
         var ui = new GameObject(name);
         var rect = ui.AddComponent<RectTransform>();

@@ -1,6 +1,5 @@
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne;
-using Il2CppScheduleOne.AvatarFramework.Animation;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Interaction;

@@ -126,27 +126,28 @@ public class SurfaceAndGroundJobTests
     [Fact] // M17
     public void TheRockTreesAndGrassUnderAPieceAreClearedAndComeBackWhenItGoes()
     {
-        // The home beside the map's rock, and east of it a shed over the rock, a pine of the terrain's, a pine of the
-        // tree instancing's and the grass.
+        // The home beside the map's rock, and east of it a shed over the rock, a pine tree, a pine of the terrain's, a pine
+        // of the tree instancing's and the grass.
         var (w, a, _, _) = Home();
         (a.X, a.Z) = (-10, 22);
         var shed = P(a, PieceKind.Floor, x: 1);
         w.Pieces.Add(shed);
         using var game = Start(w);
         var rock = Resources.FindObjectsOfTypeAll<LODGroup>().Single(g => g.name == "Rock1").gameObject;
+        var pine = Resources.FindObjectsOfTypeAll<CapsuleCollider>().Single(c => c.name == "PineTree" && c.transform.position.x < 0).gameObject;
         var terrain = Terrain.activeTerrains.Single(t => t.name == "Terrain");
         var wild = VegetationClearance.SourceData(terrain);
         var pines = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Instancing.InstancingManager>().BackedInstanceObjects[0];
         int Grass(TerrainData data, int x, int z) => data.GetDetailLayer(x + 100, z + 100, 1, 1, 0)[0, 0];
         bool Drawn(int pine) => pines.PositionData.GetPixel(pine, 0).a > 0;
-        Assert.Equal((false, 1, 2, false, true), (rock.activeSelf, terrain.terrainData.treeInstanceCount, wild.treeInstanceCount, Drawn(0), Drawn(1)));
+        Assert.Equal((false, false, 1, 2, false, true), (rock.activeSelf, pine.activeSelf, terrain.terrainData.treeInstanceCount, wild.treeInstanceCount, Drawn(0), Drawn(1)));
         Assert.Equal((0, 2, 2), (Grass(terrain.terrainData, -6, 22), Grass(terrain.terrainData, -6, 30), Grass(wild, -6, 22)));
         // The player walks over and removes the shed, in creative mode so it returns no kit.
         game.Player.transform.position = new Vector3(-6, 1.7f, 14);
         game.Mod.SetCreative(true);
         try { game.Mod.Sync.Submit(new BuildRequest { Id = G(), PlayerCode = Me, Action = "remove", Target = shed.Id }); }
         finally { game.Mod.SetCreative(false); }
-        Assert.Equal((true, 2, true, 2), (rock.activeSelf, terrain.terrainData.treeInstanceCount, Drawn(0), Grass(terrain.terrainData, -6, 22)));
+        Assert.Equal((true, true, 2, true, 2), (rock.activeSelf, pine.activeSelf, terrain.terrainData.treeInstanceCount, Drawn(0), Grass(terrain.terrainData, -6, 22)));
     }
 
     [Fact] // M16: the host's refusals before any ground is looked at
