@@ -18,6 +18,7 @@ public sealed class Host
 {
     public const float FrameSeconds = 1f / 60f, LoadSeconds = 10f, LoadingFrameSeconds = 4f;
     public const ulong HostUser = 76561190000000001, GuestUser = 76561190000000002, NewLobby = ulong.MaxValue;
+    public const int MenuFrames = 120;
     public BuilderMod Mod { get; } = new();
     // The Steam lobby the game is in (0 for none).
     public ulong Lobby { get; private set; }
@@ -51,6 +52,7 @@ public sealed class Host
         SteamUser.Local = new CSteamID(host ? HostUser : GuestUser);
         LoadScene("Menu");
         var managers = MainScene.Managers(host, lobby);
+        TitleScreen();
         var loader = managers.GetComponent<LoadManager>();
         if (host) loader.StartGame(new SaveInfo { SavePath = saveFolder });
         else loader.LoadAsClient(SteamMatchmaking.GetLobbyOwner(new CSteamID(lobby)).ToString());
@@ -65,6 +67,13 @@ public sealed class Host
         // A guest's player comes from the host's server.
         if (!host) managers.GetComponent<NetworkManager>().ClientManager.Spawned(player.GetComponent<NetworkObject>());
         return player;
+    }
+
+    // The title screen's own content, and some seconds of its frames before a game starts.
+    public void TitleScreen()
+    {
+        MainScene.TitleScreen();
+        for (int i = 0; i < MenuFrames; i++) Frame();
     }
 
     // A click on the shown UI button of that name, as Unity's event system delivers it: a greyed-out one does nothing.

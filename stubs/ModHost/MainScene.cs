@@ -18,6 +18,7 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Phone.Delivery;
 using Il2CppScheduleOne.UI.Shop;
 using Il2CppTMPro;
+using BuildGridSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -29,7 +30,7 @@ namespace ModHost;
 public static partial class MainScene
 {
     public const string PropertyCode = "starter";
-    // The game's objects kept across scenes (its managers and item prefabs).
+    // The game's objects kept across scenes (its managers and prefabs).
     public static readonly List<GameObject> Kept = new();
 
     // The game's managers, made on the title screen and kept across scenes: a host's network is a server, a guest's is
@@ -40,6 +41,7 @@ public static partial class MainScene
         Object.DontDestroyOnLoad(managers);
         Kept.Add(managers);
         var network = managers.AddComponent<NetworkManager>();
+        network.SpawnablePrefabs = new Il2CppFishNet.Managing.Object.PrefabObjects();
         if (host) network.ServerManager.StartConnection(); else network.ClientManager.StartConnection();
         var game = managers.AddComponent<Lobby>();
         game.IsHost = host;
@@ -52,8 +54,9 @@ public static partial class MainScene
     }
 
     // What Main holds once loaded: the game's item registry, money, clock, HUD text and bay material,
-    // the player's property with its furnishing grid, flat ground with a few trees, a rock and a garden gnome,
-    // Keith and a dressed townsperson, and Handy Hank's shop with its van and its shop in the phone's delivery app.
+    // the player's property with its furnishing grid, flat grassy ground with a few trees, a rock and a garden gnome,
+    // the town road's dead end and the hill behind it, the sea, Keith and a dressed townsperson, Handy Hank's shop
+    // with its van and its shop in the phone's delivery app, and the game's managers, screens, weather and home fixtures.
     public static void Fill()
     {
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
@@ -93,7 +96,7 @@ public static partial class MainScene
         ground.transform.position = new Vector3(-100, 0, -100);
         ground.AddComponent<Terrain>().terrainData = data;
         ground.AddComponent<TerrainCollider>().terrainData = data;
-        foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-9, 0, 18) })
+        foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-7.5f, 0, 20.5f) })
         {
             var tree = new GameObject("PineTree");
             tree.transform.position = at;
@@ -109,7 +112,6 @@ public static partial class MainScene
         rock.transform.SetParent(rocks, false);
         rock.transform.position = new Vector3(-6, 0, 22);
         rock.AddComponent<LODGroup>();
-        rock.AddComponent<BoxCollider>().size = new Vector3(2, 1.5f, 2);
         var stone = new Material(Shader.Find("Standard")) { name = "rock mat" };
         for (int lod = 0; lod < 3; lod++)
         {
@@ -117,8 +119,15 @@ public static partial class MainScene
             Object.DestroyImmediate(part.GetComponent<Collider>());
             part.name = "Rock1_LOD" + lod;
             part.transform.SetParent(rock.transform, false);
+            (part.transform.localPosition, part.transform.localScale) = (new Vector3(0, 0.75f, 0), new Vector3(2, 1.5f, 2));
             part.GetComponent<MeshRenderer>().sharedMaterials = new[] { stone };
+            // The rock's one collider: a convex mesh on its finest level.
+            if (lod > 0) continue;
+            var hull = part.AddComponent<MeshCollider>();
+            (hull.sharedMesh, hull.convex) = (part.GetComponent<MeshFilter>().sharedMesh, true);
         }
+        Wilds(ground.GetComponent<Terrain>(), area);
+        Town(map);
         var gnome = GameObject.CreatePrimitive(PrimitiveType.Cube);
         (gnome.name, gnome.transform.position, gnome.transform.localScale) = ("Gnome", new Vector3(-80, 0.25f, 80), new Vector3(0.3f, 0.5f, 0.3f));
         gnome.transform.SetParent(area, true);
@@ -128,6 +137,7 @@ public static partial class MainScene
         MapProps(area);
         TacoTicklers();
         BigJohnsGround();
+        Services(home.transform);
     }
 
     // Keith, a townsperson in everyday clothes, each an NPC with an avatar.
@@ -178,6 +188,8 @@ public static partial class MainScene
         shop.Cart.buyButton = Ui("Buy", shop.Cart.transform).AddComponent<Button>();
         shop.Cart.buyTrigger = shop.Cart.buyButton.gameObject.AddComponent<UITrigger>();
         Ui("Label", shop.Cart.buyButton.transform).AddComponent<Text>().text = "Buy";
+        Ui("Search", shop.Container).AddComponent<InputField>();
+        Ui("Details Mask", shop.Container);
         foreach (var id in new[] { "coffeetable", "floorlamp", "smallstoragerack" })
         {
             var item = (StorableItemDefinition)Registry.GetItem(id);
@@ -207,6 +219,7 @@ public static partial class MainScene
         phone.OrderButton = Ui("Order", phone.transform).AddComponent<Button>();
         phone.DestinationDropdown = Ui("Destination", phone.transform).AddComponent<Dropdown>();
         phone.LoadingDockDropdown = Ui("Loading dock", phone.transform).AddComponent<Dropdown>();
+        phone.Panels.Add(Ui("Listings panel", phone.transform).AddComponent<UIPanel>());
         foreach (var listing in shop.Listings)
         {
             var entry = Object.Instantiate(row, phone.ListingContainer);
@@ -218,9 +231,17 @@ public static partial class MainScene
         var button = Ui("Handy Hank's button", app.transform).AddComponent<Button>();
         Ui("Label", button.transform).AddComponent<Text>().text = shop.ShopName;
         app._shopElements.Add(new DeliveryApp.DeliveryShopElement { Shop = phone, Button = button });
+        // The delivery screen with its panels: the shops list, whose rows are selectable, and each shop's listings.
+        app._deliveryScreen = app.gameObject.AddComponent<UIScreen>();
+        var shops = Ui("Shops panel", app.transform).AddComponent<UIPanel>();
+        var choice = button.gameObject.AddComponent<UISelectable>();
+        choice.SetParentPanel(shops);
+        shops.AddSelectable(choice);
+        app._deliveryScreen.AddPanel(shops);
+        app._deliveryScreen.AddPanel(phone.Panels[0]);
     }
 
-    static GameObject Ui(string name, Transform parent, float width = 100, float height = 30)
+    static GameObject Ui(string name, Transform? parent, float width = 100, float height = 30)
     {
         var ui = new GameObject(name);
         var rect = ui.AddComponent<RectTransform>();
@@ -242,6 +263,7 @@ public static partial class MainScene
         var inventory = body.AddComponent<PlayerInventory>();
         body.AddComponent<PlayerCamera>().Camera = body.AddComponent<Camera>();
         body.AddComponent<PlayerMovement>();
+        Body(player);
         Object.FindObjectOfType<NetworkManager>().ServerManager.Spawn(body.GetComponent<NetworkObject>());
         foreach (var (id, count) in items)
             if (Registry.GetItem(id) is { } definition) inventory.AddItemToInventory(definition.GetDefaultInstance(count));

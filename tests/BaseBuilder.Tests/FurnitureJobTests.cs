@@ -1,6 +1,5 @@
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne;
-using Il2CppScheduleOne.AvatarFramework.Animation;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Interaction;
@@ -27,12 +26,8 @@ public class FurnitureJobTests
         return item;
     }
 
-    static Property Home()
-    {
-        var home = new GameObject("Home").AddComponent<Property>();
-        home.IsOwned = true;
-        return home;
-    }
+    // The player's own home in the game's map.
+    static Property Home() => Property.Properties.ToArray().Single(p => p != null && p.PropertyCode == ModHost.MainScene.PropertyCode);
 
     static Transform Part(Component item, string name)
     {
@@ -59,26 +54,13 @@ public class FurnitureJobTests
         Assert.True(table.IsDestroyed);
     }
 
-    // The map's sink tap, which working sinks copy.
-    static void SceneTap()
-    {
-        var tap = new GameObject("Kitchen tap").AddComponent<Tap>();
-        T On<T>(string name) where T : Component => Part(tap, name).gameObject.AddComponent<T>();
-        (tap._interactable, tap._handleClickable, tap._waterParticles) = (On<InteractableObject>("Tap"), On<Clickable>("Handle"), On<ParticleSystem>("Water"));
-        (tap._waterRunningSound, tap._squeakSound) = (On<AudioSourceController>("Running"), On<AudioSourceController>("Squeak"));
-        (tap._handleTransform, tap.CameraPos, tap.FillableModelContainer, tap._handlePromptAnchor) =
-            (tap._handleClickable.transform, Part(tap, "Camera"), Part(tap, "Fillable"), Part(tap, "Prompt"));
-        tap.CameraPos.localPosition = new Vector3(0, .5f, -.6f);
-        tap._handlePromptData = new Il2CppSystem.Object();
-    }
-
     // A catalogue wall furnishing hung from build mode (started as equipping it starts it), aimed at the base wall
     // ahead of the player standing on the floor looking that way.
     static BuildableItem Hang(Game game, string id, float yaw)
     {
         PlayerInventory.Instance.AddItemToInventory(FurnitureCatalog.Items[id].GetDefaultInstance(1));
         game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.5f, 0), Quaternion.Euler(0, yaw, 0));
-        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        var builder = BuildManager.Instance;
         builder.StartBuilding(PlayerInventory.Instance.GetAllInventorySlots().ToArray().First(s => s.ItemInstance?.ID == id).ItemInstance);
         game.Press(KeyCode.Mouse0);
         builder.StopBuilding();
@@ -95,7 +77,6 @@ public class FurnitureJobTests
         var left = curtains.GetComponentsInChildren<Transform>(true).Single(t => t.name == "CurtainLeft");
         float closed = left.localScale.x;
         var home = Home();
-        SceneTap();
         var sink = Item<BuildableItem>("bb_decor_kitchensink_original", home);
         sink.gameObject.AddComponent<NetworkObject>();
         HomeFurnitureModels.Create("kitchensink").transform.SetParent(sink.transform, false);
@@ -122,9 +103,6 @@ public class FurnitureJobTests
     {
         using var game = new Game();
         var movement = game.Player.GetComponent<PlayerMovement>();
-        movement.Controller = game.Player.gameObject.AddComponent<CharacterController>();
-        game.Player._animation = game.Player.gameObject.AddComponent<AvatarAnimation>();
-        game.Player._animation._animator = game.Player.gameObject.AddComponent<Animator>();
         var chair = Item<BuildableItem>("bb_decor_armchair_grey", Home());
         game.Frames(40);
         var prompt = chair.GetComponent<InteractableObject>();
@@ -145,7 +123,6 @@ public class FurnitureJobTests
     public void AGuestMaySitOnABaseChairOnlyWithTheOwnersGrant()
     {
         using var game = new Game(host: false);
-        game.Player.GetComponent<PlayerMovement>().Controller = game.Player.gameObject.AddComponent<CharacterController>();
         var (w, a, floor, _) = RulesApplyTests.Base();
         (a.OwnerCode, a.BuildAccess) = ("76561190000000009", BaseAccess.Owner);
         game.Mod.AcceptSnapshot(w);
@@ -179,7 +156,7 @@ public class FurnitureJobTests
         using var game = new Game(save: w);
         game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.7f, 0), Quaternion.Euler(50, 0, 0));
         var home = Property.Properties.ToArray().Single(p => p.PropertyCode == a.PropertyCode);
-        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        var builder = BuildManager.Instance;
         try
         {
             builder.StartBuilding(Desk());
@@ -213,7 +190,7 @@ public class FurnitureJobTests
         w.Pieces.Add(wall);
         using var game = new Game(save: w);
         var home = Property.Properties.ToArray().Single(p => p.PropertyCode == a.PropertyCode);
-        var builder = new GameObject("Build manager").AddComponent<BuildManager>();
+        var builder = BuildManager.Instance;
         var mirror = FurnitureCatalog.Items["bb_decor_mirror_original"];
         PlayerInventory.Instance.AddItemToInventory(mirror.GetDefaultInstance(2));
         // Standing on the floor, looking straight at the wall on its south edge.

@@ -9,7 +9,7 @@ namespace BaseBuilder.Tests;
 
 // The mod as its start runs it (ModHost), in the game ModHost's Main scene gives it, with the save
 // folder holding `save` as its building file and the player holding `inventory`, in the Steam lobby `lobby`
-// (Host.NewLobby: one a host opens; a guest joins the host's). Creative mode starts off.
+// (Host.NewLobby: one a host opens; a guest joins the host's). Creative mode and the title screen's balcony start off.
 internal sealed class Game : IDisposable
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("bab-").FullName;
@@ -22,6 +22,9 @@ internal sealed class Game : IDisposable
     {
         Directory.CreateDirectory(SaveFolder);
         if (save != null) Codec.Save(SaveFolder, save);
+        // The player has switched the title screen's balcony off: it takes a second to set up, and it has its own test.
+        Directory.CreateDirectory(Path.Combine(Folder, "UserData"));
+        File.WriteAllText(Path.Combine(Folder, "UserData", "MelonPreferences.cfg"), "[BaseBuilder]\nBalconyMainMenu = False\n");
         Host = new Host(Path.Combine(Folder, "UserData"));
         Player = Host.StartGame(SaveFolder, host, () => beforeLoad?.Invoke(this), lobby, inventory);
         // The first second of play: the mod's once-a-second upkeep has run since the load.
