@@ -182,10 +182,10 @@ public static partial class MainScene
         Box("cash register_LOD0", register.transform, Vector3.zero, new Vector3(0.40f, 0.32f, 0.30f), "cash register mat");
     }
 
-    // The soil at Big John's usual yard (122, 2.09, -6): a flat terrain under his showroom, its steps and yard.
+    // The soil at Big John's usual yard (122, 2.09, -6): a flat terrain under his showroom, its steps and yard, up to the hill's ground at x 130.
     static void BigJohnsGround()
     {
-        var data = new TerrainData { heightmapResolution = 33, size = new Vector3(28, 10, 28) };
+        var data = new TerrainData { heightmapResolution = 33, size = new Vector3(22, 10, 28) };
         var ground = new GameObject("Terrain (Big John's yard)");
         ground.transform.position = new Vector3(108, 2.09f, -20);
         ground.AddComponent<Terrain>().terrainData = data;

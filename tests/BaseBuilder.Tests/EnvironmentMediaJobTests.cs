@@ -1,7 +1,4 @@
 using System.IO.Compression;
-using Il2CppScheduleOne.EntityFramework;
-using Il2CppScheduleOne.ItemFramework;
-using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.TV;
 using Il2CppScheduleOne.Weather;
 using UnityEngine;
@@ -33,18 +30,14 @@ public class EnvironmentMediaJobTests
     [Fact] // M43
     public void TheTvGetsAYoutubeAppThatReportsTheCompanionRefusesThisOs()
     {
-        using var game = new Game();
-        var home = new GameObject("Home").AddComponent<Property>();
-        home.IsOwned = true;
-        var set = new GameObject("TV").AddComponent<BuildableItem>();
-        set.InitializeBuildableItem(new ItemInstance { Definition = new() { ID = "TV" } }, Guid.NewGuid().ToString(), "");
-        set.ParentProperty = home;
-        home.BuildableItems.Add(set);
-        var tv = new GameObject("Interface").AddComponent<TVInterface>();
-        tv.transform.SetParent(set.transform);
-        tv.Canvas = new GameObject("Canvas").AddComponent<Canvas>();
-        tv.HomeScreen = new GameObject("Home screen").AddComponent<TVHomeScreen>();
-        tv.HomeScreen.AppButtonPrefab = new GameObject("App").AddComponent<Button>().gameObject;
+        // The game's TV, built on a base floor from build mode (started as equipping it starts it).
+        var (w, _, _, _) = SaveJobTests.Base();
+        using var game = new Game(save: w);
+        game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.7f, 0), Quaternion.Euler(50, 0, 0));
+        Il2CppScheduleOne.Building.BuildManager.Instance.StartBuilding(Il2CppScheduleOne.Registry.GetItem("TV").GetDefaultInstance(1));
+        game.Press(KeyCode.Mouse0);
+        Il2CppScheduleOne.Building.BuildManager.Instance.StopBuilding();
+        var tv = Assert.Single(UnityEngine.Object.FindObjectsOfType<TVInterface>());
         game.Frames(40);
         var app = tv.HomeScreen.transform.Find("YouTube");
         tv.Open();

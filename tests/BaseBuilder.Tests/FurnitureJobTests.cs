@@ -138,17 +138,6 @@ public class FurnitureJobTests
         Assert.True(FurnitureSeating.IsSeated);
     }
 
-    // A desk whose built object stands on one footprint tile.
-    static ItemInstance Desk()
-    {
-        var built = new GameObject("Desk").AddComponent<GridItem>();
-        built.gameObject.AddComponent<NetworkObject>();
-        var foot = Part(built, "Footprint").gameObject.AddComponent<FootprintTile>();
-        (built.OriginFootprint, built.BuildPoint) = (foot, built.transform);
-        built.CoordinateFootprintTilePairs.Add(new CoordinateFootprintTilePair { coord = new(0, 0), footprintTile = foot });
-        return new ItemInstance { Definition = new BuildableItemDefinition { ID = "bb_decor_desk_original", BuiltItem = built } };
-    }
-
     [Fact] // M39: a click builds the aimed furnishing on the base floor; a taken tile or a bad request is refused first
     public void FurnitureIsBuiltOnABaseFloorAndRefusedOnATakenTile()
     {
@@ -159,11 +148,11 @@ public class FurnitureJobTests
         var builder = BuildManager.Instance;
         try
         {
-            builder.StartBuilding(Desk());
+            builder.StartBuilding(FurnitureCatalog.Items["bb_decor_desk_original"].GetDefaultInstance(1));
             game.Press(KeyCode.Mouse0);
             var desk = Assert.IsAssignableFrom<GridItem>(Assert.Single(home.BuildableItems.ToArray()));
             var tile = desk.OwnerGrid.GetTile(new Coordinate((int)desk._originCoordinate.x, (int)desk._originCoordinate.y));
-            Assert.Equal((floor.Id, tile.transform.position), (desk.OwnerGrid.GUID.ToString(), desk.transform.position));
+            Assert.Equal((floor.Id, tile.transform.position), (desk.OwnerGrid.GUID.ToString(), desk.OriginFootprint.transform.position));
             Assert.True(tile.OccupantTiles.ToArray().Single().transform.IsChildOf(desk.transform));
             game.Press(KeyCode.Mouse0);
             Assert.Equal("The whole item needs clear floor underneath it.", SaveJobTests.Notice(game.Mod));
