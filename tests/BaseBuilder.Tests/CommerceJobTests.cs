@@ -36,14 +36,6 @@ public class CommerceJobTests
         Assert.NotNull(FurnitureTrader.Yard.transform.Find("Display native cash register"));
     }
 
-    static ShopInterface Yard()
-    {
-        var shop = new GameObject("Yard").AddComponent<ShopInterface>();
-        shop.ShopCode = "basebuilder_bargain_yard";
-        shop.ListingContainer = new GameObject("Rows").AddComponent<RectTransform>();
-        return shop;
-    }
-
     [Fact] // M34
     public void KitsBoughtThroughBigJohnsCartArePaidAndReachTheInventory()
     {

@@ -76,12 +76,12 @@ public class FurnitureJobTests
         var curtains = Hang(game, "bb_decor_curtains_original", 180);
         var left = curtains.GetComponentsInChildren<Transform>(true).Single(t => t.name == "CurtainLeft");
         float closed = left.localScale.x;
-        var home = Home();
-        var sink = Item<BuildableItem>("bb_decor_kitchensink_original", home);
-        sink.gameObject.AddComponent<NetworkObject>();
-        HomeFurnitureModels.Create("kitchensink").transform.SetParent(sink.transform, false);
-        sink.transform.GetChild(0).name = "Furniture model";
-        UsefulHomes.ConfigurePrefab(sink, sink.ItemInstance.ID);
+        // A kitchen sink built on the floor ahead from build mode.
+        game.Player.transform.SetPositionAndRotation(new Vector3(0, 1.7f, 0), Quaternion.Euler(50, 0, 0));
+        BuildManager.Instance.StartBuilding(FurnitureCatalog.Items["bb_decor_kitchensink_original"].GetDefaultInstance(1));
+        game.Press(KeyCode.Mouse0);
+        BuildManager.Instance.StopBuilding();
+        var sink = UnityEngine.Object.FindObjectsOfType<GridItem>().Single(i => i.Initialized && i.ItemInstance.ID == "bb_decor_kitchensink_original");
         var can = new WaterContainerInstance { Definition = new WaterContainerDefinition { Capacity = 2, FillablePrefab = new GameObject("Can").transform } };
         var hand = (HotbarSlot)PlayerInventory.Instance.IndexAllSlots(0);
         hand.IsSelected = true;
