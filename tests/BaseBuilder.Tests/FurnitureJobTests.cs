@@ -1,4 +1,3 @@
-using Il2CppFishNet.Object;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
