@@ -65,6 +65,9 @@ public class CommerceJobTests
         Assert.NotNull(GameObject.Find("Big John's Junk/Big John"));
         var shop = ShopInterface.AllShops.ToArray().Single(s => s.ShopCode == FurnitureTrader.Code);
         Assert.Equal(GameObject.Find("Handy Hank's van").GetComponent<DeliveryVehicle>(), shop.DeliveryVehicle);
+        // His yard is on the phone's map, named on its marker.
+        var marker = FurnitureTrader.Yard.GetComponentInChildren<Il2CppScheduleOne.Map.POI>();
+        Assert.Equal(("Big John's\nJunk", FurnitureTrader.Position), (marker.UI.GetComponentInChildren<UnityEngine.UI.Text>().text, marker.MapPosition));
         // Today is day 3: one bargain at 75 %, and the rare find of the day is the only rare on the phone.
         var bargain = Assert.Single(shop.Listings.ToArray(), l => l.OverridePrice);
         var item = bargain.Item;

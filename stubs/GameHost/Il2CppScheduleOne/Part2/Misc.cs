@@ -172,6 +172,8 @@ namespace Il2CppScheduleOne.Map
         public Vector3 MapPosition { get; private set; }
         public void SetMainText(string text) { MainText = text; if (mainLabel != null) mainLabel.text = text; }
         public void UpdatePosition() => MapPosition = transform.position;
+        // A marker builds its map UI as it starts.
+        public void Awake() => CreateUI();
         public void CreateUI()
         {
             if (UIPrefab == null) return;
