@@ -96,14 +96,7 @@ public static partial class MainScene
             point.gameObject.AddComponent<BoxCollider>().size = size;
             if (name != "Intercom") continue;
             foreach (var (part, material) in new[] { ("Body", "intercom beige mat"), ("Screen", "intercom screen mat") })
-            {
-                var model = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                Object.DestroyImmediate(model.GetComponent<Collider>());
-                model.name = part;
-                model.transform.SetParent(point.transform, false);
-                model.transform.localScale = size;
-                model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = material };
-            }
+                Box(part, point.transform, Vector3.zero, size, material);
         }
         var waste = new GameObject("Trash removal volume").AddComponent<TrashRemovalVolume>();
         (waste.transform.position, waste.gameObject.layer, waste.RemovalChance) = (new Vector3(66, 1, -12), 2, 1);
