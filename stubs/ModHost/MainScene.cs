@@ -70,6 +70,9 @@ public static partial class MainScene
         Kept.Add(prefabs);
         FurnitureItems(prefabs.transform);
         Registry.AddToRegistry(new ItemDefinition { ID = "managementclipboard", Name = "Management Clipboard", StackLimit = 1 });
+        var fillable = new GameObject("Watering can").transform;
+        fillable.SetParent(prefabs.transform, false);
+        Registry.AddToRegistry(new WaterContainerDefinition { ID = "wateringcan", Name = "Watering Can", StackLimit = 1, Capacity = 2, FillablePrefab = fillable });
         registry.SetActive(true);
         var economy = new GameObject("Economy");
         var money = economy.AddComponent<MoneyManager>();

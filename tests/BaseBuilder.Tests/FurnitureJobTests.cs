@@ -81,7 +81,7 @@ public class FurnitureJobTests
         game.Press(KeyCode.Mouse0);
         BuildManager.Instance.StopBuilding();
         var sink = UnityEngine.Object.FindObjectsOfType<GridItem>().Single(i => i.Initialized && i.ItemInstance.ID == "bb_decor_kitchensink_original");
-        var can = new WaterContainerInstance { Definition = new WaterContainerDefinition { Capacity = 2, FillablePrefab = new GameObject("Can").transform } };
+        var can = (WaterContainerInstance)Registry.GetItem("wateringcan").GetDefaultInstance();
         var hand = (HotbarSlot)PlayerInventory.Instance.IndexAllSlots(0);
         hand.IsSelected = true;
         hand.SetStoredItem(can);

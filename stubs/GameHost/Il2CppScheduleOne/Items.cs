@@ -51,6 +51,7 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public float Capacity { get; set; }
         public Transform FillablePrefab { get; set; }
+        public override ItemInstance GetDefaultInstance(int quantity = 1) => new WaterContainerInstance { Definition = this, Quantity = quantity };
     }
 
     public class WaterContainerInstance : ItemInstance
