@@ -30,6 +30,8 @@ namespace ModHost;
 public static partial class MainScene
 {
     public const string PropertyCode = "starter";
+    // The home's furnishing grid's GUID, the same in every game (so on a host and its guests).
+    public const string GridGuid = "6f1d3c2a-9b4e-4f7a-8c21-5d0e7b9a4c13";
     // The game's objects kept across scenes (its managers and prefabs).
     public static readonly List<GameObject> Kept = new();
 
@@ -86,9 +88,14 @@ public static partial class MainScene
         bounds.transform.SetParent(home.transform, false);
         (bounds.transform.position, bounds.size, bounds.isTrigger) = (new Vector3(60, 5, 0), new Vector3(20, 10, 20), true);
         home.propertyBoundsColliders = new[] { bounds };
+        home.Container = new GameObject("Contents").AddComponent<Il2CppScheduleOne.Property.PropertyContentsContainer>();
+        home.Container.transform.SetParent(home.transform, false);
+        home.Container.SetProperty(home);
         var grid = new GameObject("Property grid").AddComponent<Grid>();
-        grid.transform.SetParent(home.transform, false);
-        grid._parentProperty = home;
+        grid.transform.SetParent(home.Container.transform, false);
+        (grid._guid, grid._parentProperty) = (GridGuid, home);
+        grid.SetGUID(new Il2CppSystem.Guid(GridGuid));
+        Il2Cpp.GUIDManager.RegisterObject(grid, grid.gameObject);
         var tile = new GameObject("Tile").AddComponent<Tile>();
         tile.InitializePropertyTile(0, 0, 0, grid);
         grid.RegisterTile(tile);

@@ -247,20 +247,26 @@ public class MultiplayerJobTests
         Assert.Single(Directory.GetFiles(reports));
     }
 
-    [Fact] // M28: a joining guest holds the host's furnishing whose grid hasn't come and reports it in its slow join, holds host
-    // settings for furniture not set up yet and replays them once it is, and copies the game's errors into its log, each once
+    [Fact] // M28: a joining guest sets up the host's furnishing on the home's grid, holds one whose grid hasn't come and reports it
+    // in its slow join, holds host settings for furniture not set up yet and replays them once it is, and copies the game's errors
+    // into its log, each once
     public void AJoiningGuestHoldsEarlySettingsAndCopiesTheGamesErrors()
     {
         var (w, _, lobby) = Published();
         using var log = new LifecycleTests.Log();
-        GridItem table = null!;
+        GridItem table = null!, homeTable = null!;
         using var guest = Run(new World(), false, lobby, more: _ =>
         {
-            // The host's table and its setup arrive before the grid it stands on.
+            // The host's table on the home's grid; another table and its setup arrive before the grid it stands on.
+            homeTable = new GameObject("Home table").AddComponent<GridItem>();
+            homeTable.RpcLogic___InitializeGridItem_Client_1883577149(null!, Il2CppScheduleOne.Registry.GetItem("coffeetable").GetDefaultInstance(1),
+                MainScene.GridGuid, Vector2.zero, 0, Guid.NewGuid().ToString());
             table = new GameObject("Table").AddComponent<GridItem>();
             table.RpcLogic___InitializeGridItem_Client_1883577149(null!, Il2CppScheduleOne.Registry.GetItem("coffeetable").GetDefaultInstance(1),
                 Guid.NewGuid().ToString(), Vector2.zero, 0, Guid.NewGuid().ToString());
         });
+        var home = Il2CppScheduleOne.Property.Property.Properties.ToArray().Single(p => p != null && p.PropertyCode == MainScene.PropertyCode);
+        Assert.Equal((true, home.Grids[0], home), (homeTable.Initialized, homeTable.OwnerGrid, homeTable.ParentProperty));
         Assert.False(table.Initialized);
         Assert.Contains(log.ToString().Split('\n'), l => l.Contains("Join still loading after") && l.Contains("furnishingsWaiting=1"));
         Assert.Equal((true, w.Pieces.Count), (guest.Mod.WorldReady, guest.Mod.State.Pieces.Count));
