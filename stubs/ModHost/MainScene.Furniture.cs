@@ -66,7 +66,7 @@ public static partial class MainScene
     ];
 
     // The game's furniture items in its registry, each with its built item (kept under the hidden prefab holder):
-    // floor items on their footprint tiles, wall items as surface items, storage with its storage entity,
+    // floor items on their footprint tiles, wall items as surface items, storage with its storage entity and slot count,
     // lamps with their switched light, and the TV with its interface.
     static void FurnitureItems(Transform prefabs)
     {
@@ -88,7 +88,8 @@ public static partial class MainScene
             item.BoundingCollider = built.AddComponent<BoxCollider>();
             (item.BoundingCollider.center, item.BoundingCollider.size) = (centre, body.transform.localScale);
             if (item is GridItem grid) Footprint(grid, Mathf.RoundToInt(w / Grid.TileSize), Mathf.RoundToInt(d / Grid.TileSize));
-            if (item is PlaceableStorageEntity storage) storage.StorageEntity = built.AddComponent<StorageEntity>();
+            // A storage item holds four slots per metre of its width.
+            if (item is PlaceableStorageEntity storage) (storage.StorageEntity = built.AddComponent<StorageEntity>()).SlotCount = Mathf.RoundToInt(w * 4);
             if (kind is Kind.Lamp or Kind.WallLamp)
             {
                 var bulb = new GameObject("Light");

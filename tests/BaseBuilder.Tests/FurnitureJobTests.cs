@@ -3,9 +3,11 @@ using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.EntityFramework;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.Tiles;
 using UnityEngine;
 using Xunit;
@@ -95,6 +97,15 @@ public class FurnitureJobTests
         Assert.Equal(0.17f, left.localScale.x / closed, 3);
         sink.GetComponentInChildren<Tap>().Interacted();
         Assert.Equal(2f, can.CurrentFillAmount);
+        // A kitchen cupboard built on the floor to the east from build mode; the key press on it opens it to the owner.
+        game.Player.transform.rotation = Quaternion.Euler(50, 90, 0);
+        BuildManager.Instance.StartBuilding(FurnitureCatalog.Items["bb_decor_kitchencupboard_original"].GetDefaultInstance(1));
+        game.Press(KeyCode.Mouse0);
+        BuildManager.Instance.StopBuilding();
+        var cupboard = UnityEngine.Object.FindObjectsOfType<PlaceableStorageEntity>().Single(i => i.Initialized && i.ItemInstance.ID == "bb_decor_kitchencupboard_original");
+        game.Frames(40);
+        cupboard.GetComponentInChildren<StorageEntityInteractable>().StartInteract();
+        Assert.Equal(game.Player, cupboard.StorageEntity.CurrentPlayerAccessor);
     }
 
     [Fact] // M40

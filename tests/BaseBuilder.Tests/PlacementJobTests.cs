@@ -1,4 +1,7 @@
 #nullable enable
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Building;
+using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using Xunit;
@@ -115,8 +118,8 @@ public class PlacementJobTests
         // The game's own build mode with a patio table in hand (once the mod has registered it), as equipping it starts.
         Time.Advance(1);
         game.Frames(1);
-        var build = Il2CppScheduleOne.Building.BuildManager.Instance;
-        build.StartBuilding(Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
+        var build = BuildManager.Instance;
+        build.StartBuilding(Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
         // Aimed at the grass 6 m ahead for a moment: the mod looks a few times a second.
         game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 6f) * Mathf.Rad2Deg, 0, 0);
         Time.Advance(1);
@@ -146,6 +149,33 @@ public class PlacementJobTests
         game.Press(KeyCode.Mouse1);
         Assert.DoesNotContain(game.Mod.State.Pieces, p => p.Kind == PieceKind.Wall);
         Assert.Equal(2u, Kits(PieceKind.Wall));
+    }
+
+    [Fact] // M14, M34: an undo takes the kit it needs from the storage rack nearby when the inventory has none
+    public void UndoingARemovalTakesItsKitFromAStorageRackNearby()
+    {
+        var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
+        using var _ = game;
+        // The game's storage rack built from build mode on the floor behind the player.
+        game.Player.transform.rotation = Quaternion.Euler(50, 180, 0);
+        BuildManager.Instance.StartBuilding(Registry.GetItem("smallstoragerack").GetDefaultInstance(1));
+        game.Press(KeyCode.Mouse0);
+        BuildManager.Instance.StopBuilding();
+        var rack = UnityEngine.Object.FindObjectsOfType<PlaceableStorageEntity>().Single(i => i.Initialized).StorageEntity;
+        // With a wall kit in hand the wall is removed, its kit refunded; the player puts both kits away in the rack.
+        Kits(PieceKind.Wall, add: 1);
+        game.Player.transform.rotation = Quaternion.Euler(20, 0, 0);
+        game.Press(KeyCode.F7);
+        game.Press(KeyCode.Mouse1);
+        game.Press(KeyCode.Mouse1);
+        var id = CommerceCatalog.ItemId(PieceKind.Wall, BuildStyle.Timber);
+        PlayerInventory.Instance.RemoveAmountOfItem(id, 2);
+        rack.ItemSlots[0].SetStoredItem(CommerceCatalog.Definitions[id].GetDefaultInstance(2));
+        // Ctrl+Z puts the wall back, its kit taken from the rack.
+        game.Press(KeyCode.LeftControl, KeyCode.Z);
+        Assert.Contains(game.Mod.State.Pieces, p => p.Kind == PieceKind.Wall);
+        Assert.Equal((0u, 1), (Kits(PieceKind.Wall), rack.ItemSlots[0].Quantity));
+        Assert.Equal("Undo confirmed. 1 kits came from storage nearby.", SaveJobTests.Notice(game.Mod));
     }
 
     [Fact] // M11: the returned kit needs a free hotbar slot; the cash slot takes cash only

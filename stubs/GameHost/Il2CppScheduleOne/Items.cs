@@ -1,4 +1,4 @@
-// Stand-in for the game's items: definitions, instances, slots, storage and placeable storage.
+// Stand-in for the game's items: definitions, instances, slots, storage (its slots made as it wakes, opened to the local player) and placeable storage.
 using System.Runtime.CompilerServices;
 using Il2CppFishNet.Connection;
 using Il2CppFishNet.Object;
@@ -110,6 +110,8 @@ namespace Il2CppScheduleOne.Storage
         public bool EmptyOnSleep { get; set; }
         public string StorageEntityName { get; set; }
         public string StorageEntitySubtitle { get; set; }
+        // As it wakes, the storage makes its empty slots, SlotCount of them.
+        public void Awake() { while (ItemSlots.Count < SlotCount) ItemSlots.Add(new ItemSlot()); }
 
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Server_SendAccessor_3323014238(PooledReader reader, Channel channel, NetworkConnection conn) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcReader___Server_SetStoredInstance_2652194801(PooledReader reader, Channel channel, NetworkConnection conn) { }
@@ -141,7 +143,9 @@ namespace Il2CppScheduleOne.Storage
     public class StorageEntityInteractable : InteractableObject
     {
         public StorageEntity StorageEntity { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public virtual void StartInteract() { }
+        // The key press opens the storage to the local player, who becomes its accessor.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void StartInteract() { if (Player.Local != null) StorageEntity?.RpcLogic___SetAccessor_3323014238(Player.Local.NetworkObject); }
     }
 
     public class StoredItem : MonoBehaviour { }
