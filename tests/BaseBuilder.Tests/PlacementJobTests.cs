@@ -118,8 +118,8 @@ public class PlacementJobTests
         // The game's own build mode with a patio table in hand (once the mod has registered it), as equipping it starts.
         Time.Advance(1);
         game.Frames(1);
-        var build = BuildManager.Instance;
-        build.StartBuilding(Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
+        var build = Il2CppScheduleOne.Building.BuildManager.Instance;
+        build.StartBuilding(Il2CppScheduleOne.Registry.GetItem("bb_decor_patiotable_original").GetDefaultInstance());
         // Aimed at the grass 6 m ahead for a moment: the mod looks a few times a second.
         game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 6f) * Mathf.Rad2Deg, 0, 0);
         Time.Advance(1);
