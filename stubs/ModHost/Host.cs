@@ -3,6 +3,7 @@ using BaseBuilder;
 using Il2CppFishNet.Managing;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Networking;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
@@ -87,12 +88,14 @@ public sealed class Host
 
     public void UnloadScene(string name) => SceneManager.UnloadScene(name);
 
-    // One frame with these keys held: the clock moves on, Steam's callbacks run, then OnUpdate, coroutines and OnLateUpdate.
+    // One frame with these keys held: the clock and the game's clock move on, Steam's callbacks run, then OnUpdate, coroutines and OnLateUpdate.
     public void Frame(params KeyCode[] held) => Step(FrameSeconds, held);
 
     void Step(float seconds, params KeyCode[] held)
     {
         Time.Advance(seconds);
+        var clock = NetworkSingleton<TimeManager>.Instance;
+        if (clock != null) clock.Tick(seconds);
         Input.SetFrame(held);
         SteamAPI.RunCallbacks();
         Mod.OnUpdate();

@@ -54,9 +54,9 @@ public static partial class MainScene
     }
 
     // What Main holds once loaded: the game's item registry, money, clock, HUD text and bay material,
-    // the player's property with its furnishing grid, flat grassy ground with a few trees, a rock and a garden gnome,
+    // the player's property with its furnishing grid and loading dock, flat grassy ground with a few trees, a rock and a garden gnome,
     // the town road's dead end and the hill behind it, the sea, Keith and a dressed townsperson, Handy Hank's shop
-    // with its van and its shop in the phone's delivery app, and the game's managers, screens, weather and home fixtures.
+    // with its delivery van and its shop in the phone's delivery app, and the game's managers, screens, weather and home fixtures.
     public static void Fill()
     {
         new GameObject("HUD text").AddComponent<UnityEngine.UI.Text>().font = new Font();
@@ -90,6 +90,10 @@ public static partial class MainScene
         tile.InitializePropertyTile(0, 0, 0, grid);
         grid.RegisterTile(tile);
         home.Grids.Add(grid);
+        var dock = new GameObject("Loading dock").AddComponent<LoadingDock>();
+        dock.transform.SetParent(home.transform, false);
+        (dock.transform.position, dock.ParentProperty) = (new Vector3(60, 0, -8), home);
+        home.LoadingDocks = new[] { dock };
 
         var data = new TerrainData { heightmapResolution = 33, size = new Vector3(200, 50, 200) };
         var ground = new GameObject("Terrain");
@@ -200,6 +204,10 @@ public static partial class MainScene
         var van = new GameObject("Handy Hank's van");
         van.transform.position = new Vector3(-60, 0, -60);
         shop.DeliveryVehicle = van.AddComponent<DeliveryVehicle>();
+        // The van's load space, where a delivery's items wait to be taken.
+        var hold = van.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+        (hold.StorageEntityName, hold.SlotCount) = ("Delivery van", 16);
+        for (int i = 0; i < hold.SlotCount; i++) hold.ItemSlots.Add(new ItemSlot());
 
         var prefabs = new GameObject("Phone prefabs");
         prefabs.SetActive(false);

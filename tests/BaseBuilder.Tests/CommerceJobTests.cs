@@ -157,5 +157,23 @@ public class CommerceJobTests
         Assert.Equal(bank - 2 * entry.MatchingListing.Price, money.onlineBalance, 2);
         Assert.Empty(Directory.GetFiles(Path.Combine(game.Folder, "UserData", "BaseBuilder", "DeliveryOrderReceipts"), "*", SearchOption.AllDirectories));
         Assert.Null(game.Mod.SaveBlockReason());
+        // In due time Handy Hank's van, which Big John borrows, stands at the base's bay with the kits.
+        var van = FurnitureTrader.Shop.DeliveryVehicle;
+        var load = van.GetComponent<Il2CppScheduleOne.Storage.StorageEntity>().ItemSlots.ToArray();
+        game.Frames(60 * (DeliveryManager.DeliveryMinutes + 1));
+        Assert.Equal((EDeliveryStatus.Arrived, sent, sent.LoadingDock.transform.position), (sent.Status, van.ActiveDelivery, van.transform.position));
+        Assert.Equal((entry.MatchingListing.Item.ID, 2), (load[0].ItemInstance.ID, load[0].Quantity));
+        // Meanwhile an order from Handy Hank's to the player's home dock, which that van drives, waits until the kits are taken.
+        var hanks = DeliveryApp.Instance.deliveryShops.ToArray().Single(s => s.MatchingShop.ShopCode == "handy_hanks");
+        hanks.listingEntries[0].SetQuantity(1, false);
+        (hanks.destinationProperty, hanks.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p.PropertyCode == ModHost.MainScene.PropertyCode), 1);
+        hanks.SubmitOrder("");
+        var next = deliveries.Deliveries.ToArray().Single(d => d != sent);
+        game.Frames(60 * (DeliveryManager.DeliveryMinutes + 1));
+        Assert.Equal((EDeliveryStatus.InTransit, 0, sent), (next.Status, next.TimeUntilArrival, van.ActiveDelivery));
+        foreach (var slot in load) slot.SetStoredItem(null);
+        game.Frames(60 * 2);
+        Assert.Equal((EDeliveryStatus.Completed, EDeliveryStatus.Arrived, next), (sent.Status, next.Status, van.ActiveDelivery));
+        Assert.Equal(next.LoadingDock.transform.position, van.transform.position);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's deliveries: the delivery manager with its orders, loading docks and vans, and the phone's delivery app and shops (an order is paid from the online balance).
+// Stand-in for the game's deliveries: the delivery manager with its orders, which travel on the game's clock and arrive in their shop's van at a free loading dock, loading docks and vans, and the phone's delivery app and shops (an order is paid from the online balance).
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -7,7 +7,9 @@ using Il2CppFishNet.Serializing;
 using Il2CppFishNet.Transporting;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Persistence.Datas;
+using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.UI.Shop;
 using Il2CppScheduleOne.Vehicles;
 using Il2CppSystem.Collections.Generic;
@@ -17,7 +19,7 @@ using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.Delivery
 {
-    public enum EDeliveryStatus { Pending, InTransit, Waiting, Completed }
+    public enum EDeliveryStatus { Pending, InTransit, Waiting, Arrived, Completed }
 
     public class StringIntPair : Il2CppSystem.Object
     {
@@ -40,17 +42,52 @@ namespace Il2CppScheduleOne.Delivery
         [MethodImpl(MethodImplOptions.NoInlining)] public void SetStatus(EDeliveryStatus status) => Status = status;
     }
 
-    // Keeps the registered deliveries; sending one registers it, as the server's receive does.
+    // Keeps the registered deliveries; sending one registers it, as the server's receive does, in transit for DeliveryMinutes.
+    // Each game minute a delivery in transit counts down; once due it arrives as soon as its bay is free: its shop's van
+    // stands at the dock holding it, with the ordered items in the van's storage. Once they are all taken it is completed.
     public class DeliveryManager : NetworkSingleton<DeliveryManager>
     {
+        public const int DeliveryMinutes = 5;
         public List<DeliveryInstance> Deliveries { get; set; } = new();
+
+        public void Awake() { var clock = NetworkSingleton<TimeManager>.Instance; if (clock != null) clock.onMinutePass += MinutePass; }
+        private void MinutePass()
+        {
+            foreach (var delivery in Deliveries.ToArray())
+            {
+                var van = delivery == null ? null : GetShopInterface(delivery.StoreName)?.DeliveryVehicle;
+                if (delivery?.Status == EDeliveryStatus.InTransit && --delivery.TimeUntilArrival <= 0)
+                {
+                    delivery.TimeUntilArrival = 0;
+                    if (van != null && delivery.LoadingDock != null && IsLoadingBayFree(delivery.Destination, delivery.LoadingDockIndex)) Arrive(delivery, van);
+                }
+                else if (delivery?.Status == EDeliveryStatus.Arrived && van?.ActiveDelivery == delivery && van.GetComponent<StorageEntity>().ItemSlots.ToArray().All(s => s.Quantity == 0))
+                {
+                    delivery.SetStatus(EDeliveryStatus.Completed);
+                    van.ActiveDelivery = null;
+                }
+            }
+        }
+        private void Arrive(DeliveryInstance delivery, DeliveryVehicle van)
+        {
+            delivery.SetStatus(EDeliveryStatus.Arrived);
+            van.ActiveDelivery = delivery;
+            van.transform.SetPositionAndRotation(delivery.LoadingDock.transform.position, delivery.LoadingDock.transform.rotation);
+            var free = van.GetComponent<StorageEntity>().ItemSlots.ToArray().Where(s => s.Quantity == 0).GetEnumerator();
+            foreach (var item in delivery.Items)
+            {
+                var definition = Registry.GetItem(item.String);
+                for (int left = item.Int; definition != null && left > 0 && free.MoveNext(); left -= definition.StackLimit)
+                    free.Current.SetStoredItem(definition.GetDefaultInstance(Math.Min(left, definition.StackLimit)));
+            }
+        }
 
         public DeliveryInstance GetDelivery(string id) => Deliveries.ToArray().FirstOrDefault(d => d != null && d.DeliveryID == id);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ShopInterface GetShopInterface(string shopName) => ShopInterface.AllShops.ToArray().FirstOrDefault(s => s != null && s.ShopName == shopName);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsLoadingBayFree(Property.Property destination, int loadingDockIndex) => !Deliveries.ToArray().Any(d =>
-            d != null && d.Status != EDeliveryStatus.Completed && d.DestinationCode == destination?.PropertyCode && d.LoadingDockIndex == loadingDockIndex);
+            d != null && d.Status == EDeliveryStatus.Arrived && d.DestinationCode == destination?.PropertyCode && d.LoadingDockIndex == loadingDockIndex);
         [MethodImpl(MethodImplOptions.NoInlining)] public void SendDelivery(DeliveryInstance delivery) => RpcLogic___SendDelivery_2813439055(delivery);
         [MethodImpl(MethodImplOptions.NoInlining)] public void RpcLogic___SendDelivery_2813439055(DeliveryInstance delivery) => ReceiveDelivery(null, delivery);
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -67,10 +104,20 @@ namespace Il2CppScheduleOne.Delivery
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReceiveDelivery(NetworkConnection conn, DeliveryInstance delivery) => RpcLogic___ReceiveDelivery_2795369214(conn, delivery);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RpcLogic___ReceiveDelivery_2795369214(NetworkConnection conn, DeliveryInstance delivery) => Register(delivery);
+        public void RpcLogic___ReceiveDelivery_2795369214(NetworkConnection conn, DeliveryInstance delivery)
+        {
+            if (!Register(delivery)) return;
+            delivery.TimeUntilArrival = DeliveryMinutes;
+            delivery.SetStatus(EDeliveryStatus.InTransit);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(DeliveriesData data) { if (data?.ActiveDeliveries != null) foreach (var delivery in data.ActiveDeliveries) Register(delivery); }
-        private void Register(DeliveryInstance delivery) { if (delivery != null && GetDelivery(delivery.DeliveryID) == null) Deliveries.Add(delivery); }
+        private bool Register(DeliveryInstance delivery)
+        {
+            if (delivery == null || GetDelivery(delivery.DeliveryID) != null) return false;
+            Deliveries.Add(delivery);
+            return true;
+        }
     }
 
     public class DeliveryVehicle : MonoBehaviour

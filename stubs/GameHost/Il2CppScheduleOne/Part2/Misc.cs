@@ -92,9 +92,14 @@ namespace Il2CppScheduleOne.PlayerTasks
 
 namespace Il2CppScheduleOne.GameTime
 {
+    // The game's clock: ModHost's frames move it on, a game minute for each second played, and each passing minute is announced.
     public class TimeManager : NetworkSingleton<TimeManager>
     {
+        public const float SecondsPerMinute = 1f;
         public int ElapsedDays { get; set; }
+        public Action onMinutePass { get; set; }
+        private float _seconds;
+        public void Tick(float seconds) { for (_seconds += seconds; _seconds >= SecondsPerMinute; _seconds -= SecondsPerMinute) onMinutePass?.Invoke(); }
     }
 }
 
