@@ -166,7 +166,7 @@ public class CommerceJobTests
         // Meanwhile an order from Handy Hank's to the player's home dock, which that van drives, waits until the kits are taken.
         var hanks = DeliveryApp.Instance.deliveryShops.ToArray().Single(s => s.MatchingShop.ShopCode == "handy_hanks");
         hanks.listingEntries[0].SetQuantity(1, false);
-        (hanks.destinationProperty, hanks.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p.PropertyCode == ModHost.MainScene.PropertyCode), 1);
+        (hanks.destinationProperty, hanks.loadingDockIndex) = (Property.Properties.ToArray().Single(p => p != null && p.PropertyCode == ModHost.MainScene.PropertyCode), 1);
         hanks.SubmitOrder("");
         var next = deliveries.Deliveries.ToArray().Single(d => d != sent);
         game.Frames(60 * (DeliveryManager.DeliveryMinutes + 1));
