@@ -29,7 +29,9 @@ public static partial class MainScene
         Kept.Add(prefabs);
         pine.transform.SetParent(prefabs.transform, false);
         data.treePrototypes = new[] { new TreePrototype { prefab = pine } };
-        TreeInstance Tree(float x, float z) => new() { position = new Vector3((x - terrain.transform.position.x) / data.size.x, 0, (z - terrain.transform.position.z) / data.size.z), widthScale = 1, heightScale = 1 };
+        // Each standing on the ground at y 0.
+        var at = terrain.transform.position;
+        TreeInstance Tree(float x, float z) => new() { position = new Vector3((x - at.x) / data.size.x, -at.y / data.size.y, (z - at.z) / data.size.z), widthScale = 1, heightScale = 1 };
         data.treeInstances = new[] { Tree(-4.5f, 23), Tree(-30, 50) };
         var positions = new Texture2D(2, 1, TextureFormat.RGBAFloat, false, true) { name = "TreeInstanceData_Pos" };
         // Each texel: where the tree stands (its middle, 3 m up), and its scale.
@@ -39,25 +41,42 @@ public static partial class MainScene
         trees.BackedInstanceObjects.Add(new InstanceObjectData { Mesh = pine.GetComponent<MeshFilter>().sharedMesh, PositionData = positions });
     }
 
-    // The town road's dead end behind the chapel, coming up from the south (clear of Big John's usual yard) to where the
-    // hill road starts at (139, 11.67), and the hill's ground east of it; the sea south of the map; and the game's
-    // materials, sprite and fonts.
+    // A terrain with its base at `at` (below y 0, so its ground can be dug), a height sample every 1.7 m or closer, and the
+    // ground at each world point (x, z) `height` m above y 0.
+    static GameObject Land(string name, Vector3 at, Vector3 size, Func<float, float, float> height)
+    {
+        const int samples = 129;
+        var data = new TerrainData { heightmapResolution = samples, size = size };
+        var heights = new float[samples, samples];
+        for (int z = 0; z < samples; z++)
+            for (int x = 0; x < samples; x++)
+                heights[z, x] = (height(at.x + size.x * x / (samples - 1), at.z + size.z * z / (samples - 1)) - at.y) / size.y;
+        data.SetHeights(0, 0, heights);
+        var land = new GameObject(name);
+        land.transform.position = at;
+        land.AddComponent<Terrain>().terrainData = data;
+        land.AddComponent<TerrainCollider>().terrainData = data;
+        return land;
+    }
+
+    // The town road behind the chapel, coming up from the south (clear of Big John's usual yard) past where the hill road
+    // starts at (139, 11.67) to its dead end 27 m on, and the hill's ground around it, rising behind the dead end; the sea
+    // south of the map; and the game's materials, sprite and fonts.
     static void Town(Transform map)
     {
-        var data = new TerrainData { heightmapResolution = 33, size = new Vector3(160, 50, 220) };
-        var hill = new GameObject("Terrain (hill)");
-        hill.transform.position = new Vector3(130, 0, -30);
-        hill.AddComponent<Terrain>().terrainData = data;
-        hill.AddComponent<TerrainCollider>().terrainData = data;
+        // The hill: level with the town road and its dead end, then rising 12 m in 100 north of z 40.
+        Land("Terrain (hill)", new Vector3(130, -10, -30), new Vector3(160, 50, 220), (_, z) => Math.Max(0, (z - 40) * 0.12f));
 
         Material Lit(string name) => new(Shader.Find("Universal Render Pipeline/Lit")) { name = name };
         var (road, walk, cap) = (Lit("straight road 10m mat"), Lit("Straightroad_10m_sidewalks"), Lit("road cap mat"));
         Lit("straight road 10m mat nolines");
         var roads = new GameObject("Roads").transform;
         roads.SetParent(map, false);
-        // Each piece up to the dead end, its far end that many metres short of it: a carriageway 6 m wide between two 2 m sidewalks.
-        foreach (var (name, end, length) in new[] { ("Road straight 10m (34)", 23f, 10f), ("Road straight 10m (35)", 13f, 10f),
-            ("Road straight 10m (36)", 3f, 10f), ("Road Cap (4)", 0f, 3f) })
+        // Each piece, its far end that many metres short of where the hill road starts (past it where negative): a carriageway
+        // 6 m wide between two 2 m sidewalks. The town road goes on 4 m past the start; the dead end's pieces continue it north.
+        foreach (var (name, end, length) in new[] { ("Road straight 10m (31)", 26f, 10f), ("Road straight 10m (32)", 16f, 10f),
+            ("Road straight 10m (33)", 6f, 10f), ("Road straight 10m (34)", -4f, 10f), ("Road straight 10m (35)", -14f, 10f),
+            ("Road straight 10m (36)", -24f, 10f), ("Road Cap (4)", -27f, 3f) })
         {
             var piece = new GameObject(name);
             piece.transform.SetParent(roads, false);

@@ -103,22 +103,23 @@ public class SurfaceAndGroundJobTests
         {
             using var game = Start(w, _ => BuilderBalance.SetGroundShaping(true));
             var bank = UnityEngine.Object.FindObjectOfType<MoneyManager>();
-            var terrain = UnityEngine.Object.FindObjectOfType<Terrain>();
+            var terrain = Terrain.activeTerrains.Single(t => t.name == "Terrain");
+            float Ground() => terrain.SampleHeight(Vector3.zero) + terrain.transform.position.y;
             game.Press(KeyCode.F9);
             Click("GROUNDWORK");
             // Shift levels the aimed ground with the floor nearby.
             game.Press(KeyCode.LeftShift, KeyCode.Mouse0);
             var patch = Assert.Single(game.Mod.State.Groundwork);
             Assert.Equal((0.5f, Me), (patch.Height, patch.OwnerCode));
-            // The heightmap sample at the player's feet lies inside the patch.
-            Assert.Equal(0.5f, terrain.terrainData.GetHeight(16, 16), 0.02f);
+            // The ground at the player's feet lies inside the patch.
+            Assert.Equal(0.5f, Ground(), 0.02f);
             // At least the 2 m circle is raised, at £1 a square metre.
             float paid = 5000 - bank.onlineBalance;
             Assert.InRange(paid, 4 * MathF.PI, 100);
             Assert.True(Shown($"Ground levelled: {SettingRules.Money(paid)} from the bank."));
             game.Press(KeyCode.LeftControl, KeyCode.Z);
             Assert.Empty(game.Mod.State.Groundwork);
-            Assert.Equal(0f, terrain.terrainData.GetHeight(16, 16), 0.02f);
+            Assert.Equal(0f, Ground(), 0.02f);
         }
         finally { BuilderBalance.SetGroundShaping(false); }
     }
@@ -173,10 +174,43 @@ public class SurfaceAndGroundJobTests
         using var game = Start(w);
         Assert.True(HillRoad.Active);
         Assert.Contains(HillRoad.HiddenObjects, end => end.name == "Road Cap (4)");
+        // It climbs the hill from the town road's level.
+        Assert.True(HillRoad.Points[^1].At.y - HillRoad.Points[0].At.y > 5);
         game.Player.transform.position = new Vector3(146, 1.7f, -10);
         var reply = game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "place", Piece = P(a, PieceKind.Floor, x: -1) });
         Assert.Equal(RoadProtection.Reason, reply.Reason);
         Assert.Equal(2, game.Mod.State.Pieces.Count);
+    }
+
+    [Fact] // M17
+    public void AFloorOnTheHillsSlopeIsTerracedAndABasementIsDugBelowTheGround()
+    {
+        // A base on the hill's slope east of the hill road, its floor 0.24 m above the ground at its middle, and the player beside it.
+        var (w, a, _, _) = Home();
+        (a.X, a.Y, a.Z) = (230, 2.64f, 60);
+        try
+        {
+            using var game = Start(w, _ => BuilderBalance.SetGroundShaping(true));
+            var hill = Terrain.activeTerrains.Single(t => t.name == "Terrain (hill)");
+            float Ground(float x, float z) => hill.SampleHeight(new Vector3(x, 0, z)) + hill.transform.position.y;
+            var slope = (Ground(234, 59.5f), Ground(234, 61));
+            game.Player.transform.position = new Vector3(230, 4.3f, 56);
+            game.Mod.SetCreative(true);
+            try
+            {
+                foreach (var piece in new[] { P(a, PieceKind.Floor, x: 1), P(a, PieceKind.Floor, level: -1) })
+                    Assert.Equal("", game.Mod.ProcessRequest(new BuildRequest { Id = G(), PlayerCode = Me, Action = "place", Piece = piece }).Reason);
+            }
+            finally { game.Mod.SetCreative(false); }
+            game.Frames(1);
+            // The new floor's ground, rising 0.18 m across it, is cut and filled level with its underside; the basement's is dug out
+            // 0.3 m below its floor.
+            Assert.True(slope.Item2 - slope.Item1 > 0.15f);
+            Assert.Equal(2.4f, Ground(234, 59.5f), 0.02f);
+            Assert.Equal(2.4f, Ground(234, 61), 0.02f);
+            Assert.Equal(-0.9f, Ground(230, 60), 0.02f);
+        }
+        finally { BuilderBalance.SetGroundShaping(false); }
     }
 
     [Theory] // M13: the face a click paints

@@ -112,6 +112,13 @@ namespace UnityEngine
             return _heights[Math.Clamp(y, 0, r), Math.Clamp(x, 0, r)] * size.y;
         }
 
+        // Writes a [z, x] block of heights (0..1 of the terrain's height) into the heightmap at (xBase, yBase).
+        public void SetHeights(int xBase, int yBase, float[,] heights)
+        {
+            for (int y = 0; y < heights.GetLength(0); y++)
+                for (int x = 0; x < heights.GetLength(1); x++) _heights[yBase + y, xBase + x] = Mathf.Clamp01(heights[y, x]);
+        }
+
         // Bilinear height at normalised coordinates (0..1 across the terrain).
         public float GetInterpolatedHeight(float x, float y)
         {
