@@ -42,7 +42,7 @@ public static partial class MainScene
     }
 
     // A terrain with its base at `at` (below y 0, so its ground can be dug), a height sample every 1.7 m or closer, and the
-    // ground at each world point (x, z) `height` m above y 0.
+    // ground at each world point (x, z) `height` m above y 0. A base 16 m down in a 64 m height keeps flat ground at exactly 0.
     static GameObject Land(string name, Vector3 at, Vector3 size, Func<float, float, float> height)
     {
         const int samples = 129;
@@ -65,7 +65,7 @@ public static partial class MainScene
     static void Town(Transform map)
     {
         // The hill: level with the town road and its dead end, then rising 12 m in 100 north of z 40.
-        Land("Terrain (hill)", new Vector3(130, -10, -30), new Vector3(160, 50, 220), (_, z) => Math.Max(0, (z - 40) * 0.12f));
+        Land("Terrain (hill)", new Vector3(130, -16, -30), new Vector3(160, 64, 220), (_, z) => Math.Max(0, (z - 40) * 0.12f));
 
         Material Lit(string name) => new(Shader.Find("Universal Render Pipeline/Lit")) { name = name };
         var (road, walk, cap) = (Lit("straight road 10m mat"), Lit("Straightroad_10m_sidewalks"), Lit("road cap mat"));

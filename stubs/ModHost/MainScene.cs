@@ -91,7 +91,7 @@ public static partial class MainScene
         grid.RegisterTile(tile);
         home.Grids.Add(grid);
 
-        var ground = Land("Terrain", new Vector3(-100, -10, -100), new Vector3(200, 50, 200), (_, _) => 0);
+        var ground = Land("Terrain", new Vector3(-100, -16, -100), new Vector3(200, 64, 200), (_, _) => 0);
         foreach (var at in new[] { new Vector3(8, 0, 14), new Vector3(-7.5f, 0, 20.5f) })
         {
             var tree = new GameObject("PineTree");

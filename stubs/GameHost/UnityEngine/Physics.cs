@@ -301,10 +301,11 @@ namespace UnityEngine
             hit = default;
             var data = c.terrainData;
             var corner = c.transform.position;
+            // Measured against the ground's world height, so a terrain whose base lies below y 0 answers as exactly as one at 0.
             float Above(float t)
             {
-                var p = ray.GetPoint(t) - corner;
-                return p.y - data.GetInterpolatedHeight(p.x / data.size.x, p.z / data.size.z);
+                var p = ray.GetPoint(t);
+                return p.y - (corner.y + data.GetInterpolatedHeight((p.x - corner.x) / data.size.x, (p.z - corner.z) / data.size.z));
             }
             float cell = Math.Min(data.size.x, data.size.z) / Math.Max(1, data.heightmapResolution - 1);
             // The box reaches below the terrain's base by a margin, so a ray down onto its lowest ground still crosses it.
