@@ -210,10 +210,11 @@ public static partial class MainScene
         var van = new GameObject("Handy Hank's van");
         van.transform.position = new Vector3(-60, 0, -60);
         shop.DeliveryVehicle = van.AddComponent<DeliveryVehicle>();
-        // The van's load space, where a delivery's items wait to be taken.
+        // The van's load space, where a delivery's items wait to be taken: set up before it wakes, so it makes its slots.
+        van.SetActive(false);
         var hold = van.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
         (hold.StorageEntityName, hold.SlotCount) = ("Delivery van", 16);
-        for (int i = 0; i < hold.SlotCount; i++) hold.ItemSlots.Add(new ItemSlot());
+        van.SetActive(true);
 
         var prefabs = new GameObject("Phone prefabs");
         prefabs.SetActive(false);
