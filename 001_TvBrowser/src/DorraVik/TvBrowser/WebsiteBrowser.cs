@@ -235,9 +235,10 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
                     // what was stopped.
                     if (op == "stop") { desired = null; expectedVideo = ""; queuedIntent = null; }
                 }
-                // Volume 0..100 becomes 0..1, for example 35 becomes 0.35. It acts on the first
-                // video element only.
-                string script = op == "stop" ? "v.pause();" : "v.volume=" + (Number(c, "value", 0, 100) / 100.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + ";";
+                // Volume 0..100 becomes 0..1, for example 35 becomes 0.35. It becomes the gain
+                // and is applied to the first video element at once.
+                if (op == "volume") gain = Number(c, "value", 0, 100) / 100.0;
+                string script = op == "stop" ? "v.pause();" : "window.__babGain=v.volume=" + gain.ToString(System.Globalization.CultureInfo.InvariantCulture) + ";";
                 View.ExecuteScriptAsync("(()=>{const v=document.querySelector('video');if(v){" + script + "}})();"); return true;
             }
         }
