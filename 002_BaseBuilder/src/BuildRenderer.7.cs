@@ -14,7 +14,7 @@ internal sealed partial class BuildRenderer : IDisposable
         // Positions are rounded to 0.01 and yaw to whole degrees, so unchanged guides skip the
         // destroy-and-rebuild; an empty list keys to "" and only matches after guides were already
         // cleared.
-        var key = boxes.Count == 0 ? "" : string.Join(";", boxes.Select(b => $"{b.Centre.x:F2},{b.Centre.y:F2},{b.Centre.z:F2},{b.Half.x:F2},{b.Half.y:F2},{b.Yaw:F0},{b.Colour.r:F2},{b.Colour.g:F2}"));
+        var key = boxes.Count == 0 ? "" : string.Join(";", boxes.Select(b => $"{b.Centre.x:F2},{b.Centre.y:F2},{b.Centre.z:F2},{b.Half.x:F2},{b.Half.y:F2},{b.Half.z:F2},{b.Yaw:F0},{b.Colour.r:F2},{b.Colour.g:F2},{b.Colour.b:F2}"));
         if (key == _guideKey)
             return;
         _guideKey = key;
