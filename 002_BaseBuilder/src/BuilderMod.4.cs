@@ -233,6 +233,7 @@ public sealed partial class BuilderMod : MelonMod
     if (Math.Abs(wheel) > 0.01f) _groundRadius = Math.Clamp(_groundRadius + (wheel > 0 ? 0.5f : -0.5f), 1f, 5f);
     // A click on a UI button must not also stamp the ground behind it.
     bool overUi = EventSystem.current?.IsPointerOverGameObject() == true;
+    if (UnityEngine.Input.GetMouseButtonUp(0)) _dragHeight = null;
 
     if (!Look(out var hit, 24))
     {
