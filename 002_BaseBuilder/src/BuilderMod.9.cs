@@ -392,7 +392,8 @@ public sealed partial class BuilderMod : MelonMod
             return;
         }
         if (request.Action is not ("place" or "remove" or "edit" or "paint")) return;
-        if (request.Piece?.Kind == PieceKind.GardenPatch) return;
+        if (request.Piece?.Kind == PieceKind.GardenPatch ||
+            before.Pieces.Any(p => p.Id == request.Target && p.Kind == PieceKind.GardenPatch)) return;
         var id = request.Piece?.Id ?? request.Target;
         var updatedState = before.Copy();
         updatedState.Pieces.RemoveAll(p => p.Id == id);
