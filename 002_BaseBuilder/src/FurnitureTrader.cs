@@ -929,7 +929,10 @@ namespace BaseBuilder
             // The offer sign is filled straight away only when an offer has already been picked.
             if (YardDailyOffers.BargainId.Length > 0) UpdateOfferSign(YardDailyOffers.Summary);
 
-            var character = CreateMerchant();
+            GameObject character;
+            try { character = CreateMerchant(); }
+            // Without a merchant the half-built yard is discarded, so the next retry builds it again.
+            catch { Relocate(); throw; }
             // A standing-height capsule on the merchant is the shop's interaction point.
             CapsuleCollider trigger = character.AddComponent<CapsuleCollider>();
             _merchantCollider = trigger;
@@ -980,7 +983,8 @@ namespace BaseBuilder
                     _avatar.transform.position + Vector3.up * 1.55f + _avatar.transform.forward * 4f);
                 // The counter must be placed before ShowCashRegister, which looks for exactly one
                 // woodsquaretable in the Counter zone.
-                Show("woodsquaretable", new Vector3(-2.25f, deck, -4.15f), 0f, true, new Vector2(2.1f, 1.1f), "Counter", false);
+                if (!Displays.Any(d => d.Zone == "Counter" && d.Id == "woodsquaretable"))
+                    Show("woodsquaretable", new Vector3(-2.25f, deck, -4.15f), 0f, true, new Vector2(2.1f, 1.1f), "Counter", false);
                 ShowCashRegister();
                 Show("bb_decor_patiotable_original",   new Vector3(2.40f, deck, -4.8f), 0f,   true,  new(1.40f, 0.85f), "Porch", false);
                 Show("bb_decor_outdoorchair_original", new Vector3(3.50f, deck, -4.8f), -90f, true,  new(0.70f, 0.70f), "Porch", false);
