@@ -114,7 +114,7 @@ namespace BaseBuilder
             if (!OnPatch(grid)) return 0f;
             // A fractional origin moves every probe point by the same offset as the piece itself.
             Vector3 offset = FreeFurnishingPlacement.HasFraction(origin) ? FreeFurnishingPlacement.FractionalOffset(grid, origin) : Vector3.zero;
-            float drop = float.MaxValue;
+            float drop = float.MinValue;
             // The rotation is folded into 0..359, so -90 becomes 270.
             foreach (CoordinatePair pair in Coordinate.BuildCoordinateMatches(new Coordinate((int)origin.x, (int)origin.y), prefab.FootprintX, prefab.FootprintY, ((rotation % 360) + 360) % 360))
             {
@@ -126,7 +126,7 @@ namespace BaseBuilder
                 {
                     // The smallest gap wins, so the lowest footprint cell decides the drop and no
                     // cell sinks below its own ground.
-                    drop = Math.Min(drop, floor - at.y);
+                    drop = Math.Max(drop, floor - at.y);
                 }
                 else
                 {
@@ -134,7 +134,7 @@ namespace BaseBuilder
                 }
             }
             // If no cell found ground, or no tile exists, the piece stays where it is.
-            if (drop == float.MaxValue) return 0f;
+            if (drop == float.MinValue) return 0f;
             // The result is never positive, so pieces are only ever lowered here and never raised.
             return Math.Min(0f, drop);
         }
