@@ -130,13 +130,18 @@ public class BrowserTests
         var telemetry = JsonSerializer.Serialize(JsonSerializer.Serialize(new { url = "https://www.youtube.com/watch?v=abcdefghijk", title = "T", videoId = "abcdefghijk", ready = true, position = 1.5, duration = 10.0,
             paused = false, ended = false, buffering = false, advertisement = false, configurationKeys = 0, configurationInstructions = 0, skipReason = "content", skipAttempts = 0 }));
         // The page answers telemetry, and the pending load's apply script; the second poll is the last.
+        var scripts = new List<string>();
         web.Page = script =>
         {
+            scripts.Add(script);
             if (script.Contains("JSON.stringify({url:location.href")) { if (++polls == 2) stop.Cancel(); return telemetry; }
             return script.Contains("const c={\"position\":-1,\"paused\":false}") && ++applied > 0 ? "true" : "null";
         };
         await site.Command("load", Json("{\"videoId\":\"abcdefghijk\"}"), 7);
+        // A volume of 35 becomes the gain that each poll applies again, so the page keeps it.
+        await site.Command("volume", Json("{\"value\":35}"), 8);
         await site.Poll(stop.Token);
+        Assert.Contains(scripts, s => s.StartsWith("window.__babGain=0.35;"));
         Assert.Equal(1, applied);
         Assert.Contains(events, e => e.StartsWith("{\"type\":\"navigation\",\"url\":\"https://www.youtube.com/watch?v=abcdefghijk\""));
         Assert.Contains(events, e => e.StartsWith("{\"type\":\"adBlock\",\"enabled\":true"));
