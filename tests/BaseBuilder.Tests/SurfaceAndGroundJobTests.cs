@@ -120,6 +120,13 @@ public class SurfaceAndGroundJobTests
             game.Press(KeyCode.LeftControl, KeyCode.Z);
             Assert.Empty(game.Mod.State.Groundwork);
             Assert.Equal(0f, Ground(), 0.02f);
+            // A drag let go while aiming at the sky keeps no level: the next click, on the flat ground behind, stamps it flat.
+            game.Frames(1, KeyCode.LeftShift, KeyCode.Mouse0);
+            game.Player.transform.rotation = Quaternion.Euler(-60, 0, 0);
+            game.Frames(1);
+            game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 4f) * Mathf.Rad2Deg, 180, 0);
+            game.Press(KeyCode.Mouse0);
+            Assert.Equal(0f, terrain.SampleHeight(new Vector3(0, 0, -4)) + terrain.transform.position.y, 0.02f);
         }
         finally { BuilderBalance.SetGroundShaping(false); }
     }
