@@ -25,13 +25,25 @@ public class CommerceJobTests
         // On the ground 13 m ahead of where the host stands, looking along +z.
         var here = game.Mod.State.Merchant;
         Assert.Equal((0f, 0f, 13f), (here.X, here.Y, here.Z));
+        // Keith, whose look Big John takes, is away as the yard moves back, and then the register his counter copies:
+        // each time the yard is set up again once they are back, with one counter.
+        var keith = Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.NPCs.NPC>().Single(n => n.name == "Keith").gameObject;
+        var till = Resources.FindObjectsOfTypeAll<LODGroup>().Single(g => g.name == "cash register").gameObject;
+        (keith.name, till.name) = ("Keith away", "till away");
         game.Press(KeyCode.F10);
         Click("Nav Big John's");
         Click("BACK TO HIS USUAL SPOT");
-        game.Frames(2);
+        game.Frames(60);
         Assert.Null(game.Mod.State.Merchant);
+        keith.name = "Keith";
+        // The yard's own table outside, and the counter.
+        int Tables() => FurnitureTrader.Yard == null ? 0 : FurnitureTrader.Yard.GetComponentsInChildren<Transform>().Count(t => t.name == "Display woodsquaretable");
+        for (int i = 0; i < 900 && Tables() < 2; i++) game.Frames(1);
+        till.name = "cash register";
         // Back at his usual yard, his showroom is set out again with its counter.
         ShowroomUp(game);
+        Assert.Equal(2, Tables());
+        Assert.NotNull(GameObject.Find("Big John's Junk/Big John"));
         Assert.Equal(new Vector3(122, 2.09f, -6), MerchantShowroom.SitePosition);
         Assert.NotNull(FurnitureTrader.Yard.transform.Find("Display native cash register"));
     }
