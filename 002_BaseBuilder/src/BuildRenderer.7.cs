@@ -45,8 +45,7 @@ internal sealed partial class BuildRenderer : IDisposable
                 int c = path[i];
                 // Corner c maps to x from bits 0 and 1 agreeing, z from bit 1 and y from c >= 4,
                 // so 0..3 go round the bottom in order: c=0 is (-x,-y,-z), c=1 is (x,-y,-z), c=2
-                // is (-x,-y,z)... wait, c=2 gives bits 0 and 1 as 0 and 1, so x=+h.x, z=+h.z, and
-                // c=3 gives (-x,-y,z), keeping the ring unbroken.
+                // is (x,-y,z) and c=3 is (-x,-y,z), keeping the ring unbroken.
                 line.SetPosition(i, new Vector3((c & 1) == ((c >> 1) & 1) ? -h.x : h.x,
                                                c >= 4 ? h.y : -h.y,
                                                (c & 2) == 0 ? -h.z : h.z));
