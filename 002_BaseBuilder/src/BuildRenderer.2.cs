@@ -447,7 +447,7 @@ internal sealed partial class BuildRenderer : System.IDisposable
         {
             var part = new PartScope { renderer = renderer };
             Material SideMaterial(PaintPattern? finish, string colour) => Finish(finish, colour, ref scope, ref part);
-            Material Original(MeshRenderer r) => Unfreshen(r, ref scope);
+            Material Original(MeshRenderer r) => OriginalMaterial(r, ref scope);
             // Disabled renderers, protected surfaces, door leaves, delivery spots and light
             // switches keep their own material.
             if (!renderer.enabled || renderer.name == "Protected surface" ||

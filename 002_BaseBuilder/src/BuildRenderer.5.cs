@@ -31,9 +31,9 @@ internal sealed partial class BuildRenderer : IDisposable
         Material framing = style == BuildStyle.Timber ? _timberTrim! : style == BuildStyle.Metal ? _trim! : material;
         var scope = new BuildScope { root = root, kind = kind, material = material, framing = framing, solid = solid, design = design, style = style };
         void Part(string name, Vector3 position, Vector3 size, Material? m = null, Transform? parent = null)
-            => GlassBox(name, position, size, m, parent, ref scope);
+            => AddBox(name, position, size, m, parent, ref scope);
         // A wall's frame: the posts at both ends, the top beam and the skirting.
-        void Post() => RoadWork(ref scope);
+        void Frame() => AddFrame(ref scope);
 
         switch (kind)
         {
@@ -93,7 +93,7 @@ internal sealed partial class BuildRenderer : IDisposable
                     new Vector3(0f, 1.5f, 2f),
                     new Vector3(3.9f, 2.9f, 0.24f)
                 );
-                Post();
+                Frame();
                 break;
             case PieceKind.HalfWall:
                 Part(
@@ -367,7 +367,7 @@ internal sealed partial class BuildRenderer : IDisposable
                     new Vector3(0.8f * 2f, 0.008f, 0.16f),
                     leaf
                 );
-                Post();
+                Frame();
                 break;
             case PieceKind.Window:
                 // A sash set into a wall panel.
@@ -414,7 +414,7 @@ internal sealed partial class BuildRenderer : IDisposable
                         framing
                     );
                 }
-                Post();
+                Frame();
                 break;
             case PieceKind.LargeWindow:
                 // A big sash, 2.9 m wide and 2.0 m tall above a low 0.55 m sill wall, with a
@@ -468,7 +468,7 @@ internal sealed partial class BuildRenderer : IDisposable
                     new Vector3(0.05f, 2f, 0.22f),
                     framing
                 );
-                Post();
+                Frame();
                 break;
             case PieceKind.DoubleDoor:
             case PieceKind.GarageDoor:
@@ -582,7 +582,7 @@ internal sealed partial class BuildRenderer : IDisposable
                         rightPivot
                     );
                 }
-                Post();
+                Frame();
                 break;
             case PieceKind.LightSwitch:
                 // A switch plate with a dark rocker on the wall face.

@@ -58,7 +58,7 @@ internal sealed partial class BuildRenderer : IDisposable
 
     internal static bool Batching { get; set; } = true;
 
-    Material Unfreshen(MeshRenderer r, ref FinishScope a)
+    Material OriginalMaterial(MeshRenderer r, ref FinishScope a)
     {
         // A part with no recorded finish has its current material recorded, so later calls return
         // the same one.
@@ -70,9 +70,9 @@ internal sealed partial class BuildRenderer : IDisposable
     Material Finish(PaintPattern? finish, string colour, ref FinishScope a, ref PartScope b)
         => (finish ?? a.view.Data.Paint) != PaintPattern.Natural
             ? PaintMaterial(finish ?? a.view.Data.Paint, finish.HasValue ? colour : a.view.Data.PaintColor)
-            : Unfreshen(b.renderer, ref a);
+            : OriginalMaterial(b.renderer, ref a);
 
-    void GlassBox(string name, Vector3 position, Vector3 size, Material? m, Transform? parent, ref BuildScope a)
+    void AddBox(string name, Vector3 position, Vector3 size, Material? m, Transform? parent, ref BuildScope a)
     {
         var b = GameObject.CreatePrimitive(PrimitiveType.Cube);
         b.name = name;
@@ -174,19 +174,19 @@ internal sealed partial class BuildRenderer : IDisposable
                     // it stands 6 mm proud. The name "Siding board" fails the panel-name test, so
                     // this call does not recurse. It also passes a null parent, so boards hang off
                     // the piece root.
-                    GlassBox("Siding board", new(position.x, (lo + hi) * 0.5f, position.z + face * (size.z * 0.5f - 0.001f)),
+                    AddBox("Siding board", new(position.x, (lo + hi) * 0.5f, position.z + face * (size.z * 0.5f - 0.001f)),
                         new(size.x, hi - lo, 0.014f), null, null, ref a);
                 }
         }
     }
 
-    void RoadWork(ref BuildScope a)
+    void AddFrame(ref BuildScope a)
     {
         // The uprights stand at ±1.95 with 0.1 width, so their outer faces meet the 3.9 m top
         // beam's ends.
         for (var side = -1; side <= 1; side += 2)
-            GlassBox("Upright", new(side * 1.95f, 1.5f, 2f), new(0.10f, 3f, 0.34f), a.framing, null, ref a);
-        GlassBox("Top beam", new(0f, 2.95f, 2), new(3.9f, 0.1f, 0.34f), a.framing, null, ref a);
+            AddBox("Upright", new(side * 1.95f, 1.5f, 2f), new(0.10f, 3f, 0.34f), a.framing, null, ref a);
+        AddBox("Top beam", new(0f, 2.95f, 2), new(3.9f, 0.1f, 0.34f), a.framing, null, ref a);
         if (Rules.IsDoor(new() { Kind = a.kind }))
         {
             var width = a.kind == PieceKind.Doorway ? 1.6f : a.kind == PieceKind.DoubleDoor ? 2.8f : 3.5f;
@@ -194,12 +194,12 @@ internal sealed partial class BuildRenderer : IDisposable
             // of 1.6 gives a rail of 1.15, centred at ±1.375.
             var rail = (3.9f - width) * 0.5f;
             for (var side = -1; side <= 1; side += 2)
-                GlassBox("Skirting", new(side * (width * 0.5f + rail * 0.5f), 0.07f, 2), new(rail, 0.14f, 0.34f), a.framing, null, ref a);
+                AddBox("Skirting", new(side * (width * 0.5f + rail * 0.5f), 0.07f, 2), new(rail, 0.14f, 0.34f), a.framing, null, ref a);
             // Door kinds get split skirting and return early, so the full-width skirting below is
             // never added across the opening.
             return;
         }
-        GlassBox("Skirting", new(0f, 0.07f, 2), new(3.9f, 0.14f, 0.34f), a.framing, null, ref a);
+        AddBox("Skirting", new(0f, 0.07f, 2), new(3.9f, 0.14f, 0.34f), a.framing, null, ref a);
     }
 
     static Color Hex(string hex)
