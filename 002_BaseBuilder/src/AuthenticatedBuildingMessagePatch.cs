@@ -24,7 +24,7 @@ static class AuthenticatedBuildingMessagePatch
         // Only a callback for the current lobby carries a sender; anything else clears the slot to
         // zero before the original runs.
         SteamMessageSender.Sender = currentLobby ? __0.m_ulSteamIDUser : 0;
-        bool original = false;
+        bool routed = false;
         try
         {
             var buffer = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(BufferSize);
@@ -52,7 +52,7 @@ static class AuthenticatedBuildingMessagePatch
 
             // From here the original handler is skipped, so a later exception must not fall back
             // to it either.
-            original = true;
+            routed = true;
             if (route == LobbyChatRoute.Rejected)
             {
                 var observed = buffer.ToArray();
@@ -89,7 +89,7 @@ static class AuthenticatedBuildingMessagePatch
             SteamMessageSender.Sender = 0;
             Warn($"Building lobby packet read failed: {exception.Message}");
             // Hand off to the original only if the failure came before routing was decided.
-            return !original;
+            return !routed;
         }
     }
 

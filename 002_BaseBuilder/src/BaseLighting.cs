@@ -729,20 +729,20 @@ internal sealed class BaseLighting : IDisposable
             // An empty AnchorId means the lamp is not on the base, so base changes never touch it.
             if (lamp.Item == null || lamp.Item.IsDestroyed || lamp.Lights.Length == 0 || lamp.AnchorId.Length == 0)
                 continue;
-            bool before1 = old.Resolve(lamp.AnchorId, lamp.NativeCode).On;
-            bool after1 = now.Resolve(lamp.AnchorId, lamp.NativeCode).On;
-            if (before1 == after1)
+            bool wasOn = old.Resolve(lamp.AnchorId, lamp.NativeCode).On;
+            bool nowOn = now.Resolve(lamp.AnchorId, lamp.NativeCode).On;
+            if (wasOn == nowOn)
                 continue;
-            lamp.BaseOn = after1;
+            lamp.BaseOn = nowOn;
             // A bought lamp remembers the new base answer, so its recorded state is ignored until
             // the base answer changes.
             if (lamp.Prop)
-                lamp.IgnoreWhileBase = after1;
+                lamp.IgnoreWhileBase = nowOn;
             // A switch is pressed only when it disagrees with the new answer, so a switch already
             // matching is not counted.
-            if (lamp.HasSwitch && lamp.SwitchOn != after1)
+            if (lamp.HasSwitch && lamp.SwitchOn != nowOn)
             {
-                lamp.Press(after1);
+                lamp.Press(nowOn);
                 switched++;
             }
         }
@@ -786,7 +786,7 @@ internal sealed class BaseLighting : IDisposable
     {
         bool blocked = BuilderMod.Instance?.InputBlocked == true;
         // The fan spins at most once per frame.
-        bool lit = _spunFrame != Time.frameCount;
+        bool spinNow = _spunFrame != Time.frameCount;
         _spunFrame = Time.frameCount;
         foreach (Lamp lamp in _itemLights.Values)
         {
@@ -807,7 +807,7 @@ internal sealed class BaseLighting : IDisposable
                 try
                 {
                     UpdateSwitch(lamp, on, blocked);
-                    Spin(lamp, on && lit);
+                    Spin(lamp, on && spinNow);
                 }
                 catch (Exception ex) { QuietFailure.Once("A lamp's own switch or fan", ex); }
         }

@@ -86,14 +86,14 @@ static class BasementWalls
                 // Half of the 4 m tile plus 0.1, so a 0.2 m wall sits just outside the tile edge:
                 // its inner face lands on 2.0.
                 float half = 2.1f;
-                for (int r2 = 0; r2 < 4; r2++)
+                for (int facing = 0; facing < 4; facing++)
                 {
-                    if (!Open(r2)) continue;
-                    (int dx, int dz) = Rules.Forward(r2);
+                    if (!Open(facing)) continue;
+                    (int dx, int dz) = Rules.Forward(facing);
                     Box("Retaining wall", x + dx * half, z + dz * half,
                         dx != 0 ? new Vector3(Thick, height, 4f) : new Vector3(4f, height, Thick));
                     // Side is the next direction clockwise by index, wrapping 3 to 0.
-                    int side = (r2 + 1) & 3;
+                    int side = (facing + 1) & 3;
                     (int sx, int sz) = Rules.Forward(side);
                     // A corner post is added only when both this edge and the next are open and
                     // the diagonal tile is not a deck, so concave corners get no post.

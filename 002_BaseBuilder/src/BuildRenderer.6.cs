@@ -81,24 +81,24 @@ internal sealed partial class BuildRenderer : IDisposable
     /// </summary>
     void ReleaseUnusedFoundationBodies()
     {
-        foreach (var key in _foundationBodies
+        foreach (var entry in _foundationBodies
             .Where(p => !_foundationRoots.Values.Any(r =>
                 r.Design.Style == p.Key.Style
                 && r.Design.Depth == p.Key.Depth
                 && r.Design.Pier == p.Key.Pier))
             .ToArray())
         {
-            foreach (var part in key.Value)
+            foreach (var part in entry.Value)
             {
                 // A body may have a paint mesh, which may in turn have its own face mesh; both
                 // levels are removed and destroyed.
-                if (_paintMeshes.Remove(part.Mesh, out var protectedMesh))
+                if (_paintMeshes.Remove(part.Mesh, out var paintMesh))
                 {
-                    if (_faceMeshes.Remove(protectedMesh, out var protectedFace))
+                    if (_faceMeshes.Remove(paintMesh, out var paintFace))
                     {
-                        UnityEngine.Object.Destroy(protectedFace);
+                        UnityEngine.Object.Destroy(paintFace);
                     }
-                    UnityEngine.Object.Destroy(protectedMesh);
+                    UnityEngine.Object.Destroy(paintMesh);
                 }
                 if (_faceMeshes.Remove(part.Mesh, out var face))
                 {
@@ -114,7 +114,7 @@ internal sealed partial class BuildRenderer : IDisposable
                 }
                 UnityEngine.Object.Destroy(part.Mesh);
             }
-            _foundationBodies.Remove(key.Key);
+            _foundationBodies.Remove(entry.Key);
         }
     }
 

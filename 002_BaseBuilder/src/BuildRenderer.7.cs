@@ -179,7 +179,7 @@ internal sealed partial class BuildRenderer : IDisposable
                     : part.Group == WallGroup.Trim ? "Structure trim" : "Protected surface"));
             go.transform.SetParent(parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = part.Mesh;
-            var renderer = (Renderer)go.AddComponent<MeshRenderer>();
+            var renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = mat;
             renderer.receiveShadows = true;
             renderer.shadowCastingMode = part.Mat == WallMat.Glass

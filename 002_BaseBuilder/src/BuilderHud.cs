@@ -236,14 +236,14 @@ sealed class BuilderHud : IDisposable
 
         // KEYS HELP: the full list, in a window in the same corner as the prompts.
         _help = Ui.At(Ui.Rect(host, "Keys help"), new Vector2(1, 0), new Vector2(1, 0), new Vector2(-22, 22), Vector2.zero);
-        var back2 = Ui.Box(_help, "Back", Ui.Window, 12);
-        Ui.Fill(back2.rectTransform, 0, 0, 0, 0);
+        var helpBack = Ui.Box(_help, "Back", Ui.Window, 12);
+        Ui.Fill(helpBack.rectTransform, 0, 0, 0, 0);
         // Placed first so it draws behind the rows.
-        back2.transform.SetAsFirstSibling();
+        helpBack.transform.SetAsFirstSibling();
         Ui.Column(_help, 7, padding: 16);
         _help.gameObject.GetComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
         // The panel fills the window but takes no part in the column layout.
-        back2.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+        helpBack.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
         _help.gameObject.SetActive(false);
 
         // BUILD HINT: the key that starts building.

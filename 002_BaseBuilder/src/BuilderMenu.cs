@@ -649,18 +649,18 @@ internal sealed class BuilderMenu : IDisposable
             RectTransform modeRow = Strip(selected, "Placement", 148, 30, 14, 14);
             Ui.Row(modeRow, 10, align: TextAnchor.MiddleLeft).childForceExpandWidth = false;
             Button? placement = null;
-            void stepMode()
+            void showPlacementMode()
             {
                 // Rebuilds the switch from scratch, so it always shows the mod's current placement
                 // mode, including after G is pressed in Tick.
                 for (int i = modeRow.childCount - 1; i >= 0; i--) { var g = modeRow.GetChild(i).gameObject; g.SetActive(false); UnityEngine.Object.Destroy(g); }
-                placement = Ui.Switch(modeRow, "Placement mode", mod?.FreeBasePosition ?? false, () => { mod?.TogglePlacementMode(); stepMode(); }, true);
+                placement = Ui.Switch(modeRow, "Placement mode", mod?.FreeBasePosition ?? false, () => { mod?.TogglePlacementMode(); showPlacementMode(); }, true);
                 placement.name = "Placement mode";
                 Ui.Size(Ui.Label(modeRow, "Label", "Free placement", 14, Ui.Text, false, TextAlignmentOptions.MidlineLeft), -1, 24, -1);
                 Ui.Key(modeRow, "G", 12f);
             }
-            stepMode();
-            _placementRefresh = stepMode;
+            showPlacementMode();
+            _placementRefresh = showPlacementMode;
 
             RectTransform actions = Foot(selected, "Actions", 12, 40, 14, 14);
             Ui.Row(actions, 8, align: TextAnchor.MiddleRight).childForceExpandWidth = false;
@@ -694,9 +694,9 @@ internal sealed class BuilderMenu : IDisposable
             void refresh()
             {
                 mod?.RefreshBuildShapes(false);
-                bool inventory = mod?.UsePurchasedKits == false;
+                bool unlimited = mod?.UsePurchasedKits == false;
                 bool everything = mod?.ShowAllBuildPieces ?? false;
-                PieceKind[] visible = mod?.VisibleBuildShapes ?? BuildQuickbar.VisibleShapes(everything, inventory, kitCount);
+                PieceKind[] visible = mod?.VisibleBuildShapes ?? BuildQuickbar.VisibleShapes(everything, unlimited, kitCount);
                 // When the selected piece is no longer offered, the selection falls back to the
                 // first visible piece. If nothing is visible at all, the selection is left as it
                 // was.
@@ -706,7 +706,7 @@ internal sealed class BuilderMenu : IDisposable
                 if (extra.Length > 0 && extraCards.All(x => x.label != extra || x.kind != selectedKind))
                     extra = "";
                 // Follow the stock that is there, so the grid never shows a missing colour.
-                if (!everything) selectedStyle = BuildQuickbar.OwnedStyle(selectedKind, selectedStyle, inventory, kitCount) ?? selectedStyle;
+                if (!everything) selectedStyle = BuildQuickbar.OwnedStyle(selectedKind, selectedStyle, unlimited, kitCount) ?? selectedStyle;
                 // The saved category index is static and clamped, so a stale index can never go
                 // out of range.
                 var cat = Categories[Math.Clamp(_category, 0, Categories.Length - 1)].kinds;
@@ -721,17 +721,17 @@ internal sealed class BuilderMenu : IDisposable
                     // Active tiles are moved to the front in catalogue order, so the grid has no
                     // gaps where hidden tiles sit.
                     cardButton.transform.SetSiblingIndex(shown++);
-                    var s = everything ? selectedStyle : BuildQuickbar.OwnedStyle(p, selectedStyle, inventory, kitCount) ?? selectedStyle;
+                    var s = everything ? selectedStyle : BuildQuickbar.OwnedStyle(p, selectedStyle, unlimited, kitCount) ?? selectedStyle;
                     if (CommerceCatalog.Definitions.TryGetValue(CommerceCatalog.ItemId(p, s), out var def))
                         cardPreview.sprite = def.Icon;
                     // A tile with no preview sprite hides its image, so no blank white box is
                     // drawn.
                     cardPreview.enabled = cardPreview.sprite != null;
-                    cardCount.text = inventory ? "" : kitTotal(p).ToString();
+                    cardCount.text = unlimited ? "" : kitTotal(p).ToString();
                     cardMark.enabled = p == selectedKind && extra.Length == 0;
                     int pinned = BuildHotbar.IndexOf(p);
                     // A pinned piece shows its slot number, with 9 displayed as 0.
-                    if (pinned >= 0) cardCount.text = (inventory ? "" : cardCount.text + "  ") + $"· {(pinned + 1) % 10}";
+                    if (pinned >= 0) cardCount.text = (unlimited ? "" : cardCount.text + "  ") + $"· {(pinned + 1) % 10}";
                 }
                 bool extraShown = false;
                 foreach (var (label, baseKind, extraButton, extraPreview, extraCount, extraMark) in extraCards)
@@ -745,10 +745,10 @@ internal sealed class BuilderMenu : IDisposable
                     // Each extra tile goes right after its plain tile when that tile is shown;
                     // otherwise it takes the next free place.
                     extraButton.transform.SetSiblingIndex(plain.gameObject.activeSelf ? plain.transform.GetSiblingIndex() + 1 : shown++);
-                    var extraStyle = everything ? selectedStyle : BuildQuickbar.OwnedStyle(baseKind, selectedStyle, inventory, kitCount) ?? selectedStyle;
+                    var extraStyle = everything ? selectedStyle : BuildQuickbar.OwnedStyle(baseKind, selectedStyle, unlimited, kitCount) ?? selectedStyle;
                     extraPreview.sprite = CommerceCatalog.Definitions.TryGetValue(CommerceCatalog.ItemId(baseKind, extraStyle), out var def) ? def.Icon : null;
                     extraPreview.enabled = extraPreview.sprite != null;
-                    extraCount.text = inventory ? "" : kitTotal(baseKind).ToString();
+                    extraCount.text = unlimited ? "" : kitTotal(baseKind).ToString();
                 }
                 bool any = shown > 0 || extraShown;
                 view.gameObject.GetComponent<ScrollRect>().content.gameObject.SetActive(any);
@@ -763,14 +763,14 @@ internal sealed class BuilderMenu : IDisposable
                 if (all != null) Tone(all, everything);
                 title.text = selectedKind == PieceKind.DeliverySpot ? "Delivery bay" : extra.Length > 0 ? extra + " · " + Short(selectedStyle, selectedKind) : VanillaUi.MaterialName(selectedStyle, selectedKind) + " " + VanillaUi.PieceName(selectedKind).ToLowerInvariant();
                 uint stock = kitCount(selectedKind, selectedStyle);
-                kits.text = inventory ? "Creative: free" : stock == 0 ? "No kits" : stock + " kits";
-                kits.color = !inventory && stock == 0 ? Ui.Warn : Ui.Muted;
+                kits.text = unlimited ? "Creative: free" : stock == 0 ? "No kits" : stock + " kits";
+                kits.color = !unlimited && stock == 0 ? Ui.Warn : Ui.Muted;
                 foreach (var (material, styleButton) in materials)
                 {
                     uint have = kitCount(selectedKind, material);
                     Tone(styleButton, material == selectedStyle);
-                    styleButton.interactable = visible.Length != 0 && selectedKind != PieceKind.DeliverySpot && (inventory || everything || have > 0);
-                    styleButton.GetComponentsInChildren<TextMeshProUGUI>(true).Last().text = Short(material, selectedKind) + (inventory ? "" : " · " + have);
+                    styleButton.interactable = visible.Length != 0 && selectedKind != PieceKind.DeliverySpot && (unlimited || everything || have > 0);
+                    styleButton.GetComponentsInChildren<TextMeshProUGUI>(true).Last().text = Short(material, selectedKind) + (unlimited ? "" : " · " + have);
                 }
                 bool foundation = selectedKind == PieceKind.Foundation;
                 heightRow.gameObject.SetActive(foundation);
@@ -785,7 +785,7 @@ internal sealed class BuilderMenu : IDisposable
                     selectedKind == PieceKind.Driveway ? "Point the top at a ground floor up to 1.5 m up. Over 0.75 m it's 8 m long." :
                     selectedKind == PieceKind.Floor ? "Snaps onto your base. Alt starts a separate base." :
                     "Walls and stairs snap to floors. Put upper landings beside stairs.";
-                bool canBuild = visible.Length != 0 && (inventory || stock > 0);
+                bool canBuild = visible.Length != 0 && (unlimited || stock > 0);
                 primary.interactable = canBuild;
                 Ui.Relabel(primary, canBuild ? "Build" : "No kits");
                 int hot = BuildHotbar.IndexOf(selectedKind);
@@ -1499,10 +1499,10 @@ internal sealed class BuilderMenu : IDisposable
                 }
             }
             RectTransform trustedRow = SettingRow(options, "Trusted players", "Steam IDs, separated by commas.");
-            InputField field2 = Input(RowText(trustedRow), "Trusted", a.TrustedPlayers, 500, "7656119…", 34);
+            InputField trustedField = Input(RowText(trustedRow), "Trusted", a.TrustedPlayers, 500, "7656119…", 34);
             Button saveTrusted = Ui.Button(trustedRow, "SAVE TRUSTED PLAYERS", "Save", () => {
                 // Spaces are removed, so the list is held as IDs separated only by commas.
-                var changed = a.Copy(); changed.TrustedPlayers = field2.text.Replace(" ", "");
+                var changed = a.Copy(); changed.TrustedPlayers = trustedField.text.Replace(" ", "");
                 mod.Send(new BuildRequest { Action = "access", Target = piece.Id, Anchor = changed });
                 Close();
             }, UiTone.Primary, height: 32, width: -1, size: 13f);
