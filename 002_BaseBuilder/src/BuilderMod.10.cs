@@ -93,9 +93,9 @@ public sealed partial class BuilderMod : MelonMod
     internal bool? LightsDesired(string pieceId)
     {
         var piece = State.Pieces.FirstOrDefault(x => x.Id == pieceId);
-        var floor = piece == null ? null : State.Anchors.FirstOrDefault(x => x.Id == piece.AnchorId);
-        // The lamp state the switch would give is the floor's interior lights flipped.
-        return floor == null ? null : !floor.InteriorLightsOn;
+        var anchor = piece == null ? null : State.Anchors.FirstOrDefault(x => x.Id == piece.AnchorId);
+        // The lamp state the switch would give is the anchor's interior lights flipped.
+        return anchor == null ? null : !anchor.InteriorLightsOn;
     }
 
     /// <summary>The expected state of a door shown the instant its button

@@ -378,8 +378,8 @@ public sealed partial class BuilderMod : MelonMod
             if (step != 0)
             {
                 // Stepping skips shapes that are not currently visible.
-                var owned = new HashSet<PieceKind>(_visibleBuildShapes);
-                int found = BuildHotbar.Step(_kind, step, owned.Contains);
+                var visible = new HashSet<PieceKind>(_visibleBuildShapes);
+                int found = BuildHotbar.Step(_kind, step, visible.Contains);
                 if (found >= 0) { SelectHotbar(found); changedChoice = true; }
             }
             if (Input.GetKeyDown(KeyCode.T))
@@ -407,9 +407,9 @@ public sealed partial class BuilderMod : MelonMod
                     - (Input.GetKeyDown(KeyCode.DownArrow) ? 1 : 0);
                 if (nudgeX != 0 || nudgeZ != 0)
                 {
-                    bool whole = Input.GetKey(KeyCode.LeftShift)
+                    bool fine = Input.GetKey(KeyCode.LeftShift)
                         || Input.GetKey(KeyCode.RightShift);
-                    NudgeLocked(nudgeX, nudgeZ, whole);
+                    NudgeLocked(nudgeX, nudgeZ, fine);
                     changedChoice = true;
                 }
             }

@@ -244,11 +244,11 @@ public sealed partial class BuilderMod : MelonMod
     }
     // By default the patch takes the height of the aimed point. Holding shift levels
     // the new ground with the floor of the base nearby instead.
-    var angledLevel = UnityEngine.Input.GetKey(KeyCode.LeftShift)
+    var matchBase = UnityEngine.Input.GetKey(KeyCode.LeftShift)
       || UnityEngine.Input.GetKey(KeyCode.RightShift);
     // While the mouse is held, the height of the first stamp is reused so a drag lays one even
     // level.
-    var level = _dragHeight ?? (angledLevel ? BaseFloorHeight(hit.point) ?? hit.point.y : hit.point.y);
+    var level = _dragHeight ?? (matchBase ? BaseFloorHeight(hit.point) ?? hit.point.y : hit.point.y);
     var patch = GroundworkRules.Snap(new GroundPatch
     {
       Id = Guid.NewGuid().ToString(),
@@ -285,19 +285,19 @@ public sealed partial class BuilderMod : MelonMod
 
     // The newest patch whose circle contains the aimed point is the one right-click targets, since
     // later patches lie over earlier ones.
-    var groverTarget = State.Groundwork.LastOrDefault(g =>
+    var undoTarget = State.Groundwork.LastOrDefault(g =>
       (g.X - hit.point.x) * (g.X - hit.point.x) + (g.Z - hit.point.z) * (g.Z - hit.point.z) <= g.Radius * g.Radius);
-    if (Input.GetMouseButtonDown(1) && groverTarget != null)
+    if (Input.GetMouseButtonDown(1) && undoTarget != null)
     {
       // Undo takes two right-clicks on the same patch within 2.5 s; the first only arms it.
-      if (_groundArmed == groverTarget.Id && Time.realtimeSinceStartup < _groundArmedUntil)
+      if (_groundArmed == undoTarget.Id && Time.realtimeSinceStartup < _groundArmedUntil)
       {
         _groundArmed = "";
-        Send(new BuildRequest { Action = "groundrestore", RemoveTargets = [groverTarget.Id] });
+        Send(new BuildRequest { Action = "groundrestore", RemoveTargets = [undoTarget.Id] });
       }
       else
       {
-        _groundArmed = groverTarget.Id;
+        _groundArmed = undoTarget.Id;
         _groundArmedUntil = Time.realtimeSinceStartup + 2.5f;
         Notify("Right-click again to undo that groundwork patch and bring back the ground under it.", 4);
       }
@@ -422,9 +422,9 @@ public sealed partial class BuilderMod : MelonMod
     if (!TerrainUnder(patch.X, patch.Height, patch.Z)) { reason = "This ground can't be shaped."; return false; }
 
     // Heights are measured against the original ground, falling back to the patch's own height.
-    var cost0Base = new Func<float, float, float>((x, z) =>
+    var original = new Func<float, float, float>((x, z) =>
       GroundShaper.OriginalOr(x, z, patch.Height));
-    var impact = GroundworkRules.Measure(patch, cost0Base, State.Groundwork, GroundworkRules.Cuts(State));
+    var impact = GroundworkRules.Measure(patch, original, State.Groundwork, GroundworkRules.Cuts(State));
     // The survey covers the wider of the circle and the ground the change reaches.
     float survey = Math.Max(patch.Radius, impact.Extent);
     // Half a metre is kept clear around the survey when looking for roads.

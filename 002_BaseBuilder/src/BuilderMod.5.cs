@@ -236,7 +236,7 @@ public sealed partial class BuilderMod : MelonMod
     /// <summary>True when some ground floor tile of the base can take stairs down into the basement.</summary>
     private bool StairsFit(Anchor a)
     {
-        var firsts = State.Pieces.Where(p => p.AnchorId == a.Id && p.Kind == PieceKind.Floor && p.Level == 0 && !p.FreePlaced).ToList();
-        return firsts.Any(d => StairsDown(a, d.X, d.Z, 0, out _) >= 0);
+        var floors = State.Pieces.Where(p => p.AnchorId == a.Id && p.Kind == PieceKind.Floor && p.Level == 0 && !p.FreePlaced).ToList();
+        return floors.Any(d => StairsDown(a, d.X, d.Z, 0, out _) >= 0);
     }
 }

@@ -68,22 +68,22 @@ public sealed partial class BuilderMod : MelonMod
         }
         if (InStairsDownMode)
         {
-            var aimed2 = aiming ? _renderer?.Hit(aimed.collider) : null;
-            var a = aimed2 == null ? null : State.Anchors.FirstOrDefault(x => x.Id == aimed2.Data.AnchorId);
-            if (aimed2 == null || a == null || aimed2.Data.Kind != PieceKind.Floor || aimed2.Data.Level != 0 ||
-                aimed2.Data.FreePlaced || !Cellar(a.Id, aimed2.Data.X, aimed2.Data.Z))
+            var aimedView = aiming ? _renderer?.Hit(aimed.collider) : null;
+            var a = aimedView == null ? null : State.Anchors.FirstOrDefault(x => x.Id == aimedView.Data.AnchorId);
+            if (aimedView == null || a == null || aimedView.Data.Kind != PieceKind.Floor || aimedView.Data.Level != 0 ||
+                aimedView.Data.FreePlaced || !Cellar(a.Id, aimedView.Data.X, aimedView.Data.Z))
             {
-                _hover = aimed2;
+                _hover = aimedView;
                 _reason = "Aim at a floor tile over your basement to put stairs down into it.";
                 _renderer?.HidePreview();
                 return;
             }
-            if (StairsDown(a, aimed2.Data.X, aimed2.Data.Z, _rotation, out var reason) < 0)
+            if (StairsDown(a, aimedView.Data.X, aimedView.Data.Z, _rotation, out var reason) < 0)
             {
-                _hover = aimed2;
+                _hover = aimedView;
                 _reason = reason;
                 _renderer?.HidePreview();
-                _guideBoxes.Add(Room(a, aimed2.Data.X, aimed2.Data.Z, GuideBad));
+                _guideBoxes.Add(Room(a, aimedView.Data.X, aimedView.Data.Z, GuideBad));
                 return;
             }
         }
@@ -162,7 +162,7 @@ public sealed partial class BuilderMod : MelonMod
         {
             joinable = null;
         }
-        bool freeAssertively = PlacementGeometry.UsesFreeOrigin(FreeBasePosition, _kind, _moving != null);
+        bool freeOrigin = PlacementGeometry.UsesFreeOrigin(FreeBasePosition, _kind, _moving != null);
         var p = new Piece { Id = Guid.NewGuid().ToString(), Kind = _kind, Style = _style };
 
         if (_kind == PieceKind.DeliverySpot)
@@ -223,14 +223,14 @@ public sealed partial class BuilderMod : MelonMod
                 ShowInvalidGuide(aimPoint);
                 return;
             }
-            // This step value is passed on to OriginCoordinate along with freeAssertively.
-            float unused = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 0.1f : 0.5f;
+            // This step value is passed on to OriginCoordinate along with freeOrigin.
+            float step = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 0.1f : 0.5f;
             joinable = new Anchor
             {
                 Id = Guid.NewGuid().ToString(),
-                X = PlacementGeometry.OriginCoordinate(aimPoint.x, unused, freeAssertively),
+                X = PlacementGeometry.OriginCoordinate(aimPoint.x, step, freeOrigin),
                 Y = aimPoint.y + (_kind == PieceKind.Foundation ? _foundationHeight : 0.25f),
-                Z = PlacementGeometry.OriginCoordinate(aimPoint.z, unused, freeAssertively),
+                Z = PlacementGeometry.OriginCoordinate(aimPoint.z, step, freeOrigin),
                 Rotation = _rotation
             };
             // Over water, the anchor height comes from the sea rules rather than the aimed point.
@@ -250,7 +250,7 @@ public sealed partial class BuilderMod : MelonMod
             float localY = aimPoint.y - joinable.Y;
             // This offset is subtracted from the aimed point: 2 m forward for edge pieces, 1.8 m
             // for a light switch, and 0 for anything else.
-            var legacy = Rules.Rotate(0, Rules.IsEdge(p) ? 2 :
+            var edgeOffset = Rules.Rotate(0, Rules.IsEdge(p) ? 2 :
                 p.Kind == PieceKind.LightSwitch ? 1.8f : 0, p.Rotation);
             if (Rules.IsEdge(p) || Rules.IsClimb(p) || p.Kind is PieceKind.EntranceSteps or PieceKind.SupportColumn or PieceKind.Driveway)
                 localY = _hover != null ? Rules.LocalPosition(_hover.Data).Item2 : localY;
@@ -266,7 +266,7 @@ public sealed partial class BuilderMod : MelonMod
             if (flooded && p.Kind == PieceKind.Foundation)
                 localY = Math.Max(localY,
                     SeaRules.MinDeck(seabed, seaDepth) - joinable.Y);
-            FreeStructureGeometry.SetLocalPosition(p, origin.Item1 - legacy.Item1, localY + _freeHeightOffset + _levelOffset * 3, origin.Item2 - legacy.Item2);
+            FreeStructureGeometry.SetLocalPosition(p, origin.Item1 - edgeOffset.Item1, localY + _freeHeightOffset + _levelOffset * 3, origin.Item2 - edgeOffset.Item2);
         }
         else if (_kind != PieceKind.DeliverySpot)
         {

@@ -238,7 +238,7 @@ public sealed partial class BuilderMod : MelonMod
     internal List<KitDelta> KitPlan(BuildRequest request)
     {
         // A request that fails yields an empty plan, so no items change hands.
-        return Rules.Apply(State, request, out World next, out string witnessReason)
+        return Rules.Apply(State, request, out World next, out _)
             ? InventoryPlan.Between(State, next)
             : new List<KitDelta>();
     }

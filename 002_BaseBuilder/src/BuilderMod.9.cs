@@ -52,11 +52,11 @@ public sealed partial class BuilderMod : MelonMod
             !UsefulHomes.ValidateToggle(request, actor, out var toggleError)) {
             reply.Reason = toggleError; return reply;
         }
-        var groundworkCharge = 0f; var groundworkCubic = 0f;
+        var groundworkCharge = 0f; var groundworkArea = 0f;
         if (request.Action == "groundwork")
         {
             var reason = "That groundwork can't be done.";
-            if (request.Patch == null || !GroundworkAllowed(request.Patch, actor, out reason, out groundworkCharge, out groundworkCubic))
+            if (request.Patch == null || !GroundworkAllowed(request.Patch, actor, out reason, out groundworkCharge, out groundworkArea))
             { reply.Reason = reason; NotifyLocal(request, reason); return reply; }
         }
         if (request.Action == "groundrestore" &&
@@ -264,10 +264,10 @@ public sealed partial class BuilderMod : MelonMod
                 reply.Reason = "Inventory changed. Build cancelled without charging kits.";
                 return reply;
             }
-            var exactPatch = request.Piece?.Kind == PieceKind.GardenPatch ||
+            var gardenPatch = request.Piece?.Kind == PieceKind.GardenPatch ||
                 State.Pieces.Any(p => p.Id == request.Target && p.Kind == PieceKind.GardenPatch);
             // Garden patch edits are never recorded, so undo never covers them.
-            if (request.Action is "place" or "remove" or "edit" or "paint" or "blueprint" && !exactPatch)
+            if (request.Action is "place" or "remove" or "edit" or "paint" or "blueprint" && !gardenPatch)
                 _history.Record(request.PlayerCode, State, next);
             if (request.Action == "restore") _history.Pop(request.PlayerCode);
             if (request.Action == "door" && !systemEdit)
@@ -276,7 +276,7 @@ public sealed partial class BuilderMod : MelonMod
                 if (changed.DoorOpen) _manualDoorHolds.Remove(changed.Id);
                 else _manualDoorHolds.Add(changed.Id);
             }
-            if (groundworkCharge > 0) ChargeGroundwork(groundworkCharge, groundworkCubic);
+            if (groundworkCharge > 0) ChargeGroundwork(groundworkCharge, groundworkArea);
             var before = State;
             // From here on the edit counts as committed. If a later step throws, the catch block
             // returns without rolling back, because State has already been replaced.
@@ -298,7 +298,7 @@ public sealed partial class BuilderMod : MelonMod
             var storageUsed = ownerKitChanged && CommerceCatalog.LastStorageTaken +
                 CommerceCatalog.LastStorageStored > 0;
             if (storageUsed) Note($"Kits for {request.Action}: {CommerceCatalog.LastStorageTaken} taken from storage nearby, {CommerceCatalog.LastStorageStored} put into it.");
-            if (actor.IsLocalPlayer && !exactPatch)
+            if (actor.IsLocalPlayer && !gardenPatch)
                 NotifyLocal(request, storageUsed ? KitStorage.Note(request.Action) :
                 request.Action == "restore" ? "Undo confirmed." :
                 request.Action == "edit" ? "Edit confirmed." :
