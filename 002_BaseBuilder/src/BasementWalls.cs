@@ -45,11 +45,11 @@ static class BasementWalls
         BuildRenderer r = BuilderMod.Instance?.Renderer;
         if (r == null) return;
 
-        var basement = world.Pieces.Where(p => Rules.IsDeck(p) && p.Level == -1 && !p.FreePlaced).ToList();
+        var basement = world.Pieces.Where(p => Rules.IsDeck(p) && p.Level == Rules.BasementLevel && !p.FreePlaced).ToList();
         Dictionary<string, Anchor> anchors = world.Anchors.ToDictionary(a => a.Id, a => a);
         // Slots of level -1 full walls; an edge whose slot is here already has a wall and is left
         // open.
-        HashSet<string> covered = new(world.Pieces.Where(p => p.Level == -1 && Rules.IsFullWall(p)).Select(Rules.Slot));
+        HashSet<string> covered = new(world.Pieces.Where(p => p.Level == Rules.BasementLevel && Rules.IsFullWall(p)).Select(Rules.Slot));
         // The key joins deck ids and tiles, covered full-wall slots in ordinal order, and each
         // used anchor's position and turn, so moving or rotating an anchor forces a rebuild.
         string key = string.Join(";", basement.Select(p => $"{p.Id}:{p.X},{p.Z},{p.OffsetY}"))

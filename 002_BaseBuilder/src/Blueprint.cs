@@ -68,9 +68,9 @@ public static class Blueprints
         }
 
         // This matches the piece limit that Shape enforces on anything read back.
-        if (pieces.Count > 512)
+        if (pieces.Count > World.Limit)
         {
-            reason = $"A blueprint can hold up to {512} pieces.";
+            reason = $"A blueprint can hold up to {World.Limit} pieces.";
             return false;
         }
 
@@ -312,7 +312,7 @@ public static class Blueprints
 
         if (blueprint.Anchors == null || blueprint.Pieces == null ||
             blueprint.Anchors.Count is < 1 or > MaxAnchors ||
-            blueprint.Pieces.Count is < 1 or > 512)
+            blueprint.Pieces.Count is < 1 or > World.Limit)
         {
             return false;
         }

@@ -31,9 +31,8 @@ internal static class BlueprintStore
             // listed at all.
             foreach (FileInfo file in new DirectoryInfo(Folder).GetFiles("*.json").OrderByDescending(f => f.LastWriteTimeUtc).Take(200))
             {
-                // 262144 is 256 × 1024; the size is checked before reading so an oversized file is
-                // never loaded.
-                if (file.Length > 262144L)
+                // The size is checked before reading so an oversized file is never loaded.
+                if (file.Length > Blueprints.MaxBytes)
                 {
                     result.Add(new Entry(file.FullName, null, "the file is larger than 256 KB", file.LastWriteTime));
                     continue;

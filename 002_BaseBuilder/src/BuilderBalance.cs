@@ -100,7 +100,7 @@ internal static class BuilderBalance
             "Scales every building kit price: 1 is normal, 0.5 is half price, 2 is double. Also on the in-game settings page.");
         _capacity = preferences.CreateEntry(
             "CustomBaseEmployeeCapacity",
-            10,
+            WorkerLimits.Default,
             "Workers per base",
             "How many workers each of your bases can take: 1 to 20 (default 10). "
             + "In co-op the host's number counts.");
@@ -176,7 +176,7 @@ internal static class BuilderBalance
 
     /// <summary>The worker limit for a base — the host's in co-op, 10 by default.</summary>
     internal static int EmployeeCapacity =>
-        WorkerLimits.Clamp(_host?.Capacity ?? _capacity?.Value ?? 10);
+        WorkerLimits.Clamp(_host?.Capacity ?? _capacity?.Value ?? WorkerLimits.Default);
 
     /// <summary>Whether a base can be started outside a parcel this player owns.</summary>
     internal static bool AllowAnywhere => _host?.Anywhere ?? _anywhere?.Value ?? true;
@@ -286,7 +286,7 @@ internal static class BuilderBalance
             _brick?.Value ?? 1.5f,
             _concrete?.Value ?? 2f,
             _metal?.Value ?? 1.75f,
-            WorkerLimits.Clamp(_capacity?.Value ?? 10),
+            WorkerLimits.Clamp(_capacity?.Value ?? WorkerLimits.Default),
             _anywhere?.Value ?? true,
             SettingRules.Clamp(_groundPrice?.Value ?? 1f, 0f, 50f, 1f),
             _ground?.Value ?? false));

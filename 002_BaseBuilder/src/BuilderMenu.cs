@@ -1286,7 +1286,7 @@ internal sealed class BuilderMenu : IDisposable
             Ui.Stepper(SettingRow(scroller, "Workers per base", "1 to 20, default 10. Workers already hired stay if you lower it."),
                 "Workers", workers.ToString(),
                 host && workers > 1 ? () => { BuilderBalance.SetCapacity(workers - 1); show(1, piece); } : null,
-                host && workers < 20 ? () => { BuilderBalance.SetCapacity(workers + 1); show(1, piece); } : null, 64);
+                host && workers < WorkerLimits.Max ? () => { BuilderBalance.SetCapacity(workers + 1); show(1, piece); } : null, 64);
             Ui.Switch(SettingRow(scroller, "Ground shaping", "Bases level the ground under them, and the Groundwork tool flattens land."),
                 "Ground shaping", shaping, () => { BuilderBalance.SetGroundShaping(!shaping); show(1, piece); }, host);
             if (shaping)

@@ -45,7 +45,7 @@ public sealed partial class BuilderMod : MelonMod
             var forward = camera != null ? camera.transform.forward : Player.Local.transform.forward;
             // This gives the heading in degrees, clockwise from +Z. For example, forward (1,0,0)
             // gives 90.
-            var heading = Mathf.Atan2(forward.x, forward.z) * 57.29578f;
+            var heading = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
             MerchantRoom.Start(MerchantPlot.InFront(position.x, position.y, position.z, heading),
                 "Finding room for Big John's here...");
             return;

@@ -372,7 +372,7 @@ public sealed partial class BuilderMod : MelonMod
   /// ground can be levelled with it.
   private float? BaseFloorHeight(Vector3 point)
   {
-    var near = Rules.JoinableBase(State, point.x, point.y, point.z, 8f, 6f);
+    var near = Rules.JoinableBase(State, point.x, point.y, point.z, Rules.JoinReach, Rules.JoinHeight);
     if (near is null) return null;
     var deck = State.Pieces
       .Where(p => p.AnchorId == near.Id && p.Level == 0 && Rules.IsDeck(p))

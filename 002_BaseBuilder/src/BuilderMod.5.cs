@@ -114,7 +114,7 @@ public sealed partial class BuilderMod : MelonMod
 
     private static BuildRenderer.GuideBox Room(Anchor a, int x, int z, Color colour)
     {
-        var p = new Piece { Kind = PieceKind.Floor, X = x, Z = z, Level = -1 };
+        var p = new Piece { Kind = PieceKind.Floor, X = x, Z = z, Level = Rules.BasementLevel };
         var (px, py, pz) = Rules.Position(a, p);
         // The box is raised 1.5 above the position of a Level -1 floor and sized just under 2 by
         // 2. It fills the basement room beneath the tile, not the tile itself.

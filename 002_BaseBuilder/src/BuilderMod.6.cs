@@ -149,12 +149,12 @@ public sealed partial class BuilderMod : MelonMod
         if (_moving != null) joinable = State.Anchors.FirstOrDefault(a => a.Id == _moving.AnchorId);
         // A delivery spot being aimed at doesn't make its base the join target.
         if (_moving == null && _hover?.Data.Kind == PieceKind.DeliverySpot) joinable = null;
-        if (joinable == null) joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, 8f, 6f);
+        if (joinable == null) joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, Rules.JoinReach, Rules.JoinHeight);
         // A chosen base takes a new foundation or floor even from a distance.
         if (joinable == null && _joinBase.Length > 0 &&
             _kind is PieceKind.Floor or PieceKind.Foundation)
         {
-            joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, 60f, 30f, _joinBase);
+            joinable = Rules.JoinableBase(State, aimPoint.x, aimPoint.y, aimPoint.z, Rules.AskReach, Rules.AskHeight, _joinBase);
         }
         // Alt starts a separate base instead of joining the nearest one.
         if (_moving == null && _kind is PieceKind.Floor or PieceKind.Foundation &&
@@ -402,7 +402,7 @@ public sealed partial class BuilderMod : MelonMod
             // A floor pushed below level 0 while aiming at a grid ground floor becomes the
             // basement floor directly under that tile.
             if (Rules.IsDeck(p) && p.Level < 0 && _hover != null && Rules.IsDeck(_hover.Data) && !_hover.Data.FreePlaced && _hover.Data.Level == 0)
-            { p.X = _hover.Data.X; p.Z = _hover.Data.Z; p.Level = -1; }
+            { p.X = _hover.Data.X; p.Z = _hover.Data.Z; p.Level = Rules.BasementLevel; }
             if (sunkenRotation >= 0)
             {
                 p.Rotation = sunkenRotation;

@@ -263,7 +263,7 @@ namespace BaseBuilder
                 ? (_newAnchor != null ? $"Deck {_foundationHeight:0.00} m up" : "Joins your base")
                 : "";
             _renderer?.Preview(anchor, piece, _valid);
-            if (InBasementMode && Rules.IsDeck(piece) && piece.Level == -1)
+            if (InBasementMode && Rules.IsDeck(piece) && piece.Level == Rules.BasementLevel)
             {
                 if (State.Pieces.Any(p => p.AnchorId == anchor.Id && Rules.IsDeck(p)
                     && Rules.IsBasement(p) && p.X == piece.X && p.Z == piece.Z))
@@ -290,7 +290,7 @@ namespace BaseBuilder
             var taken = Rules.OtherBaseNames(State, first.PropertyCode)
                 .Concat(CustomProperties.GameNames()).ToList();
             // A nearby custom base this player may build on is offered to join instead.
-            var near = Rules.JoinableBase(State, first.X, first.Y, first.Z, 60f, 30f, null);
+            var near = Rules.JoinableBase(State, first.X, first.Y, first.Z, Rules.AskReach, Rules.AskHeight, null);
             // The offer to join is dropped unless the nearby base is a custom one where this
             // player may place.
             if (near != null && (!Rules.IsCustomBase(near.PropertyCode)
@@ -407,7 +407,7 @@ namespace BaseBuilder
         bool BasementGround(Anchor anchor, Piece p, Player actor, out string reason)
         {
             reason = "";
-            if (!Rules.BasementKind(p.Kind) || p.Level != -1)
+            if (!Rules.BasementKind(p.Kind) || p.Level != Rules.BasementLevel)
             { reason = "Basements go one storey down, with floors, walls, doors, railings, columns and light switches."; return false; }
             if (!Rules.IsDeck(p)) return true;
             // A ground foundation in the same cell blocks a basement below it.
