@@ -219,7 +219,7 @@ public sealed partial class BuilderMod : MelonMod
             }
             if (flooded && _kind == PieceKind.Floor)
             {
-                _reason = "Over water, start with a foundation: it stands on piers down to the seabed.";
+                _reason = SeaRules.FloorAtSea;
                 ShowInvalidGuide(aimPoint);
                 return;
             }

@@ -413,7 +413,7 @@ namespace BaseBuilder
             // A ground foundation in the same cell blocks a basement below it.
             if (State.Pieces.Any(f => f.AnchorId == p.AnchorId && f.Kind == PieceKind.Foundation
                 && f.Level == 0 && f.X == p.X && f.Z == p.Z))
-            { reason = "Basements go under floors, not foundations: a foundation is solid all the way down."; return false; }
+            { reason = Rules.BasementUnderFoundation; return false; }
             var (x, top, z) = Rules.Position(anchor, p);
             float? cap = GroundShaper.Original(x, z);
             if (!cap.HasValue) { reason = "This ground can't be dug."; return false; }

@@ -52,7 +52,7 @@ public sealed partial class BuilderMod : MelonMod
             var g = GroundUnder(new Vector3(pos.X + d.x, pos.Y, pos.Z + d.z), actor);
             if (g == null || SeaRules.Flooded(g.Value, sea))
             {
-                reason = "Steps and driveways need dry ground at the bottom.";
+                reason = SeaRules.WetFoot;
                 return false;
             }
             return true;
@@ -61,20 +61,20 @@ public sealed partial class BuilderMod : MelonMod
         if (p.Kind is PieceKind.DeliverySpot or PieceKind.GardenPatch)
         {
             if (ground == null || SeaRules.Flooded(ground.Value, sea))
-            { reason = "This needs dry ground, not water."; return false; }
+            { reason = SeaRules.NeedsLand; return false; }
             return true;
         }
         // No ground hit over sea means the water is deeper than a support can reach.
         if (ground == null)
-        { reason = "Too deep for supports here: there's no seabed."; return false; }
+        { reason = SeaRules.TooDeep; return false; }
         // The 0.001 margin lets a deck placed exactly at MinDeck pass despite float rounding.
         if (SeaRules.Flooded(ground.Value, sea) && pos.Y < SeaRules.MinDeck(sea, waves) - 0.001f)
         {
             // The hint depends on whether other pieces already share this anchor. An existing base
             // can't be lifted piece by piece, so it points to starting a separate deck.
             reason = State.Pieces.Any(q => q.AnchorId == anchor.Id && q.Id != p.Id)
-                ? "This base's floor is too low for the waves here. Hold Alt to start a separate deck: over water it starts above the waves."
-                : "Raise the deck above the waves: PgUp lifts it.";
+                ? SeaRules.BaseTooLow
+                : SeaRules.TooLow;
             return false;
         }
         return true;
