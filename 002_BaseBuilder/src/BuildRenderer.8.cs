@@ -58,25 +58,25 @@ internal sealed partial class BuildRenderer : IDisposable
 
     internal static bool Batching { get; set; } = true;
 
-    Material OriginalMaterial(MeshRenderer r, ref FinishScope a)
+    Material OriginalMaterial(MeshRenderer r, ref FinishScope scope)
     {
         // A part with no recorded finish has its current material recorded, so later calls return
         // the same one.
-        if (a.view.OriginalMaterials.TryGetValue(r, out var m)) return m;
-        BuilderMod.Instance?.NoteOnce($"unrecorded finish {a.view.Data.Kind}", $"A {a.view.Data.Kind} part had no recorded finish and keeps its current one: {r.name} ({r.sharedMaterial?.name})");
-        return a.view.OriginalMaterials[r] = r.sharedMaterial;
+        if (scope.view.OriginalMaterials.TryGetValue(r, out var m)) return m;
+        BuilderMod.Instance?.NoteOnce($"unrecorded finish {scope.view.Data.Kind}", $"A {scope.view.Data.Kind} part had no recorded finish and keeps its current one: {r.name} ({r.sharedMaterial?.name})");
+        return scope.view.OriginalMaterials[r] = r.sharedMaterial;
     }
 
-    Material Finish(PaintPattern? finish, string colour, ref FinishScope a, ref PartScope b)
-        => (finish ?? a.view.Data.Paint) != PaintPattern.Natural
-            ? PaintMaterial(finish ?? a.view.Data.Paint, finish.HasValue ? colour : a.view.Data.PaintColor)
-            : OriginalMaterial(b.renderer, ref a);
+    Material Finish(PaintPattern? finish, string colour, ref FinishScope scope, ref PartScope part)
+        => (finish ?? scope.view.Data.Paint) != PaintPattern.Natural
+            ? PaintMaterial(finish ?? scope.view.Data.Paint, finish.HasValue ? colour : scope.view.Data.PaintColor)
+            : OriginalMaterial(part.renderer, ref scope);
 
-    void AddBox(string name, Vector3 position, Vector3 size, Material? m, Transform? parent, ref BuildScope a)
+    void AddBox(string name, Vector3 position, Vector3 size, Material? m, Transform? parent, ref BuildScope scope)
     {
         var b = GameObject.CreatePrimitive(PrimitiveType.Cube);
         b.name = name;
-        b.transform.SetParent(parent ?? a.root.transform, false);
+        b.transform.SetParent(parent ?? scope.root.transform, false);
 
         if (name == "Glass")
         {
@@ -100,7 +100,7 @@ internal sealed partial class BuildRenderer : IDisposable
         var mf = b.GetComponent<MeshFilter>();
         // Foundations keep the primitive's own mesh and UVs. Every other piece gets a per-size
         // copy whose UVs are in metres.
-        if (a.kind != PieceKind.Foundation)
+        if (scope.kind != PieceKind.Foundation)
         {
             // The cache is keyed on exact size, so boxes of the same dimensions share one mesh. It
             // is kept from unloading because it outlives any single piece.
@@ -129,11 +129,11 @@ internal sealed partial class BuildRenderer : IDisposable
             mf.sharedMesh = cube;
         }
         var mr = b.GetComponent<MeshRenderer>();
-        mr.sharedMaterial = m ?? a.material;
+        mr.sharedMaterial = m ?? scope.material;
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
         mr.receiveShadows = true;
 
-        if (!a.solid)
+        if (!scope.solid)
         {
             var c = b.GetComponent<Collider>();
             // Destroy only takes effect at the end of the frame, so the collider is disabled first
@@ -149,7 +149,7 @@ internal sealed partial class BuildRenderer : IDisposable
 
         // Only tall, solid edge parts carve the navmesh. A unit box is enough because the obstacle
         // inherits the object's scale. Siding boards, glass and door stiles are left out.
-        if (a.solid && Rules.IsEdge(new() { Kind = a.kind }) && size.y > 0.5f && name != "Siding board" && name != "Glass" && name != "Door stile")
+        if (scope.solid && Rules.IsEdge(new() { Kind = scope.kind }) && size.y > 0.5f && name != "Siding board" && name != "Glass" && name != "Door stile")
         {
             var o = b.AddComponent<UnityEngine.AI.NavMeshObstacle>();
             o.shape = UnityEngine.AI.NavMeshObstacleShape.Box;
@@ -158,7 +158,7 @@ internal sealed partial class BuildRenderer : IDisposable
 
         // A solid timber wall that is not a design preview gets boards along both faces,
         // one every 25 cm with a small gap between them.
-        if (a.solid && !a.design && a.style == BuildStyle.Timber &&
+        if (scope.solid && !scope.design && scope.style == BuildStyle.Timber &&
             (name == "Wall panel" || name == "Left wall" || name == "Right wall" || name == "Lintel" || name == "Sill wall"))
         {
             var bottom = position.y - size.y * 0.5f; var top = position.y + size.y * 0.5f;
@@ -175,31 +175,31 @@ internal sealed partial class BuildRenderer : IDisposable
                     // this call does not recurse. It also passes a null parent, so boards hang off
                     // the piece root.
                     AddBox("Siding board", new(position.x, (lo + hi) * 0.5f, position.z + face * (size.z * 0.5f - 0.001f)),
-                        new(size.x, hi - lo, 0.014f), null, null, ref a);
+                        new(size.x, hi - lo, 0.014f), null, null, ref scope);
                 }
         }
     }
 
-    void AddFrame(ref BuildScope a)
+    void AddFrame(ref BuildScope scope)
     {
         // The uprights stand at ±1.95 with 0.1 width, so their outer faces meet the 3.9 m top
         // beam's ends.
         for (var side = -1; side <= 1; side += 2)
-            AddBox("Upright", new(side * 1.95f, 1.5f, 2f), new(0.10f, 3f, 0.34f), a.framing, null, ref a);
-        AddBox("Top beam", new(0f, 2.95f, 2), new(3.9f, 0.1f, 0.34f), a.framing, null, ref a);
-        if (Rules.IsDoor(new() { Kind = a.kind }))
+            AddBox("Upright", new(side * 1.95f, 1.5f, 2f), new(0.10f, 3f, 0.34f), scope.framing, null, ref scope);
+        AddBox("Top beam", new(0f, 2.95f, 2), new(3.9f, 0.1f, 0.34f), scope.framing, null, ref scope);
+        if (Rules.IsDoor(new() { Kind = scope.kind }))
         {
-            var width = a.kind == PieceKind.Doorway ? 1.6f : a.kind == PieceKind.DoubleDoor ? 2.8f : 3.5f;
+            var width = scope.kind == PieceKind.Doorway ? 1.6f : scope.kind == PieceKind.DoubleDoor ? 2.8f : 3.5f;
             // This is the rail filling each side of the opening within the 3.9 m frame. A doorway
             // of 1.6 gives a rail of 1.15, centred at ±1.375.
             var rail = (3.9f - width) * 0.5f;
             for (var side = -1; side <= 1; side += 2)
-                AddBox("Skirting", new(side * (width * 0.5f + rail * 0.5f), 0.07f, 2), new(rail, 0.14f, 0.34f), a.framing, null, ref a);
+                AddBox("Skirting", new(side * (width * 0.5f + rail * 0.5f), 0.07f, 2), new(rail, 0.14f, 0.34f), scope.framing, null, ref scope);
             // Door kinds get split skirting and return early, so the full-width skirting below is
             // never added across the opening.
             return;
         }
-        AddBox("Skirting", new(0f, 0.07f, 2), new(3.9f, 0.14f, 0.34f), a.framing, null, ref a);
+        AddBox("Skirting", new(0f, 0.07f, 2), new(3.9f, 0.14f, 0.34f), scope.framing, null, ref scope);
     }
 
     static Color Hex(string hex)
