@@ -763,15 +763,15 @@ namespace BaseBuilder
         /// </summary>
         private static void SyncSite()
         {
-            var requestMod = BuilderMod.Instance;
-            if (requestMod == null || !requestMod.WorldReady) return;
+            var mod = BuilderMod.Instance;
+            if (mod == null || !mod.WorldReady) return;
             // On a host world with no merchant site yet whose usual lot is
             // occupied, try a spare site first.
-            if (requestMod.IsHost && requestMod.State.Merchant == null &&
+            if (mod.IsHost && mod.State.Merchant == null &&
                 TriedSites.Count == 0 &&
-                MerchantPlot.OnLot(requestMod.State, MerchantPlot.Usual).Count > 0 &&
+                MerchantPlot.OnLot(mod.State, MerchantPlot.Usual).Count > 0 &&
                 TrySpareSite()) return;
-            MerchantSite target = MerchantPlot.Current(requestMod.State);
+            MerchantSite target = MerchantPlot.Current(mod.State);
             // When the site has not changed, nothing is torn down. That is the normal path on
             // every frame.
             if (MerchantPlot.Same(target, MerchantShowroom.Site)) return;
@@ -823,15 +823,15 @@ namespace BaseBuilder
         /// <summary>Move to the next untried spare site; each site is tried only once.</summary>
         internal static bool TrySpareSite()
         {
-            var osMod = BuilderMod.Instance;
+            var mod = BuilderMod.Instance;
             // Only the host moves the merchant, and only when MerchantPlot.Automatic allows it for
             // the spare list.
-            if (osMod == null || !osMod.IsHost || !osMod.WorldReady ||
-                !MerchantPlot.Automatic(osMod.State, MerchantPlot.Spares)) return false;
+            if (mod == null || !mod.IsHost || !mod.WorldReady ||
+                !MerchantPlot.Automatic(mod.State, MerchantPlot.Spares)) return false;
             // The site being left is recorded as tried, so NextSpare never picks it again.
             if (!TriedSites.Any(t => MerchantPlot.Same(t, MerchantShowroom.Site)))
                 TriedSites.Add(MerchantShowroom.Site.Copy());
-            MerchantSite spare = MerchantPlot.NextSpare(osMod.State, MerchantPlot.Spares,
+            MerchantSite spare = MerchantPlot.NextSpare(mod.State, MerchantPlot.Spares,
                 TriedSites);
             // Once every spare has been tried, the flag is cleared so no notice promises a spare
             // spot.
@@ -839,7 +839,7 @@ namespace BaseBuilder
             TriedSites.Add(spare.Copy());
             _movedToSpare = true;
             BuilderMod.Instance?.Note($"Big John's can't open at {MerchantShowroom.Site.X}, {MerchantShowroom.Site.Z}; trying the spare site at {spare.X}, {spare.Z}.");
-            osMod.MoveMerchantTo(spare);
+            mod.MoveMerchantTo(spare);
             return true;
         }
 
