@@ -2112,7 +2112,7 @@ namespace BaseBuilder
                 var counterBounds = DisplayLocalBounds(counter);
                 const float inboardOffsetX = 0.28f;
                 const float operatorChestZ = -0.03f;
-                ((UnityEngine.Object)display).name = "Display native cash register";
+                display.name = "Display native cash register";
                 display.transform.SetParent(Yard.transform, false);
                 // The register is turned -90 degrees so its operator side faces +X, towards the
                 // merchant.
