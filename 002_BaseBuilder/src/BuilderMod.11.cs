@@ -14,7 +14,7 @@ namespace BaseBuilder;
 public sealed partial class BuilderMod : MelonMod
 {
     string _planKey = "", _planAnchorId = "";
-    (float X, float Z, float Rotation, int Level) _planPose = (float.NaN, 0f, 0f, 0);
+    (float X, float Y, float Z, int Rotation) _planPose = (float.NaN, 0f, 0f, 0);
     readonly List<int> _planBad = new();
     string _captureAnchor = "", _captureShown = "";
 
