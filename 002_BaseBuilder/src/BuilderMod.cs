@@ -229,7 +229,7 @@ namespace BaseBuilder
             // when the check below is skipped this frame.
             _renderer.ShowBlueprint(plan, _planKey, new Vector3(anchor.X, anchor.Y, anchor.Z), anchor.Rotation, _planBad);
 
-            var pose = ((float)anchor.X, (float)anchor.Y, (float)anchor.Z, anchor.Rotation);
+            var pose = (anchor.X, anchor.Y, anchor.Z, anchor.Rotation);
             // An unchanged pose that already has a valid anchor is rechecked about once a second,
             // not every 0.3 s.
             if (pose == _planPose && _planAnchor != null && !now
