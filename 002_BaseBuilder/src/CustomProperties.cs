@@ -195,9 +195,9 @@ internal sealed class CustomProperties : IDisposable
             var center = t.TransformPoint(c.center);
             var scale = Vector3.Scale(c.size, t.lossyScale);
             var turn = Quaternion.Euler(0, t.eulerAngles.y, 0);
-            // Despite its name, this is the collider's bottom, since half the height is
+            // This is the collider's bottom, since half the height is
             // subtracted. Probes are taken 10 cm above it.
-            var top = center.y - (scale.y * 0.5f);
+            var bottom = center.y - (scale.y * 0.5f);
             // Each probe sits 0.8 m beyond the Skip's half-width or half-depth on that side,
             // turned with the Skip's yaw. For example, a 2 m wide Skip is probed 1.8 m from its
             // centre.
@@ -205,7 +205,7 @@ internal sealed class CustomProperties : IDisposable
                 Vector3.forward * (scale.z * 0.5f + 0.8f), Vector3.back * (scale.z * 0.5f + 0.8f) })
             {
                 var probe = center + turn * local;
-                probe.y = top + 0.1f;
+                probe.y = bottom + 0.1f;
                 if (!NavMesh.SamplePosition(probe, out var hit, 1.2f, NavMesh.AllAreas)) continue;
                 var cost = Distance(hit.position);
                 if (cost >= bestDistance) continue;
