@@ -644,10 +644,10 @@ internal sealed class CustomProperties : IDisposable
         // positions.
         Physics.SyncTransforms();
         var markups = new Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup>();
-        foreach (var door in BuilderMod.Instance?.Renderer?.Views.Values ?? Enumerable.Empty<PieceView>())
+        foreach (var view in BuilderMod.Instance?.Renderer?.Views.Values ?? Enumerable.Empty<PieceView>())
         {
-            if (door.Door != null) markups.Add(new NavMeshBuildMarkup { root = door.Door, ignoreFromBuild = true });
-            if (door.RightDoor != null) markups.Add(new NavMeshBuildMarkup { root = door.RightDoor, ignoreFromBuild = true });
+            if (view.Door != null) markups.Add(new NavMeshBuildMarkup { root = view.Door, ignoreFromBuild = true });
+            if (view.RightDoor != null) markups.Add(new NavMeshBuildMarkup { root = view.RightDoor, ignoreFromBuild = true });
         }
         try
         {
