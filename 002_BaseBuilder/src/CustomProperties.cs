@@ -945,18 +945,18 @@ internal sealed class CustomProperties : IDisposable
     {
         // The warning clock is advanced before trying, so both success and failure messages share
         // one thirty-second quiet period.
-        bool quietPeriod = Time.realtimeSinceStartup - _lastCompleteWarning >= 30f;
-        if (quietPeriod) _lastCompleteWarning = Time.realtimeSinceStartup;
+        bool mayWarn = Time.realtimeSinceStartup - _lastCompleteWarning >= 30f;
+        if (mayWarn) _lastCompleteWarning = Time.realtimeSinceStartup;
         try
         {
             Initialize(p);
-            if (quietPeriod) BuilderMod.Instance?.LoggerInstance.Warning(
+            if (mayWarn) BuilderMod.Instance?.LoggerInstance.Warning(
                 "Completed a custom base whose spawn-time initialization had not finished: " + p.gameObject.name);
             return true;
         }
         catch (Exception exception)
         {
-            if (quietPeriod) BuilderMod.Instance?.LoggerInstance.Error("Custom base initialization will retry: " + exception);
+            if (mayWarn) BuilderMod.Instance?.LoggerInstance.Error("Custom base initialization will retry: " + exception);
             return false;
         }
     }
