@@ -1220,8 +1220,8 @@ internal sealed class CustomProperties : IDisposable
         }
         // The defaults match OldWasteStand and OldWasteDrop, the floor corner that ClearOldWaste
         // later sweeps.
-        if (p.DisposalArea.StandPoint == null) p.DisposalArea.StandPoint = Point("Waste worker", new Vector3(1.4f, 0.1f, 1.4f));
-        if (p.DisposalArea.TrashDropPoint == null) p.DisposalArea.TrashDropPoint = Point("Waste drop", new Vector3(1.5f, 0.1f, 1.5f));
+        if (p.DisposalArea.StandPoint == null) p.DisposalArea.StandPoint = Point("Waste worker", OldWasteStand);
+        if (p.DisposalArea.TrashDropPoint == null) p.DisposalArea.TrashDropPoint = Point("Waste drop", OldWasteDrop);
     }
 
     internal static bool Initialized(Property p) =>
