@@ -226,7 +226,7 @@ internal sealed class CustomProperties : IDisposable
         Vector3 groundSize = new(3f, 2.5f, 3f);
         // A centre counts as clear when it lies at least the other volume's half-diagonal plus
         // this volume's half-diagonal away from it. For the 3 x 2.5 x 3 m box, its own share is
-        // about 2.42 m.
+        // about 2.46 m.
         bool Clear(Vector3 centre) => others.All(o => (o.Centre - centre).magnitude >= o.Extent + (groundSize.magnitude * 0.5f));
         foreach (var (sx, sz) in Sides)
         {
