@@ -275,7 +275,7 @@ internal sealed class DeliverySpots : IDisposable
         parkingRoot.SetActive(false);
         parkingRoot.transform.SetParent(root.transform, false);
         // This offset matches VanParkingShift.
-        parkingRoot.transform.localPosition = new(0, 0, -2.05f);
+        parkingRoot.transform.localPosition = new(0, 0, -VanParkingShift);
         var anchor = new GameObject("Alignment");
         anchor.transform.SetParent(parkingRoot.transform, false);
         var spot = parkingRoot.AddComponent<ParkingSpot>();
