@@ -276,10 +276,10 @@ internal sealed class DeliverySpots : IDisposable
         parkingRoot.transform.SetParent(root.transform, false);
         // This offset matches VanParkingShift.
         parkingRoot.transform.localPosition = new(0, 0, -VanParkingShift);
-        var anchor = new GameObject("Alignment");
-        anchor.transform.SetParent(parkingRoot.transform, false);
+        var alignment = new GameObject("Alignment");
+        alignment.transform.SetParent(parkingRoot.transform, false);
         var spot = parkingRoot.AddComponent<ParkingSpot>();
-        spot.AlignmentPoint = anchor.transform;
+        spot.AlignmentPoint = alignment.transform;
         spot.Alignment = EParkingAlignment.Front;
         var lot = root.AddComponent<ParkingLot>();
         lot.BakedGUID = ParkingGuid(piece.Id);
