@@ -82,9 +82,9 @@ static class OwedKits
         try
         {
             // A missing file means nothing is owed. A file that decodes to null also reads as an
-            // empty list, and decoding is capped at 1048576.
+            // empty list, and decoding is capped at Codec.MaxBytes.
             return File.Exists(FilePath)
-                ? Codec.Decode<List<OwedKit>>(File.ReadAllText(FilePath), 1048576) ?? new()
+                ? Codec.Decode<List<OwedKit>>(File.ReadAllText(FilePath), Codec.MaxBytes) ?? new()
                 : new();
         }
         catch (Exception e)
