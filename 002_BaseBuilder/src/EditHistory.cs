@@ -67,7 +67,7 @@ public sealed class EditHistory
     }
     // Copy through an immutable payload boundary; never let callers mutate the
     // stored request.
-    public BuildRequest? Peek(string player) => _undo.TryGetValue(player, out var s) && s.Count > 0 ? Codec.Decode<BuildRequest>(Codec.Encode(s.Peek()), 1 << 20) : null;
+    public BuildRequest? Peek(string player) => _undo.TryGetValue(player, out var s) && s.Count > 0 ? Codec.Decode<BuildRequest>(Codec.Encode(s.Peek()), Codec.MaxBytes) : null;
     public void Pop(string player) { if (_undo.TryGetValue(player, out var s) && s.Count > 0) s.Pop(); }
     public void Clear() => _undo.Clear();
 }
