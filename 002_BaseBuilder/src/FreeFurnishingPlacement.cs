@@ -203,9 +203,9 @@ namespace BaseBuilder
             List<GridItem>? shelves;
             string message;
             if (isTabletop && rotation % 90 == 0 && Tabletop.Lift(grid, off, rotation, item, null,
-                out var keepingPlates, out shelves, out message) && keepingPlates != 0f)
+                out var lift, out shelves, out message) && lift != 0f)
             {
-                LiftModel(handler, keepingPlates);
+                LiftModel(handler, lift);
             }
             else if (!isTabletop)
             {
@@ -336,8 +336,8 @@ namespace BaseBuilder
             float lift;
             List<GridItem>? shelves;
             string message;
-            lift = Tabletop.Lift(grid, off, rotation, item, null, out var keepingPlates, out shelves,
-                out message) ? keepingPlates : 0f;
+            lift = Tabletop.Lift(grid, off, rotation, item, null, out var tableLift, out shelves,
+                out message) ? tableLift : 0f;
             // A tabletop spot needs at least one supporting shelf in addition to native
             // validation.
             var valid = blockerCheckFinished && shelves != null && shelves.Count > 0 &&
