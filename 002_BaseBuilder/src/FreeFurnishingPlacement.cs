@@ -329,7 +329,7 @@ namespace BaseBuilder
                 model.transform.position += tileAtOrigin.transform.position - footprint.transform.position;
                 // The blocker check counts only if the native intersection ended on the same grid
                 // as the table surface.
-                blockerCheckFinished = (IntPtr?)handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
+                blockerCheckFinished = handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
                     grid.Pointer;
             }
             catch (Exception ex) { QuietFailure.Once("Finding the floor under a table top", ex); }
@@ -421,7 +421,7 @@ namespace BaseBuilder
                 handler.CheckIntersections();
                 // Repositioned after the check for the same reason as the tabletop path.
                 model.transform.position += supportedPoint - footprint.transform.position;
-                blockerCheckFinished = (IntPtr?)handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
+                blockerCheckFinished = handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
                     surface.Pointer;
             }
             catch (Exception ex) { QuietFailure.Once("Finding a garden patch's squares above uneven ground", ex); }
