@@ -73,7 +73,7 @@ namespace BaseBuilder
                 var itemInstance = ItemSerializers.ReadItemInstance((Reader)__0);
                 var guid = ((Reader)__0).ReadString();
                 var ownerGridGuid = ((Reader)__0).ReadString();
-                var position2 = ((Reader)__0).ReadVector3();
+                var placedPosition = ((Reader)__0).ReadVector3();
                 var rotation = ((Reader)__0).ReadQuaternion(AutoPackType.Packed);
                 endPosition = ((Reader)__0).Position;
                 NativeFurnishingAuthority.TraceNative(
@@ -92,7 +92,7 @@ namespace BaseBuilder
                     itemInstance,
                     guid,
                     ownerGridGuid,
-                    position2,
+                    placedPosition,
                     rotation);
                 // True lets the generated reader run, and the finally block rewinds so it reads
                 // the placement again. False skips it and leaves the position past the fields it
