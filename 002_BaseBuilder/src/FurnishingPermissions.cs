@@ -16,22 +16,22 @@ internal static class FurnishingPermissions
     internal static bool Allows(string support, string action, out string reason)
     {
         reason = "";
-        var host = BuilderMod.Instance;
+        var mod = BuilderMod.Instance;
         var player = Player.Local;
         // With the world not ready, no local player or no support, the check allows the action so
         // unrelated furniture is left alone.
-        if (host?.WorldReady != true || player == null || support == null)
+        if (mod?.WorldReady != true || player == null || support == null)
             return true;
         var piece = NativeFurnishingAuthority.SupportPiece(support);
         if (piece == null)
             return true;
         // First throws if no anchor matches the piece's AnchorId, so every support piece must
         // reference an existing anchor.
-        var anchor = host.State.Anchors.First(a => a.Id == piece.AnchorId);
-        if (BasePermissions.Allows(anchor, player.PlayerCode, action, host.IsHost))
+        var anchor = mod.State.Anchors.First(a => a.Id == piece.AnchorId);
+        if (BasePermissions.Allows(anchor, player.PlayerCode, action, mod.IsHost))
             return true;
         reason = "The base owner has not granted permission for this action.";
-        host.Notify(reason, 4f);
+        mod.Notify(reason, 4f);
         return false;
     }
 
