@@ -108,11 +108,11 @@ internal static class FurnitureDesign
                 {
                     // Three drawers stacked top to bottom on each side, each with its own rail
                     // width.
-                    foreach ((float y0, float y1, float desk) in new[]
+                    foreach ((float y0, float y1, float rail) in new[]
                         { (0.74f, 0.875f, 0.045f), (0.425f, 0.73f, 0.06f), (0.11f, 0.415f, 0.06f) })
                     {
                         Shaker(k, "Drawer front", side * 0.665f, side * 0.004f,
-                            y0, y1, -0.36f + 0.038f, desk);
+                            y0, y1, -0.36f + 0.038f, rail);
                         // The handle sits 0.0675 below the drawer top, or at mid-height when the
                         // drawer is shorter than 0.135. For example, 0.875 - 0.0675 = 0.8075.
                         Handle(k, side * 0.3345f, y1 - Math.Min(0.0675f, (y1 - y0) * 0.5f), 0.26f, false,
@@ -228,17 +228,17 @@ internal static class FurnitureDesign
                 foreach (int side in Sides)
                     k.Span("End panel", side * 0.925f, side * 0.965f, 0f, 0.9f, -0.4f, 0.4f, "cabinet");
                 k.Span("Island counter", -0.99f, 0.99f, 0.9f, 0.98f, -0.48f, 0.48f, "worktop");
-                // In these tuples y0 and y1 are x extents across the island. handleSide puts the
+                // In these tuples x0 and x1 are x extents across the island. handleSide puts the
                 // door pull on the right edge, or on the left for the last bay.
-                foreach ((float y0, float y1, int handleSide) in new[]
+                foreach ((float x0, float x1, int handleSide) in new[]
                     { (-0.915f, -0.31f, 1), (-0.3f, 0.3f, 1), (0.31f, 0.915f, -1) })
                 {
                     // The island drawer fronts are plain spans. Only the doors get Shaker frames.
-                    k.Span("Drawer front", y0, y1, 0.745f, 0.88f, -0.35f - 0.032f, -0.36f, "cabinet");
-                    Handle(k, (y0 + y1) * 0.5f, 0.8125f, 0.26f, false,
+                    k.Span("Drawer front", x0, x1, 0.745f, 0.88f, -0.35f - 0.032f, -0.36f, "cabinet");
+                    Handle(k, (x0 + x1) * 0.5f, 0.8125f, 0.26f, false,
                         -0.35f - 0.032f, -0.43f, 0.014f);
-                    Shaker(k, "Cupboard door", y0, y1, 0.11f, 0.735f, -0.35f - 0.032f);
-                    Handle(k, handleSide > 0 ? y1 - 0.06f : y0 + 0.06f, 0.6f, 0.18f, true,
+                    Shaker(k, "Cupboard door", x0, x1, 0.11f, 0.735f, -0.35f - 0.032f);
+                    Handle(k, handleSide > 0 ? x1 - 0.06f : x0 + 0.06f, 0.6f, 0.18f, true,
                         -0.35f - 0.032f, -0.43f, 0.014f);
                 }
                 break;
