@@ -395,7 +395,7 @@ internal static class FurnitureDesign
                 for (int i = 0; i < 7; i++)
                 {
                     // Stems spread along x from -0.54 to 0.54 and alternate ±0.07 in z.
-                    float zz = -0.54f + i * 0.18f, tilt = i % 2 == 0 ? 0.07f : -0.07f;
+                    float stemX = -0.54f + i * 0.18f, stemZ = i % 2 == 0 ? 0.07f : -0.07f;
                     // Petal colours cycle every three flowers.
                     string petals = (i % 3) switch
                     {
@@ -403,11 +403,11 @@ internal static class FurnitureDesign
                         1 => "flower yellow",
                         _ => "flower white",
                     };
-                    k.Rod("Stem", zz, 0.65f, tilt, 0.016f, 0.3f, "leaf");
-                    k.Ball("Flower", zz, 0.84f, tilt, 0.12f, 0.12f, 0.12f, petals);
+                    k.Rod("Stem", stemX, 0.65f, stemZ, 0.016f, 0.3f, "leaf");
+                    k.Ball("Flower", stemX, 0.84f, stemZ, 0.12f, 0.12f, 0.12f, petals);
                     // A yellow flower gets a soil-coloured centre so the centre doesn't vanish
                     // into the petals. Every other flower gets a yellow centre.
-                    k.Ball("Flower centre", zz, 0.84f, tilt - 0.05f, 0.045f, 0.045f, 0.03f,
+                    k.Ball("Flower centre", stemX, 0.84f, stemZ - 0.05f, 0.045f, 0.045f, 0.03f,
                         petals == "flower yellow" ? "soil" : "flower yellow");
                 }
                 break;
@@ -482,9 +482,9 @@ internal static class FurnitureDesign
                     k.Box("Blind slat", 0f, -i * 0.09f, 0f, 1.6f, 0.095f,
                         0.035f, "wood", -15f, 0f, 0f);
                 foreach (int side in Sides)
-                    foreach (int platform in Sides)
+                    foreach (int face in Sides)
                         k.Span("Blind tape", side * 0.55f - 0.012f, side * 0.55f + 0.012f,
-                            -1.2f, 0f, platform * 0.031f - 0.002f, platform * 0.031f + 0.002f, "fabric");
+                            -1.2f, 0f, face * 0.031f - 0.002f, face * 0.031f + 0.002f, "fabric");
                 // BlindBottom, the cord and the pull are placed in model space again, outside the
                 // slat group.
                 k.Root();
