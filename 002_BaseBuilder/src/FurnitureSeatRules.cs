@@ -69,7 +69,7 @@ internal static class FurnitureSeatRules
 
     /// <summary>
     /// Gives the eye position relative to the seat for a back tilted 50°. The result is about
-    /// (-0.65, 0.65).
+    /// (-0.64, 0.70).
     /// </summary>
     internal static (float Horizontal, float Vertical) ReclinedEye()
     {
