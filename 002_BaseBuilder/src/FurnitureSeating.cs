@@ -250,14 +250,14 @@ namespace BaseBuilder
                 float depthMax = world.Max(p => Vector3.Dot(p, front));
                 float across0 = world.Min(p => Vector3.Dot(p, across));
                 float across1 = world.Max(p => Vector3.Dot(p, across));
-                float span = depthMax - depthMin, twill = across1 - across0;
+                float span = depthMax - depthMin, acrossSpan = across1 - across0;
                 List<float> rank = world.Where(p =>
                 {
                     float d = Vector3.Dot(p, front), a = Vector3.Dot(p, across);
                     // The band keeps points in the front 55 percent of the depth and the middle 56
                     // percent of the width, leaving out the backrest and the arms.
                     return d >= depthMax - span * .55f &&
-                        a >= across0 + twill * .22f && a <= across1 - twill * .22f;
+                        a >= across0 + acrossSpan * .22f && a <= across1 - acrossSpan * .22f;
                 }).Select(p => p.y).OrderBy(y => y).ToList();
                 // With fewer than 8 points the percentile means little, so the clamped height
                 // estimate and a centre of 0 are kept.
