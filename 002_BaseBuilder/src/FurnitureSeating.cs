@@ -244,14 +244,14 @@ namespace BaseBuilder
             if (points.Count > 0)
             {
                 Vector3 across = Vector3.Cross(Vector3.up, front);
-                List<Vector3> world = points.Select(p =>
+                List<Vector3> itemPoints = points.Select(p =>
                     item.transform.InverseTransformPoint(model.TransformPoint(p))).ToList();
-                float depthMin = world.Min(p => Vector3.Dot(p, front));
-                float depthMax = world.Max(p => Vector3.Dot(p, front));
-                float across0 = world.Min(p => Vector3.Dot(p, across));
-                float across1 = world.Max(p => Vector3.Dot(p, across));
+                float depthMin = itemPoints.Min(p => Vector3.Dot(p, front));
+                float depthMax = itemPoints.Max(p => Vector3.Dot(p, front));
+                float across0 = itemPoints.Min(p => Vector3.Dot(p, across));
+                float across1 = itemPoints.Max(p => Vector3.Dot(p, across));
                 float span = depthMax - depthMin, acrossSpan = across1 - across0;
-                List<float> rank = world.Where(p =>
+                List<float> rank = itemPoints.Where(p =>
                 {
                     float d = Vector3.Dot(p, front), a = Vector3.Dot(p, across);
                     // The band keeps points in the front 55 percent of the depth and the middle 56
