@@ -235,12 +235,12 @@ namespace BaseBuilder
             // along z, width is size.x and depth is size.z, times the x scale.
             float width = (Math.Abs(front.z) * size.x + Math.Abs(front.x) * size.z) * scale;
             float depth = (Math.Abs(front.x) * size.x + Math.Abs(front.z) * size.z) * scale;
-            float largest = Math.Clamp(size.y * scale * (family == "diningstool" ? .94f : .48f),
+            float heightEstimate = Math.Clamp(size.y * scale * (family == "diningstool" ? .94f : .48f),
                 family == "diningstool" ? .45f : .35f,
                 family == "diningstool" ? .85f : .62f);
 
             // The 90th percentile height of the points in the front, central band is the seat surface.
-            float seatTop = largest, seatCentre = 0;
+            float seatTop = heightEstimate, seatCentre = 0;
             if (points.Count > 0)
             {
                 Vector3 across = Vector3.Cross(Vector3.up, front);
@@ -270,7 +270,7 @@ namespace BaseBuilder
                 }
             }
 
-            var shape = new Geometry(front, width, depth, largest,
+            var shape = new Geometry(front, width, depth, heightEstimate,
                 FurnitureSeatRules.Count(family, width), seatTop, seatCentre);
             Shapes[family] = shape;
             BuilderMod.Instance?.NoteOnce("seat " + family, FormattableString.Invariant(
