@@ -404,14 +404,14 @@ namespace BaseBuilder
             _occupant = occupant;
             try
             {
-                foreach (Collider out_collider in chair.Colliders)
-                    if (out_collider != null)
+                foreach (Collider collider in chair.Colliders)
+                    if (collider != null)
                     {
                         // The earlier ignore state is recorded per collider so Stand can restore
                         // it rather than blindly re-enabling collisions.
-                        bool was = Physics.GetIgnoreCollision(occupant.Controller, out_collider);
-                        occupant.Collisions.Add((out_collider, was));
-                        if (!was) Physics.IgnoreCollision(occupant.Controller, out_collider, true);
+                        bool was = Physics.GetIgnoreCollision(occupant.Controller, collider);
+                        occupant.Collisions.Add((collider, was));
+                        if (!was) Physics.IgnoreCollision(occupant.Controller, collider, true);
                     }
                 movement.CanMove = false;
                 movement.CanJump = false;
