@@ -813,10 +813,10 @@ namespace BaseBuilder
             Transform hips = animator.GetBoneTransform(HumanBodyBones.Hips),
                 left = animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg),
                 right = animator.GetBoneTransform(HumanBodyBones.RightUpperLeg);
-            if (hips == null || left == null || right == null) return .13f;
+            if (hips == null || left == null || right == null) return FurnitureSeatRules.ReclineHipsAboveSeat;
             // Example: hips 0.05 above the upper leg midpoint gives 0.14; the result is kept
             // between 0.05 and 0.3, with 0.13 when bones are missing.
-            return Mathf.Clamp(.09f + hips.position.y - (left.position.y + right.position.y) * .5f, .05f, .3f);
+            return Mathf.Clamp(FurnitureSeatRules.ReclineThighsAboveSeat + hips.position.y - (left.position.y + right.position.y) * .5f, .05f, .3f);
         }
 
         private static void Release(nint key)
