@@ -189,7 +189,7 @@ internal static class FurnitureSellBack
         // Only direct children of _rows are removed. They are deactivated first because Destroy
         // takes effect at the end of the frame, and a live row would otherwise overlap the new
         // ones for that frame.
-        foreach (var child in ((Component)_rows)
+        foreach (var child in _rows
             .GetComponentsInChildren<Transform>(true)
             .Where(t => t.parent is not null &&
                 t.parent.Pointer == _rows.Pointer)
