@@ -66,7 +66,7 @@ namespace BaseBuilder
                 Vector3 off = point - t.transform.position;
                 // Dividing the dot product by the squared length projects onto a basis vector in
                 // cell units. With a basis of length 0.5, an offset of 1.3 along it gives
-                // 0.65/0.25 = 2.6, which rounds to 2 cells.
+                // 0.65/0.25 = 2.6, which rounds to 3 cells.
                 int cx = anchor.x + Mathf.RoundToInt(Vector3.Dot(off, x) / x.sqrMagnitude);
                 int cy = anchor.y + Mathf.RoundToInt(Vector3.Dot(off, z) / z.sqrMagnitude);
                 Tile cell = view.Grid.GetTile(new Coordinate(cx, cy));
