@@ -52,7 +52,7 @@ namespace BaseBuilder
             if (!hit) return false;
 
             PieceView patch = null;
-            Coordinate under2 = null;
+            Coordinate aimedCell = null;
             foreach (PieceView view in r.Views.Values)
             {
                 if (!Rules.IsGardenPatch(view.Data)) continue;
@@ -77,13 +77,13 @@ namespace BaseBuilder
                 // horizontal plane, otherwise the point is off this patch. Height does not count.
                 if (d.sqrMagnitude > FootprintTolerance * FootprintTolerance) continue;
                 patch = view;
-                under2 = new Coordinate(cx, cy);
+                aimedCell = new Coordinate(cx, cy);
                 break;
             }
             if (patch == null) return false;
 
             grid = patch.Grid;
-            under = under2;
+            under = aimedCell;
             return true;
         }
 
