@@ -144,7 +144,7 @@ namespace BaseBuilder
 
         internal static void Apply(GridItem item, Grid grid, Vector2 origin, int rotation)
         {
-            long id = ((Il2CppObjectBase)item).Pointer.ToInt64();
+            long id = item.Pointer.ToInt64();
             if (!OnPatch(grid))
             {
                 Unsure.Remove(id);
@@ -156,7 +156,7 @@ namespace BaseBuilder
                 obstructions != null && obstructions.Count > 0) { Unsure.Remove(id); return; }
             float drop = Drop(grid, origin, rotation, item, item, out bool complete);
             if (drop < 0f)
-                ((Component)item).transform.position += Vector3.up * drop;
+                item.transform.position += Vector3.up * drop;
             if (complete) { Unsure.Remove(id); return; }
             // An existing entry keeps its try count, so repeated calls do not reset the limit.
             if (!Unsure.ContainsKey(id)) Unsure[id] = 0;
@@ -171,9 +171,9 @@ namespace BaseBuilder
             _nextCheck = Time.realtimeSinceStartup + 2f;
             foreach (var obj in LiveFurnishings.Items)
             {
-                GridItem item = ((Il2CppObjectBase)obj)?.TryCast<GridItem>();
+                GridItem item = obj?.TryCast<GridItem>();
                 if (item == null) continue;
-                long id = ((Il2CppObjectBase)item).Pointer.ToInt64();
+                long id = item.Pointer.ToInt64();
                 if (!Unsure.TryGetValue(id, out int tries)) continue;
                 // After 10 tries, or once the item is gone or has no grid, the item stops being
                 // retried.
