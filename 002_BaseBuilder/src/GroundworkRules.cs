@@ -155,11 +155,11 @@ public static class GroundworkRules
             if (outside <= 0f) return MathF.Min(h, c.Top);
             return h;
         }
-        if (outside >= 9f) return h;
+        if (outside >= Reach) return h;
         // Min means a ceiling never raises the ground; the allowed height climbs 0.45 per metre
         // away from the rectangle.
         float ord = MathF.Min(h, c.Top + MathF.Max(0f, outside) * CutSlope);
-        return Feather(h, ord, outside, 9f, CutBlend);
+        return Feather(h, ord, outside, Reach, CutBlend);
     }
 
     // A fill only raises: bury the lesser slope, then blend back to the shaped level
