@@ -209,9 +209,9 @@ internal static class HillRoad
                 // Radius of the inner lane edge at mid-bend, after the sideways Shift. A left turn
                 // (negative) adds the shift and a right turn subtracts it. The cap is the ratio of
                 // the inner lane edge to that radius. Example: the 9 m, -115° bend is centred near
-                // s = 58.8, where Shift is 4, so out_ = 13 and cap = (13 - 3) / 13 ≈ 0.77.
-                var out_ = radius + (turn < 0f ? Shift(s + length / 2f) : -Shift(s + length / 2f));
-                var cap = (out_ - HillRoad.Lane) / out_;
+                // s = 58.8, where Shift is 4, so shiftedRadius = 13 and cap = (13 - 3) / 13 ≈ 0.77.
+                var shiftedRadius = radius + (turn < 0f ? Shift(s + length / 2f) : -Shift(s + length / 2f));
+                var cap = (shiftedRadius - HillRoad.Lane) / shiftedRadius;
                 Bends.Add((s, s + length, cap));
             }
 
