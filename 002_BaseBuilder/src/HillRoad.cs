@@ -228,8 +228,8 @@ internal static class HillRoad
 
         void Add()
         {
-            var heading2 = new Vector3(Mathf.Sin(heading * Mathf.Deg2Rad), 0f, Mathf.Cos(heading * Mathf.Deg2Rad));
-            var across = new Vector3(heading2.z, 0f, -heading2.x);
+            var direction = new Vector3(Mathf.Sin(heading * Mathf.Deg2Rad), 0f, Mathf.Cos(heading * Mathf.Deg2Rad));
+            var across = new Vector3(direction.z, 0f, -direction.x);
             var offset = across * Shift(s);
             var at = new Vector3(p.x, 0f, p.y) + offset;
             Path.Add((at, across, s));
