@@ -596,10 +596,10 @@ internal static class HillRoad
 
         var spans = new List<Vector3>();
         var soil = new List<bool>();
-        void Post(Vector2 fz)
+        void Post(Vector2 spot)
         {
-            var (ground, bed) = Footing(fz);
-            spans.Add(new Vector3(fz.x, ground, fz.y));
+            var (ground, bed) = Footing(spot);
+            spans.Add(new Vector3(spot.x, ground, spot.y));
             soil.Add(bed);
         }
 
