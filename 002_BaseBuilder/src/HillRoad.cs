@@ -629,10 +629,10 @@ internal static class HillRoad
 
         // From each end, posts whose footing is not terrain take the height of the first terrain
         // post inward and get no pier. When no post stands on terrain, nothing changes.
-        foreach (var reaches in new[] { false, true })
+        foreach (var fromLast in new[] { false, true })
         {
-            var end = reaches ? spans.Count - 1 : 0;
-            var step = reaches ? -1 : 1;
+            var end = fromLast ? spans.Count - 1 : 0;
+            var step = fromLast ? -1 : 1;
             var good = end;
             while (good >= 0 && good < spans.Count && !soil[good])
             {
