@@ -825,11 +825,11 @@ internal static class HillRoad
 
         if (Fenced)
         {
-            var c = (r.MinX + r.MaxX) * 0.5f;
-            var ca = (r.MinZ + r.MaxZ) * 0.5f;
+            var cx = (r.MinX + r.MaxX) * 0.5f;
+            var cz = (r.MinZ + r.MaxZ) * 0.5f;
             var half = Mathf.Sqrt((r.MaxX - r.MinX) * (r.MaxX - r.MinX) +
                                   (r.MaxZ - r.MinZ) * (r.MaxZ - r.MinZ)) * 0.5f;
-            if (FenceGap(c, ca) < half + 1f)
+            if (FenceGap(cx, cz) < half + 1f)
             {
                 return true;
             }
