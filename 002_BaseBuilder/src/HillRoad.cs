@@ -992,9 +992,9 @@ internal static class HillRoad
     {
         var away = Path[(from + to) / 2].Out * sign;
 
-        Vector3 At(int i, float out_, float y)
+        Vector3 At(int i, float outward, float y)
         {
-            return Path[i].At + Path[i].Out * (sign * (Outer(i, sign) + out_)) + Vector3.up * y;
+            return Path[i].At + Path[i].Out * (sign * (Outer(i, sign) + outward)) + Vector3.up * y;
         }
 
         float Top(int i)
