@@ -1006,9 +1006,9 @@ internal static class HillRoad
         // face, but never above 5 cm under the top.
         float Foot(int i)
         {
-            var top = At(i, 0.3f, 0f);
+            var back = At(i, 0.3f, 0f);
             return Math.Min(Top(i) - 0.05f,
-                (GroundShaper.Natural(top.x, top.z) ?? Path[i].At.y) - 0.4f - Path[i].At.y);
+                (GroundShaper.Natural(back.x, back.z) ?? Path[i].At.y) - 0.4f - Path[i].At.y);
         }
 
         void Face(string name, Func<int, float, Vector3> at, Func<int, float, float> v, Vector3 facing)
