@@ -1242,7 +1242,7 @@ internal static class HillRoad
                 }
 
                 var bb = bc.bounds;
-                // Grown by 3 m each way across the ground, so banks keep clear of buildings.
+                // Grown by 1.5 m each way (3 m in all) across the ground, so banks keep clear of buildings.
                 bb.Expand(new Vector3(3f, 0f, 3f));
                 if (bb.max.x >= Bounds.West && bb.min.x <= Bounds.East && bb.max.z >= Bounds.South &&
                     bb.min.z <= Bounds.North)
