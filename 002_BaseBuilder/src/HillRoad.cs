@@ -1332,23 +1332,23 @@ internal static class HillRoad
             }
 
             var at = zone.transform.position;
-            var (dist, dir, mile) = Path.OrderBy(p =>
+            var (nearest, dir, roadDistance) = Path.OrderBy(p =>
                 new Vector2(p.At.x - at.x, p.At.z - at.z).sqrMagnitude).First();
             // Signed sideways distance of the sign from the nearest path point. A sign on the
             // right must clear the verge edge plus 0.9 m. One on the left must clear 5.9 m, which
             // is the pavement edge plus 0.9 m.
-            var beside = Vector3.Dot(at - dist, dir);
-            var wanted = beside > 0f ? RightEdge(mile) + 0.9f : 5.9f;
+            var beside = Vector3.Dot(at - nearest, dir);
+            var wanted = beside > 0f ? RightEdge(roadDistance) + 0.9f : 5.9f;
 
             if (Math.Abs(beside) >= wanted)
             {
                 continue;
             }
 
-            var out_ = new Vector2(dist.x - at.x, dist.z - at.z);
+            var toPath = new Vector2(nearest.x - at.x, nearest.z - at.z);
             // Signs much farther from the point than their sideways distance lie beyond the road
             // ends and are left alone.
-            if (out_.magnitude > Math.Abs(beside) + 0.5f)
+            if (toPath.magnitude > Math.Abs(beside) + 0.5f)
             {
                 continue;
             }
