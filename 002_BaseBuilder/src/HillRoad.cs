@@ -1630,14 +1630,14 @@ internal static class HillRoad
         // The roadway ends at the nearer mouth. The turning circle fan fills the rest from there.
         var tapered = Math.Min(wallLeft, wallRight);
 
-        var lots = Slabs(wallLeft);
-        var lodging = Slabs(wallRight);
+        var leftSlabs = Slabs(wallLeft);
+        var rightSlabs = Slabs(wallRight);
 
         Vector3 At(int i, float a, float lift = 0f) => Path[i].At + Path[i].Out * a + Vector3.up * lift;
         // Maps 0..1 across the pavement onto the 0.338..0.662 band of the texture.
         float Walked(float f) => 0.338f + 0.324f * Math.Clamp(f, 0f, 1f);
-        Vector2 LeftUv(int i, float v) => new(Path[i].Dist * lots, Walked(v));
-        Vector2 RightUv(int i, float v) => new(Path[i].Dist * lodging, Walked(v));
+        Vector2 LeftUv(int i, float v) => new(Path[i].Dist * leftSlabs, Walked(v));
+        Vector2 RightUv(int i, float v) => new(Path[i].Dist * rightSlabs, Walked(v));
 
         Strip("Road", road,
             (i, a) => At(i, a),
