@@ -1781,10 +1781,10 @@ internal static class HillRoad
 
         west.Add(mouth.At + mouth.Across * half);
         // Index 0 is the fan centre, so the outline indices are shifted by one.
-        var west_one = new List<Vector3> { _circle };
-        west_one.AddRange(west);
+        var fanPoints = new List<Vector3> { _circle };
+        fanPoints.AddRange(west);
 
-        var uv = west_one.Select(q => new Vector2(
+        var uv = fanPoints.Select(q => new Vector2(
             0.5f + Vector3.Dot(q - _circle, mouth.Across) / 22f,
             Vector3.Dot(q - _circle, chapel) / 10f)).ToList();
 
@@ -1796,7 +1796,7 @@ internal static class HillRoad
 
         // Closes the fan from the last outline point back to the first.
         tri.AddRange(new[] { 0, west.Count, 1 });
-        Part("Turning circle", edge, west_one, uv, tri, true, Vector3.up, false);
+        Part("Turning circle", edge, fanPoints, uv, tri, true, Vector3.up, false);
 
         var gather = new List<Vector3>();
         var paving = new List<Vector2>();
