@@ -1625,13 +1625,13 @@ internal static class HillRoad
         edgeAt.Normalize();
 
         _mouths = new[] { Mouth(-1f), Mouth(1f) };
-        var wallLeft = _mouths[0].S;
-        var wallRight = _mouths[1].S;
+        var leftMouth = _mouths[0].S;
+        var rightMouth = _mouths[1].S;
         // The roadway ends at the nearer mouth. The turning circle fan fills the rest from there.
-        var tapered = Math.Min(wallLeft, wallRight);
+        var tapered = Math.Min(leftMouth, rightMouth);
 
-        var leftSlabs = Slabs(wallLeft);
-        var rightSlabs = Slabs(wallRight);
+        var leftSlabs = Slabs(leftMouth);
+        var rightSlabs = Slabs(rightMouth);
 
         Vector3 At(int i, float a, float lift = 0f) => Path[i].At + Path[i].Out * a + Vector3.up * lift;
         // Maps 0..1 across the pavement onto the 0.338..0.662 band of the texture.
@@ -1647,7 +1647,7 @@ internal static class HillRoad
             (i, a) => At(i, a, _kerb),
             new[] { -half - 2f, -half },
             (i, a) => LeftUv(i, (-half - a) / 2f),
-            true, Vector3.up, false, wallLeft);
+            true, Vector3.up, false, leftMouth);
 
         float Spin(Vector3 p) => Mathf.Atan2(p.z - _circle.z, p.x - _circle.x);
 
@@ -1658,22 +1658,22 @@ internal static class HillRoad
         }
 
         Strip("Pavement kerb", walk, (i, a) => At(i, -half, a * _kerb), new[] { 0f, 1f },
-            (i, a) => LeftUv(i, (1f - a) * _kerb * 0.5f), true, edgeAt, true, wallLeft);
+            (i, a) => LeftUv(i, (1f - a) * _kerb * 0.5f), true, edgeAt, true, leftMouth);
         Strip("Pavement back", walk, (i, a) => At(i, -half - Walk, a * _kerb - 0.4f * (1f - a)),
             new[] { 0f, 1f }, (i, a) => LeftUv(i, 1f - (1f - a) * (_kerb + 0.4f) * 0.5f), true, -edgeAt, true,
-            wallLeft);
+            leftMouth);
 
         Strip("Verge", walk, (i, a) => At(i, half + a * Side(Path[i].Dist), _kerb), new[] { 0f, 1f },
-            (i, a) => RightUv(i, a * Side(Path[i].Dist) / 2f), true, Vector3.up, false, wallRight);
+            (i, a) => RightUv(i, a * Side(Path[i].Dist) / 2f), true, Vector3.up, false, rightMouth);
 
         Strip("Verge kerb", walk, (i, a) => At(i, half, a * _kerb),
             new[] { 0f, 1f }, (i, a) => RightUv(i, (1f - a) * _kerb * 0.5f), true,
-            -edgeAt, true, wallRight);
+            -edgeAt, true, rightMouth);
 
         Strip("Verge back", walk, (i, a) => At(i, half + Side(Path[i].Dist), a * _kerb - 0.4f * (1f - a)),
             new[] { 0f, 1f },
             (i, a) => RightUv(i, Side(Path[i].Dist) / 2f - (1f - a) * (_kerb + 0.4f) * 0.5f), true, edgeAt, true,
-            wallRight);
+            rightMouth);
 
         // Falls back to the pavement material until the renderer's wall material exists. Ensure
         // swaps it in later.
@@ -1763,7 +1763,7 @@ internal static class HillRoad
         var west = new List<Vector3> { mouth.At - mouth.Across * half };
         for (var i = 0; i < Path.Count; i++)
         {
-            if (Path[i].Dist > tapered && Path[i].Dist < wallLeft)
+            if (Path[i].Dist > tapered && Path[i].Dist < leftMouth)
             {
                 west.Add(At(i, -half));
             }
@@ -1773,7 +1773,7 @@ internal static class HillRoad
 
         for (var i = Path.Count - 1; i >= 0; i--)
         {
-            if (Path[i].Dist > tapered && Path[i].Dist < wallRight)
+            if (Path[i].Dist > tapered && Path[i].Dist < rightMouth)
             {
                 west.Add(At(i, half));
             }
