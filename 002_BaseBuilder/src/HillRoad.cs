@@ -1964,11 +1964,11 @@ internal static class HillRoad
             var wallMat = BuilderMod.Instance?.Renderer?.RoadWallMaterial;
             if (wallMat is not null)
             {
-                foreach (var mesh in Root.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var renderer in Root.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    if (mesh != null && mesh.name.StartsWith("Retaining wall", StringComparison.Ordinal))
+                    if (renderer != null && renderer.name.StartsWith("Retaining wall", StringComparison.Ordinal))
                     {
-                        mesh.sharedMaterial = wallMat;
+                        renderer.sharedMaterial = wallMat;
                     }
                 }
 
