@@ -494,10 +494,10 @@ namespace BaseBuilder
                 return;
             }
 
-            var ids2 = CaptureIds();
+            var pieceIds = CaptureIds();
             var anchor = State.Anchors.FirstOrDefault(a => a.Id == _captureAnchor);
             string suggestion = anchor == null ? "My blueprint" : Rules.BaseNameOf(State, anchor.PropertyCode);
-            AskBlueprintName(ids2, suggestion);
+            AskBlueprintName(pieceIds, suggestion);
         }
 
         private List<string> CaptureIds()
