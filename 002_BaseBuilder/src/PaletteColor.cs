@@ -55,17 +55,17 @@ static class PaletteColor
 
         var hi = Math.Max(r, Math.Max(g, b));
         var lo = Math.Min(r, Math.Min(g, b));
-        // The spread between the largest and smallest channel is the chroma, despite its name;
+        // The spread between the largest and smallest channel is the chroma;
         // zero means grey, and grey gets hue 0.
-        var hue = hi - lo;
+        var chroma = hi - lo;
 
-        var h = hue == 0 ? 0f
-            : hi == r ? (g - b) / hue
-            : hi == g ? (b - r) / hue + 2
-            : (r - g) / hue + 4;
+        var h = chroma == 0 ? 0f
+            : hi == r ? (g - b) / chroma
+            : hi == g ? (b - r) / chroma + 2
+            : (r - g) / chroma + 4;
 
         // Adding 1 before the modulo turns a negative red sector into a positive hue: h = -1 gives
         // 5/6.
-        return ((h / 6f + 1) % 1, hi == 0 ? 0 : hue / hi, hi);
+        return ((h / 6f + 1) % 1, hi == 0 ? 0 : chroma / hi, hi);
     }
 }
