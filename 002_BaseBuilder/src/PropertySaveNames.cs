@@ -43,13 +43,12 @@ internal static class PropertySaveNames
 
     private static string Suffixed(string name, string suffix)
     {
-        // Despite its name, this finds the first full stop.
-        int colon = name.IndexOf('.');
+        int stop = name.IndexOf('.');
         // The suffix goes on the end unless the name is unusable only because of its stem; then it
         // goes before the first full stop, so "con.base" becomes "con 2.base" and the stem is no
         // longer a device name.
-        if (colon < 0 || Usable(Key(name))) return name + suffix;
-        return name.Insert(colon, suffix);
+        if (stop < 0 || Usable(Key(name))) return name + suffix;
+        return name.Insert(stop, suffix);
     }
 
     /// <summary>
@@ -73,10 +72,10 @@ internal static class PropertySaveNames
         for (int n = 2; n < 100000; n++)
         {
             string suffix = " " + n;
-            string longer = name.Length + suffix.Length > MaxBaseName
+            string shortened = name.Length + suffix.Length > MaxBaseName
                 ? name.Substring(0, MaxBaseName - suffix.Length).TrimEnd()
                 : name;
-            string candidate = Suffixed(longer, suffix);
+            string candidate = Suffixed(shortened, suffix);
             if (!claimed.Contains(Key(candidate)) && Usable(Key(candidate)))
                 return candidate;
         }
