@@ -133,7 +133,7 @@ internal static partial class NativeFurnishingAuthority
             _indexedRevision = world.Revision;
             _indexedCount = world.Pieces.Count;
         }
-        return PieceIndex.TryGetValue(supportId, out var support2) ? support2 : null;
+        return PieceIndex.TryGetValue(supportId, out var found) ? found : null;
     }
     private static World? _indexedWorld;
 
@@ -232,7 +232,7 @@ internal static partial class NativeFurnishingAuthority
         var clearHalf = Mathf.Max(.08f, height * .5f - .05f);
         // Half-width of the per-tile overlap box, slightly wider for free placement because a
         // fractional offset straddles tiles.
-        var appliedObjectTheme = fractional ? 0.245f : 0.22f;
+        var tileHalf = fractional ? 0.245f : 0.22f;
         var clearance = 0f;
         System.Collections.Generic.List<GridItem>? carried = null;
         // Tabletop items are lifted onto furniture below; clearance raises the test boxes and
@@ -260,7 +260,7 @@ internal static partial class NativeFurnishingAuthority
             var centre = neighbour.transform.position + offset + Vector3.up * (clearance + height * .5f + .035f);
             // Two tests: a wide box against anything except floor-bearing pieces, and a thin 0.05
             // core against structure only.
-            if (Blocked(centre, new Vector3(appliedObjectTheme, clearHalf, appliedObjectTheme), Quaternion.identity, target, null, structure: false, supports: carried) ||
+            if (Blocked(centre, new Vector3(tileHalf, clearHalf, tileHalf), Quaternion.identity, target, null, structure: false, supports: carried) ||
                 Blocked(centre, new Vector3(.05f, clearHalf, .05f), Quaternion.identity, target, null, structure: true, supports: carried))
             { reason = "This furniture would overlap a wall, furnishing or another object."; return false; }
             placements[(coordinatePair.coord2.x, coordinatePair.coord2.y)] = centre;
@@ -310,10 +310,10 @@ internal static partial class NativeFurnishingAuthority
         if (!(hollowWindow && Math.Abs(relative.x) <= 1.85f && relative.y >= .2f && relative.y <= 3f && Math.Abs(relative.z - 2f) <= .35f) &&
             (colliders.Length == 0 || colliders.Min(c => (c.ClosestPoint(position) - position).sqrMagnitude) > .16f))
         { reason = "Place this furnishing against a solid part of the wall or roof."; return false; }
-        var support2 = pattern.BoundingCollider;
-        var localCentre = pattern.transform.InverseTransformPoint(support2.transform.TransformPoint(support2.center));
+        var bounding = pattern.BoundingCollider;
+        var localCentre = pattern.transform.InverseTransformPoint(bounding.transform.TransformPoint(bounding.center));
         // Bounds are shrunk to 96% so a flush neighbour does not count as overlap.
-        var half = support2.size * .48f; var normal = surface.transform.rotation * rotation;
+        var half = bounding.size * .48f; var normal = surface.transform.rotation * rotation;
         if (UsefulHomes.IsCover(instance.ID) && (normal * Vector3.up).y < .99f) { reason = "Curtains and blinds hang upright."; return false; }
         var upright = FurnitureCatalog.IsCeiling(instance.ID);
         if (FurnitureCatalog.PropMountOf(instance.ID).HasValue && (normal * Vector3.up).y < .99f)
