@@ -208,10 +208,10 @@ internal static partial class RainHeightOverlay
 
     private static void Initialize(Texture source, float size, Vector2 range)
     {
-        int height = source.width;
+        int width = source.width;
         // Both sides must be within 16..2048 texels, which bounds the three float arrays at about
         // 4M entries each.
-        if (height is < 16 or > 2048 || source.height is < 16 or > 2048)
+        if (width is < 16 or > 2048 || source.height is < 16 or > 2048)
             throw new InvalidDataException("Unexpected native rain height-map dimensions.");
         if (!SystemInfo.supportsAsyncGPUReadback || !SystemInfo.SupportsTextureFormat(TextureFormat.RFloat))
             throw new InvalidDataException("Asynchronous native rain-map capture is unsupported.");
