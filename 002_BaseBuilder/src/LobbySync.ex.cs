@@ -826,7 +826,7 @@ internal sealed class LobbySync : IDisposable
         // header is remembered as rejected so the notice appears only once.
         if (parts.Length != 6 || parts[0] != Codec.Protocol.ToString() || !Guid.TryParseExact(parts[1], "N", out _) ||
             !int.TryParse(parts[2], out int revision) || revision < 0 ||
-            !int.TryParse(parts[3], out int version) || version < 0 || version > 1 ||
+            !int.TryParse(parts[3], out int bank) || bank < 0 || bank > 1 ||
             !int.TryParse(parts[4], out int chunks) || chunks < 1 || chunks > MaxChunks ||
             parts[5].Length != 64)
         {
@@ -848,7 +848,7 @@ internal sealed class LobbySync : IDisposable
         StringBuilder builder = new();
         for (int i = 0; i < chunks; i++)
         {
-            string chunk = _service.GetLobbyData($"S1BB_{version}_{i}");
+            string chunk = _service.GetLobbyData($"S1BB_{bank}_{i}");
             if (string.IsNullOrEmpty(chunk) || chunk.Length > ChunkSize) { Waiting($"part {i + 1} of {chunks} of the building data is missing"); return; }
             builder.Append(chunk);
         }
