@@ -422,11 +422,11 @@ internal static class MerchantShowroom
             // Gables stand at local z -6 (porch front), -2 (wall line) and 6 (rear); the ridge
             // caps sit midway at -4, 0 and 4.
             float[] gableZ = { -6f, -2f, 6f };
-            foreach (var x in gableZ)
+            foreach (var z in gableZ)
             {
                 var gable = new GameObject("Stock gable infill");
                 gable.transform.SetParent(_extras.transform, false);
-                gable.transform.localPosition = new Vector3(0f, 3f, x);
+                gable.transform.localPosition = new Vector3(0f, 3f, z);
                 gable.AddComponent<MeshFilter>().sharedMesh = _wideGable;
                 var rendererComponent = gable.AddComponent<MeshRenderer>();
                 rendererComponent.sharedMaterial = gableTransform.GetComponent<Renderer>().sharedMaterial;
@@ -437,12 +437,12 @@ internal static class MerchantShowroom
 
             var capTransform = original.transform.Find("Ridge cap") ?? throw new InvalidOperationException("Stock ridge cap is unavailable.");
             float[] capZ = { -4f, 0f, 4f };
-            foreach (var x in capZ)
+            foreach (var z in capZ)
             {
                 var cap = UnityEngine.Object.Instantiate(capTransform.gameObject);
                 cap.name = "Stock ridge cap";
                 cap.transform.SetParent(_extras.transform, false);
-                cap.transform.localPosition = new Vector3(0f, 4.28f, x);
+                cap.transform.localPosition = new Vector3(0f, 4.28f, z);
                 // The renderer and object are turned on by hand, because the copy comes from a
                 // source model that was deactivated above.
                 cap.GetComponent<Renderer>().enabled = true;
