@@ -922,11 +922,11 @@ internal static class MerchantShowroom
         ClearArchitecture();
         _renderer?.Dispose(); _renderer = null;
         BuilderMod.Instance?.LoggerInstance.Warning("Big John's showroom kept the original yard unchanged: " + reason);
-        var fail = BuilderMod.Instance;
+        var mod = BuilderMod.Instance;
         // Only the host tries other sites, in this order: the next candidate, moving back, a spare
         // site, then rescue. It stops at the first that succeeds, with no warning shown.
-        if (fail is not null && fail.IsHost && (MerchantRoom.TryNext() || FurnitureTrader.MoveBack() || FurnitureTrader.TrySpareSite() || MerchantRoom.Rescue(Site))) return;
-        fail?.Notify(fail.IsHost ? "Big John's shop can't open where it stands: something is in the way. Stand where you want it and move it from F10 (Settings)." :
+        if (mod is not null && mod.IsHost && (MerchantRoom.TryNext() || FurnitureTrader.MoveBack() || FurnitureTrader.TrySpareSite() || MerchantRoom.Rescue(Site))) return;
+        mod?.Notify(mod.IsHost ? "Big John's shop can't open where it stands: something is in the way. Stand where you want it and move it from F10 (Settings)." :
             "Big John's shop can't open where it stands. The host can move it from F10 (Settings).");
     }
 
