@@ -20,8 +20,8 @@ internal static class MerchantShowroom
     internal const string DoorId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70002";
     internal const string StepsId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70003";
     private const string StepsAnchorId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70001";
-    static Vector3 _sitePosition = new(122f, 2.09f, -6f);
-    static int _siteQuarterTurn = 2;
+    static Vector3 _sitePosition = new(MerchantPlot.UsualX, MerchantPlot.UsualY, MerchantPlot.UsualZ);
+    static int _siteQuarterTurn = MerchantPlot.UsualRotation;
     static bool _siteConfigured = true;
     internal static MerchantSite Site { get; private set; } = MerchantPlot.Usual;
     internal static readonly Bounds HouseApproachReserve = new(new Vector3(146f, 0f, -23f), new Vector3(12f, 100f, 74f));
