@@ -723,11 +723,11 @@ namespace BaseBuilder
 			var unit = CashPile.MAX_AMOUNT;
 			var money = Mathf.Clamp(Shown.Values.Sum(), 0f, _vanillaPiles * unit);
 			// The first half of the placed piles, rounded up: 12 placed gives 6, 5 placed gives 3.
-			var door = (Full.Count + 1) / 2;
+			var firstHalf = (Full.Count + 1) / 2;
 			// The first half of the piles each hold one pile's worth; the rest share
 			// what the scene's other piles held, so the whole amount fits.
-			var group = Full.Count > door
-				? Mathf.Max(unit, (_vanillaPiles - door) * unit / (Full.Count - door))
+			var group = Full.Count > firstHalf
+				? Mathf.Max(unit, (_vanillaPiles - firstHalf) * unit / (Full.Count - firstHalf))
 				: unit;
 			// While this is set, Displayed ignores calls, so the amounts set here are never
 			// written back into Shown and counted twice.
@@ -739,7 +739,7 @@ namespace BaseBuilder
 					var pile = Full[i];
 					if (pile == null)
 						continue;
-					var size = i < door ? unit : group;
+					var size = i < firstHalf ? unit : group;
 					var part = Mathf.Min(size, money);
 					// Scales this pile's share into its own 0 to unit range. With a 1.67-unit pile
 					// holding 0.83 units, it is asked to show half a unit.
