@@ -512,12 +512,12 @@ namespace BaseBuilder
 			glow.transform.SetParent(_root.transform, false);
 			// Warm light inside the villa, seen through its windows.
 			glow.transform.localPosition = new Vector3(0f, 2.2f, -5.2f);
-			var glass = glow.AddComponent<Light>();
-			glass.type = LightType.Point;
-			glass.color = new Color(1.000f, 0.78f, 0.55f);
-			glass.intensity = 1.2f;
-			glass.range = 7f;
-			glass.shadows = UnityEngine.LightShadows.None;
+			var glowLight = glow.AddComponent<Light>();
+			glowLight.type = LightType.Point;
+			glowLight.color = new Color(1.000f, 0.78f, 0.55f);
+			glowLight.intensity = 1.2f;
+			glowLight.range = 7f;
+			glowLight.shadows = UnityEngine.LightShadows.None;
 			// Lights under the roof's overhang.
 			foreach (var x in new[] { -3.5f, 0f, 3.5f })
 			{
