@@ -9,7 +9,7 @@ namespace BaseBuilder;
 internal sealed class LobbySnapshotEnvelope
 {
     public int Revision { get; set; }
-    public int Protocol { get; set; } = 14;
+    public int Protocol { get; set; } = Codec.Protocol;
     public string Session { get; set; } = "";
     public string Packed { get; set; } = "";
     public string Hash { get; set; } = "";
@@ -55,7 +55,7 @@ internal static class LobbySnapshotPush
             var env = Codec.Decode<LobbySnapshotEnvelope>(Encoding.UTF8.GetString(raw), 1_048_576);
             // The revision must be strictly newer, so a replayed or reordered push cannot roll the
             // layout back.
-            if (env.Protocol != 14 || env.Session != activeSession || !Guid.TryParseExact(env.Session, "N", out _)
+            if (env.Protocol != Codec.Protocol || env.Session != activeSession || !Guid.TryParseExact(env.Session, "N", out _)
                 || env.Revision <= currentRevision || string.IsNullOrEmpty(env.Packed)
                 || env.Packed.Length > MaximumMessageCharacters || env.Hash == null || env.Hash.Length != 64
                 || Codec.Hash(env.Packed) != env.Hash) return false;

@@ -8,7 +8,7 @@ namespace BaseBuilder;
 
 public sealed class WorldDelta
 {
-    public int Protocol { get; set; } = 14;
+    public int Protocol { get; set; } = Codec.Protocol;
     public string Session { get; set; } = "";
     public int FromRevision { get; set; }
     public int ToRevision { get; set; }
@@ -88,7 +88,7 @@ public sealed class WorldDelta
     public bool TryApply(World before, out World after, out string reason)
     {
         after = null;
-        if (Protocol != 14) { reason = "different protocol"; return false; }
+        if (Protocol != Codec.Protocol) { reason = "different protocol"; return false; }
         // A change must move strictly forward from the exact revision held here. A stale change, a
         // replayed change or a change with equal revisions is refused before any hashing.
         if (FromRevision != before.Revision || ToRevision <= FromRevision)
