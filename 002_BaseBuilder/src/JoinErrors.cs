@@ -59,7 +59,7 @@ internal static class JoinErrors
         if (!Watching) return;
         Watching = false;
         try { Application.logMessageReceived -= _callback; } catch { }
-        // What repeated, because a message printed sixty times is a faster clue than sixty.
+        // What repeated, because a message printed sixty times is a faster clue than sixty copies of it.
         List<string> recurring = Seen.Where(p => p.Value > 1).OrderByDescending(p => p.Value).Take(10)
             .Select(p => $"\"{Short(p.Key)}\" x{p.Value}").ToList();
         if (_copied > 0)
