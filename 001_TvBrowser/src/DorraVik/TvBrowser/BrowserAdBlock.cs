@@ -54,8 +54,8 @@ namespace DorraVik.TvBrowser
             // parsing cost and keeps data: and blob: URLs untouched.
             if(value==null||value.Length>8192||!Uri.TryCreate(value,UriKind.Absolute,out var address)
                     ||(address.Scheme!="http"&&address.Scheme!="https"))return false;
-            foreach(var blocked in Hosts)if(address.Host.Equals(blocked,StringComparison.OrdinalIgnoreCase)
-                    ||address.Host.EndsWith("."+blocked,StringComparison.OrdinalIgnoreCase))return true;
+            foreach(var host in Hosts)if(address.Host.Equals(host,StringComparison.OrdinalIgnoreCase)
+                    ||address.Host.EndsWith("."+host,StringComparison.OrdinalIgnoreCase))return true;
             // On youtube.com only the /pagead/ subtree and the exact /api/stats/ads path are
             // blocked; all other YouTube traffic must pass.
             return(address.Host.Equals("youtube.com",StringComparison.OrdinalIgnoreCase)

@@ -158,7 +158,7 @@ static class Program {
                 string result=website is null?"no page":await website.SetAudioDelay(delayMilliseconds);Emit(new{type="lipSync",milliseconds=delayMilliseconds,message=result});return;}
             // Gain arrives as a whole number from 0 to 1000 and is scaled down, so 250 becomes
             // 0.25.
-            if(op=="gain"){if(!root.TryGetProperty("value",out var parsedGain)||!parsedGain.TryGetInt32(out var gainPercent)||gainPercent<0||gainPercent>1000)throw new InvalidDataException("Gain must be 0 to 1000.");website?.SetGain(gainPercent/1000.0);return;}
+            if(op=="gain"){if(!root.TryGetProperty("value",out var parsedGain)||!parsedGain.TryGetInt32(out var gainPerMille)||gainPerMille<0||gainPerMille>1000)throw new InvalidDataException("Gain must be 0 to 1000.");website?.SetGain(gainPerMille/1000.0);return;}
             if(op is not("load"or"play"or"pause"or"seek"or"volume"or"stop"or"home"or"mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"or"back"or"forward"or"navigate"or"adBlock"))throw new InvalidDataException("Unknown TV command.");
             if(op=="load"&&(!root.TryGetProperty("videoId",out var v)||!Regex.IsMatch(v.GetString()??"","^[a-zA-Z0-9_-]{11}$")))throw new InvalidDataException("A valid YouTube video ID is required.");
             // A position is checked for any command that carries one, limited to 0 through 86400
@@ -172,11 +172,11 @@ static class Program {
             // Navigation-type commands refresh the ad configuration before they run, so the new
             // page loads with current rules.
             if(website is not null&&op is "home"or"navigate"or"back"or"forward"or"load")await website.PrepareAdConfiguration(stop.Token);
-            bool changesConfiguration=website is not null&&await website.Command(op,root,lastRevision);
-            if(changesConfiguration&&op=="adBlock")await website.PrepareAdConfiguration(stop.Token);
+            bool handled=website is not null&&await website.Command(op,root,lastRevision);
+            if(handled&&op=="adBlock")await website.PrepareAdConfiguration(stop.Token);
             // Input commands that the site handled are not acknowledged, which keeps high-rate
             // mouse and key traffic off the event queue.
-            if(!changesConfiguration||op is not("mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"))Emit(new{type="ack",command=op,revision=lastRevision});
+            if(!handled||op is not("mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"))Emit(new{type="ack",command=op,revision=lastRevision});
         }catch(OperationCanceledException)when(stop.IsCancellationRequested){}
         catch(Exception ex){Emit(new{type="error",code="invalid_command",message=ex.Message,fatal=false});}
     }

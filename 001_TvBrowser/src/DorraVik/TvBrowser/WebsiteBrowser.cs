@@ -358,7 +358,7 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
         string op = Text(c, "action"), id = Text(c, "videoId");
         if (op is not ("play" or "pause" or "seek") || !Id(id)) return;
         // NaN, infinite, negative or over-86400 s positions are dropped silently.
-        if (!c.TryGetProperty("position", out JsonElement e) || !e.TryGetDouble(out double video) || double.IsNaN(video) || double.IsInfinity(video) || video < 0 || video > 86_400) return;
+        if (!c.TryGetProperty("position", out JsonElement e) || !e.TryGetDouble(out double position) || double.IsNaN(position) || double.IsInfinity(position) || position < 0 || position > 86_400) return;
         lock (gate)
         {
             long now = Compat.Ticks;
@@ -368,8 +368,8 @@ internal sealed class WebsiteBrowser(CoreWebView2 web, Action<object> emit, Brow
             if (!active || !Bool(c, "userAction") || now - lastInput > 10000 || id != expectedVideo) return;
             // Within 250 ms of the last control, only the newest intent is kept. A burst such as
             // seek then play collapses to the last action, and Poll sends it later.
-            if (now - lastControl < 250) { queuedIntent = new(op, id, video); return; }
-            lastControl = now; Emit(new { type = "control", action = op, videoId = id, position = video, revision });
+            if (now - lastControl < 250) { queuedIntent = new(op, id, position); return; }
+            lastControl = now; Emit(new { type = "control", action = op, videoId = id, position, revision });
         }
     }
 
