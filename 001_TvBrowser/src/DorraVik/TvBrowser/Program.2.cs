@@ -40,7 +40,7 @@ static class Program {
     [DllImport("user32.dll")]static extern bool SetProcessDpiAwarenessContext(IntPtr value);
     static void Emit(object data)=>events.Writer.TryWrite(JsonSerializer.Serialize(data));
     static bool RuntimeInstalled() { try { return !string.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString()); } catch(WebView2RuntimeNotFoundException) {return false;} catch(DllNotFoundException) {return false;} }
-    static void Ready() => Emit(new{type="ready",protocol=1,width=1280,height=720,captureFps=30,audio="speakers",lipSync=true,available=true});
+    static void Ready() => Emit(new{type="ready",protocol=1,width=SharedOutput.Width,height=SharedOutput.Height,captureFps=SharedOutput.Fps,audio="speakers",lipSync=true,available=true});
     [STAThread] static int Main(string[] args) {
         string? session=null;int parent=0;
         for(int i=0;i<args.Length;i++) switch(args[i]){case "--session" when i+1<args.Length:session=args[++i];break;case "--parent-pid" when i+1<args.Length:int.TryParse(args[++i],out parent);break;default:Console.Error.WriteLine("Unknown or incomplete helper argument.");return 2;}
@@ -89,7 +89,7 @@ static class Program {
                     browser.ProcessFailed+=(_,e)=>{if(e.ProcessFailedKind==CoreWebView2ProcessFailedKind.BrowserProcessExited||e.ProcessFailedKind==CoreWebView2ProcessFailedKind.RenderProcessExited){Emit(new{type="error",code="browser_failed",message="The TV browser closed.",fatal=true});stop.Cancel();}};
                     // Focus emulation lets the page act as focused while the window stays hidden.
                     await browser.CallDevToolsProtocolMethodAsync("Emulation.setFocusEmulationEnabled","{\"enabled\":true}");
-                    capture=new WindowCapture(window.Handle,1280,720,shared.Paint);
+                    capture=new WindowCapture(window.Handle,SharedOutput.Width,SharedOutput.Height,shared.Paint);
                     site.Poll(stop.Token);
                     pageLoaded=true;started.TrySetResult(true);Ready();
                 }catch(Exception ex){Console.Error.WriteLine(ex);code=3;stop.Cancel();}
