@@ -51,8 +51,7 @@ static class Program {
         SharedOutput? shared=null;BrowserProfileLease? profile=null;WindowCapture? capture=null;
         try{
             shared=new SharedOutput(session);output=shared;
-            string baseDirectory=AppContext.BaseDirectory;
-            profile=BrowserProfileLease.Acquire(baseDirectory);
+            profile=BrowserProfileLease.Acquire(AppContext.BaseDirectory);
             using var window=new HiddenWindow();
             using var watchdog=new System.Windows.Forms.Timer{Interval=100};
             // Checks every 100 ms, so the helper closes soon after the game exits or after any
