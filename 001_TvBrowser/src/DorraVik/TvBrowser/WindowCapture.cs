@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace DorraVik.TvBrowser
 {
     // Captures a window of this program at SharedOutput.Fps on the window's own thread and hands
-    // each top-down 32-bit BGRA picture to paint (buffer, pitch, capture time in Stopwatch ticks).
+    // each top-down 32-bit BGRA picture to paint (buffer, pitch, capture time on the Stopwatch clock).
     internal sealed class WindowCapture : IDisposable
     {
         private readonly Control window;
