@@ -13,7 +13,7 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M15 and M29-M33: renaming a base at a piece, the management window and what a base offers, through the mod's start.
+// Renaming a base at a piece, the management window and what a base offers, through the mod's start.
 public class BaseJobTests
 {
     static Anchor A(Game g) => g.Mod.State.Anchors[0];
@@ -29,7 +29,7 @@ public class BaseJobTests
 
     internal static void Click(string name) => GameObject.Find(name).GetComponent<Button>().onClick.Invoke();
 
-    [Fact] // M29
+    [Fact]
     public void F10OpensTheBasesPageAndTheNavShowsTheOthers()
     {
         using var game = WithBase();
@@ -40,7 +40,7 @@ public class BaseJobTests
         Assert.NotNull(GameObject.Find("Settings tabs/PRICES"));
     }
 
-    [Fact] // M15
+    [Fact]
     public void F2AtAPieceRenamesItsBase()
     {
         using var game = WithBase();
@@ -50,7 +50,7 @@ public class BaseJobTests
         Assert.Equal("Shed", A(game).BaseName);
     }
 
-    [Fact] // M30
+    [Fact]
     public void TheAccessTabSetsWhoMayBuild()
     {
         using var game = WithBase();
@@ -61,7 +61,7 @@ public class BaseJobTests
         Assert.Equal(BaseAccess.Trusted, A(game).BuildAccess);
     }
 
-    [Fact] // M31
+    [Fact]
     public void TheLightsSwitchTurnsTheBaseOff()
     {
         using var game = WithBase();
@@ -71,7 +71,7 @@ public class BaseJobTests
         Assert.False(A(game).InteriorLightsOn);
     }
 
-    [Fact] // M31: the switch on a wall of the base
+    [Fact] // The switch on a wall of the base
     public void TheWallSwitchTogglesTheBaseLights()
     {
         using var game = WithBase(w => w.Pieces.Add(P(w.Anchors[0], PieceKind.LightSwitch)));
@@ -79,7 +79,7 @@ public class BaseJobTests
         Assert.False(A(game).InteriorLightsOn);
     }
 
-    [Fact] // M32
+    [Fact]
     public void WorkerDoorsOpenForAWorkerOfTheBaseAndCloseAfter()
     {
         using var game = WithBase();
@@ -99,7 +99,7 @@ public class BaseJobTests
         Assert.False(game.Mod.State.Pieces.Single(Rules.IsDoor).DoorOpen);
     }
 
-    [Fact] // M33
+    [Fact]
     public void ABaseBecomesAnOwnedGamePropertyWhoseWorkersWaitAndWalkOnIt()
     {
         using var game = WithBase();

@@ -8,10 +8,10 @@ using static BaseBuilder.Tests.SurfaceAndGroundJobTests;
 
 namespace BaseBuilder.Tests;
 
-// M18-M20: saving, placing and sharing blueprints, through the mod's start.
+// Saving, placing and sharing blueprints, through the mod's start.
 public class BlueprintJobTests
 {
-    [Fact] // M18
+    [Fact]
     public void TwoCornersClickedOnABaseAreSavedAsABlueprintFile()
     {
         // A base standing on the ground (its floors 0.24 m up), floors in a row east of the player's own:
@@ -34,7 +34,7 @@ public class BlueprintJobTests
         Assert.Equal(("Shed", 3), (saved!.Name, saved.Pieces.Count));
     }
 
-    [Fact] // M19
+    [Fact]
     public void PlaceBuildsAStarterFromTheKitsAndTheHostKeepsItInReach()
     {
         using var game = new Game();
@@ -62,7 +62,7 @@ public class BlueprintJobTests
         Assert.Equal(cabin.Pieces.Count, game.Mod.State.Pieces.Count);
     }
 
-    [Fact] // M20
+    [Fact]
     public void APastedCodeIsSavedCopiedAndRemovedButStartersStay()
     {
         using var game = new Game();
@@ -85,7 +85,7 @@ public class BlueprintJobTests
         Assert.False(UnityEngine.Object.FindObjectsOfType<Button>().Last(b => b.name == "REMOVE").interactable);
     }
 
-    [Fact] // M18, M20: the store keeps its own folder
+    [Fact] // The store keeps its own folder
     public void TheStoreNumbersNamesAndRemovesOnlyItsOwnFiles()
     {
         var folder = Directory.CreateTempSubdirectory("bab-store-").FullName;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BaseBuilder.Tests;
 
-// M5-M6: entering and leaving building, and choosing the piece and style.
+// Entering and leaving building, and choosing the piece and style.
 public class BuildingControlTests
 {
     static Game Start() => new();
@@ -24,7 +24,7 @@ public class BuildingControlTests
 
     static UnityEngine.UI.Button Button(string name) => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.name == name);
 
-    // M5: F7 enters (Ctrl+F7 does not), Esc and F7 leave; meanwhile the held item is hidden and the
+    // F7 enters (Ctrl+F7 does not), Esc and F7 leave; meanwhile the held item is hidden and the
     // game's hotbar, inventory input and interaction are blocked.
     [Fact]
     public void BuildingBlocksTheGameUntilLeft()
@@ -53,7 +53,7 @@ public class BuildingControlTests
         Assert.False(game.Mod.Active);
     }
 
-    // M5: losing control (the camera can no longer look) ends building.
+    // Losing control (the camera can no longer look) ends building.
     [Fact]
     public void LostControlsEndBuilding()
     {
@@ -66,7 +66,7 @@ public class BuildingControlTests
         Assert.False(game.Mod.Active);
     }
 
-    // M6: digit keys pick a pinned slot, ] [ and the wheel step over owned pieces, F8 cycles owned styles,
+    // Digit keys pick a pinned slot, ] [ and the wheel step over owned pieces, F8 cycles owned styles,
     // a middle-click copies the aimed piece's kind and style.
     [Fact]
     public void KeysAndMiddleClickChoosePieceAndStyle()
@@ -99,7 +99,7 @@ public class BuildingControlTests
         Assert.Equal((PieceKind.Floor, BuildStyle.Concrete), (mod.SelectedKind, Style(mod)));
     }
 
-    // M6: Tab opens the palette only while building, F9 at any time; a piece and material chosen there
+    // Tab opens the palette only while building, F9 at any time; a piece and material chosen there
     // become the selection.
     [Fact]
     public void PaletteChoosesPieceAndStyle()

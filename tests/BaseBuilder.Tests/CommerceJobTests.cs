@@ -11,10 +11,10 @@ using static BaseBuilder.Tests.BaseJobTests;
 
 namespace BaseBuilder.Tests;
 
-// M34-M38: building kits, the yard trader, selling back and deliveries.
+// Building kits, the yard trader, selling back and deliveries.
 public class CommerceJobTests
 {
-    [Fact] // M36
+    [Fact]
     public void TheHostMovesBigJohnHereThenBackToHisUsualSpot()
     {
         using var game = WithBase(w => w.Merchant = new MerchantSite { X = 300 });
@@ -48,7 +48,7 @@ public class CommerceJobTests
         Assert.NotNull(FurnitureTrader.Yard.transform.Find("Display native cash register"));
     }
 
-    [Fact] // M34
+    [Fact]
     public void KitsBoughtThroughBigJohnsCartArePaidAndReachTheInventory()
     {
         using var game = new Game();
@@ -69,7 +69,7 @@ public class CommerceJobTests
         Assert.Equal(0, yard.Cart.GetCartCount(kit));
     }
 
-    [Fact] // M35
+    [Fact]
     public void BigJohnsShowroomOpensAtHisYardWithTodaysOffers()
     {
         using var log = new LifecycleTests.Log();
@@ -132,7 +132,7 @@ public class CommerceJobTests
         return bounds;
     }
 
-    [Fact] // M37
+    [Fact]
     public void AFurnishingSellsBackForFortyPercentButOnlyAtBigJohns()
     {
         using var game = new Game();
@@ -151,7 +151,7 @@ public class CommerceJobTests
         Assert.Equal((cash + 44f, 0), (money.cashBalance, inventory.IndexAllSlots(slot).Quantity));
     }
 
-    [Fact] // M38
+    [Fact]
     public void AYardOrderGoesToTheBaseBayWithAReceiptFirst()
     {
         using var game = WithBase(w => w.Pieces.Add(new Piece { Id = Guid.NewGuid().ToString(), AnchorId = w.Anchors[0].Id, Kind = PieceKind.DeliverySpot, Z = -1, DockSlot = 0 }));

@@ -8,10 +8,10 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M42-M44: rain cover, TVs, screenshot mode and diagnostics.
+// Rain cover, TVs, screenshot mode and diagnostics.
 public class EnvironmentMediaJobTests
 {
-    [Fact] // M42
+    [Fact]
     public void RainStopsUnderAClosedRoomAndAnOpenRoof()
     {
         // A closed roofed room, and east of it a roofed floor open on three sides: only the room
@@ -27,7 +27,7 @@ public class EnvironmentMediaJobTests
         Assert.Equal(2.93f, env.GetHeightFromPosition(new Vector3(4, 1, 0)), 0.05f);
     }
 
-    [Fact] // M43
+    [Fact]
     public void TheTvGetsAYoutubeAppThatReportsTheCompanionRefusesThisOs()
     {
         // The game's TV, built on a base floor from build mode (started as equipping it starts it).
@@ -50,7 +50,7 @@ public class EnvironmentMediaJobTests
         Assert.True(app.gameObject.activeSelf);
     }
 
-    [Fact] // M44
+    [Fact]
     public void F11HidesTheUiAndCtrlF7WritesAReport()
     {
         using var game = new Game();
@@ -67,7 +67,7 @@ public class EnvironmentMediaJobTests
         Assert.NotNull(archive.GetEntry("world.json"));
     }
 
-    [Fact] // M43: lip sync corrects drift and pause state, but never during adverts or past the end
+    [Fact] // Lip sync corrects drift and pause state, but never during adverts or past the end
     public void ReconcileSeeksAndTogglesOnlyWhenItShould()
     {
         YoutubeDecoderAction R(double local, bool localPaused, bool sharedPaused = false, bool ad = false, bool ended = false) =>
@@ -82,7 +82,7 @@ public class EnvironmentMediaJobTests
         Assert.Equal(10, YoutubeTvRules.Expected(10, true, 1000, 3000));
     }
 
-    [Fact] // M43: TV sound falls off with distance, is muffled by walls and silent from 20 m
+    [Fact] // TV sound falls off with distance, is muffled by walls and silent from 20 m
     public void LoudnessFallsOffAndMuffles()
     {
         Assert.Equal(0.5, YoutubeTvRules.Loudness(1, 1, 4, false), 6);
@@ -92,7 +92,7 @@ public class EnvironmentMediaJobTests
         Assert.Equal(0, YoutubeTvRules.Loudness(double.NaN, 1, 1, false));
     }
 
-    [Fact] // M43: a companion in a mod manager's folder is found; otherwise the standard place is used
+    [Fact] // A companion in a mod manager's folder is found; otherwise the standard place is used
     public void LocateFindsTheCompanionBesideAManagedMod()
     {
         var root = Directory.CreateTempSubdirectory("bab-tv-").FullName;
@@ -106,7 +106,7 @@ public class EnvironmentMediaJobTests
         Directory.Delete(root, true);
     }
 
-    [Fact] // M44: Escape ends screenshot mode, and Ctrl with the key does not start it
+    [Fact] // Escape ends screenshot mode, and Ctrl with the key does not start it
     public void EscapeEndsScreenshotModeAndCtrlDoesNotStartIt()
     {
         using var game = new Game();
@@ -118,7 +118,7 @@ public class EnvironmentMediaJobTests
         Assert.False(ScreenshotMode.Active);
     }
 
-    [Fact] // M44: the Settings page of the F10 window changes the host's rules and the building key, which holds after a restart
+    [Fact] // The Settings page of the F10 window changes the host's rules and the building key, which holds after a restart
     public void TheSettingsPageSwitchesCreativeModeAndRebindsTheBuildingKeyForGood()
     {
         using var game = new Game();

@@ -15,7 +15,7 @@ using Grid = Il2CppScheduleOne.Tiles.Grid;
 
 namespace BaseBuilder.Tests;
 
-// M39-M41: furniture on bases, seating and working fixtures.
+// Furniture on bases, seating and working fixtures.
 public class FurnitureJobTests
 {
     static T Item<T>(string id, Property home) where T : BuildableItem
@@ -37,7 +37,7 @@ public class FurnitureJobTests
         return part;
     }
 
-    [Fact] // M39
+    [Fact]
     public void RemovingFurnitureFromAnotherOwnersFloorIsRefusedUntilAllowed()
     {
         using var game = new Game(host: false);
@@ -68,7 +68,7 @@ public class FurnitureJobTests
         return UnityEngine.Object.FindObjectsOfType<SurfaceItem>().Single(i => i.Initialized && i.ItemInstance.ID == id);
     }
 
-    [Fact] // M41
+    [Fact]
     public void CurtainsHungOnABaseWallOpenThroughTheHostAndASinkFillsTheCanInHand()
     {
         var (w, a, _, _) = SaveJobTests.Base();
@@ -108,7 +108,7 @@ public class FurnitureJobTests
         Assert.Equal(game.Player, cupboard.StorageEntity.CurrentPlayerAccessor);
     }
 
-    [Fact] // M40
+    [Fact]
     public void SitPromptSeatsThePlayerAndBlocksCrouchAndPickUpUntilSpace()
     {
         using var game = new Game();
@@ -129,7 +129,7 @@ public class FurnitureJobTests
         Assert.InRange(game.Player.transform.position.y, 0f, 0.1f);
     }
 
-    [Fact] // M40/M41: a guest uses another owner's furnishings only once the owner grants building
+    [Fact] // A guest uses another owner's furnishings only once the owner grants building
     public void AGuestMaySitOnABaseChairOnlyWithTheOwnersGrant()
     {
         using var game = new Game(host: false);
@@ -148,7 +148,7 @@ public class FurnitureJobTests
         Assert.True(FurnitureSeating.IsSeated);
     }
 
-    [Fact] // M39: a click builds the aimed furnishing on the base floor; a taken tile or a bad request is refused first
+    [Fact] // A click builds the aimed furnishing on the base floor; a taken tile or a bad request is refused first
     public void FurnitureIsBuiltOnABaseFloorAndRefusedOnATakenTile()
     {
         var (w, a, floor, _) = SaveJobTests.Base();
@@ -181,7 +181,7 @@ public class FurnitureJobTests
         finally { builder.StopBuilding(); }
     }
 
-    [Fact] // M39: a click hangs the aimed wall furnishing on the base wall, against its face; a second one there is refused
+    [Fact] // A click hangs the aimed wall furnishing on the base wall, against its face; a second one there is refused
     public void AWallFurnishingHangsOnABaseWallAndASecondOneThereIsRefused()
     {
         var (w, a, _, _) = SaveJobTests.Base();
@@ -216,7 +216,7 @@ public class FurnitureJobTests
         finally { builder.StopBuilding(); }
     }
 
-    [Fact] // M40: which seats exist, how many people fit, and who yields a shared seat
+    [Fact] // Which seats exist, how many people fit, and who yields a shared seat
     public void SeatRulesNameFamiliesCountSeatsAndPickOneLoser()
     {
         Assert.Equal("bench", FurnitureSeatRules.Family("bb_decor_bench_oak"));
@@ -229,7 +229,7 @@ public class FurnitureJobTests
         Assert.False(FurnitureSeatRules.Occupied(0, 0, 0, 0, .8f, 0));
     }
 
-    [Fact] // M41: the save button hung on a base wall is a save point for the host
+    [Fact] // The save button hung on a base wall is a save point for the host
     public void TheSaveButtonHungOnABaseWallSavesTheGame()
     {
         var (w, a, _, _) = SaveJobTests.Base();
@@ -246,7 +246,7 @@ public class FurnitureJobTests
         Assert.Equal(("", 1), (point.IntObj.message, saves));
     }
 
-    [Fact] // M41: a guest's press on the wall save button is refused
+    [Fact] // A guest's press on the wall save button is refused
     public void TheSaveButtonRefusesAGuest()
     {
         using var game = new Game(host: false);

@@ -10,7 +10,7 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M1-M4: start-up, scenes, the frame supervisor and the title-screen balcony, through the mod's start.
+// Start-up, scenes, the frame supervisor and the title-screen balcony, through the mod's start.
 public class LifecycleTests
 {
     // The mod's log, caught from the console while a test runs.
@@ -44,7 +44,7 @@ public class LifecycleTests
         Assert.True(game.Mod.Active);
     }
 
-    // M1: the edition check passes, preferences are created and the banner is logged.
+    // The edition check passes, preferences are created and the banner is logged.
     [Fact]
     public void StartCreatesPreferencesAndBanner()
     {
@@ -58,7 +58,7 @@ public class LifecycleTests
         Assert.Contains(game.Mod.HarmonyInstance.GetPatchedMethods(), m => m.Name == nameof(LoadManager.StartGame));
     }
 
-    // M1: on a game edition that lacks the fields the mod needs, it unpatches, warns and ignores scenes.
+    // On a game edition that lacks the fields the mod needs, it unpatches, warns and ignores scenes.
     [Fact]
     public void WrongEditionSwitchesOff()
     {
@@ -77,7 +77,7 @@ public class LifecycleTests
         Directory.Delete(folder, true);
     }
 
-    // M2: a new save through the game's LoadManager, and the unloaded Main scene, reset the session.
+    // A new save through the game's LoadManager, and the unloaded Main scene, reset the session.
     [Fact]
     public void NewSaveAndUnloadResetTheSession()
     {
@@ -102,7 +102,7 @@ public class LifecycleTests
         Directory.Delete(other, true);
     }
 
-    // M2: joining as a client through the game's LoadManager starts a session with no save folder.
+    // Joining as a client through the game's LoadManager starts a session with no save folder.
     [Fact]
     public void ClientLoadDropsTheSaveFolder()
     {
@@ -112,7 +112,7 @@ public class LifecycleTests
         Assert.Equal("", game.Mod.LoadedSavePath);
     }
 
-    // M3: a failing subsystem is counted every frame, logged once, and the rest of the frame runs.
+    // A failing subsystem is counted every frame, logged once, and the rest of the frame runs.
     [Fact]
     public void FailingSubsystemIsCountedAndLoggedOnce()
     {
@@ -128,7 +128,7 @@ public class LifecycleTests
         Assert.True(game.Mod.Active);
     }
 
-    // M3: the tenth control error within a minute pauses building for the session.
+    // The tenth control error within a minute pauses building for the session.
     [Fact]
     public void RepeatedControlErrorsPauseBuilding()
     {
@@ -140,7 +140,7 @@ public class LifecycleTests
         Assert.False(game.Mod.Active);
     }
 
-    // M4: on the start's title screen the balcony takes the menu's cash piles and shows their cash front first,
+    // On the start's title screen the balcony takes the menu's cash piles and shows their cash front first,
     // and puts the scene's lighting back when the menu closes.
     [Fact]
     public void BalconySharesTheMenuCashAndEndsWithTheMenu()

@@ -12,7 +12,7 @@ using static BaseBuilder.Tests.SaveJobTests;
 
 namespace BaseBuilder.Tests;
 
-// M24-M28: one mod runs at a time (BuilderMod.Instance and the game's singletons are static), so a
+// One mod runs at a time (BuilderMod.Instance and the game's singletons are static), so a
 // host game opens its Steam lobby and publishes into it, is stopped, and a guest game then joins that
 // lobby; what a PC not run here would send is sent to the lobby as that PC's user.
 public class MultiplayerJobTests
@@ -70,7 +70,7 @@ public class MultiplayerJobTests
         return (w, a, host.Host.Lobby);
     }
 
-    [Fact] // M24: the host's lobby data becomes the guest's world
+    [Fact] // The host's lobby data becomes the guest's world
     public void AGuestTakesTheHostsBasesFromTheLobby()
     {
         var (w, _, lobby) = Published();
@@ -83,7 +83,7 @@ public class MultiplayerJobTests
         Assert.Equal(header[1], guest.Mod.SessionId);
     }
 
-    [Fact] // M24: without a lobby copy a guest asks in chat and takes the host's direct copy
+    [Fact] // Without a lobby copy a guest asks in chat and takes the host's direct copy
     public void AGuestWithoutALobbyCopyGetsTheHostsCopyThroughChat()
     {
         int asked = 0;
@@ -122,7 +122,7 @@ public class MultiplayerJobTests
     static List<BuildReply> Replies(ulong lobby, int from) =>
         Chat(lobby).Skip(from).Where(m => m.Text.StartsWith("S1BB9!")).Select(m => Decoded<BuildReply>(m.Text)).ToList();
 
-    [Fact] // M25: a guest's edit takes its kits at once; the host's refusal undoes it and gives them back
+    [Fact] // A guest's edit takes its kits at once; the host's refusal undoes it and gives them back
     public void AGuestEditPaysItsKitsAndARefusalReturnsThem()
     {
         var (_, a, lobby) = Published();
@@ -145,7 +145,7 @@ public class MultiplayerJobTests
         Assert.Equal("Someone built there first. Your kits were returned.", Notice(guest.Mod));
     }
 
-    [Fact] // M25: kits an undone edit can't give back yet stay owed, kept on disk for this host, and come back once there's room
+    [Fact] // Kits an undone edit can't give back yet stay owed, kept on disk for this host, and come back once there's room
     public void KitsThatDontFitStayOwedUntilThereIsRoom()
     {
         var (_, a, lobby) = Published();
@@ -169,7 +169,7 @@ public class MultiplayerJobTests
         Assert.Equal(1u, inventory.GetAmountOfItem(floor.ID));
     }
 
-    [Fact] // M25: the host runs a guest's edit once, answers a retry from its cache, and refuses one without kits applied
+    [Fact] // The host runs a guest's edit once, answers a retry from its cache, and refuses one without kits applied
     public void TheHostRunsAGuestEditOnceAndAnswersARetryFromItsCache()
     {
         var (host, lobby, rename) = Hosting();
@@ -190,7 +190,7 @@ public class MultiplayerJobTests
         Assert.Equal("Cabin", host.Mod.State.Anchors[0].BaseName);
     }
 
-    [Fact] // M26: a building packet with bytes no building message has is dropped before the game's handler; other chat reaches it
+    [Fact] // A building packet with bytes no building message has is dropped before the game's handler; other chat reaches it
     public void AMalformedBuildingPacketIsDroppedAndOtherChatReachesTheGame()
     {
         var (host, lobby, rename) = Hosting();
@@ -211,7 +211,7 @@ public class MultiplayerJobTests
         Assert.Equal("Cabin", host.Mod.State.Anchors[0].BaseName);
     }
 
-    [Fact] // M27: guests use the host's settings and its creative choice; only the host can change creative mode
+    [Fact] // Guests use the host's settings and its creative choice; only the host can change creative mode
     public void GuestsUseTheHostsSettingsAndOnlyTheHostSetsCreativeMode()
     {
         var (_, _, lobby) = Published((host, _) =>
@@ -232,7 +232,7 @@ public class MultiplayerJobTests
         Assert.DoesNotContain(Chat(lobby).Skip(said), m => m.Text.StartsWith("S1BB9?"));
     }
 
-    [Fact] // M27: a guest doesn't read another building protocol, and reports another build of the mod
+    [Fact] // A guest doesn't read another building protocol, and reports another build of the mod
     public void AGuestRefusesAnotherProtocolAndReportsAnotherBuild()
     {
         var (_, _, lobby) = Published();
@@ -247,7 +247,7 @@ public class MultiplayerJobTests
         Assert.Single(Directory.GetFiles(reports));
     }
 
-    [Fact] // M28: a joining guest sets up the host's furnishing on the home's grid, holds one whose grid hasn't come and reports it
+    [Fact] // A joining guest sets up the host's furnishing on the home's grid, holds one whose grid hasn't come and reports it
     // in its slow join, holds host settings for furniture not set up yet and replays them once it is, and copies the game's errors
     // into its log, each once
     public void AJoiningGuestHoldsEarlySettingsAndCopiesTheGamesErrors()

@@ -9,7 +9,7 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M7-M12: placing, placement controls, delivery bays, garden patches, removing and editing, on a running mod.
+// Placing, placement controls, delivery bays, garden patches, removing and editing, on a running mod.
 public class PlacementJobTests
 {
     // A saved base of two floors (and more); the scene holds the item registry, a furnishing grid and the bay material.
@@ -41,7 +41,7 @@ public class PlacementJobTests
     static BuildRequest Request(Game game, string action, string target = "", Piece? piece = null, Anchor? anchor = null) =>
         new() { Id = G(), Action = action, Target = target, Piece = piece, Anchor = anchor, PlayerCode = game.Player.PlayerCode };
 
-    [Fact] // M7
+    [Fact]
     public void AFoundationOnFreshGroundStartsANamedBaseWithAKitFromTheInventory()
     {
         using var log = new LifecycleTests.Log();
@@ -61,7 +61,7 @@ public class PlacementJobTests
         Assert.DoesNotContain("spawn-time initialization", log.ToString());
     }
 
-    [Fact] // M8
+    [Fact]
     public void LockNudgeRotateAndFreePlacementShapeThePlacedPiece()
     {
         var (game, _) = Start();
@@ -91,7 +91,7 @@ public class PlacementJobTests
         Assert.Equal(0u, Kits(PieceKind.Floor));
     }
 
-    [Fact] // M9
+    [Fact]
     public void ABayPlacedOnGroundNearTheBaseBecomesALoadingDockOfItsBase()
     {
         var (game, a) = Start();
@@ -110,7 +110,7 @@ public class PlacementJobTests
         Assert.Equal(0u, Kits(PieceKind.DeliverySpot));
     }
 
-    [Fact] // M10
+    [Fact]
     public void OutdoorFurnitureInHandLaysAGardenPatchOnTheAimedGrassThatIsSweptOnceNobodyIsBy()
     {
         var (game, a) = Start();
@@ -136,7 +136,7 @@ public class PlacementJobTests
         Assert.DoesNotContain(game.Mod.State.Pieces, Rules.IsGardenPatch);
     }
 
-    [Fact] // M11
+    [Fact]
     public void RightClickingAPieceTwiceRemovesItAndRefundsItsKit()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
@@ -151,7 +151,7 @@ public class PlacementJobTests
         Assert.Equal(2u, Kits(PieceKind.Wall));
     }
 
-    [Fact] // M14, M34: an undo takes the kit it needs from the storage rack nearby when the inventory has none
+    [Fact] // An undo takes the kit it needs from the storage rack nearby when the inventory has none
     public void UndoingARemovalTakesItsKitFromAStorageRackNearby()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
@@ -178,7 +178,7 @@ public class PlacementJobTests
         Assert.Equal("Undo confirmed. 1 kits came from storage nearby.", SaveJobTests.Notice(game.Mod));
     }
 
-    [Fact] // M11: the returned kit needs a free hotbar slot; the cash slot takes cash only
+    [Fact] // The returned kit needs a free hotbar slot; the cash slot takes cash only
     public void ARemovalWhoseKitHasNoRoomIsRefused()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
@@ -191,7 +191,7 @@ public class PlacementJobTests
         Assert.Contains(wall, game.Mod.State.Pieces);
     }
 
-    [Fact] // M12
+    [Fact]
     public void MMovesTheAimedPieceAndUChangesItsMaterialForAKit()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
@@ -213,7 +213,7 @@ public class PlacementJobTests
         Assert.Equal((0u, 1u), (Kits(PieceKind.Wall, BuildStyle.Brick), Kits(PieceKind.Wall)));
     }
 
-    [Fact] // M12: the host's kit and reach checks
+    [Fact] // The host's kit and reach checks
     public void TheHostRefusesAnEditWithoutItsKitOrFromAfar()
     {
         var (game, _) = Start((w, a) => w.Pieces.Add(P(a, PieceKind.Wall)));
@@ -233,7 +233,7 @@ public class PlacementJobTests
         Assert.Equal(BuildStyle.Timber, game.Mod.State.Pieces.Single(p => p.Id == wall.Id).Style);
     }
 
-    [Fact] // M9: dock slots
+    [Fact] // Dock slots
     public void BaysTakeTheLowestFreeSlotOfTheirPropertyUpToSixteen()
     {
         var (w, a, _, _) = Base();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BaseBuilder.Tests;
 
-// M21-M23: building data loaded and saved with the game save, and the save guard.
+// Building data loaded and saved with the game save, and the save guard.
 public class SaveJobTests
 {
     static string Json(Game g) => Path.Combine(g.SaveFolder, "BaseBuilder.json");
@@ -37,7 +37,7 @@ public class SaveJobTests
         return started;
     }
 
-    [Fact] // M21: the building file loads with the save, and the save's player keeps the catalogue furniture it held
+    [Fact] // The building file loads with the save, and the save's player keeps the catalogue furniture it held
     public void TheBuildingFileLoadsWithTheSave()
     {
         var w = Base().World;
@@ -49,7 +49,7 @@ public class SaveJobTests
         Assert.Equal(2u, game.Player.GetComponent<Il2CppScheduleOne.PlayerScripts.PlayerInventory>().GetAmountOfItem("bb_decor_lounger_original"));
     }
 
-    [Fact] // M21: a save the game finished but the building file missed is completed from its record
+    [Fact] // A save the game finished but the building file missed is completed from its record
     public void AnInterruptedSaveIsRecoveredOnLoad()
     {
         var (old, _, _, door) = Base();
@@ -68,7 +68,7 @@ public class SaveJobTests
         Assert.StartsWith("An interrupted save was recovered", Notice(game.Mod));
     }
 
-    [Fact] // M21: of two copies of a base, loading only an older one pauses saving
+    [Fact] // Of two copies of a base, loading only an older one pauses saving
     public void AnOlderPropertyCopyIsSkippedAndSavingPauses()
     {
         using var game = new Game();
@@ -91,7 +91,7 @@ public class SaveJobTests
         Assert.Equal(0, Save(game));
     }
 
-    [Fact] // M22
+    [Fact]
     public void TheGameSaveWritesTheFileItsBackupAndIdentityThroughARecord()
     {
         var (w, _, floor, _) = Base();
@@ -113,7 +113,7 @@ public class SaveJobTests
         Assert.Contains("BaseBuilder.json.bak", manager.ApprovedBaseLevelPaths.ToArray());
     }
 
-    [Fact] // M22: a game save error keeps the record and the old file, and blocks later saves
+    [Fact] // A game save error keeps the record and the old file, and blocks later saves
     public void AGameSaveErrorKeepsTheRecordAndBlocksSaving()
     {
         var (w, _, floor, _) = Base();
@@ -128,7 +128,7 @@ public class SaveJobTests
         Assert.Equal(0, Save(game));
     }
 
-    [Fact] // M23
+    [Fact]
     public void ASaveIsRefusedWithANoticeWhileTheBuildingFileIsDamaged()
     {
         using var game = new Game(beforeLoad: g => File.WriteAllText(Json(g), "{"));

@@ -9,7 +9,7 @@ using static BaseBuilder.Tests.RulesApplyTests;
 
 namespace BaseBuilder.Tests;
 
-// M13-M17: painting, undo, naming and the ground, through the mod's start.
+// Painting, undo, naming and the ground, through the mod's start.
 public class SurfaceAndGroundJobTests
 {
     // One custom base of the local player at the origin: a floor with a door on its north edge.
@@ -45,7 +45,7 @@ public class SurfaceAndGroundJobTests
         g.Press(KeyCode.Mouse0);
     }
 
-    [Fact] // M13, M14
+    [Fact]
     public void PaintIsUndoneByCtrlZAndByTheMenu()
     {
         // The base stands on the ground, its floor 0.24 m up.
@@ -68,7 +68,7 @@ public class SurfaceAndGroundJobTests
         Assert.True(Shown("Nothing to undo"));
     }
 
-    [Fact] // M15
+    [Fact]
     public void TheBasesPageRenamesTheBase()
     {
         var (w, _, _, _) = Home();
@@ -80,7 +80,7 @@ public class SurfaceAndGroundJobTests
         Assert.Equal("Shed", game.Mod.State.Anchors[0].BaseName);
     }
 
-    [Fact] // M15
+    [Fact]
     public void BasesSharingANameAreRenamedAtLoad()
     {
         var (w, _, _, _) = Home();
@@ -93,7 +93,7 @@ public class SurfaceAndGroundJobTests
         Assert.True(Shown("now called \"Home 2\""));
     }
 
-    [Fact] // M16
+    [Fact]
     public void GroundworkLaysAPaidPatchUntilCtrlZInTheToolRestoresIt()
     {
         // The base just ahead of where the player aims has its floor level 0.5 m above the flat ground.
@@ -131,7 +131,7 @@ public class SurfaceAndGroundJobTests
         finally { BuilderBalance.SetGroundShaping(false); }
     }
 
-    [Fact] // M17
+    [Fact]
     public void TheRockTreesAndGrassUnderAPieceAreClearedAndComeBackWhenItGoes()
     {
         // The home beside the map's rock, and east of it a shed over the rock, a pine tree, a pine of the terrain's, a pine
@@ -158,7 +158,7 @@ public class SurfaceAndGroundJobTests
         Assert.Equal((true, true, 2, true, 2), (rock.activeSelf, pine.activeSelf, terrain.terrainData.treeInstanceCount, Drawn(0), Grass(terrain.terrainData, -6, 22)));
     }
 
-    [Fact] // M16: the host's refusals before any ground is looked at
+    [Fact] // The host's refusals before any ground is looked at
     public void GroundworkIsRefusedWhenOffOrOutOfReach()
     {
         var (w, _, _, _) = Home();
@@ -172,7 +172,7 @@ public class SurfaceAndGroundJobTests
         Assert.Empty(game.Mod.State.Groundwork);
     }
 
-    [Fact] // M17
+    [Fact]
     public void TheHillRoadIsBuiltAndAPieceOverTheTownRoadIsRefused()
     {
         // A base east of the town road that comes up to the dead end behind the chapel, and the player beside it.
@@ -189,7 +189,7 @@ public class SurfaceAndGroundJobTests
         Assert.Equal(2, game.Mod.State.Pieces.Count);
     }
 
-    [Fact] // M17
+    [Fact]
     public void AFloorOnTheHillsSlopeIsTerracedAndABasementIsDugBelowTheGround()
     {
         // A base on the hill's slope east of the hill road, its floor 0.24 m above the ground at its middle, and the player beside it.
@@ -220,7 +220,7 @@ public class SurfaceAndGroundJobTests
         finally { BuilderBalance.SetGroundShaping(false); }
     }
 
-    [Theory] // M13: the face a click paints
+    [Theory] // The face a click paints
     [InlineData(PieceKind.Wall, 0f, 0f, -1f, 0f, PaintFace.Inside)]
     [InlineData(PieceKind.Wall, 1f, 0f, 0f, 3f, PaintFace.Outside)]
     [InlineData(PieceKind.Floor, 0f, -1f, 0f, 0f, PaintFace.Outside)]
@@ -229,7 +229,7 @@ public class SurfaceAndGroundJobTests
     public void ClickedPaintFaceFollowsTheNormalOrTheViewer(PieceKind kind, float nx, float ny, float nz, float viewerZ, PaintFace face) =>
         Assert.Equal(face, Rules.ClickedPaintFace(new Piece { Kind = kind }, (nx, ny, nz), (0f, 0f, viewerZ)));
 
-    [Fact] // M15: names tidied at load and checked on rename
+    [Fact] // Names tidied at load and checked on rename
     public void TidyRenamesOnlyCustomBasesThatClash()
     {
         var (w, _, _, _) = Home("Motel");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TvBrowser.Tests;
 
-// T4-T7 against the WebView2 stand-in, which plays the page's part.
+// These run against the WebView2 stand-in, which plays the page's part.
 public class BrowserTests
 {
     const string Player = "{\"videoDetails\":{\"videoId\":\"abcdefghijk\",\"playerAds\":1},\"playabilityStatus\":{},\"adSlots\":[]";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TvBrowser.Tests;
 
-// T1, T2, T8: the helper's start, its profile lease and its end.
+// The helper's start, its profile lease and its end.
 public class HelperTests
 {
     static (int Code, string Error) Run(string arguments)

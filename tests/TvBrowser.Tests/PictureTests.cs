@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TvBrowser.Tests;
 
-// T3: the picture in the named shared frame, as the game's reader opens it, and the PNG snapshot.
+// The picture in the named shared frame, as the game's reader opens it, and the PNG snapshot.
 public class PictureTests
 {
     const int W = SharedOutput.Width, H = SharedOutput.Height;
