@@ -101,7 +101,7 @@ static class YardSignDesign
     {
         internal readonly List<WallPart> Parts = new();
         internal readonly List<Label> Labels = new();
-        internal readonly List<(float X, float Top, float Z)> Posts = new();
+        internal readonly List<(float X, float Z, float Top)> Posts = new();
         internal readonly List<float[]> FaceOutlines = new();
         internal float FaceX0, FaceX1, FaceY0, FaceY1, FaceZ;
     }
