@@ -94,27 +94,27 @@ public static partial class Rules
                     return false;
                 break;
             case "edit":
-                var painted = next.Pieces.FirstOrDefault(p => p.Id == req.Target);
-                if (painted == null || req.Piece == null || req.Piece.Id != painted.Id ||
-                    req.Piece.AnchorId != painted.AnchorId)
+                var edited = next.Pieces.FirstOrDefault(p => p.Id == req.Target);
+                if (edited == null || req.Piece == null || req.Piece.Id != edited.Id ||
+                    req.Piece.AnchorId != edited.AnchorId)
                 {
                     reason = "That piece is no longer available.";
                     return false;
                 }
                 if (!string.IsNullOrEmpty(req.Expected) &&
-                    Codec.Hash(Codec.Encode(painted)) != req.Expected)
+                    Codec.Hash(Codec.Encode(edited)) != req.Expected)
                 {
                     reason = "Another player changed this piece. Try again.";
                     return false;
                 }
 
-                var moved = painted.Copy();
+                var moved = edited.Copy();
                 moved.X = req.Piece.X; moved.Z = req.Piece.Z; moved.Level = req.Piece.Level;
                 moved.Rotation = req.Piece.Rotation; moved.Style = req.Piece.Style;
                 moved.FoundationHeight = req.Piece.FoundationHeight;
                 moved.FreePlaced = req.Piece.FreePlaced; moved.OffsetX = req.Piece.OffsetX;
                 moved.OffsetY = req.Piece.OffsetY; moved.OffsetZ = req.Piece.OffsetZ;
-                next.Pieces[next.Pieces.IndexOf(painted)] = moved;
+                next.Pieces[next.Pieces.IndexOf(edited)] = moved;
                 break;
             case "paint":
                 var target = next.Pieces.FirstOrDefault(p => p.Id == req.Target &&
@@ -261,20 +261,20 @@ public static partial class Rules
                     return false;
                 }
                 var blueprintName = req.Anchor.BaseName;
-                var blueprintCode2 = req.Anchor.PropertyCode;
-                if (IsCustomBase(blueprintCode2))
+                var blueprintPropertyCode = req.Anchor.PropertyCode;
+                if (IsCustomBase(blueprintPropertyCode))
                 {
-                    if (current.Anchors.Any(a => a.PropertyCode == blueprintCode2))
-                        blueprintName = current.Anchors.Where(a => a.PropertyCode == blueprintCode2)
+                    if (current.Anchors.Any(a => a.PropertyCode == blueprintPropertyCode))
+                        blueprintName = current.Anchors.Where(a => a.PropertyCode == blueprintPropertyCode)
                             .Select(a => a.BaseName).FirstOrDefault(
                                 n => !string.IsNullOrWhiteSpace(n)) ?? "";
                     else if (string.IsNullOrWhiteSpace(req.BaseName))
                         blueprintName = PropertySaveNames.FreeBaseName(
-                            req.Blueprint.Name, OtherBaseNames(current, blueprintCode2).Concat(GameNames));
+                            req.Blueprint.Name, OtherBaseNames(current, blueprintPropertyCode).Concat(GameNames));
                     else
                     {
                         var proposed = req.BaseName.Trim();
-                        if (BaseNameProblem(current, proposed, blueprintCode2) is { } problem)
+                        if (BaseNameProblem(current, proposed, blueprintPropertyCode) is { } problem)
                         {
                             reason = problem;
                             return false;

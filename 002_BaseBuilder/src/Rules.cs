@@ -632,9 +632,9 @@ public static partial class Rules
                 // below it.
                 if (p.Level == 0)
                     return false;
-                var above = p.Copy();
-                above.Level--;
-                return _wallSides.ContainsKey(Slot(above));
+                var below = p.Copy();
+                below.Level--;
+                return _wallSides.ContainsKey(Slot(below));
             }
             if (IsSunkenStairs(p))
                 return _floors.Contains((p.AnchorId, p.X + forwardX, p.Level, p.Z + forwardZ)) &&
