@@ -11,7 +11,7 @@ public static partial class Rules
     {
         next = current.Copy();
         reason = "";
-        if (req.Protocol != 14 ||
+        if (req.Protocol != World.Protocol ||
             !Guid.TryParse(req.Id, out var transactionId) || transactionId == Guid.Empty ||
             req.PlayerCode is not { Length: <= 100 } || req.Pieces == null ||
             req.RemoveTargets == null || req.RestoreAnchors == null)
@@ -34,7 +34,7 @@ public static partial class Rules
         switch (req.Action)
         {
             case "place":
-                if (req.Piece == null || current.Pieces.Count >= 512)
+                if (req.Piece == null || current.Pieces.Count >= World.Limit)
                 {
                     reason = "Building limit reached (512 pieces).";
                     return false;
@@ -247,7 +247,7 @@ public static partial class Rules
                     reason = "This blueprint can't be placed.";
                     return false;
                 }
-                if (current.Pieces.Count + req.Blueprint.Pieces.Count > 512)
+                if (current.Pieces.Count + req.Blueprint.Pieces.Count > World.Limit)
                 {
                     reason = "Building limit reached (512 pieces).";
                     return false;

@@ -136,7 +136,7 @@ public static partial class Rules
             if (dd > best)
                 continue;
             var local = Rotate(x - a.X, z - a.Z, 4 - a.Rotation & 3);
-            if (Math.Abs(local.x) > 60f * 4f || Math.Abs(local.z) > 60f * 4f)
+            if (Math.Abs(local.x) > JoinTiles * 4f || Math.Abs(local.z) > JoinTiles * 4f)
                 continue;
             best = dd;
             found = a;
@@ -329,7 +329,7 @@ public static partial class Rules
     public static bool Validate(World world, out string reason)
     {
         reason = "";
-        if (world == null || world.Schema != 10)
+        if (world == null || world.Schema != World.SaveSchema)
         {
             reason = "Unsupported building save version.";
             return false;
@@ -339,7 +339,7 @@ public static partial class Rules
             world.HomeOpen.Count > 1024 ||
             world.HomeOpen.Keys.Any(k => !Guid.TryParse(k, out var id) || id == Guid.Empty) ||
             world.HomeOpen.Keys.Select(Guid.Parse).Distinct().Count() != world.HomeOpen.Count ||
-            world.Pieces.Count > 512 ||
+            world.Pieces.Count > World.Limit ||
             world.Anchors.Count > 512 ||
             world.Revision < 0)
         {
