@@ -21,7 +21,7 @@ internal static class SupportRules
     internal const float MaxStartHeight = MaxReach;
     internal const float BayHeight = 2.6f;
     internal static bool Tall(float depth) => depth > BlockDepth;
-    internal static float SavedMax(PieceKind kind) => kind switch { PieceKind.Driveway => 1.5f, PieceKind.Foundation => SavedLimit, _ => 4 };
+    internal static float SavedMax(PieceKind kind) => kind switch { PieceKind.Driveway => Rules.DrivewayLongRise, PieceKind.Foundation => SavedLimit, _ => 4 };
     /// <summary>
     /// The small subtraction stops an exact multiple rounding up; a span of 5.2 gives 2 bays, not
     /// 3, and zero gives 1.
