@@ -56,12 +56,12 @@ public static class StarterBlueprints
         // Three pieces wide and deep, brick with a roof: a double door in the
         // middle of the south side, a large window in the middle of the north
         // side and one in the middle of each other side.
-        var grand = new Plan();
-        grand.Room(3, 3, BuildStyle.Brick, (x, z, rotation) =>
+        var workshop = new Plan();
+        workshop.Room(3, 3, BuildStyle.Brick, (x, z, rotation) =>
             rotation == 2 && x == 1 ? PieceKind.DoubleDoor
             : rotation == 0 && x == 1 ? PieceKind.LargeWindow
             : rotation is 1 or 3 && z == 1 ? PieceKind.LargeWindow : PieceKind.Wall);
-        Keep("workshop", "Starter brick workshop", grand);
+        Keep("workshop", "Starter brick workshop", workshop);
 
         // A yard without a roof: floors inside, fence along every edge except
         // the middle of the south side, which is left open as the way in.
