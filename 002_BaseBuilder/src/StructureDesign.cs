@@ -133,8 +133,8 @@ internal static class StructureDesign
             }
         }
         if (style == BuildStyle.Timber)
-            foreach (int her in new[] { -1, 1 })
-                k.Cs(WallMat.Trim, her * 0.11f, 1.24f, 0, 0.26f, 0.035f, 4.08f, 0f, -her * pitch);
+            foreach (int e in new[] { -1, 1 })
+                k.Cs(WallMat.Trim, e * 0.11f, 1.24f, 0, 0.26f, 0.035f, 4.08f, 0f, -e * pitch);
         if (style == BuildStyle.Brick)
         {
             k.Cyl(WallMat.Terra, 0, 1.255f, 0, 0.11f, 4.08f, 'z', 14);    // clay ridge pipe
@@ -482,8 +482,8 @@ internal static class StructureDesign
                 {
                     // The lower newel starts at 0 and the upper one at 3, which is where the
                     // flight's top tread stands.
-                    float x = end < 0f ? 0f : 3f, top = RailLine(end) + 0.95f + 0.12f;                // up to the top with a cap
-                    k.Bx(WallMat.White, -0.06f, 0.06f, x, top, end - 0.06f, end + 0.06f);
+                    float bottom = end < 0f ? 0f : 3f, top = RailLine(end) + 0.95f + 0.12f;           // up to the top with a cap
+                    k.Bx(WallMat.White, -0.06f, 0.06f, bottom, top, end - 0.06f, end + 0.06f);
                     k.Bx(WallMat.White, -0.08f, 0.08f, top, top + 0.04f, end - 0.08f, end + 0.08f);   // newel cap
                 }
                 Along(WallMat.Oak, 0.95f, 0.07f, 0.07f);
@@ -493,8 +493,8 @@ internal static class StructureDesign
             case BuildStyle.Brick:
                 foreach (float end in new[] { -1.9f, 1.9f })
                 {
-                    float x = end < 0 ? 0f : 3f, top = RailLine(end) + 0.95f;
-                    k.Cyl(WallMat.Iron, 0f, (x + top) * 0.5f, end, 0.025f, top - x, 'y', 10);
+                    float bottom = end < 0 ? 0f : 3f, top = RailLine(end) + 0.95f;
+                    k.Cyl(WallMat.Iron, 0f, (bottom + top) * 0.5f, end, 0.025f, top - bottom, 'y', 10);
                     k.Ball(WallMat.Iron, 0f, top + 0.03f, end, 0.04f);                                // round cap
                 }
                 Along(WallMat.Iron, 0.95f, 0.035f, 0.04f);
