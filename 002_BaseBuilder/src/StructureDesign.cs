@@ -557,7 +557,7 @@ internal static class StructureDesign
         const float e = 2f;
         // A NaN or infinite depth falls back to 0.5. Otherwise the drop is held between one Run
         // and 1.5.
-        var d = Math.Clamp(float.IsFinite(depth) ? depth : 0.5f, Run, 1.5f);
+        var d = Math.Clamp(float.IsFinite(depth) ? depth : 0.5f, Run, Rules.DrivewayLongRise);
         float length = Rules.DrivewayLength(d);
         // The strip ends at z = 2 and reaches back by length from there. len and ang are its slope
         // length and angle for a drop of d.
