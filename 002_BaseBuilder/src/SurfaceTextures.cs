@@ -149,7 +149,7 @@ internal static class SurfaceTextures
     /// <summary>The wood: rings running across the grain, the grain meandering along it.</summary>
     internal static Image Wood(float r, float g, float b, int seed, bool vertical, int rings)
     {
-        var wend = new WoodShade(vertical, rings, r, g, b)
+        var shade = new WoodShade(vertical, rings, r, g, b)
         {
             N1 = Fbm(4, 16, seed, 3),
             N2 = Fbm(2, 4, seed + 7, 2),
@@ -160,14 +160,14 @@ internal static class SurfaceTextures
         return Draw(
             vertical ? 128 : 512,
             vertical ? 512 : 128,
-            new Shade(wend.Sample),
+            new Shade(shade.Sample),
             1.6f);
     }
 
     /// <summary>The brick: mortar joints, every brick a palette colour of its own, a blotch and a speckle on top.</summary>
     internal static Image Brick(int seed, (float, float, float)[] palette, (float, float, float) mortar)
     {
-        var wend = new BrickShade(mortar, palette, seed)
+        var shade = new BrickShade(mortar, palette, seed)
         {
             Nb = Fbm(32, 16, seed, 3),
             Sp = Noise(512, FinishSize, seed + 11),
@@ -176,52 +176,52 @@ internal static class SurfaceTextures
         // Brick, soldier, herringbone and the other patterned shades take their noise as fields
         // set after construction; every one must be set before Draw runs, or Sample throws on a
         // null delegate.
-        return Draw(512, FinishSize, new Shade(wend.Sample), 6f);
+        return Draw(512, FinishSize, new Shade(shade.Sample), 6f);
     }
 
     /// <summary>Soldiered brick: twelve bricks across, the mortar between them.</summary>
     internal static Image Soldier(int seed, (float, float, float)[] palette, (float, float, float) mortar)
     {
-        var wend = new SoldierShade(mortar, palette, seed)
+        var shade = new SoldierShade(mortar, palette, seed)
         {
             Nb = Fbm(32, 8, seed, 3),
             Nm = Noise(FinishSize, 64, seed + 5),
         };
-        return Draw(512, 128, new Shade(wend.Sample), 6f);
+        return Draw(512, 128, new Shade(shade.Sample), 6f);
     }
 
     /// <summary>Cut block: a tinted aggregate, tiling noise and a tiling overall speckle.</summary>
     internal static Image Stone(float r, float g, float b, int seed)
     {
-        var wend = new StoneShade(r, g, b)
+        var shade = new StoneShade(r, g, b)
         {
             N = Fbm(4, 4, seed, 5),
             M = Noise(128, 128, seed + 2),
         };
-        return Draw(FinishSize, FinishSize, new Shade(wend.Sample), 2f);
+        return Draw(FinishSize, FinishSize, new Shade(shade.Sample), 2f);
     }
 
     /// <summary>Board-formed concrete: horizontal bands, fine grain along the course, seams between the bands.</summary>
     internal static Image BoardConcrete(float r, float g, float b, int seed)
     {
-        var wend = new BoardShade(r, g, b, seed)
+        var shade = new BoardShade(r, g, b, seed)
         {
             Mot = Fbm(6, 6, seed, 5),
             Gr = Fbm(2, 16, seed + 4, 3),
             Fine = Noise(FinishSize, FinishSize, seed + 8),
         };
-        return Draw(512, 512, new Shade(wend.Sample), 3f);
+        return Draw(512, 512, new Shade(shade.Sample), 3f);
     }
 
     /// <summary>Drywall: a fine speckle with taped seams.</summary>
     internal static Image Sheet(int seed)
     {
-        var wend = new SheetShade
+        var shade = new SheetShade
         {
             N = Noise(64, 64, seed),
             St = Fbm(2, 8, seed + 2, 3),
         };
-        return Draw(FinishSize, FinishSize, new Shade(wend.Sample), 4f);
+        return Draw(FinishSize, FinishSize, new Shade(shade.Sample), 4f);
     }
 
     /// <summary>
@@ -262,72 +262,72 @@ internal static class SurfaceTextures
     }
 
     /// <summary>Shingle cladding.</summary>
-    internal static Image Shingle(int seed) { var wend = new ShingleShade { Data = ShingleRows(seed, 8), Grain = Fbm(64, 4, seed + 3, 3) }; return Draw(512, 512, new Shade(wend.Sample), 2.2f); }
+    internal static Image Shingle(int seed) { var shade = new ShingleShade { Data = ShingleRows(seed, 8), Grain = Fbm(64, 4, seed + 3, 3) }; return Draw(512, 512, new Shade(shade.Sample), 2.2f); }
 
     /// <summary>Ceramic tile: staggered cells with a narrow recessed grout line.</summary>
-    internal static Image Tiles(int seed) { var wend = new TileShade { Seed = seed }; return Draw(512, FinishSize, new Shade(wend.Sample), 4f); }
+    internal static Image Tiles(int seed) { var shade = new TileShade { Seed = seed }; return Draw(512, FinishSize, new Shade(shade.Sample), 4f); }
 
     /// <summary>Roof shingles: the same course table, the direction it runs turned when laid across.</summary>
-    internal static Image RoofShingles(int seed, bool across) { var wend = new RoofShingleShade { Across = across, Data = ShingleRows(seed, 8), Grain = Fbm(64, 4, seed + 3, 3) }; return Draw(512, 512, new Shade(wend.Sample), 2.2f); }
+    internal static Image RoofShingles(int seed, bool across) { var shade = new RoofShingleShade { Across = across, Data = ShingleRows(seed, 8), Grain = Fbm(64, 4, seed + 3, 3) }; return Draw(512, 512, new Shade(shade.Sample), 2.2f); }
 
     /// <summary>Clay tiles: rounded tiles in staggered rows, each its own tone.</summary>
-    internal static Image ClayTiles(int seed, bool across) { var wend = new ClayShade { Across = across, Seed = seed, N = Fbm(4, 8, seed, 3), Sp = Noise(FinishSize, FinishSize, seed + 5) }; return Draw(512, 512, new Shade(wend.Sample), 3f); }
+    internal static Image ClayTiles(int seed, bool across) { var shade = new ClayShade { Across = across, Seed = seed, N = Fbm(4, 8, seed, 3), Sp = Noise(FinishSize, FinishSize, seed + 5) }; return Draw(512, 512, new Shade(shade.Sample), 3f); }
 
     /// <summary>The corrugated sheet: ridges and valleys with patches of rust.</summary>
     internal static Image Corrugated((float, float, float) tint, int seed, bool across)
     {
-        var wend = new CorrugatedShade(across, tint) { St = Fbm(2, 16, seed, 3), Rust = Fbm(8, 8, seed + 9, 4) };
-        return Draw(FinishSize, FinishSize, new Shade(wend.Sample), 5f);
+        var shade = new CorrugatedShade(across, tint) { St = Fbm(2, 16, seed, 3), Rust = Fbm(8, 8, seed + 9, 4) };
+        return Draw(FinishSize, FinishSize, new Shade(shade.Sample), 5f);
     }
 
     /// <summary>The felt: a close speckle with a course line.</summary>
     internal static Image Felt(int seed)
     {
-        var wend = new FeltShade { N = Fbm(8, 8, seed, 4), Grit = Noise(FinishSize, FinishSize, seed + 1) };
-        return Draw(256, FinishSize, new Shade(wend.Sample), 2f);
+        var shade = new FeltShade { N = Fbm(8, 8, seed, 4), Grit = Noise(FinishSize, FinishSize, seed + 1) };
+        return Draw(256, FinishSize, new Shade(shade.Sample), 2f);
     }
 
     /// <summary>The gravel: aggregate and loose flecks.</summary>
     internal static Image Gravel(int seed)
     {
-        var wend = new GravelShade
+        var shade = new GravelShade
         {
             N = Noise(96, 96, seed),
             M = Noise(48, 48, seed + 2),
             F = Fbm(4, 4, seed + 3, 3),
         };
-        return Draw(FinishSize, FinishSize, new Shade(wend.Sample), 5f);
+        return Draw(FinishSize, FinishSize, new Shade(shade.Sample), 5f);
     }
 
     /// <summary>The herringbone: the staggered bond paving with grout at every joint.</summary>
     internal static Image Herringbone(int seed, (float, float, float)[] palette, (float, float, float) mortar)
     {
-        var wend = new HerringboneShade(mortar, palette, seed)
+        var shade = new HerringboneShade(mortar, palette, seed)
         {
             Nb = Fbm(16, 16, seed, 3),
             Nm = Noise(FinishSize, FinishSize, seed + 5),
         };
-        return Draw(512, 512, new Shade(wend.Sample), 5f);
+        return Draw(512, 512, new Shade(shade.Sample), 5f);
     }
 
     /// <summary>The floor plating: the pressed pattern stamped into the steel.</summary>
     internal static Image TreadPlate(int seed)
     {
-        var wend = new TreadShade { N = Fbm(4, 4, seed, 3), F = Noise(FinishSize, FinishSize, seed + 2) };
-        return Draw(512, 512, new Shade(wend.Sample), 4f);
+        var shade = new TreadShade { N = Fbm(4, 4, seed, 3), F = Noise(FinishSize, FinishSize, seed + 2) };
+        return Draw(512, 512, new Shade(shade.Sample), 4f);
     }
 
     /// <summary>Polished concrete: a broad gentle mottle, speckles on top, and dark parting lines at the middle and the edges.</summary>
     internal static Image Polished((float, float, float) tint, int seed)
     {
-        var wend = new PolishedShade
+        var shade = new PolishedShade
         {
             Tint = tint,
             Mot = Fbm(4, 4, seed, 5),
             Agg = Noise(384, 384, seed + 3),
             Agg2 = Noise(192, 192, seed + 7),
         };
-        return Draw(512, 512, new Shade(wend.Sample), 0.8f);
+        return Draw(512, 512, new Shade(shade.Sample), 0.8f);
     }
 
     /// <summary>
@@ -335,8 +335,8 @@ internal static class SurfaceTextures
     /// </summary>
     internal static Image Planks((float, float, float) tint, int seed)
     {
-        var wend = new PlankShade(tint, seed) { N1 = Fbm(4, 32, seed, 3), N2 = Fbm(2, 8, seed + 5, 2) };
-        return Draw(512, 512, new Shade(wend.Sample), 3f);
+        var shade = new PlankShade(tint, seed) { N1 = Fbm(4, 32, seed, 3), N2 = Fbm(2, 8, seed + 5, 2) };
+        return Draw(512, 512, new Shade(shade.Sample), 3f);
     }
 
     /// <summary>
@@ -429,8 +429,8 @@ internal static class SurfaceTextures
     /// <summary>Plain paint: a soft, faint mottle.</summary>
     internal static Image Paint(int seed)
     {
-        var wend = new PaintShade { N = Noise(32, 32, seed), M = Noise(128, 128, seed + 1) };
-        return Draw(128, 128, new Shade(wend.Sample), 1f);
+        var shade = new PaintShade { N = Noise(32, 32, seed), M = Noise(128, 128, seed + 1) };
+        return Draw(128, 128, new Shade(shade.Sample), 1f);
     }
 
     /// <summary>A small seeded random generator, so the course layouts repeat for a seed.</summary>
