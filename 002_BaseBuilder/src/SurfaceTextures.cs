@@ -908,21 +908,21 @@ internal static class SurfaceTextures
         {
             var a = u * 16f;
             var b = v * 16f;
-            var IU0 = (int)MathF.Floor(a); var IV0 = (int)MathF.Floor(b);
-            var fu = a - IU0; var fv = b - IV0;
+            var iu = (int)MathF.Floor(a); var iv = (int)MathF.Floor(b);
+            var fu = a - iu; var fv = b - iv;
             float join; int sx, sy;
             // Cells alternate over four diagonal phases; each case keeps open the one side that
             // joins its partner cell (sx, sy), so the two halves of a brick share one colour.
-            switch (((IU0 - IV0) % 4 + 4) % 4)
+            switch (((iu - iv) % 4 + 4) % 4)
             {
                 case 0:
-                    join = Math.Min(fu, Math.Min(fv, 1f - fv)); sx = IU0; sy = IV0; break;
+                    join = Math.Min(fu, Math.Min(fv, 1f - fv)); sx = iu; sy = iv; break;
                 case 1:
-                    join = Math.Min(1f - fu, Math.Min(fv, 1f - fv)); sx = IU0 - 1; sy = IV0; break;
+                    join = Math.Min(1f - fu, Math.Min(fv, 1f - fv)); sx = iu - 1; sy = iv; break;
                 case 2:
-                    join = Math.Min(1f - fv, Math.Min(fu, 1f - fu)); sx = IU0; sy = IV0; break;
+                    join = Math.Min(1f - fv, Math.Min(fu, 1f - fu)); sx = iu; sy = iv; break;
                 default:
-                    join = Math.Min(fv, Math.Min(fu, 1f - fu)); sx = IU0; sy = IV0 + 1; break;
+                    join = Math.Min(fv, Math.Min(fu, 1f - fu)); sx = iu; sy = iv + 1; break;
             }
             if (join < 0.07f)
             {
