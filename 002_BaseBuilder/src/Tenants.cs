@@ -277,7 +277,7 @@ internal static class ClientSurfaceFurnishingRestore
         if (replays > 0 || Time.realtimeSinceStartup >= _progress)
         {
             _progress = Time.realtimeSinceStartup + 10f;
-            int failed = System.Linq.Enumerable.Count(Waiting.Values, (Func<Pending, bool>)(static p => p.Failed));
+            int failed = System.Linq.Enumerable.Count(Waiting.Values, static p => p.Failed);
             string message = $"Native wall furnishing restoration: replayed={replays}, waiting={Waiting.Count}, failed={failed}.";
             if (failed > 0 || replays == 0 && Waiting.Count > 0) mod?.LoggerInstance.Msg(message);
             else mod?.Note(message);
@@ -354,7 +354,7 @@ internal static class ClientSurfaceFurnishingReader
         if (!ClientFurnishingRestore.ShouldReceiveSurface || __instance.Initialized || !__instance.IsClientInitialized) return true;
         // The reader is rewound to the start whenever the game's reader must run, and left past
         // the payload when the call is consumed.
-        int position = __0.Position, confirmed = position; bool shift = true;
+        int position = __0.Position, confirmed = position; bool rewind = true;
         try
         {
             var item = ItemSerializers.ReadItemInstance(__0);
@@ -362,10 +362,10 @@ internal static class ClientSurfaceFurnishingReader
             Vector3 relative = __0.ReadVector3(); Quaternion rotation = __0.ReadQuaternion(AutoPackType.Packed);
             // Once the read succeeds, an exception thrown later keeps the consumed position
             // instead of rewinding.
-            confirmed = __0.Position; shift = false;
-            shift = ClientSurfaceFurnishingRestore.Receive(__instance, null, item, guid, support, relative, rotation);
-            return shift;
+            confirmed = __0.Position; rewind = false;
+            rewind = ClientSurfaceFurnishingRestore.Receive(__instance, null, item, guid, support, relative, rotation);
+            return rewind;
         }
-        finally { __0.Position = shift ? position : confirmed; }
+        finally { __0.Position = rewind ? position : confirmed; }
     }
 }
