@@ -52,20 +52,20 @@ namespace BaseBuilder
                     pixels[py * Size + px] = new Color32(255, 255, 255, (byte)(alpha * 255f));
                 }
 
-            var sprite2 = new Texture2D(Size, Size, TextureFormat.RGBA32, true)
+            var texture = new Texture2D(Size, Size, TextureFormat.RGBA32, true)
             {
                 name = "BaseBuilder icon " + name, filterMode = FilterMode.Trilinear,
                 wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset
             };
-            sprite2.SetPixels32(pixels);
+            texture.SetPixels32(pixels);
             // Must follow SetPixels32. It rebuilds the mipmaps requested in the constructor and
             // drops the CPU-side copy, so the pixels cannot be read back afterwards.
-            sprite2.Apply(true, true);
+            texture.Apply(true, true);
 
             // Pivot is at the centre, and 100 pixels per unit makes the sprite 0.64 units wide.
-            var result = Sprite.Create(sprite2, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f), 100f);
+            var result = Sprite.Create(texture, new Rect(0, 0, Size, Size), new Vector2(0.5f, 0.5f), 100f);
             result.hideFlags = HideFlags.DontUnloadUnusedAsset;
-            result.name = sprite2.name;
+            result.name = texture.name;
             Cache[name] = result;
             return result;
         }
