@@ -83,7 +83,7 @@ namespace BaseBuilder
             internal Shape A(float cx, float cy, float r, float from, float to)          // дуга → хорды
             {
                 // Uses one chord per 12 degrees but never fewer than 6. A full circle gets 30
-                // chords, and a 90-degree corner gets 6.
+                // chords, and a 90-degree corner gets 7.
                 int n = Math.Max(6, (int)(Math.Abs(to - from) / 12f));
                 for (int i = 0; i < n; i++)
                 {
