@@ -332,7 +332,7 @@ static class UsefulHomes
     static Transform Named(BuildableItem item, string name)
         => item.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
-    static void AddCover(BuildableItem item, string id)
+    static void AddCover(BuildableItem item, string guid)
     {
         var cover = new Cover
         {
@@ -366,7 +366,7 @@ static class UsefulHomes
         if (cover.Bottom != null) cover.BottomPosition = cover.Bottom.localPosition;
         // The closure checks the input block at press time and only requests a toggle; the open
         // state changes through world.HomeOpen.
-        cover.Action = (UnityAction)(() => { var mod = BuilderMod.Instance; if (mod?.InputBlocked == false) mod.RequestHomeToggle(id); });
+        cover.Action = (UnityAction)(() => { var mod = BuilderMod.Instance; if (mod?.InputBlocked == false) mod.RequestHomeToggle(guid); });
         // The pole or header is the interaction target because it does not move while the panels
         // animate.
         var anchorCollider = Named(item, "Curtain pole")?.GetComponent<Collider>() ?? Named(item, "Blind header")?.GetComponent<Collider>() ?? throw new InvalidOperationException("Window covering has no stable header interaction collider.");
@@ -374,7 +374,7 @@ static class UsefulHomes
         if (cover.Model != null) { cover.ModelPosition = cover.Model.localPosition; cover.ModelScale = cover.Model.localScale; }
         // The interaction is hosted on the model when there is one, so it moves with fitting.
         cover.Interaction = Interaction(item, cover.Action, anchorCollider, cover.Model?.gameObject);
-        Covers[id] = cover;
+        Covers[guid] = cover;
     }
 
     internal static bool WindowOpening(PieceKind kind, out Vector3 centre, out Vector2 size)
@@ -422,12 +422,12 @@ static class UsefulHomes
         cover.Model.localScale = new((size.x + overlap) / originalWidth, (size.y + overlap) / originalHeight, cover.ModelScale.z);
     }
 
-    static void AddSink(BuildableItem item, string id)
+    static void AddSink(BuildableItem item, string guid)
     {
-        Sinks[id] = new(item, NativeSinkTaps.Register(item));
+        Sinks[guid] = new(item, NativeSinkTaps.Register(item));
     }
 
-    static void AddCupboard(BuildableItem item, string id)
+    static void AddCupboard(BuildableItem item, string guid)
     {
         var storage = item.TryCast<PlaceableStorageEntity>()?.StorageEntity ?? throw new InvalidOperationException("Cupboard lost its native storage component.");
         // First throws when no solid collider exists; the discovery loop then marks the item
@@ -442,7 +442,7 @@ static class UsefulHomes
         interaction.displayLocationCollider = collider;
         interaction.displayLocationPoint = collider.transform;
         interaction.LimitInteractionAngle = false;
-        Cupboards[id] = interaction;
+        Cupboards[guid] = interaction;
         // Reuse the prefab interactable's message unless it is blank or the "<Message>" text.
         string message = item.GetComponentsInChildren<StorageEntityInteractable>(true).Where(i => i != interaction).Select(i => i.message).FirstOrDefault(m => !string.IsNullOrWhiteSpace(m) && m != "<Message>") ?? "Open";
         interaction.SetMessage(message);
