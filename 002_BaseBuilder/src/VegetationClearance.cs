@@ -202,12 +202,12 @@ internal static class VegetationClearance {
       }
       var collisions = root.GetComponentsInChildren<Collider>(true);
       if (collisions.Length != 1) return false;
-      var mesh2 = collisions[0].TryCast<MeshCollider>();
-      if (mesh2 == null || mesh2.isTrigger || !mesh2.convex || mesh2.sharedMesh == null ||
-          !RockClearanceRules.LodName(family, 0, mesh2.name)) return false;
+      var meshCollider = collisions[0].TryCast<MeshCollider>();
+      if (meshCollider == null || meshCollider.isTrigger || !meshCollider.convex || meshCollider.sharedMesh == null ||
+          !RockClearanceRules.LodName(family, 0, meshCollider.name)) return false;
       // Bound the collider mesh's world-space corners and cross-check them before using them.
-      var local = mesh2.sharedMesh.bounds;
-      var m = mesh2.transform.localToWorldMatrix;
+      var local = meshCollider.sharedMesh.bounds;
+      var m = meshCollider.transform.localToWorldMatrix;
       // Transforms all eight corners of the local mesh box, so a rotated or scaled collider is
       // fully enclosed.
       var c = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
@@ -217,7 +217,7 @@ internal static class VegetationClearance {
             c.Encapsulate(m.MultiplyPoint3x4(local.center +
               Vector3.Scale(local.extents, new Vector3(x, y, z))));
       if (!RockClearanceRules.Bounded(Box(c))) return false;
-      bounds.Encapsulate(c); collider = mesh2;
+      bounds.Encapsulate(c); collider = meshCollider;
       // The combined bounds must stay within 8 m of the root (64 = 8²), which rejects LODs or
       // colliders that have drifted away from their group.
       return RockClearanceRules.Bounded(Box(bounds)) && (bounds.center - root.position).sqrMagnitude <= 64f;
@@ -258,11 +258,11 @@ internal static class VegetationClearance {
         Bounds b;
         if (turns != null && i < turns.Length && FiniteRotation(turns[i])) {
           var q = turns[i]; var rotation = new Quaternion(q.r, q.g, q.b, q.a);
-          var c = true; b = default;
+          var firstCorner = true; b = default;
           for (int x = -1; x <= 1; x += 2) for (int y = -1; y <= 1; y += 2) for (int z = -1; z <= 1; z += 2) {
             var point = center + rotation * ((local.center +
               Vector3.Scale(local.extents, new Vector3(x, y, z))) * p.a);
-            if (c) { b = new Bounds(point, Vector3.zero); c = false; } else b.Encapsulate(point);
+            if (firstCorner) { b = new Bounds(point, Vector3.zero); firstCorner = false; } else b.Encapsulate(point);
           }
         } else {
           // Without a readable rotation, assume an upright instance and widen the
@@ -271,9 +271,9 @@ internal static class VegetationClearance {
           // The worst-case horizontal reach from the pivot is the corner distance. For example,
           // center x 0.5 with extent 1 and center z 0 with extent 2 gives √(1.5² + 2²) = 2.5,
           // times the scale.
-          float radius = Mathf.Abs(local.center.x) + local.extents.x;
-          float depth = Mathf.Abs(local.center.z) + local.extents.z;
-          float footprint = Mathf.Sqrt(radius * radius + depth * depth) * p.a;
+          float reachX = Mathf.Abs(local.center.x) + local.extents.x;
+          float reachZ = Mathf.Abs(local.center.z) + local.extents.z;
+          float footprint = Mathf.Sqrt(reachX * reachX + reachZ * reachZ) * p.a;
           b = new Bounds(center + Vector3.up * (local.center.y * p.a),
             new Vector3(footprint * 2f, local.size.y * p.a, footprint * 2f));
         }
@@ -363,9 +363,9 @@ internal static class VegetationClearance {
       var scale = new Vector3(tree.widthScale, tree.heightScale, tree.widthScale);
       var init = true; var b = default(Bounds);
       foreach (var point in envelopes[tree.prototypeIndex]) {
-        var world2 = entry.Terrain.transform.TransformPoint(
+        var worldPoint = entry.Terrain.transform.TransformPoint(
           local + rotation * Vector3.Scale(point, scale));
-        if (init) { b = new Bounds(world2, Vector3.zero); init = false; } else b.Encapsulate(world2);
+        if (init) { b = new Bounds(worldPoint, Vector3.zero); init = false; } else b.Encapsulate(worldPoint);
       }
       entry.Bounds[n] = b;
     }
