@@ -268,9 +268,9 @@ namespace BaseBuilder
                 }
                 else
                 {
-                    // rk matches jamb at line 350, 0.13 for the garage and 0.12 otherwise. The
+                    // rk matches jamb further down, 0.13 for the garage and 0.12 otherwise. The
                     // cladding void and the casing must keep this same width, or a gap or overlap
-                    // shows. The garage void top of 2.70 matches its casing head (line 355). A
+                    // shows. The garage void top of 2.70 matches its casing head further down. A
                     // door's y1 + 0.21 clears the two-step head, which reaches y1 + 0.20.
                     float rk = op.Type == "garage" ? 0.13f : 0.12f;            // casing face
                     // The void's bottom is -1 so it cuts every band from the floor up, including
