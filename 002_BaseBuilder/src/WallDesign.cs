@@ -398,22 +398,22 @@ namespace BaseBuilder
                     float fl0 = x0 + 0.045f, fl1 = x1 - 0.045f, fb = y0 + 0.005f, ft = y1 - 0.045f;
                     // The transom rail sits 0.42 below the frame top. With the large window's
                     // opening of 0.60 to 2.60 that puts the rail at 2.135.
-                    float rz = ft - 0.42f;
+                    float railY = ft - 0.42f;
                     b.Bx(WallMat.Cream, -0.04f, 0.04f, fb, ft, -0.07f, 0.07f);            // mullion
-                    b.Bx(WallMat.Cream, fl0, fl1, rz - 0.03f, rz + 0.03f, -0.06f, 0.06f); // rail
+                    b.Bx(WallMat.Cream, fl0, fl1, railY - 0.03f, railY + 0.03f, -0.06f, 0.06f); // rail
                     b.Bx(WallMat.Cream, fl0, fl1, fb, fb + 0.06f, -0.07f, 0.07f);         // sill
                     // Each tuple is an x span (start, end) of one half-light either side of the
-                    // ±0.04 mullion, although the names read like z.
-                    foreach (var side in new[] { (cx: fl0, cz: -0.04f), (cx: 0.04f, cz: fl1) })
+                    // ±0.04 mullion.
+                    foreach (var side in new[] { (start: fl0, end: -0.04f), (start: 0.04f, end: fl1) })
                     {
-                        b.Bx(WallMat.Glass, side.cx, side.cz, fb + 0.06f, rz - 0.03f, -0.003f, 0.003f);
-                        b.Bx(WallMat.Glass, side.cx, side.cz, rz + 0.03f, ft, -0.003f, 0.003f);
+                        b.Bx(WallMat.Glass, side.start, side.end, fb + 0.06f, railY - 0.03f, -0.003f, 0.003f);
+                        b.Bx(WallMat.Glass, side.start, side.end, railY + 0.03f, ft, -0.003f, 0.003f);
                         for (int t = 1; t < 3; t++) // two glazing bars per upper light
                         {
                             // Two bars split each upper light into thirds. Example, left light
                             // -1.405..-0.04: bars at ≈-0.95 and ≈-0.50.
-                            float cxx = side.cx + (side.cz - side.cx) * t / 3f;
-                            b.Bx(WallMat.Cream, cxx - 0.012f, cxx + 0.012f, rz + 0.03f, ft, -0.035f, 0.035f);
+                            float barX = side.start + (side.end - side.start) * t / 3f;
+                            b.Bx(WallMat.Cream, barX - 0.012f, barX + 0.012f, railY + 0.03f, ft, -0.035f, 0.035f);
                         }
                     }
                 }
@@ -959,8 +959,8 @@ namespace BaseBuilder
                 b.Bx(WallMat.Charcoal, gx0, gx1, gy1 - 0.04f, gy1, -0.01f, 0.06f);
                 // The small window's mullion is 0.47 in from its right edge (x = 0.33). The large
                 // window's mullion is centred.
-                float pivotX = sp.Name == "window" ? x1 - 0.470f : 0f;      // mullion
-                b.Bx(WallMat.Charcoal, pivotX - 0.022f, pivotX + 0.022f, gy0, gy1, -0.01f, 0.06f);
+                float mullionX = sp.Name == "window" ? x1 - 0.470f : 0f;      // mullion
+                b.Bx(WallMat.Charcoal, mullionX - 0.022f, mullionX + 0.022f, gy0, gy1, -0.01f, 0.06f);
                 b.Bx(WallMat.Glass, gx0 + 0.040f, gx1 - 0.040f, gy0 + 0.040f, gy1 - 0.040f, 0.022f, 0.028f);
                 b.Bx(WallMat.Oak, x0 - 0.05f, x1 + 0.05f, y0 - 0.03f, y0 + 0.012f, -0.135f, -0.085f); // inner sill
                 return;
