@@ -33,7 +33,7 @@ internal static class WallItemDepth
             // says which side of that plane the item is on.
             var depth = local.z - 2f;
             int sign = Math.Sign(depth);
-            // Only items seated at the usual standoff are adjusted: a depth of 0.10 to 0.15 on
+            // Only items seated at the usual standoff are adjusted: a depth of 0.09 to 0.15 on
             // either side, never exactly zero.
             if (sign == 0 || Math.Abs(Math.Abs(depth) - 0.12f) > 0.03f) return position;
 
