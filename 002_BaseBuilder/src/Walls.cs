@@ -79,9 +79,9 @@ static class CeilingSurfaces
     {
         // Parsable GUIDs are normalised to one spelling first, so differently formatted copies of
         // an id give the same ceiling id.
-        var hard = Guid.TryParse(pieceId, out var parsed) ? parsed.ToString("D") : pieceId;
+        var normalized = Guid.TryParse(pieceId, out var parsed) ? parsed.ToString("D") : pieceId;
         // MD5 of a fixed prefix plus the id is deterministic, so the ceiling id stays the same
         // across sessions.
-        return new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("BaseBuilder ceiling|" + hard))).ToString("D");
+        return new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("BaseBuilder ceiling|" + normalized))).ToString("D");
     }
 }
