@@ -91,10 +91,10 @@ internal static class WeatherCoverRules
             z < 0 || z >= height || !float.IsFinite(normalized)) return;
         // Writes the 3x3 block around the cell, cut off at the edges, keeping the highest value
         // per cell.
-        for (int dz = Math.Max(0, z - 1); dz <= Math.Min(height - 1, z + 1); dz++)
-        for (int dx = Math.Max(0, x - 1); dx <= Math.Min(width - 1, x + 1); dx++)
+        for (int cellZ = Math.Max(0, z - 1); cellZ <= Math.Min(height - 1, z + 1); cellZ++)
+        for (int cellX = Math.Max(0, x - 1); cellX <= Math.Min(width - 1, x + 1); cellX++)
         {
-            int index = dz * width + dx;
+            int index = cellZ * width + cellX;
             cover[index] = Math.Max(cover[index], normalized);
         }
     }
