@@ -297,12 +297,12 @@ internal static partial class YardDeliveryOrders
             if(phone!=null&&oldQuantities!=null&&remote)
             {
                 phone.destinationProperty=oldProperty!;phone.loadingDockIndex=oldDock;
-                int quantity=0;foreach(var entry in phone.listingEntries)entry._SelectedQuantity_k__BackingField=oldQuantities[quantity++];
+                int index=0;foreach(var entry in phone.listingEntries)entry._SelectedQuantity_k__BackingField=oldQuantities[index++];
             }
             else if(phone!=null&&oldQuantities!=null&&!work.Reply.Accepted&&!work.InFlight)
             {
                 phone.destinationProperty=oldProperty!;phone.loadingDockIndex=oldDock;
-                int quantity=0;foreach(var entry in phone.listingEntries)entry._SelectedQuantity_k__BackingField=oldQuantities[quantity++];
+                int index=0;foreach(var entry in phone.listingEntries)entry._SelectedQuantity_k__BackingField=oldQuantities[index++];
             }
             // Differences is logged before Restore, because Restore overwrites the evidence of
             // what native checkout changed in the UI.
