@@ -1366,12 +1366,12 @@ namespace BaseBuilder
             if (camera == null || binding.Video == null) return true;
             binding.Video.rectTransform.GetWorldCorners(ScreenCorners);
             // Screens more than 30 m from the camera (900 squared) are treated as off-screen.
-            if ((((Vector3)ScreenCorners[0] + (Vector3)ScreenCorners[2]) * 0.5f - camera.transform.position).sqrMagnitude > 900) return false;
+            if (((ScreenCorners[0] + ScreenCorners[2]) * 0.5f - camera.transform.position).sqrMagnitude > 900) return false;
             float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
             bool visible = false;
             for (int i = 0; i < 4; i++)
             {
-                var point = camera.WorldToViewportPoint((Vector3)ScreenCorners[i]);
+                var point = camera.WorldToViewportPoint(ScreenCorners[i]);
                 // Corners behind the camera are left out. The screen counts as visible if any
                 // corner in front falls inside the viewport.
                 if (point.z <= 0) continue;
@@ -1392,7 +1392,7 @@ namespace BaseBuilder
             double target = 0;
             if (listener.HasValue && binding.AudioRoot != null && !binding.Muted)
             {
-                var source = (Vector3)binding.AudioRoot.transform.position;
+                var source = binding.AudioRoot.transform.position;
                 if (now >= binding.NextOcclusion)
                 {
                     // The occlusion raycast runs four times a second, not every frame.
