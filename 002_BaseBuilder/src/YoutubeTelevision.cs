@@ -142,7 +142,7 @@ namespace BaseBuilder
             internal bool Occluded;
             internal int SentGain = -1, BrowserRevision, SentRevision = -1;
             internal string LastUrl = "https://www.youtube.com/", SentVideo = "";
-            internal double SeekLead = 0.8;
+            internal double SeekLead = YoutubeTvRules.InitialSeekLead;
             internal long BrowserPositionAt;
             internal float SettleUntil;
             internal float LastCorrectiveSeek = -999f;
@@ -806,7 +806,7 @@ namespace BaseBuilder
             {
                 // At most 16 TVs may hold playback state. The same limit is enforced on guests
                 // when they read a snapshot.
-                if (States.Count >= 16)
+                if (States.Count >= YoutubeTvRules.MaxTelevisions)
                 { reply.Reason = "Too many TVs have active playback state."; return reply; }
                 state = new TelevisionState { Guid = request.Guid, UpdatedAt = Now };
             }
@@ -1023,7 +1023,7 @@ namespace BaseBuilder
             {
                 var snapshot = Codec.Decode<Snapshot>(encoded, MaxDecoded);
                 if (snapshot.Protocol != 14 || snapshot.Session != _session ||
-                    snapshot.Televisions.Count > 16 || snapshot.Televisions.Any(state => !ValidState(state)) ||
+                    snapshot.Televisions.Count > YoutubeTvRules.MaxTelevisions || snapshot.Televisions.Any(state => !ValidState(state)) ||
                     snapshot.Televisions.Select(state => state.Guid).Distinct(StringComparer.Ordinal).Count() != snapshot.Televisions.Count) return;
                 foreach (var state in snapshot.Televisions)
                     if (!States.TryGetValue(state.Guid, out var current) || state.Revision >= current.Revision)
@@ -1205,7 +1205,7 @@ namespace BaseBuilder
                 // not trusted for correction.
                 double age = binding.BrowserPositionAt > 0 ? (Monotonic - binding.BrowserPositionAt) / 1000.0 :
                     double.PositiveInfinity;
-                if (age > 2) return;
+                if (age > YoutubeTvRules.MaxReportAge) return;
                 double playhead = YoutubeTvRules.LocalPlayhead(
                     binding.BrowserPosition, binding.BrowserPaused, binding.BrowserBuffering, age);
                 if (!suppress && !binding.BrowserBuffering &&
@@ -1220,14 +1220,14 @@ namespace BaseBuilder
                     binding.SeekMisses = Math.Abs(early) > 1 ? binding.SeekMisses + 1 : 0;
                     binding.AwaitingSeekResult = false;
                 }
-                double tolerance = settling ? 2 :
+                double tolerance = settling ? YoutubeTvRules.SettlingTolerance :
                     YoutubeTvRules.CorrectionTolerance(binding.SeekMisses);
                 var action = YoutubeTvRules.Reconcile(expected, state.Paused, playhead, binding.BrowserPaused,
                     binding.BrowserReady, binding.BrowserAdvertisement, binding.BrowserBuffering, binding.BrowserEnded,
                     binding.BrowserDuration, suppress, tolerance);
                 // At most one corrective seek every 15 s, whatever Reconcile asks for. Play and
                 // pause can still be corrected in between.
-                if ((action & YoutubeDecoderAction.Seek) != 0 && now - binding.LastCorrectiveSeek < 15f)
+                if ((action & YoutubeDecoderAction.Seek) != 0 && now - binding.LastCorrectiveSeek < YoutubeTvRules.MinCorrectionInterval)
                     action &= ~YoutubeDecoderAction.Seek;
                 if ((action & YoutubeDecoderAction.Seek) != 0)
                 {
