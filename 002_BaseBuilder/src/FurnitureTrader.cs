@@ -1745,8 +1745,8 @@ namespace BaseBuilder
         {
             // Posts are added to the design before it is built, with their heights measured down
             // to whatever surface the caller finds below.
-            foreach (var (x, z, height) in sign.Posts)
-                YardSignDesign.AddPost(sign, x, z, height, below(x, z));
+            foreach (var (x, z, top) in sign.Posts)
+                YardSignDesign.AddPost(sign, x, z, top, below(x, z));
             var root = new GameObject("Sign " + name);
             root.transform.SetParent(Yard.transform, false);
             root.transform.localPosition = local;
