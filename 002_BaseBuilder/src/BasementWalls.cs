@@ -45,11 +45,11 @@ static class BasementWalls
         BuildRenderer r = BuilderMod.Instance?.Renderer;
         if (r == null) return;
 
-        var basement = world.Pieces.Where(p => Rules.IsDeck(p) && p.Level == -1 && !p.FreePlaced).ToList();
+        var basement = world.Pieces.Where(p => Rules.IsDeck(p) && p.Level == Rules.BasementLevel && !p.FreePlaced).ToList();
         Dictionary<string, Anchor> anchors = world.Anchors.ToDictionary(a => a.Id, a => a);
         // Slots of level -1 full walls; an edge whose slot is here already has a wall and is left
         // open.
-        HashSet<string> covered = new(world.Pieces.Where(p => p.Level == -1 && Rules.IsFullWall(p)).Select(Rules.Slot));
+        HashSet<string> covered = new(world.Pieces.Where(p => p.Level == Rules.BasementLevel && Rules.IsFullWall(p)).Select(Rules.Slot));
         // The key joins deck ids and tiles, covered full-wall slots in ordinal order, and each
         // used anchor's position and turn, so moving or rotating an anchor forces a rebuild.
         string key = string.Join(";", basement.Select(p => $"{p.Id}:{p.X},{p.Z},{p.OffsetY}"))
@@ -86,14 +86,14 @@ static class BasementWalls
                 // Half of the 4 m tile plus 0.1, so a 0.2 m wall sits just outside the tile edge:
                 // its inner face lands on 2.0.
                 float half = 2.1f;
-                for (int r2 = 0; r2 < 4; r2++)
+                for (int facing = 0; facing < 4; facing++)
                 {
-                    if (!Open(r2)) continue;
-                    (int dx, int dz) = Rules.Forward(r2);
+                    if (!Open(facing)) continue;
+                    (int dx, int dz) = Rules.Forward(facing);
                     Box("Retaining wall", x + dx * half, z + dz * half,
                         dx != 0 ? new Vector3(Thick, height, 4f) : new Vector3(4f, height, Thick));
                     // Side is the next direction clockwise by index, wrapping 3 to 0.
-                    int side = (r2 + 1) & 3;
+                    int side = (facing + 1) & 3;
                     (int sx, int sz) = Rules.Forward(side);
                     // A corner post is added only when both this edge and the next are open and
                     // the diagonal tile is not a deck, so concave corners get no post.

@@ -195,9 +195,9 @@ internal sealed class CustomProperties : IDisposable
             var center = t.TransformPoint(c.center);
             var scale = Vector3.Scale(c.size, t.lossyScale);
             var turn = Quaternion.Euler(0, t.eulerAngles.y, 0);
-            // Despite its name, this is the collider's bottom, since half the height is
+            // This is the collider's bottom, since half the height is
             // subtracted. Probes are taken 10 cm above it.
-            var top = center.y - (scale.y * 0.5f);
+            var bottom = center.y - (scale.y * 0.5f);
             // Each probe sits 0.8 m beyond the Skip's half-width or half-depth on that side,
             // turned with the Skip's yaw. For example, a 2 m wide Skip is probed 1.8 m from its
             // centre.
@@ -205,7 +205,7 @@ internal sealed class CustomProperties : IDisposable
                 Vector3.forward * (scale.z * 0.5f + 0.8f), Vector3.back * (scale.z * 0.5f + 0.8f) })
             {
                 var probe = center + turn * local;
-                probe.y = top + 0.1f;
+                probe.y = bottom + 0.1f;
                 if (!NavMesh.SamplePosition(probe, out var hit, 1.2f, NavMesh.AllAreas)) continue;
                 var cost = Distance(hit.position);
                 if (cost >= bestDistance) continue;
@@ -226,7 +226,7 @@ internal sealed class CustomProperties : IDisposable
         Vector3 groundSize = new(3f, 2.5f, 3f);
         // A centre counts as clear when it lies at least the other volume's half-diagonal plus
         // this volume's half-diagonal away from it. For the 3 x 2.5 x 3 m box, its own share is
-        // about 2.42 m.
+        // about 2.46 m.
         bool Clear(Vector3 centre) => others.All(o => (o.Centre - centre).magnitude >= o.Extent + (groundSize.magnitude * 0.5f));
         foreach (var (sx, sz) in Sides)
         {
@@ -644,10 +644,10 @@ internal sealed class CustomProperties : IDisposable
         // positions.
         Physics.SyncTransforms();
         var markups = new Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup>();
-        foreach (var door in BuilderMod.Instance?.Renderer?.Views.Values ?? Enumerable.Empty<PieceView>())
+        foreach (var view in BuilderMod.Instance?.Renderer?.Views.Values ?? Enumerable.Empty<PieceView>())
         {
-            if (door.Door != null) markups.Add(new NavMeshBuildMarkup { root = door.Door, ignoreFromBuild = true });
-            if (door.RightDoor != null) markups.Add(new NavMeshBuildMarkup { root = door.RightDoor, ignoreFromBuild = true });
+            if (view.Door != null) markups.Add(new NavMeshBuildMarkup { root = view.Door, ignoreFromBuild = true });
+            if (view.RightDoor != null) markups.Add(new NavMeshBuildMarkup { root = view.RightDoor, ignoreFromBuild = true });
         }
         try
         {
@@ -945,18 +945,18 @@ internal sealed class CustomProperties : IDisposable
     {
         // The warning clock is advanced before trying, so both success and failure messages share
         // one thirty-second quiet period.
-        bool quietPeriod = Time.realtimeSinceStartup - _lastCompleteWarning >= 30f;
-        if (quietPeriod) _lastCompleteWarning = Time.realtimeSinceStartup;
+        bool mayWarn = Time.realtimeSinceStartup - _lastCompleteWarning >= 30f;
+        if (mayWarn) _lastCompleteWarning = Time.realtimeSinceStartup;
         try
         {
             Initialize(p);
-            if (quietPeriod) BuilderMod.Instance?.LoggerInstance.Warning(
+            if (mayWarn) BuilderMod.Instance?.LoggerInstance.Warning(
                 "Completed a custom base whose spawn-time initialization had not finished: " + p.gameObject.name);
             return true;
         }
         catch (Exception exception)
         {
-            if (quietPeriod) BuilderMod.Instance?.LoggerInstance.Error("Custom base initialization will retry: " + exception);
+            if (mayWarn) BuilderMod.Instance?.LoggerInstance.Error("Custom base initialization will retry: " + exception);
             return false;
         }
     }
@@ -1220,8 +1220,8 @@ internal sealed class CustomProperties : IDisposable
         }
         // The defaults match OldWasteStand and OldWasteDrop, the floor corner that ClearOldWaste
         // later sweeps.
-        if (p.DisposalArea.StandPoint == null) p.DisposalArea.StandPoint = Point("Waste worker", new Vector3(1.4f, 0.1f, 1.4f));
-        if (p.DisposalArea.TrashDropPoint == null) p.DisposalArea.TrashDropPoint = Point("Waste drop", new Vector3(1.5f, 0.1f, 1.5f));
+        if (p.DisposalArea.StandPoint == null) p.DisposalArea.StandPoint = Point("Waste worker", OldWasteStand);
+        if (p.DisposalArea.TrashDropPoint == null) p.DisposalArea.TrashDropPoint = Point("Waste drop", OldWasteDrop);
     }
 
     internal static bool Initialized(Property p) =>

@@ -203,9 +203,9 @@ namespace BaseBuilder
             List<GridItem>? shelves;
             string message;
             if (isTabletop && rotation % 90 == 0 && Tabletop.Lift(grid, off, rotation, item, null,
-                out var keepingPlates, out shelves, out message) && keepingPlates != 0f)
+                out var lift, out shelves, out message) && lift != 0f)
             {
-                LiftModel(handler, keepingPlates);
+                LiftModel(handler, lift);
             }
             else if (!isTabletop)
             {
@@ -329,15 +329,15 @@ namespace BaseBuilder
                 model.transform.position += tileAtOrigin.transform.position - footprint.transform.position;
                 // The blocker check counts only if the native intersection ended on the same grid
                 // as the table surface.
-                blockerCheckFinished = (IntPtr?)handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
+                blockerCheckFinished = handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
                     grid.Pointer;
             }
             catch (Exception ex) { QuietFailure.Once("Finding the floor under a table top", ex); }
             float lift;
             List<GridItem>? shelves;
             string message;
-            lift = Tabletop.Lift(grid, off, rotation, item, null, out var keepingPlates, out shelves,
-                out message) ? keepingPlates : 0f;
+            lift = Tabletop.Lift(grid, off, rotation, item, null, out var tableLift, out shelves,
+                out message) ? tableLift : 0f;
             // A tabletop spot needs at least one supporting shelf in addition to native
             // validation.
             var valid = blockerCheckFinished && shelves != null && shelves.Count > 0 &&
@@ -421,7 +421,7 @@ namespace BaseBuilder
                 handler.CheckIntersections();
                 // Repositioned after the check for the same reason as the tabletop path.
                 model.transform.position += supportedPoint - footprint.transform.position;
-                blockerCheckFinished = (IntPtr?)handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
+                blockerCheckFinished = handler.closestIntersection?.tile?.OwnerGrid?.Pointer ==
                     surface.Pointer;
             }
             catch (Exception ex) { QuietFailure.Once("Finding a garden patch's squares above uneven ground", ex); }

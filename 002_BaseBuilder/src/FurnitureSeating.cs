@@ -235,29 +235,29 @@ namespace BaseBuilder
             // along z, width is size.x and depth is size.z, times the x scale.
             float width = (Math.Abs(front.z) * size.x + Math.Abs(front.x) * size.z) * scale;
             float depth = (Math.Abs(front.x) * size.x + Math.Abs(front.z) * size.z) * scale;
-            float largest = Math.Clamp(size.y * scale * (family == "diningstool" ? .94f : .48f),
+            float heightEstimate = Math.Clamp(size.y * scale * (family == "diningstool" ? .94f : .48f),
                 family == "diningstool" ? .45f : .35f,
                 family == "diningstool" ? .85f : .62f);
 
             // The 90th percentile height of the points in the front, central band is the seat surface.
-            float seatTop = largest, seatCentre = 0;
+            float seatTop = heightEstimate, seatCentre = 0;
             if (points.Count > 0)
             {
                 Vector3 across = Vector3.Cross(Vector3.up, front);
-                List<Vector3> world = points.Select(p =>
+                List<Vector3> itemPoints = points.Select(p =>
                     item.transform.InverseTransformPoint(model.TransformPoint(p))).ToList();
-                float depthMin = world.Min(p => Vector3.Dot(p, front));
-                float depthMax = world.Max(p => Vector3.Dot(p, front));
-                float across0 = world.Min(p => Vector3.Dot(p, across));
-                float across1 = world.Max(p => Vector3.Dot(p, across));
-                float span = depthMax - depthMin, twill = across1 - across0;
-                List<float> rank = world.Where(p =>
+                float depthMin = itemPoints.Min(p => Vector3.Dot(p, front));
+                float depthMax = itemPoints.Max(p => Vector3.Dot(p, front));
+                float across0 = itemPoints.Min(p => Vector3.Dot(p, across));
+                float across1 = itemPoints.Max(p => Vector3.Dot(p, across));
+                float span = depthMax - depthMin, acrossSpan = across1 - across0;
+                List<float> rank = itemPoints.Where(p =>
                 {
                     float d = Vector3.Dot(p, front), a = Vector3.Dot(p, across);
                     // The band keeps points in the front 55 percent of the depth and the middle 56
                     // percent of the width, leaving out the backrest and the arms.
                     return d >= depthMax - span * .55f &&
-                        a >= across0 + twill * .22f && a <= across1 - twill * .22f;
+                        a >= across0 + acrossSpan * .22f && a <= across1 - acrossSpan * .22f;
                 }).Select(p => p.y).OrderBy(y => y).ToList();
                 // With fewer than 8 points the percentile means little, so the clamped height
                 // estimate and a centre of 0 are kept.
@@ -270,7 +270,7 @@ namespace BaseBuilder
                 }
             }
 
-            var shape = new Geometry(front, width, depth, largest,
+            var shape = new Geometry(front, width, depth, heightEstimate,
                 FurnitureSeatRules.Count(family, width), seatTop, seatCentre);
             Shapes[family] = shape;
             BuilderMod.Instance?.NoteOnce("seat " + family, FormattableString.Invariant(
@@ -404,14 +404,14 @@ namespace BaseBuilder
             _occupant = occupant;
             try
             {
-                foreach (Collider out_collider in chair.Colliders)
-                    if (out_collider != null)
+                foreach (Collider collider in chair.Colliders)
+                    if (collider != null)
                     {
                         // The earlier ignore state is recorded per collider so Stand can restore
                         // it rather than blindly re-enabling collisions.
-                        bool was = Physics.GetIgnoreCollision(occupant.Controller, out_collider);
-                        occupant.Collisions.Add((out_collider, was));
-                        if (!was) Physics.IgnoreCollision(occupant.Controller, out_collider, true);
+                        bool was = Physics.GetIgnoreCollision(occupant.Controller, collider);
+                        occupant.Collisions.Add((collider, was));
+                        if (!was) Physics.IgnoreCollision(occupant.Controller, collider, true);
                     }
                 movement.CanMove = false;
                 movement.CanJump = false;
@@ -813,10 +813,10 @@ namespace BaseBuilder
             Transform hips = animator.GetBoneTransform(HumanBodyBones.Hips),
                 left = animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg),
                 right = animator.GetBoneTransform(HumanBodyBones.RightUpperLeg);
-            if (hips == null || left == null || right == null) return .13f;
+            if (hips == null || left == null || right == null) return FurnitureSeatRules.ReclineHipsAboveSeat;
             // Example: hips 0.05 above the upper leg midpoint gives 0.14; the result is kept
             // between 0.05 and 0.3, with 0.13 when bones are missing.
-            return Mathf.Clamp(.09f + hips.position.y - (left.position.y + right.position.y) * .5f, .05f, .3f);
+            return Mathf.Clamp(FurnitureSeatRules.ReclineThighsAboveSeat + hips.position.y - (left.position.y + right.position.y) * .5f, .05f, .3f);
         }
 
         private static void Release(nint key)

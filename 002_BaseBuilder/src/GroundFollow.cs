@@ -52,7 +52,7 @@ namespace BaseBuilder
             if (!hit) return false;
 
             PieceView patch = null;
-            Coordinate under2 = null;
+            Coordinate aimedCell = null;
             foreach (PieceView view in r.Views.Values)
             {
                 if (!Rules.IsGardenPatch(view.Data)) continue;
@@ -66,7 +66,7 @@ namespace BaseBuilder
                 Vector3 off = point - t.transform.position;
                 // Dividing the dot product by the squared length projects onto a basis vector in
                 // cell units. With a basis of length 0.5, an offset of 1.3 along it gives
-                // 0.65/0.25 = 2.6, which rounds to 2 cells.
+                // 0.65/0.25 = 2.6, which rounds to 3 cells.
                 int cx = anchor.x + Mathf.RoundToInt(Vector3.Dot(off, x) / x.sqrMagnitude);
                 int cy = anchor.y + Mathf.RoundToInt(Vector3.Dot(off, z) / z.sqrMagnitude);
                 Tile cell = view.Grid.GetTile(new Coordinate(cx, cy));
@@ -77,13 +77,13 @@ namespace BaseBuilder
                 // horizontal plane, otherwise the point is off this patch. Height does not count.
                 if (d.sqrMagnitude > FootprintTolerance * FootprintTolerance) continue;
                 patch = view;
-                under2 = new Coordinate(cx, cy);
+                aimedCell = new Coordinate(cx, cy);
                 break;
             }
             if (patch == null) return false;
 
             grid = patch.Grid;
-            under = under2;
+            under = aimedCell;
             return true;
         }
 
@@ -144,7 +144,7 @@ namespace BaseBuilder
 
         internal static void Apply(GridItem item, Grid grid, Vector2 origin, int rotation)
         {
-            long id = ((Il2CppObjectBase)item).Pointer.ToInt64();
+            long id = item.Pointer.ToInt64();
             if (!OnPatch(grid))
             {
                 Unsure.Remove(id);
@@ -156,7 +156,7 @@ namespace BaseBuilder
                 obstructions != null && obstructions.Count > 0) { Unsure.Remove(id); return; }
             float drop = Drop(grid, origin, rotation, item, item, out bool complete);
             if (drop < 0f)
-                ((Component)item).transform.position += Vector3.up * drop;
+                item.transform.position += Vector3.up * drop;
             if (complete) { Unsure.Remove(id); return; }
             // An existing entry keeps its try count, so repeated calls do not reset the limit.
             if (!Unsure.ContainsKey(id)) Unsure[id] = 0;
@@ -171,9 +171,9 @@ namespace BaseBuilder
             _nextCheck = Time.realtimeSinceStartup + 2f;
             foreach (var obj in LiveFurnishings.Items)
             {
-                GridItem item = ((Il2CppObjectBase)obj)?.TryCast<GridItem>();
+                GridItem item = obj?.TryCast<GridItem>();
                 if (item == null) continue;
-                long id = ((Il2CppObjectBase)item).Pointer.ToInt64();
+                long id = item.Pointer.ToInt64();
                 if (!Unsure.TryGetValue(id, out int tries)) continue;
                 // After 10 tries, or once the item is gone or has no grid, the item stops being
                 // retried.

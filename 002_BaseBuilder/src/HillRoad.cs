@@ -209,9 +209,9 @@ internal static class HillRoad
                 // Radius of the inner lane edge at mid-bend, after the sideways Shift. A left turn
                 // (negative) adds the shift and a right turn subtracts it. The cap is the ratio of
                 // the inner lane edge to that radius. Example: the 9 m, -115° bend is centred near
-                // s = 58.8, where Shift is 4, so out_ = 13 and cap = (13 - 3) / 13 ≈ 0.77.
-                var out_ = radius + (turn < 0f ? Shift(s + length / 2f) : -Shift(s + length / 2f));
-                var cap = (out_ - HillRoad.Lane) / out_;
+                // s = 58.8, where Shift is 4, so shiftedRadius = 13 and cap = (13 - 3) / 13 ≈ 0.77.
+                var shiftedRadius = radius + (turn < 0f ? Shift(s + length / 2f) : -Shift(s + length / 2f));
+                var cap = (shiftedRadius - HillRoad.Lane) / shiftedRadius;
                 Bends.Add((s, s + length, cap));
             }
 
@@ -228,8 +228,8 @@ internal static class HillRoad
 
         void Add()
         {
-            var heading2 = new Vector3(Mathf.Sin(heading * Mathf.Deg2Rad), 0f, Mathf.Cos(heading * Mathf.Deg2Rad));
-            var across = new Vector3(heading2.z, 0f, -heading2.x);
+            var direction = new Vector3(Mathf.Sin(heading * Mathf.Deg2Rad), 0f, Mathf.Cos(heading * Mathf.Deg2Rad));
+            var across = new Vector3(direction.z, 0f, -direction.x);
             var offset = across * Shift(s);
             var at = new Vector3(p.x, 0f, p.y) + offset;
             Path.Add((at, across, s));
@@ -596,10 +596,10 @@ internal static class HillRoad
 
         var spans = new List<Vector3>();
         var soil = new List<bool>();
-        void Post(Vector2 fz)
+        void Post(Vector2 spot)
         {
-            var (ground, bed) = Footing(fz);
-            spans.Add(new Vector3(fz.x, ground, fz.y));
+            var (ground, bed) = Footing(spot);
+            spans.Add(new Vector3(spot.x, ground, spot.y));
             soil.Add(bed);
         }
 
@@ -629,10 +629,10 @@ internal static class HillRoad
 
         // From each end, posts whose footing is not terrain take the height of the first terrain
         // post inward and get no pier. When no post stands on terrain, nothing changes.
-        foreach (var reaches in new[] { false, true })
+        foreach (var fromLast in new[] { false, true })
         {
-            var end = reaches ? spans.Count - 1 : 0;
-            var step = reaches ? -1 : 1;
+            var end = fromLast ? spans.Count - 1 : 0;
+            var step = fromLast ? -1 : 1;
             var good = end;
             while (good >= 0 && good < spans.Count && !soil[good])
             {
@@ -825,11 +825,11 @@ internal static class HillRoad
 
         if (Fenced)
         {
-            var c = (r.MinX + r.MaxX) * 0.5f;
-            var ca = (r.MinZ + r.MaxZ) * 0.5f;
+            var cx = (r.MinX + r.MaxX) * 0.5f;
+            var cz = (r.MinZ + r.MaxZ) * 0.5f;
             var half = Mathf.Sqrt((r.MaxX - r.MinX) * (r.MaxX - r.MinX) +
                                   (r.MaxZ - r.MinZ) * (r.MaxZ - r.MinZ)) * 0.5f;
-            if (FenceGap(c, ca) < half + 1f)
+            if (FenceGap(cx, cz) < half + 1f)
             {
                 return true;
             }
@@ -992,9 +992,9 @@ internal static class HillRoad
     {
         var away = Path[(from + to) / 2].Out * sign;
 
-        Vector3 At(int i, float out_, float y)
+        Vector3 At(int i, float outward, float y)
         {
-            return Path[i].At + Path[i].Out * (sign * (Outer(i, sign) + out_)) + Vector3.up * y;
+            return Path[i].At + Path[i].Out * (sign * (Outer(i, sign) + outward)) + Vector3.up * y;
         }
 
         float Top(int i)
@@ -1006,9 +1006,9 @@ internal static class HillRoad
         // face, but never above 5 cm under the top.
         float Foot(int i)
         {
-            var top = At(i, 0.3f, 0f);
+            var back = At(i, 0.3f, 0f);
             return Math.Min(Top(i) - 0.05f,
-                (GroundShaper.Natural(top.x, top.z) ?? Path[i].At.y) - 0.4f - Path[i].At.y);
+                (GroundShaper.Natural(back.x, back.z) ?? Path[i].At.y) - 0.4f - Path[i].At.y);
         }
 
         void Face(string name, Func<int, float, Vector3> at, Func<int, float, float> v, Vector3 facing)
@@ -1242,7 +1242,7 @@ internal static class HillRoad
                 }
 
                 var bb = bc.bounds;
-                // Grown by 3 m each way across the ground, so banks keep clear of buildings.
+                // Grown by 1.5 m each way (3 m in all) across the ground, so banks keep clear of buildings.
                 bb.Expand(new Vector3(3f, 0f, 3f));
                 if (bb.max.x >= Bounds.West && bb.min.x <= Bounds.East && bb.max.z >= Bounds.South &&
                     bb.min.z <= Bounds.North)
@@ -1332,23 +1332,23 @@ internal static class HillRoad
             }
 
             var at = zone.transform.position;
-            var (dist, dir, mile) = Path.OrderBy(p =>
+            var (nearest, dir, roadDistance) = Path.OrderBy(p =>
                 new Vector2(p.At.x - at.x, p.At.z - at.z).sqrMagnitude).First();
             // Signed sideways distance of the sign from the nearest path point. A sign on the
             // right must clear the verge edge plus 0.9 m. One on the left must clear 5.9 m, which
             // is the pavement edge plus 0.9 m.
-            var beside = Vector3.Dot(at - dist, dir);
-            var wanted = beside > 0f ? RightEdge(mile) + 0.9f : 5.9f;
+            var beside = Vector3.Dot(at - nearest, dir);
+            var wanted = beside > 0f ? RightEdge(roadDistance) + 0.9f : 5.9f;
 
             if (Math.Abs(beside) >= wanted)
             {
                 continue;
             }
 
-            var out_ = new Vector2(dist.x - at.x, dist.z - at.z);
+            var toPath = new Vector2(nearest.x - at.x, nearest.z - at.z);
             // Signs much farther from the point than their sideways distance lie beyond the road
             // ends and are left alone.
-            if (out_.magnitude > Math.Abs(beside) + 0.5f)
+            if (toPath.magnitude > Math.Abs(beside) + 0.5f)
             {
                 continue;
             }
@@ -1625,19 +1625,19 @@ internal static class HillRoad
         edgeAt.Normalize();
 
         _mouths = new[] { Mouth(-1f), Mouth(1f) };
-        var wallLeft = _mouths[0].S;
-        var wallRight = _mouths[1].S;
+        var leftMouth = _mouths[0].S;
+        var rightMouth = _mouths[1].S;
         // The roadway ends at the nearer mouth. The turning circle fan fills the rest from there.
-        var tapered = Math.Min(wallLeft, wallRight);
+        var tapered = Math.Min(leftMouth, rightMouth);
 
-        var lots = Slabs(wallLeft);
-        var lodging = Slabs(wallRight);
+        var leftSlabs = Slabs(leftMouth);
+        var rightSlabs = Slabs(rightMouth);
 
         Vector3 At(int i, float a, float lift = 0f) => Path[i].At + Path[i].Out * a + Vector3.up * lift;
         // Maps 0..1 across the pavement onto the 0.338..0.662 band of the texture.
         float Walked(float f) => 0.338f + 0.324f * Math.Clamp(f, 0f, 1f);
-        Vector2 LeftUv(int i, float v) => new(Path[i].Dist * lots, Walked(v));
-        Vector2 RightUv(int i, float v) => new(Path[i].Dist * lodging, Walked(v));
+        Vector2 LeftUv(int i, float v) => new(Path[i].Dist * leftSlabs, Walked(v));
+        Vector2 RightUv(int i, float v) => new(Path[i].Dist * rightSlabs, Walked(v));
 
         Strip("Road", road,
             (i, a) => At(i, a),
@@ -1647,7 +1647,7 @@ internal static class HillRoad
             (i, a) => At(i, a, _kerb),
             new[] { -half - 2f, -half },
             (i, a) => LeftUv(i, (-half - a) / 2f),
-            true, Vector3.up, false, wallLeft);
+            true, Vector3.up, false, leftMouth);
 
         float Spin(Vector3 p) => Mathf.Atan2(p.z - _circle.z, p.x - _circle.x);
 
@@ -1658,22 +1658,22 @@ internal static class HillRoad
         }
 
         Strip("Pavement kerb", walk, (i, a) => At(i, -half, a * _kerb), new[] { 0f, 1f },
-            (i, a) => LeftUv(i, (1f - a) * _kerb * 0.5f), true, edgeAt, true, wallLeft);
+            (i, a) => LeftUv(i, (1f - a) * _kerb * 0.5f), true, edgeAt, true, leftMouth);
         Strip("Pavement back", walk, (i, a) => At(i, -half - Walk, a * _kerb - 0.4f * (1f - a)),
             new[] { 0f, 1f }, (i, a) => LeftUv(i, 1f - (1f - a) * (_kerb + 0.4f) * 0.5f), true, -edgeAt, true,
-            wallLeft);
+            leftMouth);
 
         Strip("Verge", walk, (i, a) => At(i, half + a * Side(Path[i].Dist), _kerb), new[] { 0f, 1f },
-            (i, a) => RightUv(i, a * Side(Path[i].Dist) / 2f), true, Vector3.up, false, wallRight);
+            (i, a) => RightUv(i, a * Side(Path[i].Dist) / 2f), true, Vector3.up, false, rightMouth);
 
         Strip("Verge kerb", walk, (i, a) => At(i, half, a * _kerb),
             new[] { 0f, 1f }, (i, a) => RightUv(i, (1f - a) * _kerb * 0.5f), true,
-            -edgeAt, true, wallRight);
+            -edgeAt, true, rightMouth);
 
         Strip("Verge back", walk, (i, a) => At(i, half + Side(Path[i].Dist), a * _kerb - 0.4f * (1f - a)),
             new[] { 0f, 1f },
             (i, a) => RightUv(i, Side(Path[i].Dist) / 2f - (1f - a) * (_kerb + 0.4f) * 0.5f), true, edgeAt, true,
-            wallRight);
+            rightMouth);
 
         // Falls back to the pavement material until the renderer's wall material exists. Ensure
         // swaps it in later.
@@ -1763,7 +1763,7 @@ internal static class HillRoad
         var west = new List<Vector3> { mouth.At - mouth.Across * half };
         for (var i = 0; i < Path.Count; i++)
         {
-            if (Path[i].Dist > tapered && Path[i].Dist < wallLeft)
+            if (Path[i].Dist > tapered && Path[i].Dist < leftMouth)
             {
                 west.Add(At(i, -half));
             }
@@ -1773,7 +1773,7 @@ internal static class HillRoad
 
         for (var i = Path.Count - 1; i >= 0; i--)
         {
-            if (Path[i].Dist > tapered && Path[i].Dist < wallRight)
+            if (Path[i].Dist > tapered && Path[i].Dist < rightMouth)
             {
                 west.Add(At(i, half));
             }
@@ -1781,10 +1781,10 @@ internal static class HillRoad
 
         west.Add(mouth.At + mouth.Across * half);
         // Index 0 is the fan centre, so the outline indices are shifted by one.
-        var west_one = new List<Vector3> { _circle };
-        west_one.AddRange(west);
+        var fanPoints = new List<Vector3> { _circle };
+        fanPoints.AddRange(west);
 
-        var uv = west_one.Select(q => new Vector2(
+        var uv = fanPoints.Select(q => new Vector2(
             0.5f + Vector3.Dot(q - _circle, mouth.Across) / 22f,
             Vector3.Dot(q - _circle, chapel) / 10f)).ToList();
 
@@ -1796,7 +1796,7 @@ internal static class HillRoad
 
         // Closes the fan from the last outline point back to the first.
         tri.AddRange(new[] { 0, west.Count, 1 });
-        Part("Turning circle", edge, west_one, uv, tri, true, Vector3.up, false);
+        Part("Turning circle", edge, fanPoints, uv, tri, true, Vector3.up, false);
 
         var gather = new List<Vector3>();
         var paving = new List<Vector2>();
@@ -1964,11 +1964,11 @@ internal static class HillRoad
             var wallMat = BuilderMod.Instance?.Renderer?.RoadWallMaterial;
             if (wallMat is not null)
             {
-                foreach (var mesh in Root.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var renderer in Root.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    if (mesh != null && mesh.name.StartsWith("Retaining wall", StringComparison.Ordinal))
+                    if (renderer != null && renderer.name.StartsWith("Retaining wall", StringComparison.Ordinal))
                     {
-                        mesh.sharedMaterial = wallMat;
+                        renderer.sharedMaterial = wallMat;
                     }
                 }
 

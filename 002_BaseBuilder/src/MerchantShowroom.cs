@@ -20,8 +20,8 @@ internal static class MerchantShowroom
     internal const string DoorId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70002";
     internal const string StepsId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70003";
     private const string StepsAnchorId = "fd34fa95-1c87-411b-bd8e-4bd8dbf70001";
-    static Vector3 _sitePosition = new(122f, 2.09f, -6f);
-    static int _siteQuarterTurn = 2;
+    static Vector3 _sitePosition = new(MerchantPlot.UsualX, MerchantPlot.UsualY, MerchantPlot.UsualZ);
+    static int _siteQuarterTurn = MerchantPlot.UsualRotation;
     static bool _siteConfigured = true;
     internal static MerchantSite Site { get; private set; } = MerchantPlot.Usual;
     internal static readonly Bounds HouseApproachReserve = new(new Vector3(146f, 0f, -23f), new Vector3(12f, 100f, 74f));
@@ -422,11 +422,11 @@ internal static class MerchantShowroom
             // Gables stand at local z -6 (porch front), -2 (wall line) and 6 (rear); the ridge
             // caps sit midway at -4, 0 and 4.
             float[] gableZ = { -6f, -2f, 6f };
-            foreach (var x in gableZ)
+            foreach (var z in gableZ)
             {
                 var gable = new GameObject("Stock gable infill");
                 gable.transform.SetParent(_extras.transform, false);
-                gable.transform.localPosition = new Vector3(0f, 3f, x);
+                gable.transform.localPosition = new Vector3(0f, 3f, z);
                 gable.AddComponent<MeshFilter>().sharedMesh = _wideGable;
                 var rendererComponent = gable.AddComponent<MeshRenderer>();
                 rendererComponent.sharedMaterial = gableTransform.GetComponent<Renderer>().sharedMaterial;
@@ -437,12 +437,12 @@ internal static class MerchantShowroom
 
             var capTransform = original.transform.Find("Ridge cap") ?? throw new InvalidOperationException("Stock ridge cap is unavailable.");
             float[] capZ = { -4f, 0f, 4f };
-            foreach (var x in capZ)
+            foreach (var z in capZ)
             {
                 var cap = UnityEngine.Object.Instantiate(capTransform.gameObject);
                 cap.name = "Stock ridge cap";
                 cap.transform.SetParent(_extras.transform, false);
-                cap.transform.localPosition = new Vector3(0f, 4.28f, x);
+                cap.transform.localPosition = new Vector3(0f, 4.28f, z);
                 // The renderer and object are turned on by hand, because the copy comes from a
                 // source model that was deactivated above.
                 cap.GetComponent<Renderer>().enabled = true;
@@ -922,11 +922,11 @@ internal static class MerchantShowroom
         ClearArchitecture();
         _renderer?.Dispose(); _renderer = null;
         BuilderMod.Instance?.LoggerInstance.Warning("Big John's showroom kept the original yard unchanged: " + reason);
-        var fail = BuilderMod.Instance;
+        var mod = BuilderMod.Instance;
         // Only the host tries other sites, in this order: the next candidate, moving back, a spare
         // site, then rescue. It stops at the first that succeeds, with no warning shown.
-        if (fail is not null && fail.IsHost && (MerchantRoom.TryNext() || FurnitureTrader.MoveBack() || FurnitureTrader.TrySpareSite() || MerchantRoom.Rescue(Site))) return;
-        fail?.Notify(fail.IsHost ? "Big John's shop can't open where it stands: something is in the way. Stand where you want it and move it from F10 (Settings)." :
+        if (mod is not null && mod.IsHost && (MerchantRoom.TryNext() || FurnitureTrader.MoveBack() || FurnitureTrader.TrySpareSite() || MerchantRoom.Rescue(Site))) return;
+        mod?.Notify(mod.IsHost ? "Big John's shop can't open where it stands: something is in the way. Stand where you want it and move it from F10 (Settings)." :
             "Big John's shop can't open where it stands. The host can move it from F10 (Settings).");
     }
 

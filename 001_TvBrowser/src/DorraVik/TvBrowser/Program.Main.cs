@@ -40,7 +40,7 @@ static class Program {
     [DllImport("user32.dll")]static extern bool SetProcessDpiAwarenessContext(IntPtr value);
     static void Emit(object data)=>events.Writer.TryWrite(JsonSerializer.Serialize(data));
     static bool RuntimeInstalled() { try { return !string.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString()); } catch(WebView2RuntimeNotFoundException) {return false;} catch(DllNotFoundException) {return false;} }
-    static void Ready() => Emit(new{type="ready",protocol=1,width=1280,height=720,captureFps=30,audio="speakers",lipSync=true,available=true});
+    static void Ready() => Emit(new{type="ready",protocol=1,width=SharedOutput.Width,height=SharedOutput.Height,captureFps=SharedOutput.Fps,audio="speakers",lipSync=true,available=true});
     [STAThread] static int Main(string[] args) {
         string? session=null;int parent=0;
         for(int i=0;i<args.Length;i++) switch(args[i]){case "--session" when i+1<args.Length:session=args[++i];break;case "--parent-pid" when i+1<args.Length:int.TryParse(args[++i],out parent);break;default:Console.Error.WriteLine("Unknown or incomplete helper argument.");return 2;}
@@ -51,8 +51,7 @@ static class Program {
         SharedOutput? shared=null;BrowserProfileLease? profile=null;WindowCapture? capture=null;
         try{
             shared=new SharedOutput(session);output=shared;
-            string baseDirectory=AppContext.BaseDirectory;
-            profile=BrowserProfileLease.Acquire(baseDirectory);
+            profile=BrowserProfileLease.Acquire(AppContext.BaseDirectory);
             using var window=new HiddenWindow();
             using var watchdog=new System.Windows.Forms.Timer{Interval=100};
             // Checks every 100 ms, so the helper closes soon after the game exits or after any
@@ -89,7 +88,7 @@ static class Program {
                     browser.ProcessFailed+=(_,e)=>{if(e.ProcessFailedKind==CoreWebView2ProcessFailedKind.BrowserProcessExited||e.ProcessFailedKind==CoreWebView2ProcessFailedKind.RenderProcessExited){Emit(new{type="error",code="browser_failed",message="The TV browser closed.",fatal=true});stop.Cancel();}};
                     // Focus emulation lets the page act as focused while the window stays hidden.
                     await browser.CallDevToolsProtocolMethodAsync("Emulation.setFocusEmulationEnabled","{\"enabled\":true}");
-                    capture=new WindowCapture(window.Handle,1280,720,shared.Paint);
+                    capture=new WindowCapture(window.Handle,SharedOutput.Width,SharedOutput.Height,shared.Paint);
                     site.Poll(stop.Token);
                     pageLoaded=true;started.TrySetResult(true);Ready();
                 }catch(Exception ex){Console.Error.WriteLine(ex);code=3;stop.Cancel();}
@@ -158,7 +157,7 @@ static class Program {
                 string result=website is null?"no page":await website.SetAudioDelay(delayMilliseconds);Emit(new{type="lipSync",milliseconds=delayMilliseconds,message=result});return;}
             // Gain arrives as a whole number from 0 to 1000 and is scaled down, so 250 becomes
             // 0.25.
-            if(op=="gain"){if(!root.TryGetProperty("value",out var parsedGain)||!parsedGain.TryGetInt32(out var gainPercent)||gainPercent<0||gainPercent>1000)throw new InvalidDataException("Gain must be 0 to 1000.");website?.SetGain(gainPercent/1000.0);return;}
+            if(op=="gain"){if(!root.TryGetProperty("value",out var parsedGain)||!parsedGain.TryGetInt32(out var gainPerMille)||gainPerMille<0||gainPerMille>1000)throw new InvalidDataException("Gain must be 0 to 1000.");website?.SetGain(gainPerMille/1000.0);return;}
             if(op is not("load"or"play"or"pause"or"seek"or"volume"or"stop"or"home"or"mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"or"back"or"forward"or"navigate"or"adBlock"))throw new InvalidDataException("Unknown TV command.");
             if(op=="load"&&(!root.TryGetProperty("videoId",out var v)||!Regex.IsMatch(v.GetString()??"","^[a-zA-Z0-9_-]{11}$")))throw new InvalidDataException("A valid YouTube video ID is required.");
             // A position is checked for any command that carries one, limited to 0 through 86400
@@ -172,11 +171,11 @@ static class Program {
             // Navigation-type commands refresh the ad configuration before they run, so the new
             // page loads with current rules.
             if(website is not null&&op is "home"or"navigate"or"back"or"forward"or"load")await website.PrepareAdConfiguration(stop.Token);
-            bool changesConfiguration=website is not null&&await website.Command(op,root,lastRevision);
-            if(changesConfiguration&&op=="adBlock")await website.PrepareAdConfiguration(stop.Token);
+            bool handled=website is not null&&await website.Command(op,root,lastRevision);
+            if(handled&&op=="adBlock")await website.PrepareAdConfiguration(stop.Token);
             // Input commands that the site handled are not acknowledged, which keeps high-rate
             // mouse and key traffic off the event queue.
-            if(!changesConfiguration||op is not("mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"))Emit(new{type="ack",command=op,revision=lastRevision});
+            if(!handled||op is not("mouseMove"or"mouseButton"or"wheel"or"key"or"text"or"focus"))Emit(new{type="ack",command=op,revision=lastRevision});
         }catch(OperationCanceledException)when(stop.IsCancellationRequested){}
         catch(Exception ex){Emit(new{type="error",code="invalid_command",message=ex.Message,fatal=false});}
     }

@@ -45,7 +45,7 @@ public sealed partial class BuilderMod : MelonMod
             var forward = camera != null ? camera.transform.forward : Player.Local.transform.forward;
             // This gives the heading in degrees, clockwise from +Z. For example, forward (1,0,0)
             // gives 90.
-            var heading = Mathf.Atan2(forward.x, forward.z) * 57.29578f;
+            var heading = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
             MerchantRoom.Start(MerchantPlot.InFront(position.x, position.y, position.z, heading),
                 "Finding room for Big John's here...");
             return;
@@ -93,9 +93,9 @@ public sealed partial class BuilderMod : MelonMod
     internal bool? LightsDesired(string pieceId)
     {
         var piece = State.Pieces.FirstOrDefault(x => x.Id == pieceId);
-        var floor = piece == null ? null : State.Anchors.FirstOrDefault(x => x.Id == piece.AnchorId);
-        // The lamp state the switch would give is the floor's interior lights flipped.
-        return floor == null ? null : !floor.InteriorLightsOn;
+        var anchor = piece == null ? null : State.Anchors.FirstOrDefault(x => x.Id == piece.AnchorId);
+        // The lamp state the switch would give is the anchor's interior lights flipped.
+        return anchor == null ? null : !anchor.InteriorLightsOn;
     }
 
     /// <summary>The expected state of a door shown the instant its button

@@ -114,7 +114,7 @@ public sealed partial class BuilderMod : MelonMod
 
     private static BuildRenderer.GuideBox Room(Anchor a, int x, int z, Color colour)
     {
-        var p = new Piece { Kind = PieceKind.Floor, X = x, Z = z, Level = -1 };
+        var p = new Piece { Kind = PieceKind.Floor, X = x, Z = z, Level = Rules.BasementLevel };
         var (px, py, pz) = Rules.Position(a, p);
         // The box is raised 1.5 above the position of a Level -1 floor and sized just under 2 by
         // 2. It fills the basement room beneath the tile, not the tile itself.
@@ -236,7 +236,7 @@ public sealed partial class BuilderMod : MelonMod
     /// <summary>True when some ground floor tile of the base can take stairs down into the basement.</summary>
     private bool StairsFit(Anchor a)
     {
-        var firsts = State.Pieces.Where(p => p.AnchorId == a.Id && p.Kind == PieceKind.Floor && p.Level == 0 && !p.FreePlaced).ToList();
-        return firsts.Any(d => StairsDown(a, d.X, d.Z, 0, out _) >= 0);
+        var floors = State.Pieces.Where(p => p.AnchorId == a.Id && p.Kind == PieceKind.Floor && p.Level == 0 && !p.FreePlaced).ToList();
+        return floors.Any(d => StairsDown(a, d.X, d.Z, 0, out _) >= 0);
     }
 }
