@@ -264,8 +264,7 @@ public sealed partial class BuilderMod : MelonMod
                 reply.Reason = "Inventory changed. Build cancelled without charging kits.";
                 return reply;
             }
-            var gardenPatch = request.Piece?.Kind == PieceKind.GardenPatch ||
-                State.Pieces.Any(p => p.Id == request.Target && p.Kind == PieceKind.GardenPatch);
+            var gardenPatch = GardenPatchEdit(request, State);
             // Garden patch edits are never recorded, so undo never covers them.
             if (request.Action is "place" or "remove" or "edit" or "paint" or "blueprint" && !gardenPatch)
                 _history.Record(request.PlayerCode, State, next);
@@ -371,6 +370,11 @@ public sealed partial class BuilderMod : MelonMod
         _sync?.Submit(entry);
     }
 
+    // A request that places or targets a garden patch; neither the host nor a guest records it for undo.
+    private static bool GardenPatchEdit(BuildRequest request, World world) =>
+        request.Piece?.Kind == PieceKind.GardenPatch ||
+        world.Pieces.Any(p => p.Id == request.Target && p.Kind == PieceKind.GardenPatch);
+
     internal void RecordClientEdit(BuildRequest request, World before, World after)
     {
         // A client-side undo just drops its newest history entry, which mirrors the Pop the host
@@ -392,8 +396,7 @@ public sealed partial class BuilderMod : MelonMod
             return;
         }
         if (request.Action is not ("place" or "remove" or "edit" or "paint")) return;
-        if (request.Piece?.Kind == PieceKind.GardenPatch ||
-            before.Pieces.Any(p => p.Id == request.Target && p.Kind == PieceKind.GardenPatch)) return;
+        if (GardenPatchEdit(request, before)) return;
         var id = request.Piece?.Id ?? request.Target;
         var updatedState = before.Copy();
         updatedState.Pieces.RemoveAll(p => p.Id == id);
