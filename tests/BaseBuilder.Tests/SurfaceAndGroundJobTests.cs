@@ -104,7 +104,7 @@ public class SurfaceAndGroundJobTests
             using var game = Start(w, _ => BuilderBalance.SetGroundShaping(true));
             var bank = UnityEngine.Object.FindObjectOfType<MoneyManager>();
             var terrain = Terrain.activeTerrains.Single(t => t.name == "Terrain");
-            float Ground() => terrain.SampleHeight(Vector3.zero) + terrain.transform.position.y;
+            float Ground(float z = 0) => terrain.SampleHeight(new Vector3(0, 0, z)) + terrain.transform.position.y;
             game.Press(KeyCode.F9);
             Click("GROUNDWORK");
             // Shift levels the aimed ground with the floor nearby.
@@ -126,7 +126,7 @@ public class SurfaceAndGroundJobTests
             game.Frames(1);
             game.Player.transform.rotation = Quaternion.Euler(Mathf.Atan2(1.7f, 4f) * Mathf.Rad2Deg, 180, 0);
             game.Press(KeyCode.Mouse0);
-            Assert.Equal(0f, terrain.SampleHeight(new Vector3(0, 0, -4)) + terrain.transform.position.y, 0.02f);
+            Assert.Equal(0f, Ground(-4), 0.02f);
         }
         finally { BuilderBalance.SetGroundShaping(false); }
     }
