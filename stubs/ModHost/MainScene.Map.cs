@@ -41,7 +41,7 @@ public static partial class MainScene
         trees.BackedInstanceObjects.Add(new InstanceObjectData { Mesh = pine.GetComponent<MeshFilter>().sharedMesh, PositionData = positions });
     }
 
-    // A terrain with its base at `at` (below y 0, so its ground can be dug), a height sample every 1.7 m or closer, and the
+    // A terrain with its base at `at` (below y 0, so its ground can be dug), a height sample about every 1.7 m, and the
     // ground at each world point (x, z) `height` m above y 0. A base 16 m down in a 64 m height keeps flat ground at exactly 0.
     static GameObject Land(string name, Vector3 at, Vector3 size, Func<float, float, float> height)
     {
